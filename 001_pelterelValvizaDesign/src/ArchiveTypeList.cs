@@ -1,0 +1,9 @@
+namespace pelterel.Valviza.Design
+{
+	/// <summary>
+	/// Коллекция расширительных элементов типов архивов.
+	/// </summary>
+	public class ArchiveTypeList: BaseList<ArchiveType>
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace pelterel.Valviza.Design
+{
+	/// <summary>
+	/// Коллекция элементов Using.
+	/// </summary>
+	public class ExtUsingList: BaseList<ExtUsing>
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace pelterel.Valviza.Design
+{
+	/// <summary>
+	/// Ссылочные поля объекта.
+	/// </summary>
+	public class LinkList: BaseList<Link>
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace pelterel.Valviza.Design
+{
+	/// <summary>
+	/// Хранимые процедуры.
+	/// </summary>
+	public class ProcedureList: BaseList<Procedure>
+	{
+	}
+}

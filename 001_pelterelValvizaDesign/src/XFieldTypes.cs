@@ -1,0 +1,181 @@
+namespace pelterel.Valviza.Design
+{
+	using System;
+	using System.Data;
+	using System.Drawing;
+
+
+	public static class XFieldTypes
+	{
+		#region HELPERS
+
+		#region PRIVATE
+
+		#endregion
+
+
+		#region PROTECTED
+
+		#endregion
+
+
+		#region PUBLIC
+
+		/// <summary>
+		/// String, Xml and the binary kinds never take the "?" suffix because their targets are
+		/// reference types.
+		/// </summary>
+		public static string GetSysFullName(FieldTypes sender, Boolean nullable, BinaryTypes binaryType)
+		{
+			String s = String.Empty;
+
+			switch (sender)
+			{
+				case FieldTypes.Boolean :
+					s = "System.Boolean" + (nullable ? "?" : "");
+					break;
+				case FieldTypes.String :
+					s = "System.String";
+					break;
+				case FieldTypes.DateTime :
+					s = "System.DateTime" + (nullable ? "?" : "");
+					break;
+				case FieldTypes.Int64 :
+					s = "System.Int64" + (nullable ? "?" : "");
+					break;
+				case FieldTypes.Int32 :
+					s = "System.Int32" + (nullable ? "?" : "");
+					break;
+				case FieldTypes.Int16 :
+					s = "System.Int16" + (nullable ? "?" : "");
+					break;
+				case FieldTypes.Guid :
+					s = "System.Guid" + (nullable ? "?" : "");
+					break;
+				case FieldTypes.Byte :
+					s = "System.Byte" + (nullable ? "?" : "");
+					break;
+				// Binary and Image differ only in their source kind; both give
+				// System.Drawing.Image only when binaryType is Image, else System.Byte[].
+				case FieldTypes.Binary :
+					switch (binaryType)
+					{
+						case BinaryTypes.Image :
+							s = "System.Drawing.Image";
+							break;
+						default :
+							s = "System.Byte[]";
+							break;
+					}
+					break;
+				case FieldTypes.Decimal :
+					s = "System.Decimal" + (nullable ? "?" : "");
+					break;
+				case FieldTypes.Single :
+					s = "System.Single" + (nullable ? "?" : "");
+					break;
+				case FieldTypes.Image :
+					switch (binaryType)
+					{
+						case BinaryTypes.Image :
+							s = "System.Drawing.Image";
+							break;
+						default :
+							s = "System.Byte[]";
+							break;
+					}
+					break;
+				case FieldTypes.Xml :
+					s = "System.String";
+					break;
+				case FieldTypes.Double :
+					s = "System.Double" + (nullable ? "?" : "");
+					break;
+				default :
+					throw new CoreException(XString.Values("Неопределенный тип '{0}'.", sender));
+			}
+
+			return s;
+		}
+
+		public static DbType GetDbType(FieldTypes sender)
+		{
+			DbType dbType;
+
+			// Image has no DbType member of the same name, so it maps to DbType.Object before the
+			// name-based parse.
+			if (sender == FieldTypes.Image) dbType = DbType.Object;
+			else dbType = (DbType)Enum.Parse(typeof(DbType), sender.ToString());
+
+			return dbType;
+		}
+
+		public static string GetDbFullName(FieldTypes sender)
+		{
+			string s = "DbType." + GetDbType(sender);
+
+			return s;
+		}
+
+		public static FieldTypes GetTypeByDbType(string type)
+		{
+			FieldTypes sender = FieldTypes.Boolean;
+			// Trimmed and lowercased, so " NVarChar " still matches; a null type throws before any
+			// comparison.
+			type = type.Trim().ToLower();
+
+			if (type == "bit") sender = FieldTypes.Boolean;
+			else if (type == "char") sender = FieldTypes.String;
+			else if (type == "nchar") sender = FieldTypes.String;
+			else if (type == "nvarchar") sender = FieldTypes.String;
+			else if (type == "varchar") sender = FieldTypes.String;
+			else if (type == "text") sender = FieldTypes.String;
+			else if (type == "datetime") sender = FieldTypes.DateTime;
+			else if (type == "smalldatetime") sender = FieldTypes.DateTime;
+			else if (type == "date") sender = FieldTypes.DateTime;
+			else if (type == "int") sender = FieldTypes.Int32;
+			else if (type == "smallint") sender = FieldTypes.Int16;
+			else if (type == "uniqueidentifier") sender = FieldTypes.Guid;
+			else if (type == "varbinary") sender = FieldTypes.Binary;
+			else if (type == "image") sender = FieldTypes.Image;
+			else if (type == "tinyint") sender = FieldTypes.Byte;
+			else if (type == "decimal") sender = FieldTypes.Decimal;
+			else if (type == "money") sender = FieldTypes.Decimal;
+			else if (type == "float") sender = FieldTypes.Double;
+			else if (type == "real") sender = FieldTypes.Single;
+			else if (type == "xml") sender = FieldTypes.Xml;
+			else if (type == "bigint") sender = FieldTypes.Int64;
+			else throw new CoreException(XString.Values("Обнаружен неподдерживаемый серверный тип '{0}' полей сущности.", type));
+
+			return sender;
+		}
+
+		/// <summary>
+		/// Only exact type matches count, so nullable forms like Int32? and subclasses of Image
+		/// throw; Double and Byte[] are also unmapped.
+		/// </summary>
+		public static FieldTypes GetTypeBySysType(Type type)
+		{
+			FieldTypes sender = FieldTypes.Boolean;
+
+			if (type == typeof(Boolean)) sender = FieldTypes.Boolean;
+			else if (type == typeof(String)) sender = FieldTypes.String;
+			else if (type == typeof(DateTime)) sender = FieldTypes.DateTime;
+			else if (type == typeof(Int64)) sender = FieldTypes.Int64;
+			else if (type == typeof(Int32)) sender = FieldTypes.Int32;
+			else if (type == typeof(Int16)) sender = FieldTypes.Int16;
+			else if (type == typeof(Guid)) sender = FieldTypes.Guid;
+			else if (type == typeof(Byte)) sender = FieldTypes.Byte;
+			else if (type == typeof(Decimal)) sender = FieldTypes.Decimal;
+			else if (type == typeof(Single)) sender = FieldTypes.Single;
+			else if (type == typeof(Image)) sender = FieldTypes.Image;
+			else throw new CoreException(XString.Values("Неопределенный тип '{0}'.", type.FullName));
+
+			return sender;
+		}
+
+		#endregion
+
+		#endregion
+	}
+}

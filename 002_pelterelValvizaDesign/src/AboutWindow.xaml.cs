@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+
+namespace pelterel.Valviza.Design {
+    public partial class AboutWindow : UserControl {
+        /// <summary>
+        /// Set once the first Loaded pass has looked up the parts and filled the text, so a later
+        /// Loaded event does not subscribe the OK handler a second time.
+        /// </summary>
+        bool _isloaded;
+        TextBox _textBox;
+        Button _okButton;
+
+        /// <summary>
+        /// Null until the window closes; true after OK, null when closed through the modal frame.
+        /// </summary>
+        internal Nullable<bool> DialogReuslt {
+            get {
+                return _dialogReuslt;
+            }
+        }
+        Nullable<bool> _dialogReuslt = null;
+
+        internal event EventHandler Closed;
+
+        public AboutWindow() {
+            try {
+                this.InitializeComponent();
+            }
+            catch (Exception diagE) {
+                Helper.ShowError("AboutWindow.ctor", diagE);
+            }
+        }
+
+        /// <summary>
+        /// Adds the window as a child of the owner instead of opening a separate window, so the
+        /// owner must be a Panel that stays alive until the window closes.
+        /// </summary>
+        public static void Show(Panel owner, EventHandler callback) {
+            try {
+                AboutWindow diagWindow = new AboutWindow();
+                if (callback != null) {
+                    diagWindow.Closed += callback;
+                }
+                // A very high Z index keeps the overlay drawn above the other children of the
+                // owner panel.
+                diagWindow.SetValue(Panel.ZIndexProperty, 1000000);
+                owner.Children.Add(diagWindow);
+            }
+            catch (Exception diagE) {
+                Helper.ShowError("AboutWindow.Show", diagE);
+            }
+        }
+
+         /// <summary>
+         /// The result is stored before the Closed event is raised, so a handler that reads
+         /// DialogReuslt sees the final value.
+         /// </summary>
+         void RaiseClosed(Nullable<bool> dialogresult) {
+            try {
+                _dialogReuslt = dialogresult;
+                ((Panel)Parent).Children.Remove(this);
+                if (this.Closed != null) {
+                    this.Closed(this, EventArgs.Empty);
+                }
+            }
+            catch (Exception diagE) {
+                Helper.ShowError("AboutWindow.RaiseClosed", diagE);
+            }
+        }
+
+        /// <summary>
+        /// Nothing can be wrong in this window, so the OK button is always enabled.
+        /// </summary>
+        bool Validate() {
+            bool diagResult = true;
+            try {
+                _okButton.IsEnabled = diagResult;
+            }
+            catch (Exception diagE) {
+                Helper.ShowError("AboutWindow.Validate", diagE);
+            }
+            return diagResult;
+        }
+
+        void ViewInfo() {
+            try {
+                StringBuilder diagTexts = new StringBuilder();
+                // An inner catch keeps whatever text was built before the failure and appends the
+                // error message, so the box still shows something.
+                try {
+                    diagTexts.AppendLine("Valviza.NET by Example Software");
+                    Model diagModel = new Model();
+                    diagTexts.AppendLine(XString.Values("General version: {0}.{1}.{2}.{3}", diagModel.MajorVersion, diagModel.MinorVersion, diagModel.BuildVersion, diagModel.RevisionVersion));
+                    diagTexts.AppendLine("Released at " + ReleaseInfo.DateOfRelease);
+                    diagTexts.AppendLine("Official site: " + ReleaseInfo.OfficialSite);
+                    diagTexts.AppendLine("Official VKontakte: " + ReleaseInfo.OfficialVK);
+                    diagTexts.AppendLine("Feedback email: " + ReleaseInfo.FeedbackMail);
+                    diagTexts.AppendLine("Thanks: ");
+                    diagTexts.AppendLine("\tIvan Petrov - thanks for the support and assistance to the project.");
+                    diagTexts.AppendLine("\tMaria Ivanova (designer@mail.example) - thanks for the logo design.");
+                    diagTexts.AppendLine("\tSergey Smirnov - thanks for the help with Oracle.");
+                    diagTexts.AppendLine("Thank you all for the improvement project.");
+                }
+                catch (Exception diagE) {
+                    diagTexts.AppendLine("Has error: " + diagE.Message);
+                }
+                _textBox.Text = diagTexts.ToString();
+                Validate();
+            }
+            catch (Exception diagE) {
+                Helper.ShowError("AboutWindow.ViewInfo", diagE);
+            }
+        }
+
+        private void modalWindowControl_Closed(object sender, EventArgs e) {
+            try {
+                RaiseClosed(null);
+            }
+            catch (Exception diagE) {
+                Helper.ShowError("AboutWindow.Closed", diagE);
+            }
+        }
+
+        /// <summary>
+        /// The parts are found by Uid only after loading, because the template content does not
+        /// exist before then.
+        /// </summary>
+        private void this_Loaded(object sender, RoutedEventArgs e) {
+            try {
+                if (!_isloaded) {
+                    _textBox = (TextBox)Helper.GetByUid(this, "textBox");
+                    _okButton = (Button)Helper.GetByUid(this, "okButton");
+                    _okButton.Click += new RoutedEventHandler(okButton_Click);
+                    ViewInfo();
+                    _isloaded = true;
+                }
+            }
+            catch (Exception diagE) {
+                Helper.ShowError("AboutWindow.Loaded", diagE);
+            }
+        }
+
+        void okButton_Click(object sender, RoutedEventArgs e) {
+            try {
+                RaiseClosed(true);
+            }
+            catch (Exception diagE) {
+                Helper.ShowError("AboutWindow.ClickOkButton", diagE);
+            }
+        }
+    }
+}
