@@ -485,7 +485,7 @@ namespace pelterel.Valviza.Design
 			if(this.EditingType != EditingTypes.None)
 				result +=  XString.Values("{0}EditingType = EditingTypes.{1}", result != string.Empty ? ", " : "", this.EditingType);
 
-			if(this.EditableMode != EditableModes.None)
+			if(this.EditableMode != EditableModes.Auto)
 				result +=  XString.Values("{0}EditableMode = EditableModes.{1}", result != string.Empty ? ", " : "", this.EditableMode);
 
 			// Placeholder {1} is the prefix and {0} the optional argument list, e.g.

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 
 using pelterel;
-using pelterel.Base;
 using pelterel.Valviza;
 
 namespace pelterel.Valviza.Design

@@ -258,7 +258,7 @@ namespace pelterel.Valviza.Design
         {
             string result = string.Empty;
 
-            if (this.Type != SourceTypes.None)
+            if (this.Type != SourceTypes.Table)
             {
                 // Each part is prefixed with ", " only when something was already appended, so the
                 // list never starts with a separator.

@@ -264,7 +264,7 @@ namespace pelterel.Valviza.Design
 
 			// Db Object.
 			value = DesignerTypeDescriptor.Browsables.No;
-			if (Type == TargetTypes.Procedure || Type == TargetTypes.Entity)
+			if (Type == TargetTypes.Procedure || Type == TargetTypes.Table)
 			{
 				value = DesignerTypeDescriptor.Browsables.Yes;
 			}

@@ -11,11 +11,11 @@ namespace pelterel.Valviza
     /// Base for data records: tracks state against the database, supports edit snapshots through
     /// Clone/Restore, and keeps lazily created link holders keyed by property name.
     /// </summary>
-    [DebuggerDisplay("State={InState}, IsDeleted={InIsDeleted}")]
+    [DebuggerDisplay("State={State}, IsDeleted={IsDeleted}")]
     public abstract class BaseItem : IInternalBaseItem, ILinkable, ICloneable, IBaseItem, System.ComponentModel.INotifyPropertyChanged, IEditableObject
     {
         private IInternalItemSource _owner = null;
-        private ItemStates _state = ItemStates.Created;
+        private ItemStates _state = ItemStates.New;
         private bool _isDeleted = false;
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace pelterel.Valviza
 
         internal SelectSessions SelectSession { get; set; } = null;
 
-        internal ItemStates InState
+        internal ItemStates State
         {
             get
             {
@@ -56,7 +56,7 @@ namespace pelterel.Valviza
                 return Result;
             }
         }
-        internal bool InIsDeleted
+        internal bool IsDeleted
         {
             get
             {
@@ -758,14 +758,14 @@ namespace pelterel.Valviza
 
                 foreach (LinkAttribute l in this._owner.Info.R121Fields)
                 {
-                    if (l.DeleteRule != LinkRules.None)
+                    if (l.DeleteRule != LinkRules.NoAction)
                     {
                         l.InitializeValue(this);
                     }
                 }
                 foreach (LinkAttribute l in this._owner.Info.R12MFields)
                 {
-                    if (l.DeleteRule != LinkRules.None)
+                    if (l.DeleteRule != LinkRules.NoAction)
                     {
                         l.InitializeValue(this);
                     }
@@ -1225,7 +1225,7 @@ namespace pelterel.Valviza
         /// </summary>
         void IEditableObject.BeginEdit()
         {
-            if (this._owner != null && this._owner.Info.EditableMode == EditableModes.Object)
+            if (this._owner != null && this._owner.Info.EditableMode == EditableModes.Manual)
             {
                 BeginEdit();
             }

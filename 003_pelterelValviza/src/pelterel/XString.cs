@@ -9,7 +9,7 @@ namespace pelterel
         /// ("a={0}", null) gives "a=NULL". A replaced value that itself contains {1} is then
         /// replaced by the next pass.
         /// </summary>
-        public static string Values(string sender, params object[] values) {
+        public static string Values(this string sender, params object[] values) {
             string result = sender;
             if (values != null) {
                 string val = string.Empty;
@@ -57,14 +57,14 @@ namespace pelterel
         /// <summary>
         /// Null or empty input gives an empty string; only the first character changes.
         /// </summary>
-        public static string FirstToLower(string sender) {
+        public static string FirstToLower(this string sender) {
             if (!string.IsNullOrEmpty(sender)) {
                 return Left(sender, 1).ToLower() + Right(sender, sender.Length - 1);
             }
             else return string.Empty;
         }
 
-        public static string FirstToUpper(string sender) {
+        public static string FirstToUpper(this string sender) {
             if (!string.IsNullOrEmpty(sender)) {
                 return Left(sender, 1).ToUpper() + Right(sender, sender.Length - 1);
             }
