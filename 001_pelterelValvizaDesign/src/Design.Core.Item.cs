@@ -507,7 +507,7 @@ namespace pelterel.Valviza.Design
 			{
 				result.AppendLine();
 				result.AppendLine(XString.Values("{0}public override string ToString()", prefix));
-				result.AppendLine(XString.Values("{0}{{", prefix));
+				result.AppendLine(XString.Values("{0}{", prefix));
 				result.AppendLine(XString.Values("{0}	string result = string.Empty;", prefix));
 
 				// Quotes are escaped so the format can sit inside a generated string literal.
@@ -520,10 +520,10 @@ namespace pelterel.Valviza.Design
 				// written.
 				foreach(Field field in this.Fields)
 				{
-					string val = XString.Values("{{{0}}}", field.Name);
+					string val = XString.Values("{{0}}", field.Name);
 					if(formatToString.Contains(val))
 					{
-						formatToString = formatToString.Replace(val, XString.Values("{{{0}}}", addedFields.Count));
+						formatToString = formatToString.Replace(val, XString.Values("{{0}}", addedFields.Count));
 						addedFields.Add(field);
 					}
 				}
@@ -535,7 +535,7 @@ namespace pelterel.Valviza.Design
 				result.AppendLine(XString.Values("{0}	result = {1};", prefix, formatToString));
 				result.AppendLine(XString.Values("{0}	return result;", prefix));
 
-				result.AppendLine(XString.Values("{0}}}", prefix));
+				result.AppendLine(XString.Values("{0}}", prefix));
 			}
 			return result.ToString();
 		}

@@ -133,9 +133,7 @@ namespace pelterel.Valviza.Design
 
             if (this.IsModelParameter)
             {
-                // Unlike the other flags, this one is written as a quoted string, e.g.
-                // IsModelParameter = "true".
-                result += XString.Values("{0}IsModelParameter = \"{1}\"", result != string.Empty ? ", " : "", this.D_IsModelParameter);
+                result += XString.Values("{0}IsModelParameter = {1}", result != string.Empty ? ", " : "", this.D_IsModelParameter);
             }
 
             result = XString.Values("{1}[LinkParameter{0}]", result != string.Empty ? XString.Values("({0})", result) : "", prefix);

@@ -420,10 +420,10 @@ namespace pelterel.Valviza.Design
 			code.AppendLine();
 
 			// конструктор модели
-			code.AppendLine(XString.Values("\t\tpublic {0}(BaseProvider connection)", Name));
+			code.AppendLine(XString.Values("\t\tpublic {0}(BaseProvider connection, bool syncTracking = false)", Name));
 			// The enum value name is emitted as its identifier text, for example
 			// CacheRegisterModes.None if such a member exists.
-			code.AppendLine(XString.Values("\t\t\t: base(connection, CacheRegisterModes.{0})", CacheRegisterMode));
+			code.AppendLine(XString.Values("\t\t\t: base(connection, CacheRegisterModes.{0}, syncTracking)", CacheRegisterMode));
 
 			if (Parameters.Count > 0)
 			{
@@ -609,6 +609,7 @@ namespace pelterel.Valviza.Design
 				code.AppendLine("\t\t/// <param name=\"record\">запись данных</param>");
 				code.AppendLine("\t\tprotected override void ReadItem(byte[] map, object[] record)");
 				code.AppendLine("\t\t{");
+				var loadFields = td.Fields.ToList().FindAll(it => it.ForLoad);
 				foreach (var tf in td.Fields)
 				{
 					if (tf.ForLoad)
@@ -617,19 +618,19 @@ namespace pelterel.Valviza.Design
 						{
 							if (tf.BinaryType == BinaryTypes.Image)
 								code.AppendLine(XString.Values("\t\t\t{0} = XByte.ToImage((byte[])(record[map[{1}]] != System.DBNull.Value ? record[map[{1}]] : null));",
-									tf.D_FieldName, td.Fields.IndexOf(tf)));
+									tf.D_FieldName, loadFields.IndexOf(tf)));
 							else
 								code.AppendLine(XString.Values("\t\t\t{0} = ({1})(record[map[{2}]] != System.DBNull.Value ? record[map[{2}]] : null);",
-									tf.D_FieldName, tf.D_SystemTypeName, td.Fields.IndexOf(tf)));
+									tf.D_FieldName, tf.D_SystemTypeName, loadFields.IndexOf(tf)));
 						}
 						else
 						{
 							if (tf.BinaryType == BinaryTypes.Image)
 								code.AppendLine(XString.Values("\t\t\t{0} = XByte.ToImage((byte[])record[map[{1}]]);", 
-									tf.D_FieldName, td.Fields.IndexOf(tf)));
+									tf.D_FieldName, loadFields.IndexOf(tf)));
 							else
 								code.AppendLine(XString.Values("\t\t\t{0} = ({1})record[map[{2}]];", 
-									tf.D_FieldName, tf.D_SystemTypeName, td.Fields.IndexOf(tf)));
+									tf.D_FieldName, tf.D_SystemTypeName, loadFields.IndexOf(tf)));
 						}
 					}
 				}

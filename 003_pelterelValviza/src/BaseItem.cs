@@ -891,7 +891,7 @@ namespace pelterel.Valviza
             return Result;
         }
 
-        private int ExecuteProcedure(string name, List<NValue> values)
+        protected int ExecuteProcedure(string name, List<NValue> values)
         {
             if (this._owner == null)
                 throw new CoreException("Не определен источник сущности данных.");

@@ -1,0 +1,87 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using pelterel;
+using pelterel.Valviza.Design;
+using Xunit;
+
+namespace Valviza.Tests
+{
+    /// <summary>
+    /// The design model (001): model files, the designer's property descriptors and code generation.
+    /// </summary>
+    public class DesignModelTests
+    {
+        private static string TempFile(string extension)
+        {
+            return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + extension);
+        }
+
+        [Fact]
+        public void ModelFileIsLoadedSavedAndLoadedAgainWithTheSameContent()
+        {
+            string file = TempFile(".sxm");
+            Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
+            Assert.Equal(new[] { "Customer", "Order", "Product", "Supplier" }, model.Items.Select(it => it.Name));
+            model.SaveAs(file);
+
+            Assert.Equal(File.ReadAllText(ShopDatabase.File("Shop.sxm")), File.ReadAllText(file));
+            Assert.Equal(File.ReadAllText(ShopDatabase.File("Shop.cs.txt")), Model.Load(file).GenerateCode());
+        }
+
+        [Fact]
+        public void GeneratedCodeIsTheCheckedInExampleCode()
+        {
+            Assert.Equal(File.ReadAllText(ShopDatabase.File("Shop.cs.txt")), Model.Load(ShopDatabase.File("Shop.sxm")).GenerateCode());
+        }
+
+        [Fact]
+        public void FormatToStringRenumbersTheFieldPlaceholders()
+        {
+            Assert.Equal("A1 - Alpha", new Shop.Customer { Code = "A1", Name = "Alpha" }.ToString());
+        }
+
+        [Fact]
+        public void DescriptorShowsArchivePropertiesOnlyForAnArchivedItemAndSetsThem()
+        {
+            Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
+            Item order = model.Items.First(it => it.Name == "Order");
+            ICustomTypeDescriptor descriptor = ((IDesignedType)order).CurrentDescriptor;
+            Attribute[] browsable = { BrowsableAttribute.Yes };
+            Assert.Null(descriptor.GetProperties(browsable)["ArchiveDbObject"]);
+
+            descriptor.GetProperties()["IsArchived"].SetValue(order, true);
+            descriptor.GetProperties(browsable)["ArchiveDbObject"].SetValue(order, "OrderArchive");
+
+            Assert.Equal("OrderArchive", order.Archive.DbObject);
+            Assert.Contains("[Archive(DbObject = \"OrderArchive\", DbObjectType = ArchiveTargetTypes.Table)]", model.GenerateCode());
+        }
+
+        [Fact]
+        public void ExtCodeGetsAPartialClassForEachNewItemAndFollowsARename()
+        {
+            Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
+            string file = TempFile(".ext.cs");
+            File.WriteAllText(file, "using pelterel.Valviza;\n\nnamespace Old\n{\n\tpublic partial class Customer : BaseItem\n\t{\n\t\tpublic Customer(int id) { }\n\t}\n}\n");
+            model.Items.First(it => it.Name == "Customer").Name = "Client";
+            model.UpdateExtCode(file);
+
+            string code = File.ReadAllText(file);
+            Assert.Contains("namespace Shop", code);
+            Assert.Contains("public partial class Client : BaseItem", code);
+            Assert.Contains("public Client(int id)", code);
+            foreach (string name in new[] { "Order", "Product", "Supplier" })
+                Assert.Contains("public partial class " + name + " : BaseItem", code);
+        }
+
+        [Fact]
+        public void DatabaseTypeNamesMapToFieldTypes()
+        {
+            Assert.Equal(FieldTypes.String, XFieldTypes.GetTypeByDbType(" NVarChar "));
+            Assert.Equal(FieldTypes.Decimal, XFieldTypes.GetTypeByDbType("money"));
+            Assert.Equal(FieldTypes.Guid, XFieldTypes.GetTypeByDbType("uniqueidentifier"));
+            Assert.Throws<CoreException>(() => XFieldTypes.GetTypeByDbType("geography"));
+        }
+    }
+}
