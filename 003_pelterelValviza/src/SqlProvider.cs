@@ -1281,11 +1281,6 @@ namespace pelterel.Valviza {
             List<DbCommand> result = new List<DbCommand>();
             outIdentity = null;
 
-            BaseModel model = ((IInternalBaseItem)item).Owner.Model;
-            TargetModeAttribute mode = model.Info.GetMode(target.Mode);
-            if (mode == null) {
-                throw new CoreException("В модели данных '{0}' для сущности данных '{1}' не описан режим приемника данных '{2}'.".Values(model.GetType().FullName, item.GetType().FullName, target.Mode));
-            }
             var info = ((IInternalBaseItem)item).Owner.Info;
             DbCommand command; StringBuilder text; string separator; string text2;
             DbParameter parameter;
