@@ -1,0 +1,201 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using pelterel.Valviza;
+using Shop;
+using SqlServerStandIn;
+using Xunit;
+
+namespace Valviza.Tests
+{
+    /// <summary>
+    /// The runtime library (003) through the generated Shop model over SqlProvider, Mono's SqlClient and
+    /// the SQL Server stand-in, on a new database with the tables and routines of Shop.sqlserver.sql.
+    /// </summary>
+    public class SqlServerTests : IDisposable
+    {
+        private readonly List<Server> _servers = new List<Server>();
+        private readonly Server _server;
+        private readonly ShopModel _model;
+
+        public SqlServerTests()
+        {
+            _server = this.NewDatabase();
+            _model = new ShopModel(new SqlProvider(_server.ConnectionString));
+            _model.Parameters.User = "tester";
+        }
+
+        public void Dispose()
+        {
+            foreach (Server server in _servers)
+                server.Dispose();
+        }
+
+        private Server NewDatabase()
+        {
+            Server server = new Server(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".db"));
+            _servers.Add(server);
+            foreach (string batch in Regex.Split(File.ReadAllText(ShopDatabase.File("Shop.sqlserver.sql")), @"^go\s*$", RegexOptions.Multiline))
+                Query(server, batch);
+            return server;
+        }
+
+        /// <summary>Runs T-SQL on a server and gives the rows of its last result set.</summary>
+        private static List<object[]> Query(Server server, string text)
+        {
+            List<object[]> rows = new List<object[]>();
+            using (SqlConnection connection = new SqlConnection(server.ConnectionString))
+            {
+                connection.Open();
+                using (SqlDataReader reader = new SqlCommand(text, connection).ExecuteReader())
+                {
+                    do
+                    {
+                        while (reader.Read())
+                        {
+                            object[] row = new object[reader.FieldCount];
+                            reader.GetValues(row);
+                            rows.Add(row);
+                        }
+                    }
+                    while (reader.NextResult());
+                }
+            }
+            return rows;
+        }
+
+        private void Seed()
+        {
+            Query(_server, @"insert into Customer (Code, Name, City) values ('A1', 'Alpha', 'Oslo')
+insert into Customer (Code, Name, City) values ('B2', 'Beta', 'Bergen')
+insert into Customer (Code, Name) values ('C3', 'Gamma')
+insert into Orders values ('00000000-0000-0000-0000-000000000001', 1, 'A1-1', 50, '2024-01-10')
+insert into Orders values ('00000000-0000-0000-0000-000000000002', 1, 'A1-2', 150, '2024-03-10')
+insert into Orders values ('00000000-0000-0000-0000-000000000003', 2, 'B2-1', 250, '2024-03-20')");
+        }
+
+        [Fact]
+        public void TableViewFunctionAndProcedureSourcesLoadWithTheirConditions()
+        {
+            this.Seed();
+
+            Assert.Equal(new[] { "Beta" }, _model.Customer.Select(new Condition(1, "City is not null", "Name desc")).Select(it => it.Name));
+            Assert.Equal(new[] { "Alpha" }, _model.Customer.Select("Active", new Condition("City = @city", new NValue("@city", "Oslo"))).Select(it => it.Name));
+            List<NValue> since = new List<NValue> { new NValue("@customerId", 1, DbType.Int32), new NValue("@since", new DateTime(2024, 2, 1), DbType.DateTime) };
+            Assert.Equal(new[] { "A1-2" }, _model.Order.Select("Since", since, new Condition("Total > @total", new NValue("@total", 100m, DbType.Decimal))).Select(it => it.Number));
+            Assert.Equal(new[] { "A1-2", "B2-1" }, _model.Order.Big(100m).Select(it => it.Number));
+        }
+
+        [Fact]
+        public void ImmediateLinkIsLoadedWithTheListInOneBatch()
+        {
+            this.Seed();
+
+            List<Order> orders = _model.Order.Select(new Condition(2, "Total > @total", "Number", new NValue("@total", 100m, DbType.Decimal)));
+
+            Assert.Equal(new[] { "A1-2 Alpha", "B2-1 Beta" }, orders.Select(it => it.Number + " " + it.Customer.Name));
+        }
+
+        [Fact]
+        public void ParentWithChildrenIsInsertedUpdatedAndDeletedInOneSave()
+        {
+            Customer customer = _model.Customer.New();
+            customer.Code = "D4";
+            customer.Name = "Delta";
+            Order order = customer.Orders.Add();
+            order.Number = "D4-1";
+            order.Total = 10m;
+            order.Date = new DateTime(2024, 5, 1);
+            customer.Save();
+
+            Assert.NotEqual(0, customer.Id);
+            Assert.Equal(customer.Id, order.CustomerId);
+            Assert.Equal(customer.Id, Query(_server, "select CustomerId from Orders where Number = 'D4-1'").Single()[0]);
+
+            customer.Name = "Delta Ltd";
+            order.Total = 12.5m;
+            customer.Save();
+            Assert.Equal(new object[] { "Delta Ltd", 12.5m }, Query(_server, "select Name, Total from Customer join Orders on CustomerId = Customer.Id").Single());
+
+            customer.Delete(true);
+            Assert.Empty(Query(_server, "select Id from Customer union all select CustomerId from Orders"));
+        }
+
+        [Fact]
+        public void ItemsAreSavedThroughOneProcedureAndThroughInsertUpdateDeleteProcedures()
+        {
+            Product product = _model.Product.New();
+            product.Name = "Pen";
+            product.Price = 2m;
+            product.Save();
+            Assert.NotEqual(0, product.Id);
+            product.Price = 3m;
+            product.Save();
+            Assert.Equal(new object[] { product.Id, "Pen", 3m }, Query(_server, "select Id, Name, Price from Product").Single());
+            product.Delete(true);
+            Assert.Empty(Query(_server, "select Id from Product"));
+
+            Supplier supplier = _model.Supplier.New();
+            supplier.Name = "Acme";
+            supplier.Save();
+            Assert.NotEqual(0, supplier.Id);
+            supplier.Name = "Acme Inc";
+            supplier.Save();
+            Assert.Equal(new object[] { supplier.Id, "Acme Inc" }, Query(_server, "select Id, Name from Supplier").Single());
+            supplier.Delete(true);
+            Assert.Empty(Query(_server, "select Id from Supplier"));
+        }
+
+        [Fact]
+        public void SavesAreArchivedToATableAndToAProcedure()
+        {
+            Customer customer = _model.Customer.New();
+            customer.Code = "E5";
+            customer.Name = "Epsilon";
+            customer.Save();
+            customer.Name = "Epsilon Ltd";
+            customer.Save();
+            Product product = _model.Product.New();
+            product.Name = "Ink";
+            product.Price = 4m;
+            product.Save();
+
+            Assert.Equal(new[] { "I 1 Epsilon tester", "U 1 Epsilon Ltd tester" }, Query(_server, "select Action, Id, Name, UserName from CustomerArchive order by Time, Action").Select(it => string.Join(" ", it)));
+            Assert.Equal(new object[] { product.Id, "Ink", 4m, "I", "tester" }, Query(_server, "select Id, Name, Price, Action, UserName from ProductArchive").Single());
+        }
+
+        [Fact]
+        public void ModelAndItemLogicalProceduresGiveOutputParametersAndReturnValues()
+        {
+            this.Seed();
+
+            int? count = null;
+            Assert.Equal(3, _model.CountCustomers("Oslo", ref count));
+            Assert.Equal(1, count);
+
+            Customer alpha = _model.Customer.SelectOne(new Condition("Code = @code", new NValue("@code", "A1")));
+            Assert.Equal(200, alpha.CountOrders(alpha.Id, ref count));
+            Assert.Equal(2, count);
+        }
+
+        [Fact]
+        public void TrackedSavesAreReplayedIntoASecondDatabase()
+        {
+            ShopModel tracked = new ShopModel(new SqlProvider(_server.ConnectionString), true);
+            Supplier supplier = tracked.Supplier.New();
+            supplier.Name = "Tracked";
+            supplier.Save();
+            Server second = this.NewDatabase();
+            ShopModel destination = new ShopModel(new SqlProvider(second.ConnectionString));
+
+            tracked.Sync(destination, (source, target) => { });
+
+            Assert.Equal(new[] { "Tracked" }, destination.Supplier.Select().Select(it => it.Name));
+            Assert.Empty(Query(_server, "select Id from TransactionLog"));
+        }
+    }
+}
