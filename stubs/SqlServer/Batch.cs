@@ -11,7 +11,6 @@ namespace SqlServerStandIn
 {
     using System;
     using System.Collections.Generic;
-    using System.Globalization;
     using System.Linq;
     using System.Text;
     using System.Text.RegularExpressions;
@@ -22,7 +21,7 @@ namespace SqlServerStandIn
         private static readonly Regex _token = new Regex(@"(\s+|--[^\n]*|/\*[\s\S]*?\*/)|([Nn]?'(?:[^']|'')*'|\[[^\]]*\]|""[^""]*""|@@?\w+|\d+(?:\.\d+)?(?:[eE][-+]?\d+)?|\w+|<>|<=|>=|!=|\|\||[\s\S])");
         private static readonly string[] _starts = { "select", "insert", "update", "delete", "exec", "execute", "if", "begin", "commit", "rollback", "return", "end", "create", "drop", "alter" };
 
-        private sealed class Procedure
+        private sealed class Routine
         {
             public string[] Parameters;
             public string Body;
@@ -37,7 +36,7 @@ namespace SqlServerStandIn
 
         private readonly Session _session;
         private readonly Dictionary<string, Variable> _variables = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
-        private Dictionary<string, Procedure> _routines;
+        private Dictionary<string, Routine> _routines;
         private int _error;
 
         public Batch(Session session, List<Variable> variables)
@@ -64,13 +63,13 @@ namespace SqlServerStandIn
                             break;
                         case "begin":
                             if (s.Count > 1)
-                                this.Transaction("begin", s);
+                                this.Transaction("begin");
                             break;
                         case "end":
                             break;
                         case "commit":
                         case "rollback":
-                            this.Transaction(s[0].ToLowerInvariant(), s);
+                            this.Transaction(s[0].ToLowerInvariant());
                             break;
                         case "return":
                             return s.Count > 1 ? Convert.ToInt32(this.Evaluate(s.GetRange(1, s.Count - 1))) : 0;
@@ -116,24 +115,30 @@ namespace SqlServerStandIn
         {
             List<List<string>> result = new List<List<string>>();
             List<string> current = new List<string>();
-            int depth = 0;
+            List<string> tokens = new List<string>();
+            List<bool> lineStarts = new List<bool>();
             bool lineStart = true;
-            Match[] matches = _token.Matches(text).Cast<Match>().ToArray();
-            for (int i = 0; i < matches.Length; i++)
+            foreach (Match match in _token.Matches(text))
             {
-                string token = matches[i].Value;
-                if (matches[i].Groups[1].Success)
+                if (match.Groups[1].Success)
+                    lineStart |= match.Value.Contains("\n");
+                else
                 {
-                    lineStart |= token.Contains("\n");
-                    continue;
+                    tokens.Add(match.Value);
+                    lineStarts.Add(lineStart);
+                    lineStart = false;
                 }
-                string next = matches.Skip(i + 1).Where(it => it.Groups[2].Success).Select(it => it.Value).FirstOrDefault() ?? string.Empty;
-                if (depth == 0 && current.Count > 0 && (token == ";" || lineStart && (_starts.Contains(token.ToLowerInvariant()) || token.ToLowerInvariant() == "set" && next.StartsWith("@"))))
+            }
+            int depth = 0;
+            for (int i = 0; i < tokens.Count; i++)
+            {
+                string token = tokens[i], lower = token.ToLowerInvariant();
+                bool starts = lineStarts[i] && (_starts.Contains(lower) || lower == "set" && i + 1 < tokens.Count && tokens[i + 1].StartsWith("@"));
+                if (depth == 0 && current.Count > 0 && (token == ";" || starts))
                 {
                     result.Add(current);
                     current = new List<string>();
                 }
-                lineStart = false;
                 depth += token == "(" ? 1 : token == ")" ? -1 : 0;
                 if (token != ";")
                     current.Add(token);
@@ -159,7 +164,7 @@ namespace SqlServerStandIn
             return index;
         }
 
-        private void Transaction(string action, List<string> s)
+        private void Transaction(string action)
         {
             if (action == "begin")
             {
@@ -218,7 +223,7 @@ namespace SqlServerStandIn
             while (i + 1 < s.Count && s[i + 1] == ".")
                 i += 2;
             string name = s[i++].Trim('[', ']');
-            Procedure routine = this.Routine(name);
+            Routine routine = this.Lookup(name);
             if (routine == null)
                 throw new Failure(2812, string.Format("Could not find stored procedure '{0}'.", name));
             Dictionary<string, object> values = routine.Parameters.ToDictionary(it => it, it => (object)DBNull.Value, StringComparer.OrdinalIgnoreCase);
@@ -292,11 +297,11 @@ namespace SqlServerStandIn
             return result;
         }
 
-        private Procedure Routine(string name)
+        private Routine Lookup(string name)
         {
             if (_routines == null)
             {
-                _routines = new Dictionary<string, Procedure>(StringComparer.OrdinalIgnoreCase);
+                _routines = new Dictionary<string, Routine>(StringComparer.OrdinalIgnoreCase);
                 using (SqliteCommand command = _session.Connection.CreateCommand())
                 {
                     command.CommandText = "select name from sqlite_master where type = 'table' and name = 'routines'";
@@ -305,11 +310,11 @@ namespace SqlServerStandIn
                         command.CommandText = "select name, params, body from routines";
                         using (SqliteDataReader reader = command.ExecuteReader())
                             while (reader.Read())
-                                _routines[reader.GetString(0)] = new Procedure() { Parameters = (reader.IsDBNull(1) ? string.Empty : reader.GetString(1)).Split(new[] { ',', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries), Body = reader.GetString(2) };
+                                _routines[reader.GetString(0)] = new Routine() { Parameters = (reader.IsDBNull(1) ? string.Empty : reader.GetString(1)).Split(new[] { ',', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries), Body = reader.GetString(2) };
                     }
                 }
             }
-            Procedure result;
+            Routine result;
             _routines.TryGetValue(name, out result);
             return result;
         }
@@ -338,9 +343,10 @@ namespace SqlServerStandIn
                     i += 2;
                 }
                 else if ((lower == "dbo" || lower == "[dbo]") && next == ".")
+                {
                     token = string.Empty;
-                else if (token == "." && i > 0 && (t[i - 1].ToLowerInvariant() == "dbo" || t[i - 1].ToLowerInvariant() == "[dbo]"))
-                    token = string.Empty;
+                    i++;
+                }
                 else if (lower.StartsWith("n'"))
                     token = token.Substring(1);
                 else if (token == "(" && next.ToLowerInvariant() == "max" && i + 2 < t.Count && t[i + 2] == ")")
@@ -371,9 +377,9 @@ namespace SqlServerStandIn
                     limits[end] = (limits.ContainsKey(end) ? limits[end] : string.Empty) + " limit " + count;
                     token = string.Empty;
                 }
-                else if (next == "(" && this.Routine(token.Trim('[', ']')) != null)
+                else if (next == "(" && this.Lookup(token.Trim('[', ']')) != null)
                 {
-                    Procedure routine = this.Routine(token.Trim('[', ']'));
+                    Routine routine = this.Lookup(token.Trim('[', ']'));
                     int end = i + 2;
                     for (int depth = 0; t[end] != ")" || depth-- > 0; end++)
                         depth += t[end] == "(" ? 1 : 0;

@@ -6,6 +6,7 @@ namespace SqlServerStandIn
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using System.Linq;
     using System.Net.Sockets;
     using System.Text;
     using Mono.Data.Sqlite;
@@ -219,7 +220,7 @@ namespace SqlServerStandIn
             if (!string.Equals(procedure, "sp_executesql", StringComparison.OrdinalIgnoreCase) || parameters.Count == 0)
                 this.Error(2812, string.Format("Could not find stored procedure '{0}'.", procedure));
             else
-                status = new Batch(this, parameters.GetRange(Math.Min(2, parameters.Count), Math.Max(0, parameters.Count - 2))).Run((string)parameters[0].Value);
+                status = new Batch(this, parameters.Skip(2).ToList()).Run((string)parameters[0].Value);
             _out.Byte(0x79);
             _out.Int(status);
             for (int i = 0; i < parameters.Count; i++)
