@@ -56,6 +56,13 @@ namespace Shop
 			get { return (ItemSource<Supplier>)base.GetSource("Supplier"); }
 		}
 
+		/// <summary>get accessor for 'Customer name, read only'
+		/// </summary>
+		public CustomerName_Source CustomerName
+		{
+			get { return (CustomerName_Source)base.GetSource("CustomerName"); }
+		}
+
 		#endregion
 
 		#region nested types
@@ -131,6 +138,21 @@ namespace Shop
 			}
 		}
 
+		/// <summary>class of accessor for 'Customer name, read only'
+		/// </summary>
+		public class CustomerName_Source : ItemSource<CustomerName>
+		{
+			public CustomerName_Source(BaseModel model)
+				: base(model)
+			{ }
+
+			public System.Collections.Generic.List<CustomerName> Codes()
+			{
+				System.Collections.Generic.List<NValue> values = new System.Collections.Generic.List<NValue>();
+				return base.Select("Codes", values, null);
+			}
+		}
+
 		#endregion
 
 		#region methods
@@ -159,7 +181,7 @@ namespace Shop
 		#endregion
 	}
 
-	[ExtItemInfo]
+	[ExtItemInfo(EditableMode = EditableModes.Manual)]
 	[Source(DbObject = "Customer")]
 	[Source(Type = SourceTypes.View, Name = "Active", DbObject = "ActiveCustomers")]
 	[Target(Type = TargetTypes.Table, DbObject = "Customer")]
@@ -635,6 +657,96 @@ namespace Shop
 
 			Supplier titem = (Supplier)item;
 			if ((_id != titem._id)
+				|| (_name != titem._name))
+			{
+				result = false;
+			}
+
+			return result;
+		}
+
+		/// <summary>функция для получения хэша ключа объекта данных
+		/// </summary>
+		/// <returns>хэш ключа объекта данных</returns>
+		protected override string GetHashKeyCode()
+		{
+			return GetHashKeyCode(_id);
+		}
+
+
+		#endregion
+	}
+
+	[ExtItemInfo(IsReadOnly = true)]
+	[Source(DbObject = "Customer")]
+	[Source(Name = "Codes", DbObject = "CustomerCodes", IsLoyalty = true)]
+	/// <summary>Customer name, read only
+	/// </summary>
+	public partial class CustomerName : BaseItem
+	{
+		#region fields & properties
+
+		public static FieldInfo Id_info = new FieldInfo("Id", "Id", DbType.Int32, "");
+		public static FieldInfo Code_info = new FieldInfo("Code", "Code", DbType.String, "");
+		public static FieldInfo Name_info = new FieldInfo("Name", "Name", DbType.String, "");
+
+
+		private System.Int32 _id = default(System.Int32);
+
+		[Field(Type = DbType.Int32, IsKey = true, Size = 0, ForSave = false, ForArchive = false)]
+		public System.Int32 Id
+		{
+			get { return _id; }
+			set { base.Set("Id", ref _id, value); }
+		}
+
+		private System.String _code = System.String.Empty;
+
+		[Field(Type = DbType.String, Size = 0, ForSave = false, ForArchive = false)]
+		public System.String Code
+		{
+			get { return _code; }
+			set { base.Set("Code", ref _code, value); }
+		}
+
+		private System.String _name = System.String.Empty;
+
+		[Field(Type = DbType.String, Size = 0, ForSave = false, ForArchive = false)]
+		public System.String Name
+		{
+			get { return _name; }
+			set { base.Set("Name", ref _name, value); }
+		}
+
+		#endregion
+
+		#region methods
+
+		public CustomerName()
+		{ }
+
+		/// <summary>метод для чтения записи данных
+		/// </summary>
+		/// <param name="map">карта записи данных</param>
+		/// <param name="record">запись данных</param>
+		protected override void ReadItem(byte[] map, object[] record)
+		{
+			_id = (System.Int32)record[map[0]];
+			_code = (System.String)record[map[1]];
+			_name = (System.String)record[map[2]];
+		}
+
+		/// <summary>функция для сравнения с полями другого объекта данных
+		/// </summary>
+		/// <param name="item">объект данных</param>
+		/// <returns>признак соответствия полей объекта</returns>
+		protected override bool Compare(BaseItem item)
+		{
+			bool result = true;
+
+			CustomerName titem = (CustomerName)item;
+			if ((_id != titem._id)
+				|| (_code != titem._code)
 				|| (_name != titem._name))
 			{
 				result = false;

@@ -31,3 +31,8 @@ create table Orders
 	Total money not null,
 	Date datetime not null
 );
+create table CustomerCodes
+(
+	Code nvarchar(20) not null,
+	Name nvarchar(100) not null
+);

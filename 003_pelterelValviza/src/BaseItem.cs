@@ -27,7 +27,7 @@ namespace pelterel.Valviza
         private bool _suspendedLinkKeysUpdate = false;
 
         /// <summary>
-        /// Semicolon-separated names of manual fields set after the item became Modified, e.g.
+        /// Semicolon-separated names of manual fields set since the last save, e.g.
         /// "Notes;Photo;". Save clears it.
         /// </summary>
         private string _manualFieldsState = string.Empty;
@@ -424,9 +424,7 @@ namespace pelterel.Valviza
 
         private void CheckManualFieldState(string name)
         {
-            // Tracking happens only after the item is already Modified. The first edit of an
-            // Actual item runs this check before the state changes, so that edit is not recorded.
-            if (!this.IsReadOnly && this._state == ItemStates.Modified && this._owner != null && this._owner.Info.HasManualFields)
+            if (!this.IsReadOnly && this._owner != null && this._owner.Info.HasManualFields)
             {
                 FieldAttribute f = this._owner.Info.ManualFields.Find(it => it.Name == name);
                 if (f != null)

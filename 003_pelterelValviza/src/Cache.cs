@@ -111,9 +111,8 @@ namespace pelterel.Valviza
             lock (_lockObject)
             {
                 Register<TItem>(list);
-                // Loading the same type twice without Clear adds the type to this list a second
-                // time.
-                _loadedLists.Add(typeof(TItem));
+                if (!_loadedLists.Contains(typeof(TItem)))
+                    _loadedLists.Add(typeof(TItem));
             }
         }
 

@@ -54,9 +54,9 @@ namespace pelterel.Valviza
                     kv.Key = p.ParameterName;
                     if (p.Value is System.DBNull)
                     {
-                        // DBNull is stored as an empty string so it survives XML serialisation; on
-                        // replay the parameter is sent as that empty string, not DBNull.
-                        kv.Value = "";
+                        // DBNull is stored as null so it survives XML serialisation; on replay the
+                        // provider sends a null value as DBNull.
+                        kv.Value = null;
                     }
                     else
                     {
@@ -177,7 +177,7 @@ namespace pelterel.Valviza
 			{
 				TransactionLog log = _model.TransactionLog.New();
 				log.Info = XmlConverters.ToXml(new DataTrack(command, error));
-				// Local time is stored; entries are replayed in the order Select returns them.
+				// Local time is stored; entries are replayed in the order of this time.
 				log.Time = DateTime.Now;
 
 				log.Save();
@@ -210,7 +210,7 @@ namespace pelterel.Valviza
 				{
 					cnn.Open();
 
-					foreach (TransactionLog log in _model.TransactionLog.Select())
+					foreach (TransactionLog log in _model.TransactionLog.Select(new Condition(0, string.Empty, "Time")))
 					{
 						DataTrack track = XmlConverters.ToObject<DataTrack>(log.Info);
 						if (track.Error == null)

@@ -101,12 +101,8 @@ namespace pelterel.Valviza
             return result;
         }
 
-        /// <summary>
-        /// BinaryType and IsOptional are not carried into the clone, so a cloned optional parameter
-        /// is no longer optional.
-        /// </summary>
         public object Clone() {
-            NValue result = new NValue(_name, _value, _type, _size);
+            NValue result = new NValue(_name, _value, _type, _size) { BinaryType = this.BinaryType, IsOptional = this.IsOptional };
             return result;
         }
 

@@ -294,7 +294,7 @@ namespace pelterel.Valviza
                 }
                 linkjoin.SubqueryAlias = "__lt";
                 // Добавляем команды загрузки вторичных объектов
-                resultcommands.AddRange(this.GetLoadCommands(model, link.ForeignInfo, link.Source, linkvalues, null, linkjoin, false, ref links, false));
+                resultcommands.AddRange(this.GetLoadCommands(model, link.ForeignInfo, link.Source, linkvalues, linkcondition, linkjoin, false, ref links, false));
                 // The link is appended after its commands are added, so link index i matches
                 // command i + 1 in LoadList, since linked queries themselves are built without
                 // nested links.
@@ -1026,8 +1026,8 @@ namespace pelterel.Valviza
                     DbCommand updateCommand = new SqlCeCommand();
                     base.SetTimeoutSaveCommand(updateCommand);
                     updateCommand.CommandType = CommandType.Text;
-                    // Определяем список полей с ручной загрузкой для  того, что их не сохранять.
-                    List<string> notsave = new List<string>(item.ManualFieldsState.Split(';'));
+                    // Определяем список заданных полей с ручной загрузкой: из полей с ручной загрузкой сохраняются только они.
+                    List<string> manualsave = new List<string>(item.ManualFieldsState.Split(';'));
                     StringBuilder updateCommandBuilder = new StringBuilder();
                     updateCommandBuilder.AppendLine(XString.Values("update {0}", target.DbObject));
                     updateCommandBuilder.AppendLine("set");
@@ -1036,7 +1036,7 @@ namespace pelterel.Valviza
                     foreach (FieldAttribute saveField in info.FieldsForSave)
                     {
                         // Key fields are never updated; they form the where clause below.
-                        if (!saveField.IsKey && !notsave.Contains(saveField.Name))
+                        if (!saveField.IsKey && (!saveField.IsManualLoad || manualsave.Contains(saveField.Name)))
                         {
                             DbParameter parameter = this.CheckLinkKeyParameter(info, saveField, rM21Identities, r121Identity, r12MIdentity);
                             if (parameter == null)

@@ -246,7 +246,7 @@ namespace pelterel.Valviza {
 
                 linkjoin.SubqueryAlias = "__lt";
 
-                linkcommand = GetLoadCommand(model, attribute.ForeignInfo, attribute.Source, parameters, null, linkjoin, false, ref links, false);
+                linkcommand = GetLoadCommand(model, attribute.ForeignInfo, attribute.Source, parameters, linkcondition, linkjoin, false, ref links, false);
 
                 MergeCommands(linkcommand, command);
 
@@ -1098,7 +1098,8 @@ namespace pelterel.Valviza {
                     text.AppendLine("set");
                     declare = "\t";
                     foreach (FieldAttribute field in fields) {
-                        if (!field.IsKey && !field.IsIdentity) {
+                        // Of the manual-load fields only those set since the last save are written.
+                        if (!field.IsKey && !field.IsIdentity && (!field.IsManualLoad || Array.IndexOf(item.ManualFieldsState.Split(';'), field.Name) != -1)) {
                             var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
                             if (r12Mparameter == null) {
                                 value = field.GetValue(item);

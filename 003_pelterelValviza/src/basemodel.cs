@@ -209,7 +209,7 @@ namespace pelterel.Valviza
         }
 
 
-        internal NValue GetParameterNValue(string pname, string vname)
+        internal NValue GetParameterNValue(string vname, string pname)
         {
             object value;
             if (!_parameters.TryGetValue(pname, out value))

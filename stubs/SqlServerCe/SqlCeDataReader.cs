@@ -84,7 +84,14 @@ namespace System.Data.SqlServerCe
 
         public override string GetName(int ordinal) { return _reader.GetName(ordinal); }
 
-        public override int GetOrdinal(string name) { return _reader.GetOrdinal(name); }
+        /// <summary>As in ADO.NET, a column that is not there throws; SQLite's reader answers -1.</summary>
+        public override int GetOrdinal(string name)
+        {
+            int result = _reader.GetOrdinal(name);
+            if (result < 0)
+                throw new IndexOutOfRangeException(name);
+            return result;
+        }
 
         public override string GetString(int ordinal) { return (string)this.GetValue(ordinal); }
 

@@ -23,7 +23,7 @@ namespace Valviza.Tests
         {
             string file = TempFile(".sxm");
             Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
-            Assert.Equal(new[] { "Customer", "Order", "Product", "Supplier" }, model.Items.Select(it => it.Name));
+            Assert.Equal(new[] { "Customer", "Order", "Product", "Supplier", "CustomerName" }, model.Items.Select(it => it.Name));
             model.SaveAs(file);
 
             Assert.Equal(File.ReadAllText(ShopDatabase.File("Shop.sxm")), File.ReadAllText(file));

@@ -23,7 +23,8 @@ namespace Valviza.Tests
             using (SqlCeConnection cn = new SqlCeConnection(connection))
             {
                 cn.Open();
-                foreach (string statement in System.IO.File.ReadAllText(File("Shop.sqlce.sql")).Split(';'))
+                string script = System.IO.File.ReadAllText(File("Shop.sqlce.sql")) + System.IO.File.ReadAllText(File("TransactionLog.SqlCe.sql"));
+                foreach (string statement in script.Split(';'))
                 {
                     if (statement.Trim().Length > 0)
                         new SqlCeCommand(statement, cn).ExecuteNonQuery();
@@ -34,7 +35,7 @@ namespace Valviza.Tests
 
         public static ShopModel OpenSqlCe(bool syncTracking = false)
         {
-            return new ShopModel(new SqlCeProvider(CreateSqlCe()));
+            return new ShopModel(new SqlCeProvider(CreateSqlCe()), syncTracking);
         }
     }
 }
