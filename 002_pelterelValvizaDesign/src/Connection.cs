@@ -1,5 +1,3 @@
-using pelterel.Valviza.Net;
-
 namespace pelterel.Valviza.Design
 {
   /// <summary>

@@ -203,7 +203,7 @@ namespace pelterel.Valviza.Design
 				_data.Model.Design.DbProvider = (DbProviders)pelterel.XEnum.GetValueByDescription<DbProviders>((String)((System.Windows.Controls.ComboBox)sender).SelectedItem);
 				switch (_data.Model.Design.DbProvider)
 				{
-					case DbProviders.MSSQL:
+					case DbProviders.MS_SQL_Server_2008:
 						// A control of another kind is detached and unsubscribed before a new one
 						// is created, so the old control can no longer push its values into the
 						// model.
@@ -227,7 +227,7 @@ namespace pelterel.Valviza.Design
 						_providerControl.User = _data.Model.Design.User;
 						_providerControl.Password = _data.Model.Design.Password;
 						break;
-					case DbProviders.MSSQLCE:
+					case DbProviders.MS_SQL_Server_Ce:
 						if ((_providerControl != null) && !(_providerControl is MSSQLCeConnection))
 						{
 							_providerGrid.Children.Remove((UIElement)_providerControl);

@@ -45,7 +45,7 @@ namespace pelterel.Valviza.Design {
 				diagNodeTables.Tag = "tables";
 				foreach (Item diagItem in diagProvider.GetTableItems(diagConnectionString)) {
 					diagTargetList.Add(diagItem.Name);
-					diagTargetTypes.Add(diagItem.Name, TargetTypes.Database);
+					diagTargetTypes.Add(diagItem.Name, TargetTypes.Table);
 					ItemTreeNode diagNode = new ItemTreeNode();
 					diagNode.Text = diagItem.Name;
 					diagNode.Item = diagItem;

@@ -1,5 +1,4 @@
 using System;
-using pelterel.Windows.Extensions;
 using System.Windows.Controls;
 
 namespace pelterel.Valviza.Design

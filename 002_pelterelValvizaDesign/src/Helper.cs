@@ -31,7 +31,7 @@ namespace pelterel.Valviza.Design
     /// <summary>
     /// Инициализация визуального контроллера
     /// </summary>
-    private static SelectionContainer _selectionContainer = null;
+    private static Microsoft.VisualStudio.Shell.SelectionContainer _selectionContainer = null;
 
     /// <summary>
     /// Инициализация контроллера отслеживания событий выбора текущих элементов разработчиком в визуальном доме
@@ -96,7 +96,7 @@ namespace pelterel.Valviza.Design
           throw new ArgumentNullException("Не удалось создать котролер отслеживания событий взаимодействия с Properties Window");
 
         // Инициализируем визуальный контроллер
-        _selectionContainer = new SelectionContainer();
+        _selectionContainer = new Microsoft.VisualStudio.Shell.SelectionContainer();
 
         // Сохраняем ссылку на интерфейс patform
         _trackSelection = value;
@@ -292,7 +292,7 @@ namespace pelterel.Valviza.Design
       {
         // If the error window itself fails, the fallback is a plain message box, so at least a
         // report is always attempted.
-        ErrorWindow.Show(error, subject, ModelDesigner.PresentPanel);
+        ErrorWindow.Show(error, subject, ModelDesigner.PresentPanel, null);
       }
       catch (Exception exp)
       {
@@ -341,7 +341,7 @@ namespace pelterel.Valviza.Design
           switch (wnd.SendType)
           {
             // Отправить письмо через SMTP-сервер
-            case FeedbackWindow.SendTypes.InnerMail:
+            case FeedbackWindow.SendTypes.InternalMail:
               {
                 // Такими данными я сам не хотел бы обладать
                 string smtpClient = "smtp.gmail.com";
@@ -376,7 +376,7 @@ namespace pelterel.Valviza.Design
                   sbj.Replace('"', '\''),
                   body.Replace('"', '\'').Replace(Environment.NewLine, "> "));
                 // Opens the system's default mail handler for the mailto link.
-                Process.Start(url);
+                System.Diagnostics.Process.Start(url);
               } break;
           };
         };

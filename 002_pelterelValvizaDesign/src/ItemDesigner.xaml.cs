@@ -34,6 +34,16 @@ namespace pelterel.Valviza.Design
 
 		#endregion
 
+		#region Секторы коннекторов связей
+
+		// 0 - сектор не определен
+		internal const byte SECTOR_TOP = 1;
+		internal const byte SECTOR_RIGHT = 2;
+		internal const byte SECTOR_BOTTOM = 3;
+		internal const byte SECTOR_LEFT = 4;
+
+		#endregion
+
 		#region Поля
 
 		private bool _isloaded;

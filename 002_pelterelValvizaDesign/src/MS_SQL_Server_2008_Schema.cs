@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using pelterel.Valviza.Design.Constants;
-using pelterel.Valviza.Design.Core.CS;
-using pelterel.Valviza.Design.Core.Field;
-using pelterel.Valviza.Design.Core.Procedure;
 
 namespace pelterel.Valviza.Design
 {
@@ -65,9 +61,9 @@ namespace pelterel.Valviza.Design
                 // A DBNull name falls back to null, as do the description and type below.
                 item.Name = IsDbNull<string>(reader["Name"], null);
                 item.Description = IsDbNull<string>(reader["Description"], null);
-                // A table is both a source (read as TableOrView) and a writable target. Views,
+                // A table is both a source (read as Table) and a writable target. Views,
                 // functions and procedures get a null Target.
-                item.Sources.Add(new Source() { DbObject = item.Name, Type = SourceTypes.TableOrView });
+                item.Sources.Add(new Source() { DbObject = item.Name, Type = SourceTypes.Table });
                 item.Target = new Target() { DbObject = item.Name, Type = TargetTypes.Table };
 
                 result.Add(item);
@@ -331,7 +327,7 @@ namespace pelterel.Valviza.Design
                 item.Name = reader["Name"] as string;
                 item.Description = reader["Description"] as string;
                 // Stored procedures are only sources here; they have no Target.
-                item.Sources.Add(new Source() { DbObject = item.Name, Type = SourceTypes.StoredProcedure });
+                item.Sources.Add(new Source() { DbObject = item.Name, Type = SourceTypes.Procedure });
                 item.Target = null;
 
                 result.Add(item);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using pelterel.Windows.Extensions;
 
 namespace pelterel.Valviza.Design
 {

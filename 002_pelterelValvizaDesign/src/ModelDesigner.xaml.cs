@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
-using pelterel.Valviza.Net;
 using EnvDTE;
 
 namespace pelterel.Valviza.Design
@@ -365,17 +364,17 @@ namespace pelterel.Valviza.Design
 				//	Visualization start point
 				switch (Link.Type)
 				{
-					case LinkTypes.Optional:
+					case LinkTypes.ManyToOne:
 						_deactivatedStartShape = DrawLinkerShape(_startPoint, Colors.Red);
 						_activatedStartShape = DrawLinkerShape(_startPoint, Colors.Red);
 						break;
 
-					case LinkTypes.Free:
+					case LinkTypes.OneToOne:
 						_deactivatedStartShape = DrawLinkerShape(_startPoint, IsPrimaryPoint ? Colors.Red : Colors.Green);
 						_activatedStartShape = DrawLinkerShape(_startPoint, IsPrimaryPoint ? Colors.Red : Colors.Green);
 						break;
 
-					case LinkTypes.Obligatory:
+					case LinkTypes.OneToMany:
 						_deactivatedStartShape = DrawLinkerShape(_startPoint, IsPrimaryPoint ? Colors.Green : Colors.Red);
 						_activatedStartShape = DrawLinkerShape(_startPoint, IsPrimaryPoint ? Colors.Green : Colors.Red);
 						break;
@@ -1393,7 +1392,7 @@ namespace pelterel.Valviza.Design
 		
 		private void OpenSite()
 		{
-			Process.Start("http://product-site.example/");
+			System.Diagnostics.Process.Start("http://product-site.example/");
 		}
 
 		

@@ -4,6 +4,11 @@ using System.Text;
 namespace pelterel.Valviza.Design
 {
   /// <summary>
+  /// Обработчик события проверки данных страниц мастера
+  /// </summary>
+  internal delegate void ValidateEventHandler();
+
+  /// <summary>
   /// Класс, являющиеся контейнером для передачи данных между страницами мастера создания новой модели
   /// </summary>
   internal class ModelMasterData

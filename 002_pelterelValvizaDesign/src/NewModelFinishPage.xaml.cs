@@ -5,7 +5,7 @@ using System.Windows;
 using pelterel.Valviza;
 
 namespace pelterel.Valviza.Design {
-    public partial class NewModelFinishPage {
+    public partial class NewModelFinishPage : System.Windows.Controls.UserControl, IModelMasterPage {
         /// <summary>
         /// Guards the Loaded handler so the page is wired and filled only once, even if WPF raises
         /// Loaded again when the page is shown a second time.

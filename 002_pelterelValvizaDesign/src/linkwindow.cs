@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using pelterel.Collections;
 
 namespace pelterel.Valviza.Design
 {
@@ -124,7 +123,7 @@ namespace pelterel.Valviza.Design
                 {
                     // The link's owner is the primary item, and that item's owner is the model, so
                     // this walks up two levels.
-                    res = _link != null ? _link.Owner.Owner as Model : null;
+                    res = _link != null ? ((Item)_link.Owner).Owner as Model : null;
                 }
                 catch (Exception ex)
                 {
@@ -256,7 +255,7 @@ namespace pelterel.Valviza.Design
                 {
                     // источник должен быть
                     if (ForeignSource == null ||
-                        (ForeignSource is Source && ((Source)ForeignSource).Type == SourceTypes.Simple))
+                        (ForeignSource is Source && ((Source)ForeignSource).Type == SourceTypes.Procedure))
                     {
                         res = false;
                     }
@@ -273,7 +272,7 @@ namespace pelterel.Valviza.Design
                     }
                 }
                 // режим связи
-                if (res && _link.Function != string.Empty && _link.Mode != LinkModes.Standard)
+                if (res && _link.Function != string.Empty && _link.Mode != LinkModes.Lazy)
                 {
                     res = false;
                 }
@@ -345,13 +344,13 @@ namespace pelterel.Valviza.Design
                 _foreignSourceComboBox.Items.Clear();
                 foreach (Source src in ForeignItem.Sources)
                 {
-                    if (src.Type != SourceTypes.Simple)
+                    if (src.Type != SourceTypes.Procedure)
                     {
                         _foreignSourceComboBox.Items.Add(src);
                     }
                 }
                 // The user-function entry is always last. Selecting index 0 when no source is set
-                // picks the first non-simple source, or the user-function entry if the foreign
+                // picks the first non-procedure source, or the user-function entry if the foreign
                 // item has none.
                 _foreignSourceComboBox.Items.Add(_userFunction);
                 // текущий внешний источник связи
@@ -362,7 +361,7 @@ namespace pelterel.Valviza.Design
                 else
                 {
                     // A current source that is not in the list, such as a function string or a
-                    // simple source, is appended so that it can still be shown as selected.
+                    // procedure source, is appended so that it can still be shown as selected.
                     if (!_foreignSourceComboBox.Items.Contains(ForeignSource))
                     {
                         _foreignSourceComboBox.Items.Add(ForeignSource);
