@@ -88,6 +88,8 @@ namespace pelterel.Valviza.Design
         // parent.
         _isChecked = value;
         RaisePropertyChanged("IsChecked");
+        // ItemTreeNode.Visible follows the mark, so the target list shows for checked items.
+        RaisePropertyChanged("Visible");
       }
     }
 
