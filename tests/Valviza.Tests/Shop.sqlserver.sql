@@ -33,6 +33,11 @@ create table Orders
 	Total money not null,
 	Date datetime not null
 )
+create table CustomerCodes
+(
+	Code nvarchar(20) not null,
+	Name nvarchar(100) not null
+)
 create table Product
 (
 	Id int identity(1,1) primary key,
@@ -52,12 +57,6 @@ create table Supplier
 (
 	Id int identity(1,1) primary key,
 	Name nvarchar(100) not null
-)
-create table TransactionLog
-(
-	Id uniqueidentifier primary key,
-	Info nvarchar(max) not null,
-	Time datetime not null
 )
 go
 create view ActiveCustomers as select * from Customer where City is not null

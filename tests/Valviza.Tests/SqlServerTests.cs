@@ -14,7 +14,8 @@ namespace Valviza.Tests
 {
     /// <summary>
     /// The runtime library (003) through the generated Shop model over SqlProvider, Mono's SqlClient and
-    /// the SQL Server stand-in, on a new database with the tables and routines of Shop.sqlserver.sql.
+    /// the SQL Server stand-in, on a new database with the tables and routines of Shop.sqlserver.sql and the
+    /// library's TransactionLog.SqlServer.sql.
     /// </summary>
     public class SqlServerTests : IDisposable
     {
@@ -39,6 +40,7 @@ namespace Valviza.Tests
         {
             Server server = new Server(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".db"));
             _servers.Add(server);
+            Query(server, File.ReadAllText(ShopDatabase.File("TransactionLog.SqlServer.sql")));
             foreach (string batch in Regex.Split(File.ReadAllText(ShopDatabase.File("Shop.sqlserver.sql")), @"^go\s*$", RegexOptions.Multiline))
                 Query(server, batch);
             return server;
