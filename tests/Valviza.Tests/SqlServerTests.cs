@@ -103,6 +103,30 @@ insert into Orders values ('00000000-0000-0000-0000-000000000003', 2, 'B2-1', 25
         }
 
         [Fact]
+        public void LinkParametersComeFromAFieldAndAModelParameter()
+        {
+            this.Seed();
+            _model.Parameters.Since = new DateTime(2024, 2, 1);
+
+            Customer alpha = _model.Customer.SelectOne(new Condition("Code = @code", new NValue("@code", "A1")));
+
+            Assert.Equal(new[] { "A1-2" }, alpha.RecentOrders.ToList().Select(it => it.Number));
+        }
+
+        [Fact]
+        public void UpdateKeepsAManualFieldThatWasNotLoaded()
+        {
+            this.Seed();
+            Query(_server, "update Customer set Notes = 'keep' where Code = 'A1'");
+
+            Customer alpha = _model.Customer.SelectOne(new Condition("Code = @code", new NValue("@code", "A1")));
+            alpha.Name = "Alpha Ltd";
+            alpha.Save();
+
+            Assert.Equal("Alpha Ltd keep", string.Join(" ", Query(_server, "select Name, Notes from Customer where Code = 'A1'")[0]));
+        }
+
+        [Fact]
         public void ParentWithChildrenIsInsertedUpdatedAndDeletedInOneSave()
         {
             Customer customer = _model.Customer.New();
