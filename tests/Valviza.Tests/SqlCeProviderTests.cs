@@ -135,15 +135,8 @@ namespace Valviza.Tests
             customer.Save();
             customer.Delete(true);
 
-            using (var cn = new System.Data.SqlServerCe.SqlCeConnection(((SqlCeProvider)model.Provider).ConnectionString))
-            {
-                cn.Open();
-                var reader = new System.Data.SqlServerCe.SqlCeCommand("select Name, Action, UserName from CustomerArchive order by Time", cn).ExecuteReader();
-                List<string> rows = new List<string>();
-                while (reader.Read())
-                    rows.Add(reader.GetString(0) + " " + reader.GetString(1) + " " + reader.GetString(2));
-                Assert.Equal(new[] { "Name H1 I clerk", "Changed U clerk", "Changed D clerk" }, rows);
-            }
+            List<object[]> rows = ShopDatabase.Query(((SqlCeProvider)model.Provider).ConnectionString, "select Name, Action, UserName from CustomerArchive order by Time");
+            Assert.Equal(new[] { "Name H1 I clerk", "Changed U clerk", "Changed D clerk" }, rows.Select(it => string.Join(" ", it)));
         }
 
         [Fact]
@@ -166,15 +159,7 @@ namespace Valviza.Tests
 
             Assert.Equal(3, orders.Count);
             DbDebugInfo parents = DbDebugInfo.Info.Last(it => it.ConnectionString == ((SqlCeProvider)model.Provider).ConnectionString && it.CommandText.Contains("from Customer"));
-            using (var cn = new System.Data.SqlServerCe.SqlCeConnection(parents.ConnectionString))
-            {
-                cn.Open();
-                var command = new System.Data.SqlServerCe.SqlCeCommand(parents.CommandText, cn);
-                command.Parameters.AddRange(parents.Parameters.ToArray());
-                var reader = command.ExecuteReader();
-                Assert.True(reader.Read());
-                Assert.False(reader.Read());
-            }
+            Assert.Single(ShopDatabase.Query(parents.ConnectionString, parents.CommandText, parents.Parameters.ToArray()));
             Assert.All(orders, it => Assert.Same(orders[0].Customer, it.Customer));
             Assert.Equal("L1", orders[0].Customer.Code);
             Assert.Equal(new[] { 1m, 2m, 3m }, model.Customer.SelectOne(ByCode("L1")).Orders.ToList().Select(it => it.Total).OrderBy(it => it));
@@ -295,11 +280,7 @@ namespace Valviza.Tests
 
             Assert.Throws<CoreException>(() => model.Customer.Select("Nope"));
             Assert.ThrowsAny<CoreException>(() => model.Customer.Select("Active"));
-            using (var cn = new System.Data.SqlServerCe.SqlCeConnection(((SqlCeProvider)model.Provider).ConnectionString))
-            {
-                cn.Open();
-                new System.Data.SqlServerCe.SqlCeCommand("insert into CustomerCodes (Code, Name) values ('R1', 'Name R1')", cn).ExecuteNonQuery();
-            }
+            ShopDatabase.Query(((SqlCeProvider)model.Provider).ConnectionString, "insert into CustomerCodes (Code, Name) values ('R1', 'Name R1')");
             Assert.ThrowsAny<CoreException>(() => model.CustomerName.Codes());
             var procedureModel = new ShopModel(new SqlProvider("Data Source=(local)"));
             Assert.ThrowsAny<CoreException>(() => procedureModel.Order.Select("Big", new List<NValue> { new NValue("@min", 1m) }, new Condition(1)));
