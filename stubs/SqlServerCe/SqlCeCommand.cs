@@ -140,7 +140,7 @@ namespace System.Data.SqlServerCe
         /// </summary>
         internal static string Rewrite(string text)
         {
-            text = text.Replace("@@identity", "@__identity").Replace("@@IDENTITY", "@__identity");
+            text = Regex.Replace(text, @"@@identity\b", "@__identity", RegexOptions.IgnoreCase);
             text = Regex.Replace(text, @"\bgetdate\s*\(\s*\)", "datetime('now', 'localtime')", RegexOptions.IgnoreCase);
             text = _identityColumn.Replace(text, "integer primary key autoincrement");
             Match top;
