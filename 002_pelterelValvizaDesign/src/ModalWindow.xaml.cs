@@ -4,7 +4,7 @@ using System.Windows;
 namespace pelterel.Valviza.Design {
     public partial class ModalWindow {
         /// <summary>
-        /// Default size of 300 by 200 applies when the markup sets no size.
+        /// Minimum frame size, 300 by 200 unless the markup sets one; the frame grows to fit its content.
         /// </summary>
         internal static readonly DependencyProperty WindowWidthProperty =
             DependencyProperty.Register("WindowWidth",
