@@ -443,7 +443,7 @@ namespace pelterel.Valviza.Design
 
 			private void deleteLink_Click(object sender, RoutedEventArgs e)
 			{
-				Item.DeleteLink(Link);
+				(IsPrimaryPoint ? Item : ForeignItem).DeleteLink(Link);
 			}
 
 			#endregion
