@@ -231,7 +231,7 @@ namespace pelterel.Valviza
 
 							// Each entry is deleted right after its command ran, so an interrupted
 							// sync resumes without repeating done commands; a command that fails
-							// is still deleted because ExecuteNonQuery swallows the error.
+							// stops the sync and stays in the log.
 							log.Delete(true);
 						}
 					}
@@ -239,7 +239,7 @@ namespace pelterel.Valviza
 					// Вызывает метод для синхронзации после передачи данных в
 					// конечную модель, в конце этого метода.
 					if (syncMethod != null)
-						syncMethod(destinationModel, sourceModel);
+						syncMethod(sourceModel, destinationModel);
 				}
 				finally
 				{

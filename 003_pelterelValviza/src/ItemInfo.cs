@@ -596,9 +596,9 @@ namespace pelterel.Valviza
 
 						if (_target.Type == TargetTypes.Table)
 						{
-							// A Table target cannot save a field on delete differently from its
-							// general ForSave flag.
-							if (field.ForSaveDeleted != field.ForSave)
+							// A Table target deletes by its keys alone: the Deleted flag either follows
+							// ForSave or is the one the designer fixes (true for keys, false for the rest).
+							if (field.ForSaveDeleted != field.ForSave && field.ForSaveDeleted != field.IsKey)
 								throw new CoreException(XString.Values("Тип приемника данных '{0}' не поддерживает управление признаком сохранения для состояния Deleted объектов данных ({1}).", _target.Type, _type.FullName));
 						}
 

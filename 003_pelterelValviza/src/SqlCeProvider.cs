@@ -7,6 +7,7 @@ namespace pelterel.Valviza
     using System.Data.SqlServerCe;
     using System.Drawing;
     using System.Text;
+    using System.Text.RegularExpressions;
 
     /// <summary>
     /// Провайдер для работы с источниками и приемниками данных в формате Microsoft SQL Server Compact.
@@ -207,14 +208,13 @@ namespace pelterel.Valviza
                 // Проверяем на наличие дополнительных параметров для добавления в условие
                 foreach (NValue parameter in parameters)
                 {
-                    // Each parameter name is substituted as plain text in the expression, so a
-                    // name that is a prefix of another, such as @a and @ab, would also be
-                    // rewritten inside the longer one.
-                    if (result.IndexOf(parameter.Name) != -1)
+                    // Only whole parameter names are replaced, so @a is not rewritten inside @ab.
+                    string name = Regex.Escape(parameter.Name) + @"\b";
+                    if (Regex.IsMatch(result, name))
                     {
                         DbParameter parameterEx = this.CreateParameter(parameter.Type, parameter.Size, parameter.BinaryType, parameter.Value);
                         command.Parameters.Add(parameterEx);
-                        result = result.Replace(parameter.Name, parameterEx.ParameterName);
+                        result = Regex.Replace(result, name, parameterEx.ParameterName);
                     }
                 }
             }
@@ -1043,6 +1043,19 @@ namespace pelterel.Valviza
                             {
                                 parameter = this.CreateParameter(saveField.Type, saveField.Size, saveField.BinaryType, saveField.GetValue(item));
                                 updateCommand.Parameters.Add(parameter);
+                            }
+                            else
+                            {
+                                // Same cloning as for inserts.
+                                DbParameter oldparameter = parameter;
+                                parameter = this.CreateParameter(oldparameter.DbType, oldparameter.Size, saveField.BinaryType, oldparameter.Value);
+                                parameter.ParameterName = oldparameter.ParameterName;
+                                updateCommand.Parameters.Add(parameter);
+                                OutputField linkedfield = outfields.Find(p => p.Parameter == oldparameter);
+                                if (linkedfield != null)
+                                {
+                                    linkedfield.LinkedParameters.Add(parameter);
+                                }
                             }
                             updateCommandBuilder.AppendLine(XString.Values("{0}{1} = {2}", updateFieldPrefix, saveField.SaveAlias, parameter.ParameterName));
                             updateFieldPrefix = "\t, ";

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 
@@ -50,7 +51,7 @@ namespace pelterel.Valviza {
                 if (parameter.SourceColumn != string.Empty) {
                     var data = values.Find(it => string.Compare(it.Name, parameter.SourceColumn, true) == 0);
                     if (data != null) {
-                        data.Value = parameter.Value == DBNull.Value ? 0 : parameter.Value;
+                        data.Value = parameter.Value == DBNull.Value ? null : parameter.Value;
                     }
                 }
             }
@@ -110,7 +111,7 @@ namespace pelterel.Valviza {
         }
 
         /// <summary>
-        /// Object maps to image and String to varchar; every other type passes through DbType. Null
+        /// Object maps to image and String to nvarchar; every other type passes through DbType. Null
         /// becomes DBNull. Image values are converted to bytes first.
         /// </summary>
         internal override DbParameter CreateParameter(DbType type, int size, BinaryTypes binaryType, object value) {
@@ -119,7 +120,7 @@ namespace pelterel.Valviza {
                 parameter.SqlDbType = SqlDbType.Image;
             }
             else if (type == DbType.String) {
-                parameter.SqlDbType = SqlDbType.VarChar;
+                parameter.SqlDbType = SqlDbType.NVarChar;
             }
             else {
                 parameter.DbType = type;
@@ -189,10 +190,11 @@ namespace pelterel.Valviza {
             string result = text;
             if (parameters != null) {
                 foreach (var parameter in parameters) {
-                    if (result.IndexOf(parameter.Name) != -1) {
+                    var name = Regex.Escape(parameter.Name) + @"\b";
+                    if (Regex.IsMatch(result, name)) {
                         var sqlparameter = CreateParameter(parameter.Type, parameter.Size, parameter.BinaryType, parameter.Value);
                         command.Parameters.Add(sqlparameter);
-                        result = result.Replace(parameter.Name, sqlparameter.ParameterName);
+                        result = Regex.Replace(result, name, sqlparameter.ParameterName);
                     }
                 }
             }

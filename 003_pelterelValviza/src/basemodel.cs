@@ -345,8 +345,7 @@ namespace pelterel.Valviza
 
 
 		/// <summary>
-		/// Errors are swallowed and logged only when saving under tracking; callers get null on
-		/// failure and must check it.
+		/// Errors are logged when saving under tracking and then go on to the caller.
 		/// </summary>
 		internal DbDataReader ExecuteReader(DbCommand command, bool isSaving)
 		{
@@ -366,14 +365,13 @@ namespace pelterel.Valviza
                 if (isSaving && this.IsTracking)
                     _tracker.AddInfo(command, error);
 
-                return reader;
+                throw;
             }
 		}
 
 
 		/// <summary>
-		/// Exceptions never leave this method, so a failed write is visible only as a tracked entry
-		/// with its error text.
+		/// A failed write is logged as a tracked entry with its error text and then goes on to the caller.
 		/// </summary>
 		internal void ExecuteNonQuery(DbCommand command, bool isSaving)
 		{
@@ -388,6 +386,8 @@ namespace pelterel.Valviza
             {
                 if (isSaving == true && this.IsTracking)
                     _tracker.AddInfo(command, error);
+
+                throw;
             }
 		}
 

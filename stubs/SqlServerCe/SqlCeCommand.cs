@@ -11,7 +11,6 @@ namespace System.Data.SqlServerCe
     {
         private static readonly Regex _top = new Regex(@"\bselect(\s+distinct)?\s+top\s*(\(\s*(\d+)\s*\)|(\d+))", RegexOptions.IgnoreCase);
         private static readonly Regex _identityColumn = new Regex(@"\bint\s+identity\s*\(\s*\d+\s*,\s*\d+\s*\)(\s+not\s+null)?(\s+primary\s+key)?", RegexOptions.IgnoreCase);
-        private static readonly Regex _parameterName = new Regex(@"@\w+");
         private SqlCeConnection _connection;
         private readonly SqlCeParameterCollection _parameters = new SqlCeParameterCollection();
 

@@ -1,7 +1,9 @@
 using System;
+using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using Microsoft.CSharp;
 using pelterel;
 using pelterel.Valviza.Design;
 using Xunit;
@@ -56,6 +58,21 @@ namespace Valviza.Tests
 
             Assert.Equal("OrderArchive", order.Archive.DbObject);
             Assert.Contains("[Archive(DbObject = \"OrderArchive\", DbObjectType = ArchiveTargetTypes.Table)]", model.GenerateCode());
+        }
+
+        [Fact]
+        public void TableItemWithExtendedSaveSettingsIsGeneratedAndLoaded()
+        {
+            Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
+            Item customer = model.Items.First(it => it.Name == "Customer");
+            ((IDesignedType)customer).CurrentDescriptor.GetProperties()["ExtendedSaveSettings"].SetValue(customer, true);
+            foreach (Field field in customer.Fields)
+                ((IDesignedType)field).CurrentDescriptor.GetProperties();
+
+            CompilerParameters parameters = new CompilerParameters(new[] { "System.dll", "System.Data.dll", "System.Xml.dll", "System.Drawing.dll", typeof(pelterel.Valviza.BaseModel).Assembly.Location }) { GenerateInMemory = true };
+            Type shop = new CSharpCodeProvider().CompileAssemblyFromSource(parameters, model.GenerateCode()).CompiledAssembly.GetType("Shop.ShopModel");
+            dynamic runtime = Activator.CreateInstance(shop, new pelterel.Valviza.SqlCeProvider(ShopDatabase.CreateSqlCe()), false);
+            Assert.Empty(runtime.Customer.Select());
         }
 
         [Fact]

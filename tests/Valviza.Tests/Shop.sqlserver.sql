@@ -75,4 +75,4 @@ insert into routines values ('InsertSupplier', '@Id, @Name', 'insert into Suppli
 insert into routines values ('UpdateSupplier', '@Id, @Name', 'update Supplier set Name = @Name where Id = @Id')
 insert into routines values ('DeleteSupplier', '@Id, @Name', 'delete from Supplier where Id = @Id')
 insert into routines values ('CustomerCount', '@city, @count', 'select count(*) as count, (select count(*) from Customer) as [return] from Customer where City = @city')
-insert into routines values ('CustomerOrderCount', '@id, @count', 'select count(*) as count, cast(coalesce(sum(Total), 0) as integer) as [return] from Orders where CustomerId = @id')
+insert into routines values ('CustomerOrderCount', '@id, @count', 'select count(*) as count, cast(sum(Total) as integer) as [return] from Orders where CustomerId = @id group by CustomerId')

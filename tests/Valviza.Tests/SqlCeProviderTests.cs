@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
+using System.Data.Common;
+using System.Data.SqlServerCe;
 using System.Drawing;
 using System.Linq;
 using pelterel;
@@ -42,14 +44,16 @@ namespace Valviza.Tests
         public void ItemIsInsertedReadBackUpdatedAndDeleted()
         {
             ShopModel model = ShopDatabase.OpenSqlCe();
-            Customer customer = AddCustomer(model, "A1");
+            Customer customer = AddCustomer(model, "A1", null, 33m);
             Assert.NotEqual(0, customer.Id);
 
             Customer read = model.Customer.SelectByKey(new List<NValue> { new NValue("Id", customer.Id) });
             Assert.Equal("Name A1", read.Name);
             read.Name = "Alpha Ltd";
+            read.Orders[0].Total = 34m;
             read.Save();
             Assert.Equal("Alpha Ltd", model.Customer.SelectOne(ByCode("A1")).Name);
+            Assert.Equal(new[] { 34m }, model.Order.Select().Select(it => it.Total));
 
             read.Delete(true);
             Assert.Empty(model.Customer.Select());
@@ -81,7 +85,8 @@ namespace Valviza.Tests
 
             List<Customer> list = model.Customer.Select(new Condition(2, "City = @city", "Code desc", new NValue("@city", "Paris")));
             Assert.Equal(new[] { "C4", "C3" }, list.Select(it => it.Code));
-            Assert.Equal(new[] { "Name C5" }, model.CustomerName.Select(new Condition("Code = 'C5'")).Select(it => it.Name));
+            Assert.Equal(new[] { "Name C5" }, model.CustomerName.Select(ByCode("C5")).Select(it => it.Name));
+            Assert.Equal(new[] { "C2", "C5" }, model.Customer.Select(new Condition("Code = @c or Code = @c2", "Code", new NValue("@c", "C2"), new NValue("@c2", "C5"))).Select(it => it.Code));
         }
 
         [Fact]
@@ -264,7 +269,7 @@ namespace Valviza.Tests
             customer.Save();
             bool called = false;
 
-            source.Sync(destination, (s, d) => called = true);
+            source.Sync(destination, (s, d) => called = s == source && d == destination);
 
             Customer copy = destination.Customer.SelectOne(ByCode("S1"));
             Assert.True(called);
@@ -280,7 +285,7 @@ namespace Valviza.Tests
 
             Assert.Throws<CoreException>(() => model.Customer.Select("Nope"));
             Assert.ThrowsAny<CoreException>(() => model.Customer.Select("Active"));
-            ShopDatabase.Query(((SqlCeProvider)model.Provider).ConnectionString, "insert into CustomerCodes (Code, Name) values ('R1', 'Name R1')");
+            ShopDatabase.Query(((SqlCeProvider)model.Provider).ConnectionString, "insert into CustomerCodes (Code, Name) values (@code, @name)", new SqlCeParameter("@code", "R1"), new SqlCeParameter("@name", "Name R1"));
             Assert.ThrowsAny<CoreException>(() => model.CustomerName.Codes());
             var procedureModel = new ShopModel(new SqlProvider("Data Source=(local)"));
             Assert.ThrowsAny<CoreException>(() => procedureModel.Order.Select("Big", new List<NValue> { new NValue("@min", 1m) }, new Condition(1)));
@@ -290,6 +295,13 @@ namespace Valviza.Tests
             name.Save();
             Assert.Equal(ItemStates.Actual, ((IBaseItem)name).State);
             Assert.Equal("Name R1", model.Customer.SelectOne(ByCode("R1")).Name);
+
+            Customer nameless = model.Customer.New();
+            nameless.Code = "R2";
+            nameless.Name = null;
+            Assert.ThrowsAny<DbException>(() => nameless.Save());
+            Assert.Equal(ItemStates.New, ((IBaseItem)nameless).State);
+            Assert.ThrowsAny<DbException>(() => model.Customer.Select(new Condition("Cty = @town", new NValue("@town", "Oslo"))));
         }
     }
 }

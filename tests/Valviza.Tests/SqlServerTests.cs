@@ -46,17 +46,21 @@ namespace Valviza.Tests
             return server;
         }
 
-        /// <summary>Runs T-SQL on a server and gives the rows of its last result set.</summary>
-        private static List<object[]> Query(Server server, string text)
+        /// <summary>Runs T-SQL on a server, with the values as parameters @p0, @p1, … (or as given), and gives the rows of its last result set.</summary>
+        private static List<object[]> Query(Server server, string text, params object[] values)
         {
             List<object[]> rows = new List<object[]>();
             using (SqlConnection connection = new SqlConnection(server.ConnectionString))
             {
                 connection.Open();
-                using (SqlDataReader reader = new SqlCommand(text, connection).ExecuteReader())
+                SqlCommand command = new SqlCommand(text, connection);
+                for (int i = 0; i < values.Length; i++)
+                    command.Parameters.Add(values[i] as SqlParameter ?? new SqlParameter("@p" + i, values[i] ?? DBNull.Value));
+                using (SqlDataReader reader = command.ExecuteReader())
                 {
                     do
                     {
+                        rows.Clear();
                         while (reader.Read())
                         {
                             object[] row = new object[reader.FieldCount];
@@ -72,12 +76,10 @@ namespace Valviza.Tests
 
         private void Seed()
         {
-            Query(_server, @"insert into Customer (Code, Name, City) values ('A1', 'Alpha', 'Oslo')
-insert into Customer (Code, Name, City) values ('B2', 'Beta', 'Bergen')
-insert into Customer (Code, Name) values ('C3', 'Gamma')
-insert into Orders values ('00000000-0000-0000-0000-000000000001', 1, 'A1-1', 50, '2024-01-10')
-insert into Orders values ('00000000-0000-0000-0000-000000000002', 1, 'A1-2', 150, '2024-03-10')
-insert into Orders values ('00000000-0000-0000-0000-000000000003', 2, 'B2-1', 250, '2024-03-20')");
+            foreach (object[] customer in new[] { new object[] { "A1", "Alpha", "Oslo" }, new object[] { "B2", "Beta", "Bergen" }, new object[] { "C3", "Gamma", null } })
+                Query(_server, "insert into Customer (Code, Name, City) values (@p0, @p1, @p2)", customer);
+            foreach (object[] order in new[] { new object[] { 1, "A1-1", 50m, new DateTime(2024, 1, 10) }, new object[] { 1, "A1-2", 150m, new DateTime(2024, 3, 10) }, new object[] { 2, "B2-1", 250m, new DateTime(2024, 3, 20) } })
+                Query(_server, "insert into Orders values (@p0, @p1, @p2, @p3, @p4)", new object[] { Guid.NewGuid() }.Concat(order).ToArray());
         }
 
         [Fact]
@@ -86,6 +88,7 @@ insert into Orders values ('00000000-0000-0000-0000-000000000003', 2, 'B2-1', 25
             this.Seed();
 
             Assert.Equal(new[] { "Beta" }, _model.Customer.Select(new Condition(1, "City is not null", "Name desc")).Select(it => it.Name));
+            Assert.Equal(new[] { "A1", "C3" }, _model.Customer.Select(new Condition("Code = @c or Code = @c2", "Code", new NValue("@c", "A1"), new NValue("@c2", "C3"))).Select(it => it.Code));
             Assert.Equal(new[] { "Alpha" }, _model.Customer.Select("Active", new Condition("City = @city", new NValue("@city", "Oslo"))).Select(it => it.Name));
             List<NValue> since = new List<NValue> { new NValue("@customerId", 1, DbType.Int32), new NValue("@since", new DateTime(2024, 2, 1), DbType.DateTime) };
             Assert.Equal(new[] { "A1-2" }, _model.Order.Select("Since", since, new Condition("Total > @total", new NValue("@total", 100m, DbType.Decimal))).Select(it => it.Number));
@@ -97,9 +100,21 @@ insert into Orders values ('00000000-0000-0000-0000-000000000003', 2, 'B2-1', 25
         {
             this.Seed();
 
-            List<Order> orders = _model.Order.Select(new Condition(2, "Total > @total", "Number", new NValue("@total", 100m, DbType.Decimal)));
+            List<Order> orders;
+            DbDebugInfo.IsStarted = true;
+            try
+            {
+                orders = _model.Order.Select(new Condition(3, "Total > @total", "Number", new NValue("@total", 10m, DbType.Decimal)));
+            }
+            finally
+            {
+                DbDebugInfo.IsStarted = false;
+            }
 
-            Assert.Equal(new[] { "A1-2 Alpha", "B2-1 Beta" }, orders.Select(it => it.Number + " " + it.Customer.Name));
+            Assert.Equal(new[] { "A1-1 Alpha", "A1-2 Alpha", "B2-1 Beta" }, orders.Select(it => it.Number + " " + it.Customer.Name));
+            Assert.Same(orders[0].Customer, orders[1].Customer);
+            DbDebugInfo batch = DbDebugInfo.Info.Last(it => it.ConnectionString.Contains("," + _server.Port + ";") && it.CommandText.Contains("from Customer"));
+            Assert.Equal(2, Query(_server, batch.CommandText, batch.Parameters.Select(it => ((ICloneable)it).Clone()).ToArray()).Count);
         }
 
         [Fact]
@@ -117,13 +132,13 @@ insert into Orders values ('00000000-0000-0000-0000-000000000003', 2, 'B2-1', 25
         public void UpdateKeepsAManualFieldThatWasNotLoaded()
         {
             this.Seed();
-            Query(_server, "update Customer set Notes = 'keep' where Code = 'A1'");
+            Query(_server, "update Customer set Notes = @p0 where Code = @p1", "keep", "A1");
 
             Customer alpha = _model.Customer.SelectOne(new Condition("Code = @code", new NValue("@code", "A1")));
             alpha.Name = "Alpha Ltd";
             alpha.Save();
 
-            Assert.Equal("Alpha Ltd keep", string.Join(" ", Query(_server, "select Name, Notes from Customer where Code = 'A1'")[0]));
+            Assert.Equal("Alpha Ltd keep", string.Join(" ", Query(_server, "select Name, Notes from Customer where Code = @p0", "A1")[0]));
         }
 
         [Fact]
@@ -140,15 +155,27 @@ insert into Orders values ('00000000-0000-0000-0000-000000000003', 2, 'B2-1', 25
 
             Assert.NotEqual(0, customer.Id);
             Assert.Equal(customer.Id, order.CustomerId);
-            Assert.Equal(customer.Id, Query(_server, "select CustomerId from Orders where Number = 'D4-1'").Single()[0]);
+            Assert.Equal(customer.Id, Query(_server, "select CustomerId from Orders where Number = @p0", "D4-1").Single()[0]);
 
-            customer.Name = "Delta Ltd";
+            customer.Name = "Москва Pärnu 東京";
+            customer.City = "Łódź";
             order.Total = 12.5m;
             customer.Save();
-            Assert.Equal(new object[] { "Delta Ltd", 12.5m }, Query(_server, "select Name, Total from Customer join Orders on CustomerId = Customer.Id").Single());
+            Assert.Equal(new object[] { "Москва Pärnu 東京", "Łódź", 12.5m }, Query(_server, "select Name, City, Total from Customer join Orders on CustomerId = Customer.Id").Single());
 
             customer.Delete(true);
             Assert.Empty(Query(_server, "select Id from Customer union all select CustomerId from Orders"));
+        }
+
+        [Fact]
+        public void FailedCommandsReachTheCaller()
+        {
+            Customer nameless = _model.Customer.New();
+            nameless.Code = "F1";
+            nameless.Name = null;
+
+            Assert.Throws<SqlException>(() => nameless.Save());
+            Assert.Throws<SqlException>(() => _model.Customer.Select(new Condition("Cty = @town", new NValue("@town", "Oslo"))));
         }
 
         [Fact]
@@ -206,6 +233,10 @@ insert into Orders values ('00000000-0000-0000-0000-000000000003', 2, 'B2-1', 25
             Customer alpha = _model.Customer.SelectOne(new Condition("Code = @code", new NValue("@code", "A1")));
             Assert.Equal(200, alpha.CountOrders(alpha.Id, ref count));
             Assert.Equal(2, count);
+            Customer gamma = _model.Customer.SelectOne(new Condition("Code = @code", new NValue("@code", "C3")));
+            count = null;
+            Assert.Equal(0, gamma.CountOrders(gamma.Id, ref count));
+            Assert.Null(count);
         }
 
         [Fact]
