@@ -646,8 +646,7 @@ namespace pelterel.Valviza
             }
         }
         /// <summary>
-        /// Rolls back to the snapshot but keeps _copy, so CancelEdit can be called again and
-        /// BeginEdit will not take a new snapshot.
+        /// Rolls back to the snapshot and ends the edit, as EndEdit does.
         /// </summary>
         private void CancelEdit()
         {
@@ -657,6 +656,7 @@ namespace pelterel.Valviza
             }
 
             Restore(_copy);
+            this._copy = null;
             this._editingType = EditingTypes.None;
             this._editedProperties = null;
             this.ApplyEditTypeForLinks();

@@ -194,6 +194,10 @@ namespace Valviza.Tests
             customer.City = "Rome";
             editable.CancelEdit();
             Assert.Equal("Paris", customer.City);
+            customer.City = "Rome";
+            editable.BeginEdit();
+            editable.CancelEdit();
+            Assert.Equal("Rome", customer.City);
 
             editable.BeginEdit();
             customer.City = "Oslo";
