@@ -578,18 +578,22 @@ namespace pelterel.Valviza
         /// <returns>Копия объекта</returns>
         object ICloneable.Clone()
         {
-            // The clone shares owner and link but holds cloned items, with no handlers attached to
-            // them.
+            // The clone shares owner and link and holds cloned items, each with the handlers the
+            // list gives every item it holds.
             SList<TItem> list = new SList<TItem>(_owner, _link, _list.Count, _deleted.Count);
 
             foreach (TItem item in _list)
             {
-                list._list.Add((TItem)((ICloneable)item).Clone());
+                TItem clone = (TItem)((ICloneable)item).Clone();
+                list._list.Add(clone);
+                list.ReAddItemEventHandlers(clone);
             }
 
             foreach (TItem item in _deleted)
             {
-                list._deleted.Add((TItem)((ICloneable)item).Clone());
+                TItem clone = (TItem)((ICloneable)item).Clone();
+                list._deleted.Add(clone);
+                list.ReAddItemEventHandlers(clone);
             }
 
             return list;

@@ -207,6 +207,22 @@ namespace Valviza.Tests
         }
 
         [Fact]
+        public void CancelledEditKeepsTheOrdersListTrackingDeletes()
+        {
+            ShopModel model = ShopDatabase.OpenSqlCe();
+            AddCustomer(model, "E2", null, 1m, 2m);
+            Customer customer = model.Customer.SelectOne(ByCode("E2"));
+            IEditableObject editable = customer;
+            Assert.Equal(2, customer.Orders.Count);
+
+            editable.BeginEdit();
+            editable.CancelEdit();
+            customer.Orders[0].Delete();
+            customer.Save();
+            Assert.Single(customer.Orders.ToList());
+        }
+
+        [Fact]
         public void ManualFieldsAreSavedWhenSetAndKeptWhenNotLoaded()
         {
             ShopModel model = ShopDatabase.OpenSqlCe();
