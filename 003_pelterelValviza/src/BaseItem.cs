@@ -1218,8 +1218,8 @@ namespace pelterel.Valviza
         }
 
         /// <summary>
-        /// Data-binding BeginEdit takes a snapshot only in object editable mode. The matching
-        /// CancelEdit is not guarded and throws when no snapshot exists.
+        /// Data-binding BeginEdit takes a snapshot, and CancelEdit rolls back to it, only in object
+        /// editable mode.
         /// </summary>
         void IEditableObject.BeginEdit()
         {
@@ -1231,7 +1231,10 @@ namespace pelterel.Valviza
 
         void IEditableObject.CancelEdit()
         {
-            CancelEdit();
+            if (this._owner != null && this._owner.Info.EditableMode == EditableModes.Manual)
+            {
+                CancelEdit();
+            }
         }
 
         void IEditableObject.EndEdit()

@@ -223,6 +223,15 @@ namespace Valviza.Tests
         }
 
         [Fact]
+        public void DataBindingEditOfAnAutoModeItemCanBeCancelled()
+        {
+            ShopModel model = ShopDatabase.OpenSqlCe();
+            IEditableObject order = AddCustomer(model, "E3", null, 1m).Orders[0];
+            order.BeginEdit();
+            order.CancelEdit();
+        }
+
+        [Fact]
         public void ManualFieldsAreSavedWhenSetAndKeptWhenNotLoaded()
         {
             ShopModel model = ShopDatabase.OpenSqlCe();
