@@ -561,9 +561,8 @@ namespace pelterel.Valviza
 					if (field.ForLoad)
 					{
 						// A manually loaded field can be left unset when its column is not loaded,
-						// so its property must accept null. Every value type is rejected here,
-						// including Nullable<T>.
-						if (field.IsManualLoad && field.Property.PropertyType.IsValueType)
+						// so its property must accept null: a reference type or Nullable<T>.
+						if (field.IsManualLoad && field.Property.PropertyType.IsValueType && Nullable.GetUnderlyingType(field.Property.PropertyType) == null)
 							throw new CoreException(XString.Values("Тип поля с ручной загрузкой должен поддерживать значение null ({0}.{1}).", _type.FullName, property.Name));
 
 						_fieldsForLoad.Add(field);

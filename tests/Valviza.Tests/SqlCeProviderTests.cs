@@ -261,6 +261,37 @@ namespace Valviza.Tests
             Assert.Equal(ItemStates.Actual, ((IBaseItem)read).State);
         }
 
+        /// <summary>An order whose total is a nullable manual-load field, as the designer makes one.</summary>
+        [Source(DbObject = "Orders")]
+        public class OrderTotal : BaseItem
+        {
+            private Guid _id;
+            private decimal? _total;
+
+            [Field(Type = DbType.Guid, IsKey = true)]
+            public Guid Id { get { return _id; } set { Set("Id", ref _id, value); } }
+
+            [Field(Type = DbType.Decimal, IsManualLoad = true)]
+            public decimal? Total { get { return _total; } set { Set("Total", ref _total, value); } }
+
+            protected override void ReadItem(byte[] map, object[] record)
+            {
+                _id = (Guid)record[map[0]];
+                _total = (decimal?)(record[map[1]] != DBNull.Value ? record[map[1]] : null);
+            }
+        }
+
+        [Fact]
+        public void NullableValueFieldIsLoadedManually()
+        {
+            ShopModel model = ShopDatabase.OpenSqlCe();
+            AddCustomer(model, "M2", null, 5m);
+            OrderTotal order = new ItemSource<OrderTotal>(model).Select().Single();
+            Assert.Null(order.Total);
+            ((IBaseItem)order).ManualLoad("Total");
+            Assert.Equal(5m, order.Total);
+        }
+
         [Fact]
         public void ImageAndXmlFieldsAreSavedReadAndUsedInConditions()
         {
