@@ -199,12 +199,41 @@ namespace Valviza.Tests
             customer.City = "Rome";
             editable.CancelEdit();
             Assert.Equal("Paris", customer.City);
+            customer.City = "Rome";
+            editable.BeginEdit();
+            editable.CancelEdit();
+            Assert.Equal("Rome", customer.City);
 
             editable.BeginEdit();
             customer.City = "Oslo";
             editable.EndEdit();
             customer.Save();
             Assert.Equal("Oslo", model.Customer.SelectOne(ByCode("E1")).City);
+        }
+
+        [Fact]
+        public void CancelledEditKeepsTheOrdersListTrackingDeletes()
+        {
+            ShopModel model = ShopDatabase.OpenSqlCe();
+            AddCustomer(model, "E2", null, 1m, 2m);
+            Customer customer = model.Customer.SelectOne(ByCode("E2"));
+            IEditableObject editable = customer;
+            Assert.Equal(2, customer.Orders.Count);
+
+            editable.BeginEdit();
+            editable.CancelEdit();
+            customer.Orders[0].Delete();
+            customer.Save();
+            Assert.Single(customer.Orders.ToList());
+        }
+
+        [Fact]
+        public void DataBindingEditOfAnAutoModeItemCanBeCancelled()
+        {
+            ShopModel model = ShopDatabase.OpenSqlCe();
+            IEditableObject order = AddCustomer(model, "E3", null, 1m).Orders[0];
+            order.BeginEdit();
+            order.CancelEdit();
         }
 
         [Fact]
@@ -235,6 +264,37 @@ namespace Valviza.Tests
             ((IBaseItem)read).Reload();
             Assert.Equal("Renamed", read.Name);
             Assert.Equal(ItemStates.Actual, ((IBaseItem)read).State);
+        }
+
+        /// <summary>An order whose total is a nullable manual-load field, as the designer makes one.</summary>
+        [Source(DbObject = "Orders")]
+        public class OrderTotal : BaseItem
+        {
+            private Guid _id;
+            private decimal? _total;
+
+            [Field(Type = DbType.Guid, IsKey = true)]
+            public Guid Id { get { return _id; } set { Set("Id", ref _id, value); } }
+
+            [Field(Type = DbType.Decimal, IsManualLoad = true)]
+            public decimal? Total { get { return _total; } set { Set("Total", ref _total, value); } }
+
+            protected override void ReadItem(byte[] map, object[] record)
+            {
+                _id = (Guid)record[map[0]];
+                _total = (decimal?)(record[map[1]] != DBNull.Value ? record[map[1]] : null);
+            }
+        }
+
+        [Fact]
+        public void NullableValueFieldIsLoadedManually()
+        {
+            ShopModel model = ShopDatabase.OpenSqlCe();
+            AddCustomer(model, "M2", null, 5m);
+            OrderTotal order = new ItemSource<OrderTotal>(model).Select().Single();
+            Assert.Null(order.Total);
+            ((IBaseItem)order).ManualLoad("Total");
+            Assert.Equal(5m, order.Total);
         }
 
         [Fact]
