@@ -195,8 +195,9 @@ namespace pelterel.Valviza.Design
 		public static Model Load(string filename)
 		{
 			Model model = Load<Model>(filename);
-			// Design must be non-null after loading, otherwise this throws. Storing the model's
-			// directory lets later paths be resolved relative to the model file.
+			// CheckDesign adds the designer section an older or missing file lacks. Storing the
+			// model's directory lets later paths be resolved relative to the model file.
+			model.CheckDesign();
 			model.Design.Path = System.IO.Path.GetDirectoryName(filename);
 			return model;
 		}

@@ -31,6 +31,17 @@ namespace Valviza.Tests
         }
 
         [Fact]
+        public void FileWithoutDesignSectionAndMissingFileAreLoaded()
+        {
+            string older = TempFile(".sxm"), missing = TempFile(".sxm");
+            File.WriteAllLines(older, File.ReadAllLines(ShopDatabase.File("Shop.sxm")).Where(line => !line.Contains("<ModelDesign")));
+            Assert.Equal(5, Model.Load(older).Items.Count);
+
+            Model.Load(missing).Save();
+            Assert.Contains("<ModelDesign", File.ReadAllText(missing));
+        }
+
+        [Fact]
         public void GeneratedCodeIsTheCheckedInExampleCode()
         {
             Assert.Equal(File.ReadAllText(ShopDatabase.File("Shop.cs.txt")), Model.Load(ShopDatabase.File("Shop.sxm")).GenerateCode());
