@@ -28,8 +28,8 @@ namespace pelterel.Valviza.Design
             // Обновление ключей линков
             foreach (Link link in item.Links)
             {
-              // Link.Primary and Link.Foreign hold item names, so only keys on the side that
-              // points at this field's item are renamed.
+              // Link.Primary and Link.Foreign hold item names, so only keys on a side that
+              // points at this field's item are renamed; a link to the item itself has both.
               if (link.Primary == field.Name)
               {
                 foreach (LinkKey key in link.Keys)
@@ -40,7 +40,7 @@ namespace pelterel.Valviza.Design
                   }
                 }
               }
-              else if (link.Foreign == field.Name)
+              if (link.Foreign == field.Name)
               {
                 foreach (LinkKey key in link.Keys)
                 {

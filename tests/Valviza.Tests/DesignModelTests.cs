@@ -70,6 +70,17 @@ namespace Valviza.Tests
         }
 
         [Fact]
+        public void RenamingAFieldRenamesBothSidesOfASelfLinkKey()
+        {
+            Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
+            Item order = model.Items.First(it => it.Name == "Order");
+            order.Links[0].Foreign = "Order";
+            order.Fields.First(f => f.Name == "Id").Name = "No";
+
+            Assert.Equal("No", order.Links[0].Keys[0].Foreign);
+        }
+
+        [Fact]
         public void ExtCodeGetsAPartialClassForEachNewItemAndFollowsARename()
         {
             Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
