@@ -81,6 +81,16 @@ namespace Valviza.Tests
         }
 
         [Fact]
+        public void RenamingAFieldLeavesLinkParametersOfOtherItems()
+        {
+            Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
+            model.Items.First(it => it.Name == "Order").Fields.First(f => f.Name == "Id").Name = "OrderId";
+
+            Link recentOrders = model.Items.First(it => it.Name == "Customer").Links.First(l => l.Name == "RecentOrders");
+            Assert.Equal("Id", recentOrders.Parameters.First(p => p.Name == "@customerId").Value);
+        }
+
+        [Fact]
         public void ExtCodeGetsAPartialClassForEachNewItemAndFollowsARename()
         {
             Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
