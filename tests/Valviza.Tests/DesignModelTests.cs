@@ -70,6 +70,19 @@ namespace Valviza.Tests
         }
 
         [Fact]
+        public void QuotesInAFieldDescriptionAreEscapedInTheGeneratedCode()
+        {
+            Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
+            Item customer = model.Items.First(it => it.Name == "Customer");
+            customer.GenerateFieldDescription = true;
+            customer.Fields.First(f => f.Name == "Code").Description = "Code from the \"OKPO\" register";
+
+            string code = model.GenerateCode();
+            Assert.Contains("new FieldInfo(\"Code\", \"Code\", DbType.String, \"Code from the \\\"OKPO\\\" register\");", code);
+            Assert.Contains("[System.ComponentModel.Description(\"Code from the \\\"OKPO\\\" register\")]", code);
+        }
+
+        [Fact]
         public void RenamingAFieldRenamesBothSidesOfASelfLinkKey()
         {
             Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
