@@ -1090,8 +1090,8 @@ namespace pelterel.Valviza.Design
 		}
 
 		/// <summary>
-		/// Only these properties are shown in the property grid. Items, Design and
-		/// CacheRegisterMode are absent from the list.
+		/// Only these properties are shown in the property grid. Items and Design are absent from
+		/// the list.
 		/// </summary>
 		Dictionary<string, DesignerTypeDescriptor.Browsables> IInternalDesignedType.GetDynamicProperties()
 		{
@@ -1106,6 +1106,7 @@ namespace pelterel.Valviza.Design
 				{ "Parameters", DesignerTypeDescriptor.Browsables.Yes },
 				{ "ArchiveTypes", DesignerTypeDescriptor.Browsables.Yes },
 				{ "DeclaringType", DesignerTypeDescriptor.Browsables.Yes },
+				{ "CacheRegisterMode", DesignerTypeDescriptor.Browsables.Yes },
 			};
 		}
 

@@ -70,6 +70,16 @@ namespace Valviza.Tests
         }
 
         [Fact]
+        public void DescriptorShowsTheModelCacheModeAndSetsIt()
+        {
+            Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
+            PropertyDescriptorCollection properties = ((IDesignedType)model).CurrentDescriptor.GetProperties(new Attribute[] { BrowsableAttribute.Yes });
+            properties["CacheRegisterMode"].SetValue(model, CacheRegisterModes.Auto);
+
+            Assert.Contains("base(connection, CacheRegisterModes.Auto, syncTracking)", model.GenerateCode());
+        }
+
+        [Fact]
         public void QuotesInAFieldDescriptionAreEscapedInTheGeneratedCode()
         {
             Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
