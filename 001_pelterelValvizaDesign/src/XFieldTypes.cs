@@ -152,7 +152,7 @@ namespace pelterel.Valviza.Design
 
 		/// <summary>
 		/// Only exact type matches count, so nullable forms like Int32? and subclasses of Image
-		/// throw; Double and Byte[] are also unmapped.
+		/// throw.
 		/// </summary>
 		public static FieldTypes GetTypeBySysType(Type type)
 		{
@@ -168,7 +168,9 @@ namespace pelterel.Valviza.Design
 			else if (type == typeof(Byte)) sender = FieldTypes.Byte;
 			else if (type == typeof(Decimal)) sender = FieldTypes.Decimal;
 			else if (type == typeof(Single)) sender = FieldTypes.Single;
+			else if (type == typeof(Double)) sender = FieldTypes.Double;
 			else if (type == typeof(Image)) sender = FieldTypes.Image;
+			else if (type == typeof(Byte[])) sender = FieldTypes.Binary;
 			else throw new CoreException(XString.Values("Неопределенный тип '{0}'.", type.FullName));
 
 			return sender;

@@ -138,5 +138,12 @@ namespace Valviza.Tests
             Assert.Equal(FieldTypes.Guid, XFieldTypes.GetTypeByDbType("uniqueidentifier"));
             Assert.Throws<CoreException>(() => XFieldTypes.GetTypeByDbType("geography"));
         }
+
+        [Fact]
+        public void FloatAndBinaryResultColumnsMapToFieldTypes()
+        {
+            Assert.Equal(FieldTypes.Double, XFieldTypes.GetTypeBySysType(typeof(double)));
+            Assert.Equal(FieldTypes.Binary, XFieldTypes.GetTypeBySysType(typeof(byte[])));
+        }
     }
 }
