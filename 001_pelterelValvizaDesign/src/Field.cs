@@ -28,8 +28,8 @@ namespace pelterel.Valviza.Design
             // Обновление ключей линков
             foreach (Link link in item.Links)
             {
-              // Link.Primary and Link.Foreign hold item names, so only keys on the side that
-              // points at this field's item are renamed.
+              // Link.Primary and Link.Foreign hold item names, so only keys on a side that
+              // points at this field's item are renamed; a link to the item itself has both.
               if (link.Primary == field.Name)
               {
                 foreach (LinkKey key in link.Keys)
@@ -40,7 +40,7 @@ namespace pelterel.Valviza.Design
                   }
                 }
               }
-              else if (link.Foreign == field.Name)
+              if (link.Foreign == field.Name)
               {
                 foreach (LinkKey key in link.Keys)
                 {
@@ -59,9 +59,9 @@ namespace pelterel.Valviza.Design
             {
               foreach (LinkParameter param in link.Parameters)
               {
-                // Only non-model parameters with a non-empty value equal to the old name are
-                // treated as references to this field.
-                if (!param.IsModelParameter && param.Value != string.Empty && param.Value == Name) param.Value = value;
+                // Only non-model parameters of this field's item's links with a non-empty value
+                // equal to the old name are treated as references to this field.
+                if (item == field && !param.IsModelParameter && param.Value != string.Empty && param.Value == Name) param.Value = value;
               }
             }
           }

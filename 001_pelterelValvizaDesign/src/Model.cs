@@ -195,8 +195,9 @@ namespace pelterel.Valviza.Design
 		public static Model Load(string filename)
 		{
 			Model model = Load<Model>(filename);
-			// Design must be non-null after loading, otherwise this throws. Storing the model's
-			// directory lets later paths be resolved relative to the model file.
+			// CheckDesign adds the designer section an older or missing file lacks. Storing the
+			// model's directory lets later paths be resolved relative to the model file.
+			model.CheckDesign();
 			model.Design.Path = System.IO.Path.GetDirectoryName(filename);
 			return model;
 		}
@@ -255,8 +256,8 @@ namespace pelterel.Valviza.Design
 			// формирование kомментариев к определению класса
 			if (Description != String.Empty)
 			{
-				// Descriptions are pasted unescaped into XML doc comments and string literals. A
-				// quote or newline in a description ends up directly in the generated source.
+				// Descriptions are pasted unescaped into XML doc comments; string literals get their quotes
+				// escaped. A newline in a description ends up directly in the generated source.
 				code.AppendLine(XString.Values("\t/// <summary>{0}", Description));
 				code.AppendLine("\t/// </summary>");
 			}
@@ -562,7 +563,7 @@ namespace pelterel.Valviza.Design
 					}
 					code.AppendLine(tf.GenerateAttributeCode("\t\t"));
 					if (td.GenerateFieldDescription)
-						code.AppendLine(XString.Values("\t\t[System.ComponentModel.Description(\"{0}\")]", tf.Description));
+						code.AppendLine(XString.Values("\t\t[System.ComponentModel.Description(\"{0}\")]", tf.Description.Replace("\"", "\\\"")));
 					code.AppendLine(XString.Values("\t\tpublic {0} {1}", tf.D_SystemTypeName, tf.D_PropertyName));
 					code.AppendLine("\t\t{");
 					code.AppendLine(XString.Values("\t\t\tget { return {0}; }", tf.D_FieldName));
@@ -1089,8 +1090,8 @@ namespace pelterel.Valviza.Design
 		}
 
 		/// <summary>
-		/// Only these properties are shown in the property grid. Items, Design and
-		/// CacheRegisterMode are absent from the list.
+		/// Only these properties are shown in the property grid. Items and Design are absent from
+		/// the list.
 		/// </summary>
 		Dictionary<string, DesignerTypeDescriptor.Browsables> IInternalDesignedType.GetDynamicProperties()
 		{
@@ -1105,6 +1106,7 @@ namespace pelterel.Valviza.Design
 				{ "Parameters", DesignerTypeDescriptor.Browsables.Yes },
 				{ "ArchiveTypes", DesignerTypeDescriptor.Browsables.Yes },
 				{ "DeclaringType", DesignerTypeDescriptor.Browsables.Yes },
+				{ "CacheRegisterMode", DesignerTypeDescriptor.Browsables.Yes },
 			};
 		}
 

@@ -1,9 +1,7 @@
 using System;
-using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using Microsoft.CSharp;
 using pelterel;
 using pelterel.Valviza.Design;
 using Xunit;
@@ -30,6 +28,17 @@ namespace Valviza.Tests
 
             Assert.Equal(File.ReadAllText(ShopDatabase.File("Shop.sxm")), File.ReadAllText(file));
             Assert.Equal(File.ReadAllText(ShopDatabase.File("Shop.cs.txt")), Model.Load(file).GenerateCode());
+        }
+
+        [Fact]
+        public void FileWithoutDesignSectionAndMissingFileAreLoaded()
+        {
+            string older = TempFile(".sxm"), missing = TempFile(".sxm");
+            File.WriteAllLines(older, File.ReadAllLines(ShopDatabase.File("Shop.sxm")).Where(line => !line.Contains("<ModelDesign")));
+            Assert.Equal(5, Model.Load(older).Items.Count);
+
+            Model.Load(missing).Save();
+            Assert.Contains("<ModelDesign", File.ReadAllText(missing));
         }
 
         [Fact]
@@ -61,18 +70,77 @@ namespace Valviza.Tests
         }
 
         [Fact]
-        public void TableItemWithExtendedSaveSettingsIsGeneratedAndLoaded()
+        public void DesignerSettingsGiveItemsThatLoad()
         {
             Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
             Item customer = model.Items.First(it => it.Name == "Customer");
             ((IDesignedType)customer).CurrentDescriptor.GetProperties()["ExtendedSaveSettings"].SetValue(customer, true);
             foreach (Field field in customer.Fields)
                 ((IDesignedType)field).CurrentDescriptor.GetProperties();
+            Field total = model.Items.First(it => it.Name == "Order").Fields.First(it => it.Name == "Total");
+            ((IDesignedType)total).CurrentDescriptor.GetProperties()["IsManualLoad"].SetValue(total, true);
+            ((IDesignedType)total).CurrentDescriptor.GetProperties();
 
-            CompilerParameters parameters = new CompilerParameters(new[] { "System.dll", "System.Data.dll", "System.Xml.dll", "System.Drawing.dll", typeof(pelterel.Valviza.BaseModel).Assembly.Location }) { GenerateInMemory = true };
-            Type shop = new CSharpCodeProvider().CompileAssemblyFromSource(parameters, model.GenerateCode()).CompiledAssembly.GetType("Shop.ShopModel");
-            dynamic runtime = Activator.CreateInstance(shop, new pelterel.Valviza.SqlCeProvider(ShopDatabase.CreateSqlCe()), false);
-            Assert.Empty(runtime.Customer.Select());
+            dynamic shop = ShopDatabase.OpenGenerated(model);
+            dynamic alpha = shop.Customer.New();
+            alpha.Code = "A1";
+            alpha.Name = "Alpha";
+            dynamic order = alpha.Orders.Add();
+            order.Number = "A1-1";
+            order.Total = 5m;
+            order.Date = DateTime.Today;
+            alpha.Save();
+
+            dynamic read = shop.Order.Select()[0];
+            Assert.Null(read.Total);
+            ((pelterel.Valviza.IBaseItem)read).ManualLoad("Total");
+            Assert.Equal(5m, read.Total);
+            alpha.Delete(true);
+            Assert.Empty(shop.Customer.Select());
+        }
+
+        [Fact]
+        public void DescriptorShowsTheModelCacheModeAndSetsIt()
+        {
+            Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
+            PropertyDescriptorCollection properties = ((IDesignedType)model).CurrentDescriptor.GetProperties(new Attribute[] { BrowsableAttribute.Yes });
+            properties["CacheRegisterMode"].SetValue(model, CacheRegisterModes.Auto);
+
+            Assert.Contains("base(connection, CacheRegisterModes.Auto, syncTracking)", model.GenerateCode());
+        }
+
+        [Fact]
+        public void QuotesInAFieldDescriptionAreEscapedInTheGeneratedCode()
+        {
+            Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
+            Item customer = model.Items.First(it => it.Name == "Customer");
+            customer.GenerateFieldDescription = true;
+            customer.Fields.First(f => f.Name == "Code").Description = "Code from the \"OKPO\" register";
+
+            string code = model.GenerateCode();
+            Assert.Contains("new FieldInfo(\"Code\", \"Code\", DbType.String, \"Code from the \\\"OKPO\\\" register\");", code);
+            Assert.Contains("[System.ComponentModel.Description(\"Code from the \\\"OKPO\\\" register\")]", code);
+        }
+
+        [Fact]
+        public void RenamingAFieldRenamesBothSidesOfASelfLinkKey()
+        {
+            Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
+            Item order = model.Items.First(it => it.Name == "Order");
+            order.Links[0].Foreign = "Order";
+            order.Fields.First(f => f.Name == "Id").Name = "No";
+
+            Assert.Equal("No", order.Links[0].Keys[0].Foreign);
+        }
+
+        [Fact]
+        public void RenamingAFieldLeavesLinkParametersOfOtherItems()
+        {
+            Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
+            model.Items.First(it => it.Name == "Order").Fields.First(f => f.Name == "Id").Name = "OrderId";
+
+            Link recentOrders = model.Items.First(it => it.Name == "Customer").Links.First(l => l.Name == "RecentOrders");
+            Assert.Equal("Id", recentOrders.Parameters.First(p => p.Name == "@customerId").Value);
         }
 
         [Fact]
@@ -99,6 +167,13 @@ namespace Valviza.Tests
             Assert.Equal(FieldTypes.Decimal, XFieldTypes.GetTypeByDbType("money"));
             Assert.Equal(FieldTypes.Guid, XFieldTypes.GetTypeByDbType("uniqueidentifier"));
             Assert.Throws<CoreException>(() => XFieldTypes.GetTypeByDbType("geography"));
+        }
+
+        [Fact]
+        public void FloatAndBinaryResultColumnsMapToFieldTypes()
+        {
+            Assert.Equal(FieldTypes.Double, XFieldTypes.GetTypeBySysType(typeof(double)));
+            Assert.Equal(FieldTypes.Binary, XFieldTypes.GetTypeBySysType(typeof(byte[])));
         }
     }
 }

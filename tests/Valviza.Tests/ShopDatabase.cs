@@ -1,8 +1,10 @@
 using System;
+using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.SqlServerCe;
 using System.IO;
+using Microsoft.CSharp;
 using pelterel.Valviza;
 using Shop;
 
@@ -51,6 +53,16 @@ namespace Valviza.Tests
                 }
             }
             return rows;
+        }
+
+        /// <summary>Compiles the code generated from a design model and opens its model over a new SQL CE database.</summary>
+        public static dynamic OpenGenerated(pelterel.Valviza.Design.Model design)
+        {
+            // The runtime keeps item information by type name, so each compiled model gets a namespace of its own.
+            design.Namespace = "Generated" + Guid.NewGuid().ToString("N");
+            CompilerParameters parameters = new CompilerParameters(new[] { "System.dll", "System.Data.dll", "System.Xml.dll", "System.Drawing.dll", typeof(BaseModel).Assembly.Location }) { GenerateInMemory = true };
+            Type model = new CSharpCodeProvider().CompileAssemblyFromSource(parameters, design.GenerateCode()).CompiledAssembly.GetType(design.Namespace + ".ShopModel");
+            return Activator.CreateInstance(model, new SqlCeProvider(CreateSqlCe()), false);
         }
 
         public static ShopModel OpenSqlCe(bool syncTracking = false)
