@@ -52,17 +52,14 @@ namespace pelterel.Valviza.Design
               }
             }
           }
-          foreach (Item item in ((Model)field.Owner).Items)
+          // Обновление дин. условий загрузки линков
+          foreach (Link link in field.Links)
           {
-            // Обновление дин. условий загрузки линков
-            foreach (Link link in item.Links)
+            foreach (LinkParameter param in link.Parameters)
             {
-              foreach (LinkParameter param in link.Parameters)
-              {
-                // Only non-model parameters of this field's item's links with a non-empty value
-                // equal to the old name are treated as references to this field.
-                if (item == field && !param.IsModelParameter && param.Value != string.Empty && param.Value == Name) param.Value = value;
-              }
+              // Only non-model parameters of this field's item's links with a non-empty value
+              // equal to the old name are treated as references to this field.
+              if (!param.IsModelParameter && param.Value != string.Empty && param.Value == Name) param.Value = value;
             }
           }
         }

@@ -349,11 +349,9 @@ namespace pelterel.Valviza
 		/// </summary>
 		internal DbDataReader ExecuteReader(DbCommand command, bool isSaving)
 		{
-			DbDataReader reader = null;
-
             try
             {
-                reader = DbDebugInfo.ExecuteReader(command);
+                DbDataReader reader = DbDebugInfo.ExecuteReader(command);
 
                 if (isSaving && this.IsTracking)
                     _tracker.AddInfo(command, null);
