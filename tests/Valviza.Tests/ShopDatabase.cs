@@ -55,6 +55,20 @@ namespace Valviza.Tests
             return rows;
         }
 
+        /// <summary>Runs a load with DbDebugInfo recording the commands it sends.</summary>
+        public static T Recorded<T>(Func<T> load)
+        {
+            DbDebugInfo.IsStarted = true;
+            try
+            {
+                return load();
+            }
+            finally
+            {
+                DbDebugInfo.IsStarted = false;
+            }
+        }
+
         /// <summary>Compiles the code generated from a design model and opens its model over a new SQL CE database.</summary>
         public static dynamic OpenGenerated(pelterel.Valviza.Design.Model design)
         {

@@ -151,16 +151,7 @@ namespace Valviza.Tests
             AddCustomer(model, "L1", null, 1m, 2m, 3m);
             AddCustomer(model, "L2", null, 4m);
 
-            List<Order> orders;
-            DbDebugInfo.IsStarted = true;
-            try
-            {
-                orders = model.Order.Select(new Condition(0, "Total < @max", "Total", new NValue("@max", 4m)));
-            }
-            finally
-            {
-                DbDebugInfo.IsStarted = false;
-            }
+            List<Order> orders = ShopDatabase.Recorded(() => model.Order.Select(new Condition(0, "Total < @max", "Total", new NValue("@max", 4m))));
 
             Assert.Equal(3, orders.Count);
             DbDebugInfo parents = DbDebugInfo.Info.Last(it => it.ConnectionString == ((SqlCeProvider)model.Provider).ConnectionString && it.CommandText.Contains("from Customer"));

@@ -100,16 +100,7 @@ namespace Valviza.Tests
         {
             this.Seed();
 
-            List<Order> orders;
-            DbDebugInfo.IsStarted = true;
-            try
-            {
-                orders = _model.Order.Select(new Condition(3, "Total > @total", "Number", new NValue("@total", 10m, DbType.Decimal)));
-            }
-            finally
-            {
-                DbDebugInfo.IsStarted = false;
-            }
+            List<Order> orders = ShopDatabase.Recorded(() => _model.Order.Select(new Condition(3, "Total > @total", "Number", new NValue("@total", 10m, DbType.Decimal))));
 
             Assert.Equal(new[] { "A1-1 Alpha", "A1-2 Alpha", "B2-1 Beta" }, orders.Select(it => it.Number + " " + it.Customer.Name));
             Assert.Same(orders[0].Customer, orders[1].Customer);
