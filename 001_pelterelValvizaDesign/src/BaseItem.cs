@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Xml;
 
 namespace pelterel.Valviza.Design
@@ -246,10 +247,10 @@ namespace pelterel.Valviza.Design
         protected DateTime GetDateTime(string name)
         {
             DateTime result;
-            // Parse failure or a missing value is ignored and yields DateTime.MinValue. Both
-            // parsing and ToString use the current culture, so a file written under one culture
-            // may not read back under another.
-            DateTime.TryParse(GetValue(name), out result);
+            // Parse failure or a missing value is ignored and yields DateTime.MinValue. The text is
+            // the invariant round-trip form, so milliseconds and the kind survive and a file reads
+            // back the same under any culture.
+            DateTime.TryParse(GetValue(name), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out result);
             return result;
         }
 
@@ -260,7 +261,7 @@ namespace pelterel.Valviza.Design
         /// <param name="value">Параметр</param>
         protected void SetDateTime(string name, DateTime value)
         {
-            SetValue(name, value.ToString());
+            SetValue(name, value.ToString("o", CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -279,7 +280,7 @@ namespace pelterel.Valviza.Design
             {
                 DateTime dt;
                 // Unparsable non-empty text yields DateTime.MinValue rather than null.
-                DateTime.TryParse(val, out dt);
+                DateTime.TryParse(val, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out dt);
                 result = dt;
             }
 
@@ -294,7 +295,7 @@ namespace pelterel.Valviza.Design
         /// <param name="value">Параметр</param>
         protected void SetDateTimeNullable(string name, DateTime? value)
         {
-            SetValue(name, value == null ? null : value.Value.ToString());
+            SetValue(name, value == null ? null : value.Value.ToString("o", CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -303,10 +304,11 @@ namespace pelterel.Valviza.Design
         /// <param name="name">Идентификатор параметра</param>
         protected decimal GetDecimal(string name)
         {
-            // Missing or unparsable text yields 0. Parsing and formatting follow the current
-            // culture, so "1.5" can fail where the decimal separator is a comma.
+            // Missing or unparsable text yields 0. The text is written with the invariant "."
+            // separator; text an older file wrote in the current culture is read in that culture.
             decimal result;
-            decimal.TryParse(GetValue(name), out result);
+            if (!decimal.TryParse(GetValue(name), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
+                decimal.TryParse(GetValue(name), out result);
             return result;
         }
 
@@ -320,7 +322,8 @@ namespace pelterel.Valviza.Design
             decimal result;
             // The default applies only when the key is absent. A stored value that does not parse
             // still yields 0, not defvalue.
-            decimal.TryParse(GetValue(name, defvalue.ToString()), out result);
+            if (!decimal.TryParse(GetValue(name, defvalue.ToString(CultureInfo.InvariantCulture)), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
+                decimal.TryParse(GetValue(name), out result);
             return result;
         }
 
@@ -331,7 +334,7 @@ namespace pelterel.Valviza.Design
         /// <param name="value">Параметр</param>
         protected void SetDecimal(string name, decimal value)
         {
-            SetValue(name, value.ToString());
+            SetValue(name, value.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -461,7 +464,8 @@ namespace pelterel.Valviza.Design
         protected double GetDouble(string name)
         {
             double result;
-            double.TryParse(GetValue(name), out result);
+            if (!double.TryParse(GetValue(name), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
+                double.TryParse(GetValue(name), out result);
             return result;
         }
 
@@ -472,7 +476,7 @@ namespace pelterel.Valviza.Design
         /// <param name="value">Значение</param>
         protected void SetDouble(string name, double value)
         {
-            SetValue(name, value.ToString());
+            SetValue(name, value.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>

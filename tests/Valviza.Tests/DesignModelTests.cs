@@ -1,7 +1,9 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using pelterel;
 using pelterel.Valviza.Design;
 using Xunit;
@@ -39,6 +41,38 @@ namespace Valviza.Tests
 
             Model.Load(missing).Save();
             Assert.Contains("<ModelDesign", File.ReadAllText(missing));
+        }
+
+        private class Stamped : BaseItem
+        {
+            public DateTime At { get { return GetDateTime("At"); } set { SetDateTime("At", value); } }
+        }
+
+        [Fact]
+        public void ValuesWrittenUnderOneCultureReadBackUnderAnother()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            string file = TempFile(".sxm");
+            DateTime at = new DateTime(2024, 3, 1, 10, 20, 30, 456);
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
+                model.Design.Scale = 1.5m;
+                model.Items[0].Design.Left = 12.5;
+                model.SaveAs(file);
+                Stamped stamped = new Stamped { At = at };
+
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+                Model loaded = Model.Load(file);
+                Assert.Equal(1.5m, loaded.Design.Scale);
+                Assert.Equal(12.5, loaded.Items[0].Design.Left);
+                Assert.Equal(at, stamped.At);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
