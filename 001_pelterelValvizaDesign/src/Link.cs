@@ -477,10 +477,12 @@ namespace pelterel.Valviza.Design
 		public void Apply(Link source)
 		{
 			Name = source.Name;
+			Description = source.Description;
 			Type = source.Type;
 			Mode = source.Mode;
 			Foreign = source.Foreign;
 			Source = source.Source;
+			DeleteRule = source.DeleteRule;
 
 			// The key and parameter lists are replaced with new ones holding clones, so later
 			// edits do not reach the source link's lists.

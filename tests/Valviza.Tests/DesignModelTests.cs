@@ -178,6 +178,18 @@ namespace Valviza.Tests
         }
 
         [Fact]
+        public void ClonedLinkKeepsItsDeleteRuleAndDescription()
+        {
+            Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
+            Link orders = model.Items.First(it => it.Name == "Customer").Links.First(l => l.Name == "Orders");
+            orders.Description = "Orders of the customer";
+            Link copy = orders.Clone();
+
+            Assert.Equal(LinkRules.Cascade, copy.DeleteRule);
+            Assert.Equal("Orders of the customer", copy.Description);
+        }
+
+        [Fact]
         public void ExtCodeGetsAPartialClassForEachNewItemAndFollowsARename()
         {
             Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
