@@ -579,6 +579,7 @@ namespace pelterel.Valviza.Design
                     // owner's handler, so events travel up to the model.
                     if (this is BaseModel) _items[name].PropertyChangedHandler -= this._propertyChanged;
                     else if (Owner != null) _items[name].PropertyChangedHandler -= ((IXmlItem)Owner).PropertyChangedHandler;
+                    _items[name].PropertyChangedHandler -= item_PropertyChanged;
                     _items[name].SetOwner(this);
                 }
 

@@ -275,7 +275,16 @@ namespace pelterel.Valviza.Design
             }
           }
         }
-        else isOutputState = DesignerTypeDescriptor.Browsables.Yes;
+        else
+        {
+          isOutputState = DesignerTypeDescriptor.Browsables.Yes;
+          // Without IsIdentity nothing forces IsOutput, so a value forced under Procedure is restored.
+          if (_isOutput_original != null)
+          {
+            IsOutput = _isOutput_original.Value;
+            _isOutput_original = null;
+          }
+        }
       }
       result.Add("IsOutput", isOutputState);
       var SizeState = DesignerTypeDescriptor.Browsables.No;
