@@ -547,7 +547,7 @@ namespace pelterel.Valviza.Design
 			// The load alias, when set, replaces the field name as the second constructor
 			// argument.
 			foreach(Field f in this.Fields)
-				result.AppendLine(XString.Values("{0}public static FieldInfo {1}_info = new FieldInfo(\"{1}\", \"{2}\", {3}, \"{4}\");", prefix, f.Name, string.IsNullOrWhiteSpace(f.LoadAlias) ? f.Name : f.LoadAlias, f.D_DbTypeName, f.Description.Replace("\"", "\\\"")));
+				result.AppendLine(XString.Values("{0}public static FieldInfo {1}_info = new FieldInfo(\"{1}\", \"{2}\", {3}, \"{4}\");", prefix, f.Name, string.IsNullOrWhiteSpace(f.LoadAlias) ? f.Name : f.LoadAlias, f.D_DbTypeName, f.Description.Replace("\\", "\\\\").Replace("\"", "\\\"")));
 
 			return result.ToString();
 		}

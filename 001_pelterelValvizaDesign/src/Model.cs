@@ -256,8 +256,8 @@ namespace pelterel.Valviza.Design
 			// формирование kомментариев к определению класса
 			if (Description != String.Empty)
 			{
-				// Descriptions are pasted unescaped into XML doc comments; string literals get their quotes
-				// escaped. A newline in a description ends up directly in the generated source.
+				// Descriptions are pasted unescaped into XML doc comments; string literals get their backslashes
+				// and quotes escaped. A newline in a description ends up directly in the generated source.
 				code.AppendLine(XString.Values("\t/// <summary>{0}", Description));
 				code.AppendLine("\t/// </summary>");
 			}
@@ -563,7 +563,7 @@ namespace pelterel.Valviza.Design
 					}
 					code.AppendLine(tf.GenerateAttributeCode("\t\t"));
 					if (td.GenerateFieldDescription)
-						code.AppendLine(XString.Values("\t\t[System.ComponentModel.Description(\"{0}\")]", tf.Description.Replace("\"", "\\\"")));
+						code.AppendLine(XString.Values("\t\t[System.ComponentModel.Description(\"{0}\")]", tf.Description.Replace("\\", "\\\\").Replace("\"", "\\\"")));
 					code.AppendLine(XString.Values("\t\tpublic {0} {1}", tf.D_SystemTypeName, tf.D_PropertyName));
 					code.AppendLine("\t\t{");
 					code.AppendLine(XString.Values("\t\t\tget { return {0}; }", tf.D_FieldName));

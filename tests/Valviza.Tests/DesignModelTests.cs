@@ -144,16 +144,16 @@ namespace Valviza.Tests
         }
 
         [Fact]
-        public void QuotesInAFieldDescriptionAreEscapedInTheGeneratedCode()
+        public void QuotesAndBackslashesInAFieldDescriptionAreEscapedInTheGeneratedCode()
         {
             Model model = Model.Load(ShopDatabase.File("Shop.sxm"));
             Item customer = model.Items.First(it => it.Name == "Customer");
             customer.GenerateFieldDescription = true;
-            customer.Fields.First(f => f.Name == "Code").Description = "Code from the \"OKPO\" register";
+            customer.Fields.First(f => f.Name == "Code").Description = "Code from the \"OKPO\" register, C:\\OKPO";
 
             string code = model.GenerateCode();
-            Assert.Contains("new FieldInfo(\"Code\", \"Code\", DbType.String, \"Code from the \\\"OKPO\\\" register\");", code);
-            Assert.Contains("[System.ComponentModel.Description(\"Code from the \\\"OKPO\\\" register\")]", code);
+            Assert.Contains("new FieldInfo(\"Code\", \"Code\", DbType.String, \"Code from the \\\"OKPO\\\" register, C:\\\\OKPO\");", code);
+            Assert.Contains("[System.ComponentModel.Description(\"Code from the \\\"OKPO\\\" register, C:\\\\OKPO\")]", code);
         }
 
         [Fact]
