@@ -41,7 +41,9 @@ namespace pelterel.Valviza.Design
     /// <returns>Код хеша объекта</returns>
     public override int GetHashCode()
     {
-      return base.GetHashCode();
+      // Server and Database are hashed as Equals compares them, ignoring case, so equal
+      // connections give equal codes.
+      return System.StringComparer.CurrentCultureIgnoreCase.GetHashCode(Server ?? string.Empty) ^ System.StringComparer.CurrentCultureIgnoreCase.GetHashCode(Database ?? string.Empty);
     }
     /// <summary>
     /// Определяет является ли текущий объект идентичен указанному
@@ -60,7 +62,7 @@ namespace pelterel.Valviza.Design
         if (cmp!=null)
         {
           // All string comparisons ignore case, Password included, so "Abc" and "abc" match.
-          resume = string.Compare(Server, cmp.Server, true)==0;
+          resume = DbProvider==cmp.DbProvider && string.Compare(Server, cmp.Server, true)==0;
           if (resume)
           {
             resume = string.Compare(Database, cmp.Database, true)==0;

@@ -66,9 +66,8 @@ namespace pelterel.Valviza.Design
       get { return _parent; }
       private set
       {
-        // Because of this guard, Remove setting Parent to null on a node that has a parent throws,
-        // so a child cannot be detached this way.
-        if (_parent != null)
+        // Only attaching is guarded; Remove sets Parent to null to detach the child.
+        if (_parent != null && value != null)
           throw new CoreException("У ветки уже есть родительское дерево.");
 
         _parent = value;

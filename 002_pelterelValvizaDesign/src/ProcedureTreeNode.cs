@@ -66,7 +66,7 @@ namespace pelterel.Valviza.Design
       get { return _parent; }
       private set
       {
-        if (_parent != null)
+        if (_parent != null && value != null)
           throw new CoreException("У ветки уже есть родительское дерево.");
 
         _parent = value;
