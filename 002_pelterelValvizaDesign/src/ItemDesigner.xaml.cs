@@ -1504,8 +1504,8 @@ namespace pelterel.Valviza.Design
 			try
 			{
 				// Each 500 ms tick swaps the start and stop frames, so they blink in turn while a
-				// link is dragged over this panel.
-				if (linkstartRectangle.Visibility == Visibility.Visible)
+				// link is dragged over this panel. The frame is read on the dispatcher too.
+				if (this.Dispatcher.Invoke(() => linkstartRectangle.Visibility) == Visibility.Visible)
 				{
 					// Timer elapses on a thread-pool thread, so visibility changes are posted to
 					// the dispatcher; touching the rectangles directly would throw a cross-thread

@@ -175,10 +175,10 @@ namespace pelterel.Valviza.Design
             {
                 Field field = new Field();
                 field.Name = XString.FirstToUpper((string)reader["Name"]);
-                field.Description = (string)reader["Description"];
-                field.IsKey = (bool)(reader["IsKey"] ?? false);
-                field.IsNullable = (bool)(reader["IsNullable"] ?? false);
-                field.IsIdentity = (bool)(reader["IsIdentity"] ?? false);
+                field.Description = IsDbNull<string>(reader["Description"], null);
+                field.IsKey = IsDbNull<bool>(reader["IsKey"], false);
+                field.IsNullable = IsDbNull<bool>(reader["IsNullable"], false);
+                field.IsIdentity = IsDbNull<bool>(reader["IsIdentity"], false);
                 field.Type = XFieldTypes.GetTypeByDbType((string)reader["Type"]);
 
                 result.Add(field);
@@ -248,10 +248,10 @@ namespace pelterel.Valviza.Design
             {
                 Field field = new Field();
                 field.Name = XString.FirstToUpper((string)reader["Name"]);
-                field.Description = (string)reader["Description"];
-                field.IsKey = (bool)(reader["IsKey"] ?? false);
-                field.IsNullable = (bool)(reader["IsNullable"] ?? false);
-                field.IsIdentity = (bool)(reader["IsIdentity"] ?? false);
+                field.Description = IsDbNull<string>(reader["Description"], null);
+                field.IsKey = IsDbNull<bool>(reader["IsKey"], false);
+                field.IsNullable = IsDbNull<bool>(reader["IsNullable"], false);
+                field.IsIdentity = IsDbNull<bool>(reader["IsIdentity"], false);
                 field.Type = XFieldTypes.GetTypeByDbType((string)reader["Type"]);
 
                 result.Add(field);

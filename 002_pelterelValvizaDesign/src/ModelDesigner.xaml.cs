@@ -1658,11 +1658,13 @@ namespace pelterel.Valviza.Design
 				Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() => safety_contentScrollViewer_ScrollToHorizontalOffset(dw)));
 				if (dw < 0)
 				{
-					if (contentScrollViewer.HorizontalOffset > 0)
+					// The offset is read on the dispatcher thread, which owns the scroll viewer.
+					var offset = Dispatcher.Invoke(() => contentScrollViewer.HorizontalOffset);
+					if (offset > 0)
 					{
-                        // dw is negative here, so this test never holds for a positive offset.
-                        if (dw > contentScrollViewer.HorizontalOffset)
-                            dw = contentScrollViewer.HorizontalOffset;
+                        // The step is cut to the offset left, so the panel moves as far as the view.
+                        if (-dw > offset)
+                            dw = -offset;
 
                         if (_activeControl != null)
 							Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, new Action(() => safety_activeControl_DoDragPreview(dw, 0.0)));
@@ -1703,10 +1705,11 @@ namespace pelterel.Valviza.Design
 				Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() => safety_contentScrollViewer_ScrollToVerticalOffset(dh)));
 				if (dh < 0)
 				{
-					if (contentScrollViewer.VerticalOffset > 0)
+					var offset = Dispatcher.Invoke(() => contentScrollViewer.VerticalOffset);
+					if (offset > 0)
 					{
-                        if (dh > contentScrollViewer.VerticalOffset)
-                            dh = contentScrollViewer.VerticalOffset;
+                        if (-dh > offset)
+                            dh = -offset;
 
                         if (_activeControl != null)
                             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, new Action(() => safety_activeControl_DoDragPreview(0.0, dh)));

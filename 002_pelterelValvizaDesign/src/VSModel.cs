@@ -69,14 +69,13 @@ namespace pelterel.Valviza.Design
     }
 
     /// <summary>
-    /// Удостовериться в том, что хэш-код ссылок разный
+    /// Получить хэш-код по элементу проекта
     /// </summary>
     /// <returns>Хэш-код</returns>
     public override int GetHashCode()
     {
-      // Hashing by reference while Equals also matches by ProjectItem means two equal models can
-      // have different hash codes in dictionaries.
-      return base.GetHashCode();
+      // Hashed by ProjectItem, as Equals matches by it, so equal models have equal hash codes.
+      return ProjectItem != null ? ProjectItem.GetHashCode() : base.GetHashCode();
     }
 
     /// <summary>

@@ -79,11 +79,11 @@ namespace pelterel.Valviza.Design {
         }
 
         /// <summary>
-        /// The hash stays based on the reference, so two wrappers that Equals calls equal can still
-        /// have different hashes; do not rely on them as matching dictionary keys.
+        /// Hashed by the wrapped project, as Equals matches by it, so equal wrappers have equal
+        /// hashes.
         /// </summary>
         public override int GetHashCode() {
-            return base.GetHashCode();
+            return Project != null ? Project.GetHashCode() : base.GetHashCode();
         }
 
         /// <summary>

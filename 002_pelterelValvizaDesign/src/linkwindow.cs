@@ -328,7 +328,8 @@ namespace pelterel.Valviza.Design
                 }
                 // заголовки таблиц
                 _primaryItemTextBox.Text = PrimaryItem.Name;
-                _foreignItemTextBox.Text = ForeignItem.Name;
+                // The link's foreign name is shown, so a name that no item has still shows.
+                _foreignItemTextBox.Text = _link.Foreign;
                 // список полей
                 _primaryFieldsStackPanel.Children.Clear();
                 _foreignFieldsStackPanel.Children.Clear();
@@ -342,13 +343,14 @@ namespace pelterel.Valviza.Design
                 AddEmptyKey();
                 // источники связи
                 _foreignSourceComboBox.Items.Clear();
-                foreach (Source src in ForeignItem.Sources)
-                {
-                    if (src.Type != SourceTypes.Procedure)
+                if (ForeignItem != null)
+                    foreach (Source src in ForeignItem.Sources)
                     {
-                        _foreignSourceComboBox.Items.Add(src);
+                        if (src.Type != SourceTypes.Procedure)
+                        {
+                            _foreignSourceComboBox.Items.Add(src);
+                        }
                     }
-                }
                 // The user-function entry is always last. Selecting index 0 when no source is set
                 // picks the first non-procedure source, or the user-function entry if the foreign
                 // item has none.
@@ -768,8 +770,8 @@ namespace pelterel.Valviza.Design
                 // flag keeps the lookups, the handler wiring and ViewInfo to a single run.
                 if (!_isloaded)
                 {
-                    // прочитаем объект
-                    _originalLink = _link.Clone();
+                    // прочитаем объект, если исходная связь не передана
+                    _originalLink = _originalLink ?? _link.Clone();
 
                     // заголовки таблиц
                     _primaryItemTextBox = (TextBox)Helper.GetByUid(this, "primaryItemTextBox");
