@@ -371,10 +371,11 @@ namespace pelterel.Valviza.Design
             case FeedbackWindow.SendTypes.ExternalMail:
               {
                 // Double quotes are replaced and line breaks become "> " so the text stays on one
-                // line of the mailto link; the values are not URL-encoded.
+                // line of the mailto link; the values are URL-encoded, so '&', '#' or '?' in them
+                // stay text.
                 string url = XString.Values("mailto:{0}?subject={1}&body={2}", to,
-                  sbj.Replace('"', '\''),
-                  body.Replace('"', '\'').Replace(Environment.NewLine, "> "));
+                  Uri.EscapeDataString(sbj.Replace('"', '\'')),
+                  Uri.EscapeDataString(body.Replace('"', '\'').Replace(Environment.NewLine, "> ")));
                 // Opens the system's default mail handler for the mailto link.
                 System.Diagnostics.Process.Start(url);
               } break;

@@ -749,9 +749,9 @@ namespace pelterel.Valviza.Design
 			element.Header = header;
 			element.Tag = tag;
 
-			// ExpandSubtree expands the new node regardless of isExpanded, so the saved
-			// IsFieldsExpanded and IsSourcesExpanded flags are not applied here.
-			element.ExpandSubtree();
+			// The saved IsFieldsExpanded and IsSourcesExpanded flags are applied before the
+			// handlers are attached, so setting them stores nothing.
+			element.IsExpanded = isExpanded;
 			if (onCollapsed != null)
 				element.Collapsed += onCollapsed;
 			if (onExpanded != null)
@@ -1806,6 +1806,7 @@ namespace pelterel.Valviza.Design
 					{
 						// Объект
 						(_item.Target as INotifyPropertyChanged).PropertyChanged -= ((IXmlItem) _item).PropertyChangedHandler;
+						(_item.Target as INotifyPropertyChanged).PropertyChanged -= itemPropertyChanged;
 						_item.Target = null;
 						// Перезагрузка
 						Reload();

@@ -146,6 +146,8 @@ namespace pelterel.Valviza.Design
 
       // Добавить дочерний элемент
       this._children.Add(node);
+      // Children gives a new copy, so a bound view reads it again.
+      RaisePropertyChanged("Children");
     }
 
     /// <summary>
@@ -162,6 +164,7 @@ namespace pelterel.Valviza.Design
 
       // Удалить дочерний элемент
       this._children.Remove(node);
+      RaisePropertyChanged("Children");
     }
 
     /// <summary>

@@ -241,11 +241,13 @@ private bool _isValid;
 				var sb = new System.Data.SqlServerCe.SqlCeConnectionStringBuilder();
 				sb.DataSource = _dataSource;
 				sb.Password = _password;
-				// The connection is not disposed if Open throws; the catch only updates the
+				// The connection is disposed also when Open throws; the catch only updates the
 				// status.
-				var conn = new System.Data.SqlServerCe.SqlCeConnection(sb.ConnectionString);
-				conn.Open();
-				conn.Close();
+				using (var conn = new System.Data.SqlServerCe.SqlCeConnection(sb.ConnectionString))
+				{
+					conn.Open();
+					conn.Close();
+				}
 				SetTestStatusSuccess();
 			}
 			catch

@@ -493,12 +493,14 @@ namespace pelterel.Valviza.Design
                     Password = _password,
                 };
 
-                var provider = new SqlConnection(connectionStringBuilder.ToString());
                 // Open throws when the server cannot be reached or sign-in is refused. The bare
                 // catch below turns any exception from building, opening or closing into the red
-                // failure message.
-                provider.Open();
-                provider.Close();
+                // failure message; the connection is disposed either way.
+                using (var provider = new SqlConnection(connectionStringBuilder.ToString()))
+                {
+                    provider.Open();
+                    provider.Close();
+                }
                 SetTestStatusSuccess();
             }
             catch 

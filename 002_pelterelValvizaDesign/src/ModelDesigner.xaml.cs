@@ -2661,10 +2661,10 @@ namespace pelterel.Valviza.Design
 
 		private void zoomOutImage_MouseDown(object sender, MouseButtonEventArgs e)
 		{
-			if (_model != null && _model.Model != null && _model.Model.Design != null)
+			if (_model != null && _model.Model != null && _model.Model.Design != null && _model.Model.Design.Scale > 0.05M)
 			{
-				// The scale has no lower bound here. Repeated clicks can reach zero or below,
-				// which flips or collapses the canvas.
+				// The scale stops at its last step above zero, 5%, so the canvas never collapses
+				// or flips.
 				_model.Model.Design.Scale -= 0.05M;
 				SetModelScale();
 			}

@@ -106,6 +106,7 @@ namespace pelterel.Valviza.Design
 						// no connection, items or procedures pages.
 						if (_data.EmptyModel) Helper.MasterPageNext(_pageGrid, page, new NewModelFinishPage(), page_SkipPage);
 						else Helper.MasterPageNext(_pageGrid, page, new DbConnectionPage(), page_SkipPage);
+						if (_data.EmptyModel) _nextButton.Content = "Завершить";
 					}
 					else if (CurrentPage is DbConnectionPage)
 					{

@@ -84,6 +84,7 @@ namespace pelterel.Valviza.Design
       {
         _isChecked = value;
         RaisePropertyChanged("IsChecked");
+        RaisePropertyChanged("Visible");
       }
     }
 
@@ -165,6 +166,8 @@ namespace pelterel.Valviza.Design
 
       // Добавить дочерний элемент
       this._children.Add(node);
+      // Children gives a new copy, so a bound view reads it again.
+      RaisePropertyChanged("Children");
     }
 
     /// <summary>
@@ -181,6 +184,7 @@ namespace pelterel.Valviza.Design
 
       // Удалить дочерний элемент
       this._children.Remove(node);
+      RaisePropertyChanged("Children");
     }
 
     /// <summary>
