@@ -749,9 +749,9 @@ namespace pelterel.Valviza.Design
 			element.Header = header;
 			element.Tag = tag;
 
-			// ExpandSubtree expands the new node regardless of isExpanded, so the saved
-			// IsFieldsExpanded and IsSourcesExpanded flags are not applied here.
-			element.ExpandSubtree();
+			// The saved IsFieldsExpanded and IsSourcesExpanded flags are applied before the
+			// handlers are attached, so setting them stores nothing.
+			element.IsExpanded = isExpanded;
 			if (onCollapsed != null)
 				element.Collapsed += onCollapsed;
 			if (onExpanded != null)
@@ -1504,8 +1504,8 @@ namespace pelterel.Valviza.Design
 			try
 			{
 				// Each 500 ms tick swaps the start and stop frames, so they blink in turn while a
-				// link is dragged over this panel.
-				if (linkstartRectangle.Visibility == Visibility.Visible)
+				// link is dragged over this panel. The frame is read on the dispatcher too.
+				if (this.Dispatcher.Invoke(() => linkstartRectangle.Visibility) == Visibility.Visible)
 				{
 					// Timer elapses on a thread-pool thread, so visibility changes are posted to
 					// the dispatcher; touching the rectangles directly would throw a cross-thread
@@ -1806,6 +1806,7 @@ namespace pelterel.Valviza.Design
 					{
 						// Объект
 						(_item.Target as INotifyPropertyChanged).PropertyChanged -= ((IXmlItem) _item).PropertyChangedHandler;
+						(_item.Target as INotifyPropertyChanged).PropertyChanged -= itemPropertyChanged;
 						_item.Target = null;
 						// Перезагрузка
 						Reload();
