@@ -193,13 +193,13 @@ namespace pelterel.Valviza
                             else
                             {
                                 // A link loaded only on this side still counts as equal if it
-                                // holds no unsaved changes.
-                                Result = !entry.Value.Value.HasChanges;
+                                // holds no value or no unsaved changes.
+                                Result = entry.Value.Value == null || !entry.Value.Value.HasChanges;
                             }
                         }
                         else
                         {
-                            Result = !entry.Value.Value.HasChanges;
+                            Result = entry.Value.Value == null || !entry.Value.Value.HasChanges;
                         }
                         if (!Result)
                         {
@@ -208,9 +208,9 @@ namespace pelterel.Valviza
                     }
                 }
 
-                // The second pass covers links loaded only on the other item. It runs even if the
-                // first pass set Result to false, so a mismatch found there can be overwritten.
-                if (c._links != null)
+                // The second pass covers links loaded only on the other item. It runs only while
+                // the first pass found no mismatch, so a mismatch found there stands.
+                if (Result && c._links != null)
                 {
                     foreach (KeyValuePair<string, LinkItem> entry in c._links)
                     {
@@ -223,12 +223,12 @@ namespace pelterel.Valviza
                             }
                             else
                             {
-                                Result = !entry.Value.Value.HasChanges;
+                                Result = entry.Value.Value == null || !entry.Value.Value.HasChanges;
                             }
                         }
                         else
                         {
-                            Result = !entry.Value.Value.HasChanges;
+                            Result = entry.Value.Value == null || !entry.Value.Value.HasChanges;
                         }
                         if (!Result)
                         {

@@ -120,6 +120,24 @@ namespace Valviza.Tests
         }
 
         [Fact]
+        public void ItemsAreComparedWithTheLinksLoadedOnEitherSide()
+        {
+            this.Seed();
+            _model.Parameters.Since = new DateTime(2024, 2, 1);
+            Condition alphaCode = new Condition("Code = @code", new NValue("@code", "A1"));
+            Customer recent = _model.Customer.SelectOne(alphaCode);
+            Assert.Single(recent.RecentOrders.ToList());
+            Customer changed = _model.Customer.SelectOne(alphaCode);
+            changed.Orders[0].Total = 1m;
+            Assert.False(changed.Equals(recent));
+
+            Order orphan = _model.Order.New();
+            object copy = ((ICloneable)orphan).Clone();
+            Assert.Null(orphan.Customer);
+            Assert.True(orphan.Equals(copy));
+        }
+
+        [Fact]
         public void UpdateKeepsAManualFieldThatWasNotLoaded()
         {
             this.Seed();
