@@ -277,11 +277,12 @@ namespace pelterel.Valviza
           if (!keyForeign.Equals(keyValue))
           {
             // The missed key and the subscription are cleared by hand here because SetValueM21
-            // with a new value would write its keys back into the owner.
+            // with a new value would write its keys back into the owner; the lookup sets a found
+            // value itself, and a miss leaves the owner's new key as it is.
             _lostKey = null;
             _value.PropertyChanged -= valueM21_PropertyChanged;
             _value = null;
-            SetValueM21(GetValueM21());
+            GetValueM21();
           }
         }
       }

@@ -158,6 +158,9 @@ namespace Valviza.Tests
             Assert.Single(ShopDatabase.Query(parents.ConnectionString, parents.CommandText, parents.Parameters.ToArray()));
             Assert.All(orders, it => Assert.Same(orders[0].Customer, it.Customer));
             Assert.Equal("L1", orders[0].Customer.Code);
+            orders[0].CustomerId = 999;
+            Assert.Null(orders[0].Customer);
+            Assert.Equal(999, orders[0].CustomerId);
             Assert.Equal(new[] { 1m, 2m, 3m }, model.Customer.SelectOne(ByCode("L1")).Orders.ToList().Select(it => it.Total).OrderBy(it => it));
         }
 
