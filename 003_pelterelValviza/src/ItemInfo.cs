@@ -820,7 +820,7 @@ namespace pelterel.Valviza
 
 					// The number of link parameters must equal the number of parameters on the
 					// foreign source.
-					if (fieldLink.SourceInfo.Parameters.Count != links.Length)
+					if (fieldLink.Function == string.Empty && fieldLink.SourceInfo.Parameters.Count != links.Length)
 						throw new CoreException(XString.Values("Использование неверного количества параметров для связки сущностей для источника данных вторичной сущности ({0}.{1}).", _type.FullName, property.Name));
 						
 					if (fieldLink.Function != string.Empty)
@@ -893,14 +893,23 @@ namespace pelterel.Valviza
 			// runs, because ReadLinkFields calls GetInfo for the types it links to. When a type
 			// links back to itself, or to a type already being read, it gets the same instance
 			// instead of starting a new read. That instance may not have its link fields filled
-			// yet at that point.
+			// yet at that point. An info whose reading fails is taken out again, so the next
+			// request reads the type anew and fails the same way.
 			if (!_types.TryGetValue(type.FullName, out info))
 			{
 				info = new ItemInfo(type);
 				
 				_types.Add(type.FullName, info);
 
-				info.ReadInfo();
+				try
+				{
+					info.ReadInfo();
+				}
+				catch
+				{
+					_types.Remove(type.FullName);
+					throw;
+				}
 			}
 			
 			return info;

@@ -230,10 +230,18 @@ namespace pelterel.Valviza
             if (!_types.TryGetValue(type.FullName, out info))
             {
                 info = new ModelInfo(type);
-                // The entry is stored before ReadInfo runs, so if ReadInfo throws, the half-filled
-                // entry stays cached and later calls return it without checking again.
+                // The entry is stored before ReadInfo runs; if ReadInfo throws, the half-filled
+                // entry is taken out again, so later calls check the type again.
                 _types.Add(type.FullName, info);
-                info.ReadInfo();
+                try
+                {
+                    info.ReadInfo();
+                }
+                catch
+                {
+                    _types.Remove(type.FullName);
+                    throw;
+                }
             }
             return info;
         }

@@ -6,6 +6,7 @@ using System.Data.Common;
 using System.Data.SqlServerCe;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using pelterel;
 using pelterel.Valviza;
 using Shop;
@@ -325,6 +326,12 @@ namespace Valviza.Tests
             Assert.ThrowsAny<DbException>(() => nameless.Save());
             Assert.Equal(ItemStates.New, ((IBaseItem)nameless).State);
             Assert.ThrowsAny<DbException>(() => model.Customer.Select(new Condition("Cty = @town", new NValue("@town", "Oslo"))));
+
+            pelterel.Valviza.Design.Model design = pelterel.Valviza.Design.Model.Load(ShopDatabase.File("Shop.sxm"));
+            design.Items.First(it => it.Name == "Order").Links[0].Keys[0].Primary = "Nope";
+            dynamic broken = ShopDatabase.OpenGenerated(design);
+            for (int i = 0; i < 2; i++)
+                Assert.IsType<CoreException>(Assert.Throws<TargetInvocationException>(() => broken.Order).InnerException);
         }
     }
 }
