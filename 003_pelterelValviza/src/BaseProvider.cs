@@ -141,11 +141,12 @@ namespace pelterel.Valviza
                 // exception must be assigned on every path before return, so it is cleared first;
                 // on success it stays null.
                 exception = null;
-                // The connection is not disposed here; if Open throws, Close is skipped and the
-                // object is left to the provider's own cleanup.
-                var connection = this.GetConnection();
-                connection.Open();
-                connection.Close();
+                // The connection is disposed on every path, also when Open throws.
+                using (var connection = this.GetConnection())
+                {
+                    connection.Open();
+                    connection.Close();
+                }
                 // Set only after Open and Close both return, so a failure in Close also counts as
                 // a failed test.
                 succes = true;

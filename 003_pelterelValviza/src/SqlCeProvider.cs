@@ -156,29 +156,35 @@ namespace pelterel.Valviza
             {
                 DbConnection connection = this.GetConnection();
                 connection.Open();
-                DbCommand command0 = loadcommands[0];
-                command0.Connection = connection;
-                DbDataReader master = itemsource.Model.ExecuteReader(command0, false);
-
-                itemsource.ReadList(result, master, itemsource.Info, itemsource, session);
-                // Объекты, полученные в результате основного запроса, не пустые и имеется информация о вторичных объектах, которые нужно загрузить.
-                if (loadcommands.Count > 1 && result.Count > 0 && links != null)
+                try
                 {
-                    foreach (LinkAttribute link in links)
-                    {
-                        // Command index is link position plus one because command 0 is the main
-                        // query. IndexOf returns the first match, so a duplicate link would reuse
-                        // the same command.
-                        DbCommand command = loadcommands[links.IndexOf(link) + 1];
-                        command.Connection = connection;
-                        DbDataReader detail = itemsource.Model.ExecuteReader(command, false);
-                        List<BaseItem> jItems = new List<BaseItem>();
-                        itemsource.ReadList(jItems, detail, link.ForeignInfo, itemsource.Model.GetDSource(link.ForeignInfo.Type), null);
+                    DbCommand command0 = loadcommands[0];
+                    command0.Connection = connection;
+                    DbDataReader master = itemsource.Model.ExecuteReader(command0, false);
 
-                        jitems.Add(jItems);
+                    itemsource.ReadList(result, master, itemsource.Info, itemsource, session);
+                    // Объекты, полученные в результате основного запроса, не пустые и имеется информация о вторичных объектах, которые нужно загрузить.
+                    if (loadcommands.Count > 1 && result.Count > 0 && links != null)
+                    {
+                        foreach (LinkAttribute link in links)
+                        {
+                            // Command index is link position plus one because command 0 is the main
+                            // query. IndexOf returns the first match, so a duplicate link would reuse
+                            // the same command.
+                            DbCommand command = loadcommands[links.IndexOf(link) + 1];
+                            command.Connection = connection;
+                            DbDataReader detail = itemsource.Model.ExecuteReader(command, false);
+                            List<BaseItem> jItems = new List<BaseItem>();
+                            itemsource.ReadList(jItems, detail, link.ForeignInfo, itemsource.Model.GetDSource(link.ForeignInfo.Type), null);
+
+                            jitems.Add(jItems);
+                        }
                     }
                 }
-                connection.Close();
+                finally
+                {
+                    connection.Close();
+                }
             }
             // Объединяем списки
             if (result.Count > 0)

@@ -38,7 +38,12 @@ namespace pelterel.Valviza {
             var connection = GetConnection();
             command.Connection = connection;
             connection.Open();
-            model.ExecuteNonQuery(command, false);
+            try {
+                model.ExecuteNonQuery(command, false);
+            }
+            finally {
+                connection.Close();
+            }
 
             foreach (DbParameter parameter in command.Parameters) {
                 if (parameter.Direction == ParameterDirection.Output) {
@@ -160,19 +165,22 @@ namespace pelterel.Valviza {
             var connection = GetConnection();
             command.Connection = connection;
             connection.Open();
-            var reader = itemsource.Model.ExecuteReader(command, false);
-            itemsource.ReadList(result, reader, itemsource.Info, itemsource, session);
-            // Linked result sets are read only when the main set has rows. With an empty main set
-            // they are left unread before the connection closes.
-            if (result.Count > 0 && links != null) {
-                foreach (LinkAttribute link in links) {
-                    var linkedlist = new List<BaseItem>();
-                    itemsource.ReadNextList(linkedlist, reader, link.ForeignInfo, itemsource.Model.GetDSource(link.ForeignInfo.Type), null);
-                    linkedLists.Add(linkedlist);
+            try {
+                var reader = itemsource.Model.ExecuteReader(command, false);
+                itemsource.ReadList(result, reader, itemsource.Info, itemsource, session);
+                // Linked result sets are read only when the main set has rows. With an empty main set
+                // they are left unread before the connection closes.
+                if (result.Count > 0 && links != null) {
+                    foreach (LinkAttribute link in links) {
+                        var linkedlist = new List<BaseItem>();
+                        itemsource.ReadNextList(linkedlist, reader, link.ForeignInfo, itemsource.Model.GetDSource(link.ForeignInfo.Type), null);
+                        linkedLists.Add(linkedlist);
+                    }
                 }
             }
-
-            connection.Close();
+            finally {
+                connection.Close();
+            }
 
             if (result.Count > 0) {
                 for (int i = 0; i < links.Count; i++) {
@@ -724,7 +732,13 @@ namespace pelterel.Valviza {
                                 connection.Open();
                             }
                             command.Connection = connection;
-                            ((IInternalBaseItem)item).Owner.Model.ExecuteNonQuery(command, true);
+                            try {
+                                ((IInternalBaseItem)item).Owner.Model.ExecuteNonQuery(command, true);
+                            }
+                            catch {
+                                connection.Close();
+                                throw;
+                            }
                         }
                     }
                 }

@@ -246,6 +246,10 @@ namespace Valviza.Tests
             count = null;
             Assert.Equal(0, gamma.CountOrders(gamma.Id, ref count));
             Assert.Null(count);
+
+            ShopModel onePooled = new ShopModel(new SqlProvider(_server.ConnectionString + ";Max Pool Size=1;Connect Timeout=2"));
+            Assert.Equal(3, onePooled.CountCustomers("Oslo", ref count));
+            Assert.Equal(3, onePooled.CountCustomers("Oslo", ref count));
         }
 
         [Fact]
