@@ -667,10 +667,11 @@ namespace pelterel.Valviza {
                                 bool exist = false;
                                 foreach (DbCommand batchcommand in batchcommandlist) {
                                     foreach (DbParameter batchparameter in batchcommand.Parameters) {
-                                        // Parameters are compared by reference: the output
-                                        // parameter counts as present only if this exact object is
-                                        // already in the current batch.
-                                        if (batchparameter == output.Parameter) {
+                                        // Parameters are compared by name: the output parameter
+                                        // counts as present if it, or a parameter carrying its
+                                        // value from an earlier batch, is already in the current
+                                        // batch.
+                                        if (batchparameter.ParameterName == output.Parameter.ParameterName) {
                                             exist = true;
                                             break;
                                         }
@@ -683,14 +684,19 @@ namespace pelterel.Valviza {
                                 command.CommandText = command.CommandText.Replace(parameter.ParameterName, output.Parameter.ParameterName);
                                 // When the producing command is in this batch, the SQL variable is
                                 // already declared there, so the duplicate parameter is dropped to
-                                // keep one declaration per name.
+                                // keep one declaration per name; the index steps back so the
+                                // parameter that moves into its place is checked too.
                                 if (exist) {
                                     command.Parameters.Remove(parameter);
+                                    i--;
                                 }
                                 else {
                                     // When the producing command ran in an earlier batch, its
                                     // value is already known, so a plain input parameter with the
-                                    // same name carries that value into this batch.
+                                    // same name carries that value into this batch, in place of
+                                    // the linked one.
+                                    command.Parameters.Remove(parameter);
+                                    i--;
                                     DbParameter p = new SqlParameter();
                                     p.ParameterName = output.Parameter.ParameterName;
                                     p.DbType = output.Parameter.DbType;
@@ -1131,6 +1137,15 @@ namespace pelterel.Valviza {
                                     declare = "\t, ";
                                 }
                             } else {
+                                // Same copy of the linked value as for inserts, so the batching
+                                // step can give it the value produced in an earlier batch.
+                                parameter = CreateParameter(r12Mparameter.DbType, r12Mparameter.Size, field.BinaryType, r12Mparameter.Value);
+                                parameter.ParameterName = r12Mparameter.ParameterName;
+                                command.Parameters.Add(parameter);
+                                var output = outfields.Find(it => it.Parameter == r12Mparameter);
+                                if (output != null) {
+                                    output.LinkedParameters.Add(parameter);
+                                }
                                 text.AppendLine("{0}{1} = {2}".Values(declare, field.SaveAlias, r12Mparameter.ParameterName));
                                 declare = "\t, ";
                             }
@@ -1278,6 +1293,14 @@ namespace pelterel.Valviza {
                                 }
                             }
                         } else {
+                            // Same copy of the linked value as for table inserts.
+                            parameter = CreateParameter(r12Mparameter.DbType, r12Mparameter.Size, field.BinaryType, r12Mparameter.Value);
+                            parameter.ParameterName = r12Mparameter.ParameterName;
+                            command.Parameters.Add(parameter);
+                            var output = outfields.Find(it => it.Parameter == r12Mparameter);
+                            if (output != null) {
+                                output.LinkedParameters.Add(parameter);
+                            }
                             text.AppendLine("\t, {0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName));
                         }
                     }
@@ -1339,6 +1362,14 @@ namespace pelterel.Valviza {
                                 }
                             }
                         } else {
+                            // Same copy of the linked value as for table inserts.
+                            parameter = CreateParameter(r12Mparameter.DbType, r12Mparameter.Size, field.BinaryType, r12Mparameter.Value);
+                            parameter.ParameterName = r12Mparameter.ParameterName;
+                            command.Parameters.Add(parameter);
+                            var output = outfields.Find(it => it.Parameter == r12Mparameter);
+                            if (output != null) {
+                                output.LinkedParameters.Add(parameter);
+                            }
                             text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName, text2));
                         }
                         text2 = "\t, ";
@@ -1378,6 +1409,14 @@ namespace pelterel.Valviza {
                                 }
                             }
                         } else {
+                            // Same copy of the linked value as for table inserts.
+                            parameter = CreateParameter(r12Mparameter.DbType, r12Mparameter.Size, field.BinaryType, r12Mparameter.Value);
+                            parameter.ParameterName = r12Mparameter.ParameterName;
+                            command.Parameters.Add(parameter);
+                            var output = outfields.Find(it => it.Parameter == r12Mparameter);
+                            if (output != null) {
+                                output.LinkedParameters.Add(parameter);
+                            }
                             text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName, separator));
                         }
                         separator = "\t, ";
@@ -1585,6 +1624,17 @@ namespace pelterel.Valviza {
                         if (parameter == null) {
                             parameter = CreateParameter(field.Type, field.Size, field.BinaryType, field.GetValue(item));
                             result.Parameters.Add(parameter);
+                        }
+                        else {
+                            // Same copy of the linked value as for the archive table.
+                            var oldparameter = parameter;
+                            parameter = CreateParameter(oldparameter.DbType, oldparameter.Size, field.BinaryType, oldparameter.Value);
+                            parameter.ParameterName = oldparameter.ParameterName;
+                            result.Parameters.Add(parameter);
+                            var output = outfields.Find(it => it.Parameter == oldparameter);
+                            if (output != null) {
+                                output.LinkedParameters.Add(parameter);
+                            }
                         }
                         text.AppendLine("{0}{1} = {2}".Values(separator, GetFormattedParameterName(field.SaveAlias), parameter.ParameterName));
                         separator = "\t, ";

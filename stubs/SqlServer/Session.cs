@@ -197,8 +197,9 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// An RPC request of sp_executesql: the statement, the declarations (not needed: each
-        /// parameter brings its type) and the parameters, which are the variables of the batch.
-        /// Output parameters go back as return values.
+        /// parameter brings its type) and the parameters, which are the variables of the batch;
+        /// like SQL Server it refuses two parameters of one name. Output parameters go back as
+        /// return values.
         /// </summary>
         private void Rpc(byte[] message)
         {
@@ -217,8 +218,11 @@ namespace SqlServerStandIn
             }
             _inProcedure = true;
             int status = 0;
+            string twice = parameters.Skip(2).GroupBy(it => it.Name, StringComparer.OrdinalIgnoreCase).Where(it => it.Count() > 1).Select(it => it.Key).FirstOrDefault();
             if (!string.Equals(procedure, "sp_executesql", StringComparison.OrdinalIgnoreCase) || parameters.Count == 0)
                 this.Error(2812, string.Format("Could not find stored procedure '{0}'.", procedure));
+            else if (twice != null)
+                this.Error(134, string.Format("The variable name '{0}' has already been declared. Variable names must be unique within a query batch or stored procedure.", twice));
             else
                 status = new Batch(this, parameters.Skip(2).ToList()).Run((string)parameters[0].Value);
             _out.Byte(0x79);

@@ -177,6 +177,36 @@ namespace Valviza.Tests
         }
 
         [Fact]
+        public void ChildrenOfANewParentAreSavedOverSeveralBatches()
+        {
+            this.Seed();
+            // After a new customer's insert and archive row, 678 orders fill a batch (2050
+            // parameters): the last of 700 orders go into a second batch, and so does, alone, the
+            // update of an order moved to a customer with 678 new orders.
+            List<Customer> customers = new List<Customer>();
+            foreach (int count in new[] { 700, 678 })
+            {
+                Customer customer = _model.Customer.New();
+                customer.Code = "M" + count;
+                customer.Name = "Many";
+                for (int i = 0; i < count; i++)
+                {
+                    Order order = customer.Orders.Add();
+                    order.Number = "M-" + i;
+                    order.Total = i;
+                    order.Date = new DateTime(2024, 6, 1);
+                }
+                customers.Add(customer);
+            }
+            customers[0].Save();
+            Order moved = _model.Order.SelectOne(new Condition("Number = @number", new NValue("@number", "B2-1")));
+            moved.Customer = customers[1];
+            moved.Save();
+
+            Assert.Equal(new[] { 700, 679 }, customers.Select(it => (int)Query(_server, "select count(*) from Orders where CustomerId = @p0", it.Id).Single()[0]));
+        }
+
+        [Fact]
         public void FailedCommandsReachTheCaller()
         {
             Customer nameless = _model.Customer.New();
