@@ -18,7 +18,8 @@ namespace pelterel.Valviza
         /// <summary>
         /// Возвращает список произошедших обращений к базе данных
         /// </summary>
-        public static List<DbDebugInfo> Info { get { return _info; } }
+        /// <remarks>A copy taken under the log's lock, so commands run while it is read do not change it.</remarks>
+        public static List<DbDebugInfo> Info { get { lock (_lockObject) { return new List<DbDebugInfo>(_info); } } }
 
         /// <summary>
         /// Создает экземпляр класса DbDebugInfo
@@ -102,8 +103,8 @@ namespace pelterel.Valviza
                 catch (Exception ex)
                 {
                     AddInfo(new DbDebugInfo(command, ex));
-                    // Here "throw ex" resets the stack trace to this line, unlike ExecuteReader.
-                    throw ex;
+                    // Rethrowing with "throw" keeps the original stack trace.
+                    throw;
                 }
             }
             else

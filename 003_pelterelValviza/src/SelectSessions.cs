@@ -10,9 +10,10 @@ namespace pelterel.Valviza
     class SelectSessions
     {
         /// <summary>
-        /// Entries are only ever added here, never removed.
+        /// Entries are held weakly: a session lives as long as the items loaded with it, and
+        /// entries of collected sessions are dropped when the next one is added.
         /// </summary>
-        static List<SelectSessions> _sessions = new List<SelectSessions>();
+        static List<WeakReference> _sessions = new List<WeakReference>();
         static object _lockObject = new object();
 
         public Guid Id {
@@ -48,7 +49,8 @@ namespace pelterel.Valviza
         /// </summary>
         private static void AddSession(SelectSessions session) {
             lock (_lockObject) {
-                _sessions.Add(session);
+                _sessions.RemoveAll(it => !it.IsAlive);
+                _sessions.Add(new WeakReference(session));
             }
         }
 

@@ -251,22 +251,25 @@ namespace pelterel.Valviza
 
 
 		/// <summary>
-		/// Unlike GetSource this cache is not locked, so concurrent first calls for one type can
+		/// Like GetSource this cache is locked, so concurrent first calls for one type do not
 		/// race on Add.
 		/// </summary>
 		internal IInternalItemSource GetDSource(Type itemtype)
 		{
 			IInternalItemSource source;
 
-			if (!_dsources.TryGetValue(itemtype, out source))
+			lock (_lockObject)
 			{
-				string generic = "pelterel.Valviza.ItemSource`1";
+				if (!_dsources.TryGetValue(itemtype, out source))
+				{
+					string generic = "pelterel.Valviza.ItemSource`1";
 
-				Type gen = Type.GetType(generic);
-				Type itemsource = gen.MakeGenericType(itemtype);
+					Type gen = Type.GetType(generic);
+					Type itemsource = gen.MakeGenericType(itemtype);
 
-				source = (IInternalItemSource) Activator.CreateInstance(itemsource, this);
-				_dsources.Add(itemtype, source);
+					source = (IInternalItemSource) Activator.CreateInstance(itemsource, this);
+					_dsources.Add(itemtype, source);
+				}
 			}
 
 			return source;
