@@ -30,7 +30,7 @@ namespace pelterel.Valviza
         /// The fixed text shown for an unnamed source is a Russian label meaning "default".
         /// </summary>
         internal string DisplaySourceName {
-            get { return (_name == string.Empty) ? "по умолчанию" : _name; }
+            get { return (_source == string.Empty) ? "по умолчанию" : _source; }
         }
 
         public string Name {
