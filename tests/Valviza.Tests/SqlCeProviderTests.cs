@@ -6,6 +6,7 @@ using System.Data.Common;
 using System.Data.SqlServerCe;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using pelterel;
 using pelterel.Valviza;
 using Shop;
@@ -158,6 +159,9 @@ namespace Valviza.Tests
             Assert.Single(ShopDatabase.Query(parents.ConnectionString, parents.CommandText, parents.Parameters.ToArray()));
             Assert.All(orders, it => Assert.Same(orders[0].Customer, it.Customer));
             Assert.Equal("L1", orders[0].Customer.Code);
+            orders[0].CustomerId = 999;
+            Assert.Null(orders[0].Customer);
+            Assert.Equal(999, orders[0].CustomerId);
             Assert.Equal(new[] { 1m, 2m, 3m }, model.Customer.SelectOne(ByCode("L1")).Orders.ToList().Select(it => it.Total).OrderBy(it => it));
         }
 
@@ -322,6 +326,12 @@ namespace Valviza.Tests
             Assert.ThrowsAny<DbException>(() => nameless.Save());
             Assert.Equal(ItemStates.New, ((IBaseItem)nameless).State);
             Assert.ThrowsAny<DbException>(() => model.Customer.Select(new Condition("Cty = @town", new NValue("@town", "Oslo"))));
+
+            pelterel.Valviza.Design.Model design = pelterel.Valviza.Design.Model.Load(ShopDatabase.File("Shop.sxm"));
+            design.Items.First(it => it.Name == "Order").Links[0].Keys[0].Primary = "Nope";
+            dynamic broken = ShopDatabase.OpenGenerated(design);
+            for (int i = 0; i < 2; i++)
+                Assert.IsType<CoreException>(Assert.Throws<TargetInvocationException>(() => broken.Order).InnerException);
         }
     }
 }

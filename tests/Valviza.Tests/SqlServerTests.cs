@@ -120,6 +120,24 @@ namespace Valviza.Tests
         }
 
         [Fact]
+        public void ItemsAreComparedWithTheLinksLoadedOnEitherSide()
+        {
+            this.Seed();
+            _model.Parameters.Since = new DateTime(2024, 2, 1);
+            Condition alphaCode = new Condition("Code = @code", new NValue("@code", "A1"));
+            Customer recent = _model.Customer.SelectOne(alphaCode);
+            Assert.Single(recent.RecentOrders.ToList());
+            Customer changed = _model.Customer.SelectOne(alphaCode);
+            changed.Orders[0].Total = 1m;
+            Assert.False(changed.Equals(recent));
+
+            Order orphan = _model.Order.New();
+            object copy = ((ICloneable)orphan).Clone();
+            Assert.Null(orphan.Customer);
+            Assert.True(orphan.Equals(copy));
+        }
+
+        [Fact]
         public void UpdateKeepsAManualFieldThatWasNotLoaded()
         {
             this.Seed();
@@ -156,6 +174,36 @@ namespace Valviza.Tests
 
             customer.Delete(true);
             Assert.Empty(Query(_server, "select Id from Customer union all select CustomerId from Orders"));
+        }
+
+        [Fact]
+        public void ChildrenOfANewParentAreSavedOverSeveralBatches()
+        {
+            this.Seed();
+            // After a new customer's insert and archive row, 678 orders fill a batch (2050
+            // parameters): the last of 700 orders go into a second batch, and so does, alone, the
+            // update of an order moved to a customer with 678 new orders.
+            List<Customer> customers = new List<Customer>();
+            foreach (int count in new[] { 700, 678 })
+            {
+                Customer customer = _model.Customer.New();
+                customer.Code = "M" + count;
+                customer.Name = "Many";
+                for (int i = 0; i < count; i++)
+                {
+                    Order order = customer.Orders.Add();
+                    order.Number = "M-" + i;
+                    order.Total = i;
+                    order.Date = new DateTime(2024, 6, 1);
+                }
+                customers.Add(customer);
+            }
+            customers[0].Save();
+            Order moved = _model.Order.SelectOne(new Condition("Number = @number", new NValue("@number", "B2-1")));
+            moved.Customer = customers[1];
+            moved.Save();
+
+            Assert.Equal(new[] { 700, 679 }, customers.Select(it => (int)Query(_server, "select count(*) from Orders where CustomerId = @p0", it.Id).Single()[0]));
         }
 
         [Fact]
@@ -228,6 +276,10 @@ namespace Valviza.Tests
             count = null;
             Assert.Equal(0, gamma.CountOrders(gamma.Id, ref count));
             Assert.Null(count);
+
+            ShopModel onePooled = new ShopModel(new SqlProvider(_server.ConnectionString + ";Max Pool Size=1;Connect Timeout=2"));
+            Assert.Equal(3, onePooled.CountCustomers("Oslo", ref count));
+            Assert.Equal(3, onePooled.CountCustomers("Oslo", ref count));
         }
 
         [Fact]
