@@ -116,6 +116,22 @@ namespace pelterel.Valviza {
         }
 
         /// <summary>
+        /// Copies a linked value into a new parameter of the command under the same name and
+        /// registers it with the producing output, so the batching step can tie it back to the
+        /// value produced in the same or an earlier batch.
+        /// </summary>
+        private DbParameter AddLinkedParameterCopy(DbCommand command, DbParameter linked, BinaryTypes binaryType, List<OutputField> outfields) {
+            DbParameter parameter = CreateParameter(linked.DbType, linked.Size, binaryType, linked.Value);
+            parameter.ParameterName = linked.ParameterName;
+            command.Parameters.Add(parameter);
+            var output = outfields.Find(it => it.Parameter == linked);
+            if (output != null) {
+                output.LinkedParameters.Add(parameter);
+            }
+            return parameter;
+        }
+
+        /// <summary>
         /// Object maps to image and String to nvarchar; every other type passes through DbType. Null
         /// becomes DBNull. Image values are converted to bytes first.
         /// </summary>
@@ -1139,13 +1155,7 @@ namespace pelterel.Valviza {
                             } else {
                                 // Same copy of the linked value as for inserts, so the batching
                                 // step can give it the value produced in an earlier batch.
-                                parameter = CreateParameter(r12Mparameter.DbType, r12Mparameter.Size, field.BinaryType, r12Mparameter.Value);
-                                parameter.ParameterName = r12Mparameter.ParameterName;
-                                command.Parameters.Add(parameter);
-                                var output = outfields.Find(it => it.Parameter == r12Mparameter);
-                                if (output != null) {
-                                    output.LinkedParameters.Add(parameter);
-                                }
+                                AddLinkedParameterCopy(command, r12Mparameter, field.BinaryType, outfields);
                                 text.AppendLine("{0}{1} = {2}".Values(declare, field.SaveAlias, r12Mparameter.ParameterName));
                                 declare = "\t, ";
                             }
@@ -1294,13 +1304,7 @@ namespace pelterel.Valviza {
                             }
                         } else {
                             // Same copy of the linked value as for table inserts.
-                            parameter = CreateParameter(r12Mparameter.DbType, r12Mparameter.Size, field.BinaryType, r12Mparameter.Value);
-                            parameter.ParameterName = r12Mparameter.ParameterName;
-                            command.Parameters.Add(parameter);
-                            var output = outfields.Find(it => it.Parameter == r12Mparameter);
-                            if (output != null) {
-                                output.LinkedParameters.Add(parameter);
-                            }
+                            AddLinkedParameterCopy(command, r12Mparameter, field.BinaryType, outfields);
                             text.AppendLine("\t, {0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName));
                         }
                     }
@@ -1363,13 +1367,7 @@ namespace pelterel.Valviza {
                             }
                         } else {
                             // Same copy of the linked value as for table inserts.
-                            parameter = CreateParameter(r12Mparameter.DbType, r12Mparameter.Size, field.BinaryType, r12Mparameter.Value);
-                            parameter.ParameterName = r12Mparameter.ParameterName;
-                            command.Parameters.Add(parameter);
-                            var output = outfields.Find(it => it.Parameter == r12Mparameter);
-                            if (output != null) {
-                                output.LinkedParameters.Add(parameter);
-                            }
+                            AddLinkedParameterCopy(command, r12Mparameter, field.BinaryType, outfields);
                             text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName, text2));
                         }
                         text2 = "\t, ";
@@ -1410,13 +1408,7 @@ namespace pelterel.Valviza {
                             }
                         } else {
                             // Same copy of the linked value as for table inserts.
-                            parameter = CreateParameter(r12Mparameter.DbType, r12Mparameter.Size, field.BinaryType, r12Mparameter.Value);
-                            parameter.ParameterName = r12Mparameter.ParameterName;
-                            command.Parameters.Add(parameter);
-                            var output = outfields.Find(it => it.Parameter == r12Mparameter);
-                            if (output != null) {
-                                output.LinkedParameters.Add(parameter);
-                            }
+                            AddLinkedParameterCopy(command, r12Mparameter, field.BinaryType, outfields);
                             text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName, separator));
                         }
                         separator = "\t, ";
@@ -1627,14 +1619,7 @@ namespace pelterel.Valviza {
                         }
                         else {
                             // Same copy of the linked value as for the archive table.
-                            var oldparameter = parameter;
-                            parameter = CreateParameter(oldparameter.DbType, oldparameter.Size, field.BinaryType, oldparameter.Value);
-                            parameter.ParameterName = oldparameter.ParameterName;
-                            result.Parameters.Add(parameter);
-                            var output = outfields.Find(it => it.Parameter == oldparameter);
-                            if (output != null) {
-                                output.LinkedParameters.Add(parameter);
-                            }
+                            parameter = AddLinkedParameterCopy(result, parameter, field.BinaryType, outfields);
                         }
                         text.AppendLine("{0}{1} = {2}".Values(separator, GetFormattedParameterName(field.SaveAlias), parameter.ParameterName));
                         separator = "\t, ";
