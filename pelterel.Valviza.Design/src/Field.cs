@@ -22,15 +22,15 @@ namespace pelterel.Valviza.Design
         {
           // The field's Owner is an Item whose Owner is the Model; every Item in the Model is
           // scanned, not only this one.
-          var field = (Item)Owner;
-          foreach (Item item in ((Model)field.Owner).Items)
+          var ownerItem = (Item)Owner;
+          foreach (Item item in ((Model)ownerItem.Owner).Items)
           {
             // Обновление ключей линков
             foreach (Link link in item.Links)
             {
               // Link.Primary and Link.Foreign hold item names, so only keys on a side that
               // points at this field's item are renamed; a link to the item itself has both.
-              if (link.Primary == field.Name)
+              if (link.Primary == ownerItem.Name)
               {
                 foreach (LinkKey key in link.Keys)
                 {
@@ -40,7 +40,7 @@ namespace pelterel.Valviza.Design
                   }
                 }
               }
-              if (link.Foreign == field.Name)
+              if (link.Foreign == ownerItem.Name)
               {
                 foreach (LinkKey key in link.Keys)
                 {
@@ -53,7 +53,7 @@ namespace pelterel.Valviza.Design
             }
           }
           // Обновление дин. условий загрузки линков
-          foreach (Link link in field.Links)
+          foreach (Link link in ownerItem.Links)
           {
             foreach (LinkParameter param in link.Parameters)
             {
