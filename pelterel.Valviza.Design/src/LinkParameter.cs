@@ -79,9 +79,9 @@ namespace pelterel.Valviza.Design
                     {
                         // When switched to fields, a Value that names no field of the owning item
                         // is cleared.
-                        Item target = (Item)((Link)Owner).Owner;
+                        Item head = (Item)((Link)Owner).Owner;
 
-                        if (!target.Fields.Exists(delegate(Field it) { return it.Name == this.Value; }))
+                        if (!head.Fields.Exists(delegate(Field it) { return it.Name == this.Value; }))
                         {
                             Value = string.Empty;
                         }
@@ -228,9 +228,9 @@ namespace pelterel.Valviza.Design
                     }
                     else
                     {
-                        Item target = (Item)((Link)linkParameter.Owner).Owner;
+                        Item head = (Item)((Link)linkParameter.Owner).Owner;
 
-                        foreach (Field field in target.Fields)
+                        foreach (Field field in head.Fields)
                         {
                             availableValues.Add(field.Name);
                         }
