@@ -119,35 +119,35 @@ namespace pelterel.Valviza.Design
 
 		public static FieldTypes GetTypeByDbType(string type)
 		{
-			FieldTypes sender = FieldTypes.Boolean;
+			FieldTypes result = FieldTypes.Boolean;
 			// Trimmed and lowercased, so " NVarChar " still matches; a null type throws before any
 			// comparison.
 			type = type.Trim().ToLower();
 
-			if (type == "bit") sender = FieldTypes.Boolean;
-			else if (type == "char") sender = FieldTypes.String;
-			else if (type == "nchar") sender = FieldTypes.String;
-			else if (type == "nvarchar") sender = FieldTypes.String;
-			else if (type == "varchar") sender = FieldTypes.String;
-			else if (type == "text") sender = FieldTypes.String;
-			else if (type == "datetime") sender = FieldTypes.DateTime;
-			else if (type == "smalldatetime") sender = FieldTypes.DateTime;
-			else if (type == "date") sender = FieldTypes.DateTime;
-			else if (type == "int") sender = FieldTypes.Int32;
-			else if (type == "smallint") sender = FieldTypes.Int16;
-			else if (type == "uniqueidentifier") sender = FieldTypes.Guid;
-			else if (type == "varbinary") sender = FieldTypes.Binary;
-			else if (type == "image") sender = FieldTypes.Image;
-			else if (type == "tinyint") sender = FieldTypes.Byte;
-			else if (type == "decimal") sender = FieldTypes.Decimal;
-			else if (type == "money") sender = FieldTypes.Decimal;
-			else if (type == "float") sender = FieldTypes.Double;
-			else if (type == "real") sender = FieldTypes.Single;
-			else if (type == "xml") sender = FieldTypes.Xml;
-			else if (type == "bigint") sender = FieldTypes.Int64;
+			if (type == "bit") result = FieldTypes.Boolean;
+			else if (type == "char") result = FieldTypes.String;
+			else if (type == "nchar") result = FieldTypes.String;
+			else if (type == "nvarchar") result = FieldTypes.String;
+			else if (type == "varchar") result = FieldTypes.String;
+			else if (type == "text") result = FieldTypes.String;
+			else if (type == "datetime") result = FieldTypes.DateTime;
+			else if (type == "smalldatetime") result = FieldTypes.DateTime;
+			else if (type == "date") result = FieldTypes.DateTime;
+			else if (type == "int") result = FieldTypes.Int32;
+			else if (type == "smallint") result = FieldTypes.Int16;
+			else if (type == "uniqueidentifier") result = FieldTypes.Guid;
+			else if (type == "varbinary") result = FieldTypes.Binary;
+			else if (type == "image") result = FieldTypes.Image;
+			else if (type == "tinyint") result = FieldTypes.Byte;
+			else if (type == "decimal") result = FieldTypes.Decimal;
+			else if (type == "money") result = FieldTypes.Decimal;
+			else if (type == "float") result = FieldTypes.Double;
+			else if (type == "real") result = FieldTypes.Single;
+			else if (type == "xml") result = FieldTypes.Xml;
+			else if (type == "bigint") result = FieldTypes.Int64;
 			else throw new CoreException(XString.Values("Обнаружен неподдерживаемый серверный тип '{0}' полей сущности.", type));
 
-			return sender;
+			return result;
 		}
 
 		/// <summary>
@@ -156,24 +156,24 @@ namespace pelterel.Valviza.Design
 		/// </summary>
 		public static FieldTypes GetTypeBySysType(Type type)
 		{
-			FieldTypes sender = FieldTypes.Boolean;
+			FieldTypes result = FieldTypes.Boolean;
 
-			if (type == typeof(Boolean)) sender = FieldTypes.Boolean;
-			else if (type == typeof(String)) sender = FieldTypes.String;
-			else if (type == typeof(DateTime)) sender = FieldTypes.DateTime;
-			else if (type == typeof(Int64)) sender = FieldTypes.Int64;
-			else if (type == typeof(Int32)) sender = FieldTypes.Int32;
-			else if (type == typeof(Int16)) sender = FieldTypes.Int16;
-			else if (type == typeof(Guid)) sender = FieldTypes.Guid;
-			else if (type == typeof(Byte)) sender = FieldTypes.Byte;
-			else if (type == typeof(Decimal)) sender = FieldTypes.Decimal;
-			else if (type == typeof(Single)) sender = FieldTypes.Single;
-			else if (type == typeof(Double)) sender = FieldTypes.Double;
-			else if (type == typeof(Image)) sender = FieldTypes.Image;
-			else if (type == typeof(Byte[])) sender = FieldTypes.Binary;
+			if (type == typeof(Boolean)) result = FieldTypes.Boolean;
+			else if (type == typeof(String)) result = FieldTypes.String;
+			else if (type == typeof(DateTime)) result = FieldTypes.DateTime;
+			else if (type == typeof(Int64)) result = FieldTypes.Int64;
+			else if (type == typeof(Int32)) result = FieldTypes.Int32;
+			else if (type == typeof(Int16)) result = FieldTypes.Int16;
+			else if (type == typeof(Guid)) result = FieldTypes.Guid;
+			else if (type == typeof(Byte)) result = FieldTypes.Byte;
+			else if (type == typeof(Decimal)) result = FieldTypes.Decimal;
+			else if (type == typeof(Single)) result = FieldTypes.Single;
+			else if (type == typeof(Double)) result = FieldTypes.Double;
+			else if (type == typeof(Image)) result = FieldTypes.Image;
+			else if (type == typeof(Byte[])) result = FieldTypes.Binary;
 			else throw new CoreException(XString.Values("Неопределенный тип '{0}'.", type.FullName));
 
-			return sender;
+			return result;
 		}
 
 		#endregion
