@@ -697,7 +697,7 @@ namespace pelterel.Valviza.Design
 		/// </summary>
 		public void Sort(Comparison<TItem> comparison)
 		{
-			int dist;
+			int minIndex;
 			int counter = this.Count;
 			for(int i = 0; i < counter - 1; i++)
 			{
@@ -709,12 +709,12 @@ namespace pelterel.Valviza.Design
 				}
 				if(min != this[i])
 				{
-					dist = this.IndexOf(min);
+					minIndex = this.IndexOf(min);
 
 					TItem temp = this[i];
 
 					this[i] = min;
-					this[dist] = temp;
+					this[minIndex] = temp;
 				}
 			}
 		}
@@ -904,18 +904,18 @@ namespace pelterel.Valviza.Design
 			List<Item> items = new List<Item>(this);
 			for(int i = 0; i < items.Count; i++)
 			{
-				int bgI = i;
+				int minIndex = i;
 				for(int j = i + 1; j < items.Count; j++)
 				{
-					if(items[bgI].Design.ZIndex > items[j].Design.ZIndex)
-						bgI = j;
+					if(items[minIndex].Design.ZIndex > items[j].Design.ZIndex)
+						minIndex = j;
 				}
 
-				if(bgI != i)
+				if(minIndex != i)
 				{
 					Item tmp = items[i];
-					items[i] = items[bgI];
-					items[bgI] = tmp;
+					items[i] = items[minIndex];
+					items[minIndex] = tmp;
 
 					items[i].Design.ZIndex = i;
 				}
