@@ -824,10 +824,10 @@ namespace pelterel.Valviza.Design
 				}
 				else
 				{
-					// li marks the closing brace of the namespace block; new partial classes are
+					// lastBrace marks the closing brace of the namespace block; new partial classes are
 					// inserted just before it, so it must be refreshed after any edit that shifts
 					// text.
-					int li = code.LastIndexOf('}');
+					int lastBrace = code.LastIndexOf('}');
 					bool headChanged = false;
 					// Scans for the keyword "namespace" followed by one whitespace character, then
 					// collects any further whitespace and the following run of non-whitespace as
@@ -845,12 +845,12 @@ namespace pelterel.Valviza.Design
 							// merely starts with "namespace" from matching.
 							if (code[i + 9] == ' ' || code[i + 9] == '\t' || code[i + 9] == '\r' || code[i + 9] == '\n')
 							{
-								string tnsp = "namespace" + code[i + 9];
+								string declaration = "namespace" + code[i + 9];
 								for (int j = i + 10; j < code.Length; j++)
 								{
 									if (code[j] == ' ' || code[j] == '\t' || code[j] == '\r' || code[j] == '\n')
 									{
-										tnsp += code[j];
+										declaration += code[j];
 									}
 									else
 									{
@@ -861,7 +861,7 @@ namespace pelterel.Valviza.Design
 										{
 											if (code[k] != ' ' && code[k] != '\t' && code[k] != '\r' && code[k] != '\n')
 											{
-												tnsp += code[k];
+												declaration += code[k];
 											}
 											else
 											{
@@ -869,7 +869,7 @@ namespace pelterel.Valviza.Design
 												// equals Namespace, so changed is set and the file
 												// is rewritten on every call once a declaration is
 												// found.
-												code = code.Replace(tnsp, "namespace " + Namespace);
+												code = code.Replace(declaration, "namespace " + Namespace);
 												headChanged = true;
 												changed = true;
 												break;
@@ -887,7 +887,7 @@ namespace pelterel.Valviza.Design
 					// Replacing the namespace text can change the file length, which moves the
 					// final brace.
 					if (headChanged)
-						li = code.LastIndexOf('}');
+						lastBrace = code.LastIndexOf('}');
 
 					// The file is split into whitespace-separated tokens. A class header is
 					// recognised only as the token sequence "<modifier> partial class <Name> :
@@ -932,7 +932,7 @@ namespace pelterel.Valviza.Design
 										code = code.Replace(" " + ti.OldName + "(", " " + ti.Name + "(");
 										// The rename changes lengths, so the insertion point is
 										// recomputed.
-										li = code.LastIndexOf('}');
+										lastBrace = code.LastIndexOf('}');
 										contained = true;
 										changed = true;
 										break;
@@ -941,7 +941,7 @@ namespace pelterel.Valviza.Design
 							}
 						}
 						// Tables without a matching partial class get an empty one inserted just
-						// before the final brace. If the file holds no '}' at all, li is -1 and
+						// before the final brace. If the file holds no '}' at all, lastBrace is -1 and
 						// Insert throws.
 						if (!contained)
 						{
@@ -949,7 +949,7 @@ namespace pelterel.Valviza.Design
 							StringBuilder sb = new StringBuilder();
 							sb.AppendLine();
 							sb.Append(GenerateExtItemCode(ti.Name));
-							code = code.Insert(li, sb.ToString());
+							code = code.Insert(lastBrace, sb.ToString());
 						}
 					}
 				}
