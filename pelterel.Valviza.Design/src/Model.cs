@@ -213,19 +213,19 @@ namespace pelterel.Valviza.Design
 			code.AppendLine("using System.Data;");
 			code.AppendLine();
 
-			// ext tracks whether any non-blank extra using line was written. The blank separator
+			// hasExtUsing tracks whether any non-blank extra using line was written. The blank separator
 			// line is added only in that case.
-			bool ext = false;
+			bool hasExtUsing = false;
 			foreach (var line in ExtUsing)
 			{
 				string s = line.GenerateAttributeCode("");
 				if (!String.IsNullOrWhiteSpace(s))
 				{ 
-					ext = true;
+					hasExtUsing = true;
 					code.AppendLine(s);
 				}
 			}
-			if (ext)
+			if (hasExtUsing)
 				code.AppendLine();
 
 			// The namespace value is inserted verbatim. An empty Namespace produces source that
