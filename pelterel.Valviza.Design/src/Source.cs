@@ -419,15 +419,15 @@ namespace pelterel.Valviza.Design
             result.Add("DbObject", DesignerTypeDescriptor.Browsables.Yes);
             result.Add("IsLoyalty", DesignerTypeDescriptor.Browsables.Yes);
             result.Add("WithoutLinks", DesignerTypeDescriptor.Browsables.Yes);
-            DesignerTypeDescriptor.Browsables browsabelValueSourceParameter = DesignerTypeDescriptor.Browsables.No;
+            DesignerTypeDescriptor.Browsables browsableValueSourceParameter = DesignerTypeDescriptor.Browsables.No;
 
             // Parameters are shown in the editor only for function and procedure sources.
             if (this.Type == SourceTypes.Function || this.Type == SourceTypes.Procedure)
             {
-                browsabelValueSourceParameter = DesignerTypeDescriptor.Browsables.Yes;
+                browsableValueSourceParameter = DesignerTypeDescriptor.Browsables.Yes;
             }
 
-            result.Add("Parameters", browsabelValueSourceParameter);
+            result.Add("Parameters", browsableValueSourceParameter);
 
             return result;
         }
