@@ -200,7 +200,7 @@ namespace pelterel.Valviza.Design
 
             PropertyDescriptor pd;
             AttributeCollection ac;
-            Attribute[] arrat;
+            Attribute[] attributes;
             foreach (KeyValuePair<string, Browsables> val in values)
             {
                 pd = GetPropertyDescriptor(val.Key);
@@ -212,9 +212,9 @@ namespace pelterel.Valviza.Design
                 // mapped to BrowsableAttribute.No.
                 if (ac.Contains(filter))
                 {
-                    arrat = new Attribute[ac.Count];
-                    ac.CopyTo(arrat, 0);
-                    dpdList.Add(new DesignerPropertyDescriptor(pd, arrat));
+                    attributes = new Attribute[ac.Count];
+                    ac.CopyTo(attributes, 0);
+                    dpdList.Add(new DesignerPropertyDescriptor(pd, attributes));
                 }
             }
 
