@@ -114,12 +114,12 @@ namespace pelterel.Valviza.Design
         public BaseModel()
         {
             // New models start stamped with the program's current version.
-            Version result = this.GetActualVersion();
+            Version actualVersion = this.GetActualVersion();
 
-            this.MajorVersion = result.Major;
-            this.MinorVersion = result.Minor;
-            this.BuildVersion = result.Build;
-            this.RevisionVersion = result.Revision;
+            this.MajorVersion = actualVersion.Major;
+            this.MinorVersion = actualVersion.Minor;
+            this.BuildVersion = actualVersion.Build;
+            this.RevisionVersion = actualVersion.Revision;
         }
 
         #endregion
