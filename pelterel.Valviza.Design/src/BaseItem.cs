@@ -150,9 +150,7 @@ namespace pelterel.Valviza.Design
         /// <param name="name">Идентификатор параметра</param>
         protected string GetString(string name)
         {
-            var result = GetValue(name);
-            
-            return result;
+            return GetValue(name);
         }
 
         /// <summary>
@@ -163,8 +161,7 @@ namespace pelterel.Valviza.Design
         {
             // A missing or null value becomes an empty string. Surrounding whitespace is always
             // removed.
-            var result = (GetValue(name) ?? string.Empty).Trim();
-            return result;
+            return (GetValue(name) ?? string.Empty).Trim();
         }
 
         /// <summary>
@@ -195,8 +192,7 @@ namespace pelterel.Valviza.Design
         {
             // Unlike the other getters, this one throws. A missing value gives null to the Guid
             // constructor, and text not in a Guid format is rejected.
-            var result = new Guid(GetValue(name));
-            return result;
+            return new Guid(GetValue(name));
         }
 
         /// <summary>

@@ -183,9 +183,7 @@ namespace pelterel.Valviza.Design
         /// <returns>Объект сущности</returns>
         internal IXmlItem CreateInstance(string name)
         {
-            IXmlItem result = this.GetInstance(name);
-
-            return result;
+            return this.GetInstance(name);
         }
 
         /// <summary>

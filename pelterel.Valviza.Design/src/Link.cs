@@ -166,8 +166,7 @@ namespace pelterel.Valviza.Design
 			get
 			{
 				// When the owner is not an Item, "unknow" is returned as the name.
-				string result = Owner is Item ? ((Item)Owner).Name : "unknow";
-				return result;
+				return Owner is Item ? ((Item)Owner).Name : "unknow";
 			}
 		}
 

@@ -43,8 +43,7 @@ namespace pelterel.Valviza.Design
             {
                 // The Owner's name becomes the element type of the returned list; with no Item
                 // owner the type argument is empty, e.g. "System.Collections.Generic.List<>".
-                string result = XString.Values("System.Collections.Generic.List<{0}>", (Owner is Item) ? ((Item)Owner).Name : "");
-                return result;
+                return XString.Values("System.Collections.Generic.List<{0}>", (Owner is Item) ? ((Item)Owner).Name : "");
             }
         }
 

@@ -112,9 +112,7 @@ namespace pelterel.Valviza.Design
 
 		public static string GetDbFullName(FieldTypes sender)
 		{
-			string s = "DbType." + GetDbType(sender);
-
-			return s;
+			return "DbType." + GetDbType(sender);
 		}
 
 		public static FieldTypes GetTypeByDbType(string type)
