@@ -13,12 +13,12 @@ namespace pelterel.Valviza.Design
     /// </summary>
     public abstract class BaseItem : IXmlItem, INotifyPropertyChanged
     {
-        private ItemInfo _Info;
+        private ItemInfo _info;
         /// <summary>
         /// Per-type metadata, looked up lazily on first use. It decides which names count as
         /// changes and which XML names are ignored as obsolete.
         /// </summary>
-        internal ItemInfo Info { get { if (this._Info == null) this._Info = ItemInfo.GetInfo(this.GetType()); return this._Info; } }
+        internal ItemInfo Info { get { if (this._info == null) this._info = ItemInfo.GetInfo(this.GetType()); return this._info; } }
         private bool _hasChanges = false;
 
         #region Properties
