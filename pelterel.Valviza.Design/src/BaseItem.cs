@@ -668,7 +668,7 @@ namespace pelterel.Valviza.Design
         /// Loads attributes and nested elements. A malformed attribute or child is skipped
         /// silently, so a partly broken file still loads.
         /// </summary>
-        void IXmlItem.ReadXml(BaseModel model, System.Xml.XmlNode node)
+        void IXmlItem.ReadXml(BaseModel model, XmlNode node)
         {
             foreach (XmlAttribute att in node.Attributes)
             {
@@ -716,7 +716,7 @@ namespace pelterel.Valviza.Design
         /// Writes one element named after the runtime type, with attributes from the stored strings
         /// followed by nested items. Afterwards this item's own flag is reset.
         /// </summary>
-        void IXmlItem.WriteXml(System.Xml.XmlWriter output)
+        void IXmlItem.WriteXml(XmlWriter output)
         {
             OnBeforeSave();
 
