@@ -227,7 +227,7 @@ namespace pelterel.Valviza.Design
 			#endregion
 
 			// Type is always present, so the parentheses are never dropped. Example: prefix "\t",
-			// Entity, DbObject "T1" gives "\t[Target(Type = TargetTypes.Entity, DbObject =
+			// Table, DbObject "T1" gives "\t[Target(Type = TargetTypes.Table, DbObject =
 			// "T1")]".
 			result = XString.Values("{1}[Target{0}]", (result != string.Empty) ? XString.Values("({0})", result) : "", prefix);
 
@@ -245,7 +245,7 @@ namespace pelterel.Valviza.Design
 
 		/// <summary>
 		/// Decides which properties the editor shows for the current Type. Mode shows only for
-		/// Procedure. DbObject shows for Procedure and Entity. The New/Modified/Deleted names show
+		/// Procedure. DbObject shows for Procedure and Table. The New/Modified/Deleted names show
 		/// only for Procedures.
 		/// </summary>
 		Dictionary<string, DesignerTypeDescriptor.Browsables> IInternalDesignedType.GetDynamicProperties()
