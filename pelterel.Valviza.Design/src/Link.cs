@@ -486,15 +486,15 @@ namespace pelterel.Valviza.Design
 			// The key and parameter lists are replaced with new ones holding clones, so later
 			// edits do not reach the source link's lists.
 			Keys = new LinkKeyList();
-			foreach (var ki in source.Keys)
+			foreach (var key in source.Keys)
             {
-                Keys.Add(ki.Clone());
+                Keys.Add(key.Clone());
             }
 
 			Parameters = new LinkParameterList();
-			foreach (var pi in source.Parameters)
+			foreach (var parameter in source.Parameters)
 			{
-                Parameters.Add(pi.Clone());
+                Parameters.Add(parameter.Clone());
 			}
 
 			Function = source.Function;
