@@ -402,25 +402,25 @@ namespace pelterel.Valviza.Design
       result.Add("AutoId", AutoIdState);
 
       // Расширенные параметры
-      var ExtSaveAliasState = DesignerTypeDescriptor.Browsables.No;
+      var ForSaveNewState = DesignerTypeDescriptor.Browsables.No;
       if (item.Target != null && item.ExtendedSaveSettings)
       {
         if (!IsKey)
         {
-          ExtSaveAliasState = DesignerTypeDescriptor.Browsables.Yes;
+          ForSaveNewState = DesignerTypeDescriptor.Browsables.Yes;
         }
         else
         {
-          ExtSaveAliasState = DesignerTypeDescriptor.Browsables.ReadOnly;
+          ForSaveNewState = DesignerTypeDescriptor.Browsables.ReadOnly;
         }
         // Unset per-operation flags start from the simple ForSave value.
         ForSaveNew = ForSaveNew ?? ForSave;
         ForSaveModified = ForSaveModified ?? ForSave;
       }
-      result.Add("ForSaveNew", ExtSaveAliasState);
-      result.Add("ForSaveModified", ExtSaveAliasState);
+      result.Add("ForSaveNew", ForSaveNewState);
+      result.Add("ForSaveModified", ForSaveNewState);
 
-      var ExtSaveAliasDeletedState = DesignerTypeDescriptor.Browsables.No;
+      var ForSaveDeletedState = DesignerTypeDescriptor.Browsables.No;
       if (item.Target != null && item.ExtendedSaveSettings)
       {
         // For non-table targets a key is always sent on delete; for Table targets the delete flags
@@ -429,23 +429,23 @@ namespace pelterel.Valviza.Design
         {
           if (!IsKey)
           {
-            ExtSaveAliasDeletedState = DesignerTypeDescriptor.Browsables.Yes;
+            ForSaveDeletedState = DesignerTypeDescriptor.Browsables.Yes;
             ForSaveDeleted = ForSaveDeleted ?? ForSave;
           }
           else
           {
-            ExtSaveAliasDeletedState = DesignerTypeDescriptor.Browsables.ReadOnly;
+            ForSaveDeletedState = DesignerTypeDescriptor.Browsables.ReadOnly;
             ForSaveDeleted = true;
           }
         }
         else
         {
-          ExtSaveAliasDeletedState = DesignerTypeDescriptor.Browsables.ReadOnly;
+          ForSaveDeletedState = DesignerTypeDescriptor.Browsables.ReadOnly;
           if (IsKey) ForSaveDeleted = true;
           else ForSaveDeleted = false;
         }
       }
-      result.Add("ForSaveDeleted", ExtSaveAliasDeletedState);
+      result.Add("ForSaveDeleted", ForSaveDeletedState);
 
       var SaveAliasNewState = DesignerTypeDescriptor.Browsables.No;
       if (item.Target != null && item.Target.Type == TargetTypes.Procedures) SaveAliasNewState = DesignerTypeDescriptor.Browsables.Yes;
