@@ -581,16 +581,16 @@ namespace pelterel.Valviza.Design
 			result.Add("EditableMode", DesignerTypeDescriptor.Browsables.Yes);
 			result.Add("ExtendedSaveSettings", DesignerTypeDescriptor.Browsables.Yes);
 
-			DesignerTypeDescriptor.Browsables need = DesignerTypeDescriptor.Browsables.No;
+			DesignerTypeDescriptor.Browsables archiveState = DesignerTypeDescriptor.Browsables.No;
 			if(this.IsArchived)
 			{
-				need = DesignerTypeDescriptor.Browsables.Yes;
+				archiveState = DesignerTypeDescriptor.Browsables.Yes;
 				if(this.Archive == null)
 					this.Archive = new Archive();
 			}
-			result.Add("ArchiveType", need);
-			result.Add("ArchiveDbObject", need);
-			result.Add("ArchiveDbObjectType", need);
+			result.Add("ArchiveType", archiveState);
+			result.Add("ArchiveDbObject", archiveState);
+			result.Add("ArchiveDbObjectType", archiveState);
 
 			return result;
 		}
