@@ -520,10 +520,10 @@ namespace pelterel.Valviza.Design
 				// written.
 				foreach(Field field in this.Fields)
 				{
-					string val = XString.Values("{{0}}", field.Name);
-					if(formatToString.Contains(val))
+					string placeholder = XString.Values("{{0}}", field.Name);
+					if(formatToString.Contains(placeholder))
 					{
-						formatToString = formatToString.Replace(val, XString.Values("{{0}}", addedFields.Count));
+						formatToString = formatToString.Replace(placeholder, XString.Values("{{0}}", addedFields.Count));
 						addedFields.Add(field);
 					}
 				}
