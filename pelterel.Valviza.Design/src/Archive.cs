@@ -25,22 +25,22 @@ namespace pelterel.Valviza.Design
 		/// </summary>
 		internal string GenerateAttributeCode(string prefix)
 		{
-			string c = string.Empty;
+			string result = string.Empty;
 
 			// Type is left out when empty or still at the designer default, so the argument list
 			// then starts with DbObject.
 			if (Type != string.Empty && Type != Constants.DesignerPropertyDefaultValue)
 			{
-				c += (c != string.Empty ? ", " : "") + "Type = \"" + Type + "\"";
+				result += (result != string.Empty ? ", " : "") + "Type = \"" + Type + "\"";
 			}			
 			// DbObject is emitted even when empty; the value is placed inside quotes without
 			// escaping.
-			c += (c != string.Empty ? ", " : "") + "DbObject = \"" + DbObject + "\"";
-			c += (c != string.Empty ? ", " : "") + "DbObjectType = ArchiveTargetTypes." + DbObjectType.ToString();
+			result += (result != string.Empty ? ", " : "") + "DbObject = \"" + DbObject + "\"";
+			result += (result != string.Empty ? ", " : "") + "DbObjectType = ArchiveTargetTypes." + DbObjectType.ToString();
 
-			c = prefix + "[Archive" + (c != string.Empty ? "(" + c + ")" : "") + "]";
+			result = prefix + "[Archive" + (result != string.Empty ? "(" + result + ")" : "") + "]";
 
-			return c;
+			return result;
 		}
 
 		#endregion
