@@ -13,12 +13,12 @@ namespace pelterel.Valviza.Design
     /// </summary>
     public abstract class BaseItem : IXmlItem, INotifyPropertyChanged
     {
-        private ItemInfo _Info;
+        private ItemInfo _info;
         /// <summary>
         /// Per-type metadata, looked up lazily on first use. It decides which names count as
         /// changes and which XML names are ignored as obsolete.
         /// </summary>
-        internal ItemInfo Info { get { if (this._Info == null) this._Info = ItemInfo.GetInfo(this.GetType()); return this._Info; } }
+        internal ItemInfo Info { get { if (this._info == null) this._info = ItemInfo.GetInfo(this.GetType()); return this._info; } }
         private bool _hasChanges = false;
 
         #region Properties
@@ -150,9 +150,7 @@ namespace pelterel.Valviza.Design
         /// <param name="name">Идентификатор параметра</param>
         protected string GetString(string name)
         {
-            var result = GetValue(name);
-            
-            return result;
+            return GetValue(name);
         }
 
         /// <summary>
@@ -163,8 +161,7 @@ namespace pelterel.Valviza.Design
         {
             // A missing or null value becomes an empty string. Surrounding whitespace is always
             // removed.
-            var result = (GetValue(name) ?? string.Empty).Trim();
-            return result;
+            return (GetValue(name) ?? string.Empty).Trim();
         }
 
         /// <summary>
@@ -195,8 +192,7 @@ namespace pelterel.Valviza.Design
         {
             // Unlike the other getters, this one throws. A missing value gives null to the Guid
             // constructor, and text not in a Guid format is rejected.
-            var result = new Guid(GetValue(name));
-            return result;
+            return new Guid(GetValue(name));
         }
 
         /// <summary>
@@ -672,7 +668,7 @@ namespace pelterel.Valviza.Design
         /// Loads attributes and nested elements. A malformed attribute or child is skipped
         /// silently, so a partly broken file still loads.
         /// </summary>
-        void IXmlItem.ReadXml(BaseModel model, System.Xml.XmlNode node)
+        void IXmlItem.ReadXml(BaseModel model, XmlNode node)
         {
             foreach (XmlAttribute att in node.Attributes)
             {
@@ -720,7 +716,7 @@ namespace pelterel.Valviza.Design
         /// Writes one element named after the runtime type, with attributes from the stored strings
         /// followed by nested items. Afterwards this item's own flag is reset.
         /// </summary>
-        void IXmlItem.WriteXml(System.Xml.XmlWriter output)
+        void IXmlItem.WriteXml(XmlWriter output)
         {
             OnBeforeSave();
 

@@ -22,15 +22,15 @@ namespace pelterel.Valviza.Design
         {
           // The field's Owner is an Item whose Owner is the Model; every Item in the Model is
           // scanned, not only this one.
-          var field = (Item)Owner;
-          foreach (Item item in ((Model)field.Owner).Items)
+          var ownerItem = (Item)Owner;
+          foreach (Item item in ((Model)ownerItem.Owner).Items)
           {
             // Обновление ключей линков
             foreach (Link link in item.Links)
             {
               // Link.Primary and Link.Foreign hold item names, so only keys on a side that
               // points at this field's item are renamed; a link to the item itself has both.
-              if (link.Primary == field.Name)
+              if (link.Primary == ownerItem.Name)
               {
                 foreach (LinkKey key in link.Keys)
                 {
@@ -40,7 +40,7 @@ namespace pelterel.Valviza.Design
                   }
                 }
               }
-              if (link.Foreign == field.Name)
+              if (link.Foreign == ownerItem.Name)
               {
                 foreach (LinkKey key in link.Keys)
                 {
@@ -53,7 +53,7 @@ namespace pelterel.Valviza.Design
             }
           }
           // Обновление дин. условий загрузки линков
-          foreach (Link link in field.Links)
+          foreach (Link link in ownerItem.Links)
           {
             foreach (LinkParameter param in link.Parameters)
             {
@@ -402,25 +402,25 @@ namespace pelterel.Valviza.Design
       result.Add("AutoId", AutoIdState);
 
       // Расширенные параметры
-      var ExtSaveAliasState = DesignerTypeDescriptor.Browsables.No;
+      var ForSaveNewState = DesignerTypeDescriptor.Browsables.No;
       if (item.Target != null && item.ExtendedSaveSettings)
       {
         if (!IsKey)
         {
-          ExtSaveAliasState = DesignerTypeDescriptor.Browsables.Yes;
+          ForSaveNewState = DesignerTypeDescriptor.Browsables.Yes;
         }
         else
         {
-          ExtSaveAliasState = DesignerTypeDescriptor.Browsables.ReadOnly;
+          ForSaveNewState = DesignerTypeDescriptor.Browsables.ReadOnly;
         }
         // Unset per-operation flags start from the simple ForSave value.
         ForSaveNew = ForSaveNew ?? ForSave;
         ForSaveModified = ForSaveModified ?? ForSave;
       }
-      result.Add("ForSaveNew", ExtSaveAliasState);
-      result.Add("ForSaveModified", ExtSaveAliasState);
+      result.Add("ForSaveNew", ForSaveNewState);
+      result.Add("ForSaveModified", ForSaveNewState);
 
-      var ExtSaveAliasDeletedState = DesignerTypeDescriptor.Browsables.No;
+      var ForSaveDeletedState = DesignerTypeDescriptor.Browsables.No;
       if (item.Target != null && item.ExtendedSaveSettings)
       {
         // For non-table targets a key is always sent on delete; for Table targets the delete flags
@@ -429,23 +429,23 @@ namespace pelterel.Valviza.Design
         {
           if (!IsKey)
           {
-            ExtSaveAliasDeletedState = DesignerTypeDescriptor.Browsables.Yes;
+            ForSaveDeletedState = DesignerTypeDescriptor.Browsables.Yes;
             ForSaveDeleted = ForSaveDeleted ?? ForSave;
           }
           else
           {
-            ExtSaveAliasDeletedState = DesignerTypeDescriptor.Browsables.ReadOnly;
+            ForSaveDeletedState = DesignerTypeDescriptor.Browsables.ReadOnly;
             ForSaveDeleted = true;
           }
         }
         else
         {
-          ExtSaveAliasDeletedState = DesignerTypeDescriptor.Browsables.ReadOnly;
+          ForSaveDeletedState = DesignerTypeDescriptor.Browsables.ReadOnly;
           if (IsKey) ForSaveDeleted = true;
           else ForSaveDeleted = false;
         }
       }
-      result.Add("ForSaveDeleted", ExtSaveAliasDeletedState);
+      result.Add("ForSaveDeleted", ForSaveDeletedState);
 
       var SaveAliasNewState = DesignerTypeDescriptor.Browsables.No;
       if (item.Target != null && item.Target.Type == TargetTypes.Procedures) SaveAliasNewState = DesignerTypeDescriptor.Browsables.Yes;

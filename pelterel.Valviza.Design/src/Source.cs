@@ -43,8 +43,7 @@ namespace pelterel.Valviza.Design
             {
                 // The Owner's name becomes the element type of the returned list; with no Item
                 // owner the type argument is empty, e.g. "System.Collections.Generic.List<>".
-                string result = XString.Values("System.Collections.Generic.List<{0}>", (Owner is Item) ? ((Item)Owner).Name : "");
-                return result;
+                return XString.Values("System.Collections.Generic.List<{0}>", (Owner is Item) ? ((Item)Owner).Name : "");
             }
         }
 
@@ -419,15 +418,15 @@ namespace pelterel.Valviza.Design
             result.Add("DbObject", DesignerTypeDescriptor.Browsables.Yes);
             result.Add("IsLoyalty", DesignerTypeDescriptor.Browsables.Yes);
             result.Add("WithoutLinks", DesignerTypeDescriptor.Browsables.Yes);
-            DesignerTypeDescriptor.Browsables browsabelValueSourceParameter = DesignerTypeDescriptor.Browsables.No;
+            DesignerTypeDescriptor.Browsables browsableValueSourceParameter = DesignerTypeDescriptor.Browsables.No;
 
             // Parameters are shown in the editor only for function and procedure sources.
             if (this.Type == SourceTypes.Function || this.Type == SourceTypes.Procedure)
             {
-                browsabelValueSourceParameter = DesignerTypeDescriptor.Browsables.Yes;
+                browsableValueSourceParameter = DesignerTypeDescriptor.Browsables.Yes;
             }
 
-            result.Add("Parameters", browsabelValueSourceParameter);
+            result.Add("Parameters", browsableValueSourceParameter);
 
             return result;
         }
