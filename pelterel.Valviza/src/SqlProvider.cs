@@ -1326,7 +1326,7 @@ namespace pelterel.Valviza {
             outIdentity = null;
 
             var info = ((IInternalBaseItem)item).Owner.Info;
-            DbCommand command; StringBuilder text; string separator; string text2;
+            DbCommand command; StringBuilder text; string separator;
             DbParameter parameter;
             object value;
             string checkstring;
@@ -1338,7 +1338,7 @@ namespace pelterel.Valviza {
                     command.CommandType = CommandType.Text;
                     text = new StringBuilder();
                     text.AppendLine("exec {0}".Values(target.DbObjectNew));
-                    text2 = "\t";
+                    separator = "\t";
                     foreach (FieldAttribute field in info.FieldsForSaveNew) {
                         var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
                         if (r12Mparameter == null) {
@@ -1348,13 +1348,13 @@ namespace pelterel.Valviza {
                                 checkstring = CheckSimpleParameterValue(field, value);
                             }
                             if (checkstring != string.Empty) {
-                                text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), checkstring, text2));
+                                text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), checkstring, separator));
                             } else {
                                 parameter = CreateParameter(field.Type, field.Size, field.BinaryType, value);
                                 command.Parameters.Add(parameter);
                                 if (field.IsOutput || field.IsIdentity) {
                                     parameter.Direction = ParameterDirection.InputOutput;
-                                    text.AppendLine("{2}{0} = {1} output".Values(GetFormattedParameterName(field.SaveAlias), parameter.ParameterName, text2));
+                                    text.AppendLine("{2}{0} = {1} output".Values(GetFormattedParameterName(field.SaveAlias), parameter.ParameterName, separator));
                                     identity = new OutputField(field, item, parameter);
                                     outfields.Add(identity);
                                     if (field.IsIdentity) {
@@ -1362,15 +1362,15 @@ namespace pelterel.Valviza {
                                     }
                                 }
                                 else {
-                                    text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), parameter.ParameterName, text2));
+                                    text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), parameter.ParameterName, separator));
                                 }
                             }
                         } else {
                             // Same copy of the linked value as for table inserts.
                             AddLinkedParameterCopy(command, r12Mparameter, field.BinaryType, outfields);
-                            text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName, text2));
+                            text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName, separator));
                         }
-                        text2 = "\t, ";
+                        separator = "\t, ";
                     }
                     AddCheckAndRollbackToCommand(text);
                     command.CommandText = text.ToString();
