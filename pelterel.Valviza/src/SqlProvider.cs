@@ -47,7 +47,7 @@ namespace pelterel.Valviza {
 
             foreach (DbParameter parameter in command.Parameters) {
                 if (parameter.Direction == ParameterDirection.Output) {
-                    summ = parameter.Value == System.DBNull.Value ? 0 : (int)parameter.Value;
+                    summ = parameter.Value == DBNull.Value ? 0 : (int)parameter.Value;
                     continue;
                 }
 
@@ -1380,7 +1380,7 @@ namespace pelterel.Valviza {
                     command = new SqlCommand();
                     SetTimeoutSaveCommand(command);
                     command.CommandType = CommandType.Text;
-                    text = new System.Text.StringBuilder();
+                    text = new StringBuilder();
                     text.AppendLine("exec {0}".Values(target.DbObjectModified));
                     separator = "\t";
                     foreach (FieldAttribute field in info.FieldsForSaveModified) {
@@ -1423,7 +1423,7 @@ namespace pelterel.Valviza {
                     command = new SqlCommand();
                     SetTimeoutSaveCommand(command);
                     command.CommandType = CommandType.Text;
-                    text = new System.Text.StringBuilder();
+                    text = new StringBuilder();
                     text.AppendLine("exec {0}".Values(target.DbObjectDeleted));
                     separator = "\t";
                     foreach (FieldAttribute field in info.FieldsForSaveDeleted) {
