@@ -33,7 +33,7 @@ namespace pelterel.Valviza {
         /// parameters are copied back into the matching values by name; a null output becomes 0.
         /// </summary>
         internal override int ExecuteProcedure(BaseModel model, Type itemType, ProcedureAttribute procedure, List<NValue> values) {
-            int summ = 0;
+            int returnCode = 0;
             var command = GetExecuteProcedureCommand(procedure, values);
             var connection = GetConnection();
             command.Connection = connection;
@@ -47,7 +47,7 @@ namespace pelterel.Valviza {
 
             foreach (DbParameter parameter in command.Parameters) {
                 if (parameter.Direction == ParameterDirection.Output) {
-                    summ = parameter.Value == DBNull.Value ? 0 : (int)parameter.Value;
+                    returnCode = parameter.Value == DBNull.Value ? 0 : (int)parameter.Value;
                     continue;
                 }
 
@@ -61,7 +61,7 @@ namespace pelterel.Valviza {
                 }
             }
 
-            return summ;
+            return returnCode;
         }
 
         private DbCommand GetExecuteProcedureCommand(ProcedureAttribute procedure, List<NValue> values) {
@@ -664,13 +664,13 @@ namespace pelterel.Valviza {
                 int LIMIT = 2050;
                 DbConnection connection = null;
                 while (commandlist.Count > 0) {
-                    int parametrscount = 0;
+                    int parameterCount = 0;
                     List<DbCommand> batchcommandlist = new List<DbCommand>();
                     // A batch takes commands while its parameter count stays below 2050; SQL
                     // Server accepts at most 2100 parameters per request, and the bracketing
                     // begin/commit commands add none. A single command with 2050 or more
                     // parameters is never taken, so the outer loop would not end for it.
-                    while (commandlist.Count > 0 && parametrscount + commandlist[0].Parameters.Count < LIMIT) {
+                    while (commandlist.Count > 0 && parameterCount + commandlist[0].Parameters.Count < LIMIT) {
                         DbCommand command = commandlist[0];
                         for (int i = 0; i < command.Parameters.Count; i++) {
                             DbParameter parameter = command.Parameters[i];
@@ -722,7 +722,7 @@ namespace pelterel.Valviza {
                             }
                         }
                         batchcommandlist.Add(commandlist[0]);
-                        parametrscount += commandlist[0].Parameters.Count;
+                        parameterCount += commandlist[0].Parameters.Count;
                         // Commands are consumed from the front, so the batches keep the dependency
                         // order built by GetSaveCommands.
                         commandlist.Remove(commandlist[0]);
