@@ -1072,8 +1072,8 @@ namespace pelterel.Valviza {
                     declare = "\t";
                     foreach (FieldAttribute field in info.FieldsForSaveNew) {
                         if (!field.IsIdentity) {
-                            DbParameter r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                            if (r12Mparameter == null) {
+                            DbParameter linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                            if (linkedParameter == null) {
                                 value = field.GetValue(item);
                                 checkstring = CheckSimpleParameterValue(field, value);
                                 if (!string.IsNullOrEmpty(checkstring)) {
@@ -1088,7 +1088,7 @@ namespace pelterel.Valviza {
                                 }
                             }
                             else {
-                                var oldparameter = r12Mparameter;
+                                var oldparameter = linkedParameter;
                                 // The linked value is copied into a new parameter under the same
                                 // name, so each command has its own parameter object. It is
                                 // registered as linked, so the batching step can tie it back to
@@ -1138,8 +1138,8 @@ namespace pelterel.Valviza {
                     foreach (FieldAttribute field in fields) {
                         // Of the manual-load fields only those set since the last save are written.
                         if (!field.IsKey && !field.IsIdentity && (!field.IsManualLoad || Array.IndexOf(item.ManualFieldsState.Split(';'), field.Name) != -1)) {
-                            var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                            if (r12Mparameter == null) {
+                            var linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                            if (linkedParameter == null) {
                                 value = field.GetValue(item);
                                 checkstring = CheckSimpleParameterValue(field, value);
                                 if (!string.IsNullOrEmpty(checkstring)) {
@@ -1155,8 +1155,8 @@ namespace pelterel.Valviza {
                             } else {
                                 // Same copy of the linked value as for inserts, so the batching
                                 // step can give it the value produced in an earlier batch.
-                                AddLinkedParameterCopy(command, r12Mparameter, field.BinaryType, outfields);
-                                text.AppendLine("{0}{1} = {2}".Values(declare, field.SaveAlias, r12Mparameter.ParameterName));
+                                AddLinkedParameterCopy(command, linkedParameter, field.BinaryType, outfields);
+                                text.AppendLine("{0}{1} = {2}".Values(declare, field.SaveAlias, linkedParameter.ParameterName));
                                 declare = "\t, ";
                             }
                         }
@@ -1164,8 +1164,8 @@ namespace pelterel.Valviza {
                     text.AppendLine("where");
                     condition = "\t";
                     foreach (FieldAttribute field in info.KeyFields) {
-                        var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                        if (r12Mparameter == null) {
+                        var linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                        if (linkedParameter == null) {
                             value = field.GetValue(item);
                             checkstring = string.Empty;
                             // An identity key always goes through a parameter, even when a literal
@@ -1185,7 +1185,7 @@ namespace pelterel.Valviza {
                                 condition = "\tand ";
                             }
                         } else {
-                            text.AppendLine("{0}{1} = {2}".Values(condition, field.SaveAlias, r12Mparameter.ParameterName));
+                            text.AppendLine("{0}{1} = {2}".Values(condition, field.SaveAlias, linkedParameter.ParameterName));
                             condition = "\tand ";
                         }
                     }
@@ -1207,8 +1207,8 @@ namespace pelterel.Valviza {
                     text.AppendLine("where");
                     condition = "\t";
                     foreach (FieldAttribute field in info.KeyFields) {
-                        var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                        if (r12Mparameter == null) {
+                        var linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                        if (linkedParameter == null) {
                             value = field.GetValue(item);
                             checkstring = string.Empty;
                             if (!field.IsIdentity) {
@@ -1224,7 +1224,7 @@ namespace pelterel.Valviza {
                                 condition = "\tand ";
                             }
                         } else {
-                            text.AppendLine("{0}{1} = {2}".Values(condition, field.SaveAlias, r12Mparameter.ParameterName));
+                            text.AppendLine("{0}{1} = {2}".Values(condition, field.SaveAlias, linkedParameter.ParameterName));
                             condition = "\tand ";
                         }
                     }
@@ -1272,8 +1272,8 @@ namespace pelterel.Valviza {
                     command.Parameters.Add(parameter);
                     text.AppendLine("exec {0} {1} = {2}".Values(target.DbObject, GetFormattedParameterName(mode.Parameter), parameter.ParameterName));
                     foreach (FieldAttribute field in info.FieldsForSave) {
-                        var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                        if (r12Mparameter == null) {
+                        var linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                        if (linkedParameter == null) {
                             value = field.GetValue(item);
                             checkstring = string.Empty;
                             if (!field.IsOutput) {
@@ -1304,8 +1304,8 @@ namespace pelterel.Valviza {
                             }
                         } else {
                             // Same copy of the linked value as for table inserts.
-                            AddLinkedParameterCopy(command, r12Mparameter, field.BinaryType, outfields);
-                            text.AppendLine("\t, {0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName));
+                            AddLinkedParameterCopy(command, linkedParameter, field.BinaryType, outfields);
+                            text.AppendLine("\t, {0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), linkedParameter.ParameterName));
                         }
                     }
                     AddCheckAndRollbackToCommand(text);
@@ -1340,8 +1340,8 @@ namespace pelterel.Valviza {
                     text.AppendLine("exec {0}".Values(target.DbObjectNew));
                     separator = "\t";
                     foreach (FieldAttribute field in info.FieldsForSaveNew) {
-                        var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                        if (r12Mparameter == null) {
+                        var linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                        if (linkedParameter == null) {
                             value = field.GetValue(item);
                             checkstring = string.Empty;
                             if (!field.IsOutput && !field.IsIdentity) {
@@ -1367,8 +1367,8 @@ namespace pelterel.Valviza {
                             }
                         } else {
                             // Same copy of the linked value as for table inserts.
-                            AddLinkedParameterCopy(command, r12Mparameter, field.BinaryType, outfields);
-                            text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName, separator));
+                            AddLinkedParameterCopy(command, linkedParameter, field.BinaryType, outfields);
+                            text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), linkedParameter.ParameterName, separator));
                         }
                         separator = "\t, ";
                     }
@@ -1384,8 +1384,8 @@ namespace pelterel.Valviza {
                     text.AppendLine("exec {0}".Values(target.DbObjectModified));
                     separator = "\t";
                     foreach (FieldAttribute field in info.FieldsForSaveModified) {
-                        var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                        if (r12Mparameter == null) {
+                        var linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                        if (linkedParameter == null) {
                             value = field.GetValue(item);
                             checkstring = string.Empty;
                             if (!field.IsOutput) {
@@ -1408,8 +1408,8 @@ namespace pelterel.Valviza {
                             }
                         } else {
                             // Same copy of the linked value as for table inserts.
-                            AddLinkedParameterCopy(command, r12Mparameter, field.BinaryType, outfields);
-                            text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName, separator));
+                            AddLinkedParameterCopy(command, linkedParameter, field.BinaryType, outfields);
+                            text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), linkedParameter.ParameterName, separator));
                         }
                         separator = "\t, ";
                     }
@@ -1427,8 +1427,8 @@ namespace pelterel.Valviza {
                     text.AppendLine("exec {0}".Values(target.DbObjectDeleted));
                     separator = "\t";
                     foreach (FieldAttribute field in info.FieldsForSaveDeleted) {
-                        var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                        if (r12Mparameter == null) {
+                        var linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                        if (linkedParameter == null) {
                             value = field.GetValue(item);
                             checkstring = string.Empty;
                             if (!field.IsOutput) {
@@ -1450,7 +1450,7 @@ namespace pelterel.Valviza {
                                 }
                             }
                         } else {
-                            text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName, separator));
+                            text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), linkedParameter.ParameterName, separator));
                         }
                         separator = "\t, ";
                     }
