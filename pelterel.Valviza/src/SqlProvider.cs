@@ -925,13 +925,13 @@ namespace pelterel.Valviza {
                     }
                 }
                 if (result == null && (rM21Identities != null)) {
-                    foreach (OutputIdentity r21identity in rM21Identities) {
-                        foreach (LinkKeyAttribute keyattribute in r21identity.Link.Keys) {
+                    foreach (OutputIdentity rM21Identity in rM21Identities) {
+                        foreach (LinkKeyAttribute keyattribute in rM21Identity.Link.Keys) {
                             // For many-to-one links the roles are swapped: this item holds the
                             // primary side of the key and the parent's output field is the foreign
                             // side.
-                            if ((keyattribute.PrimaryInfo == field && keyattribute.ForeignInfo == r21identity.Field)) {
-                                result = r21identity.Parameter;
+                            if ((keyattribute.PrimaryInfo == field && keyattribute.ForeignInfo == rM21Identity.Field)) {
+                                result = rM21Identity.Parameter;
                                 break;
                             }
                         }
