@@ -666,8 +666,7 @@ namespace pelterel.Valviza
         public bool Contains(object value)
         {
             // The cast throws for values that are not TItem; only active items are searched.
-            bool flag = _list.Contains((TItem)value);
-            return flag;
+            return _list.Contains((TItem)value);
         }
 
         ///<summary>Определяет индекс объекта  <see cref="T:BaseItem"/> в коллекции, если он существует.</summary>
