@@ -169,19 +169,19 @@ namespace pelterel.Valviza
 
             if (!equals && list is SList<TItem>)
             {
-                SList<TItem> _list = (SList<TItem>)list;
-                if (_deleted.Count == _list._deleted.Count && this._list.Count == _list._list.Count)
+                SList<TItem> other = (SList<TItem>)list;
+                if (_deleted.Count == other._deleted.Count && this._list.Count == other._list.Count)
                 {
-                    if ((this._link == null && _list._link == null) || (this._link != null && _link.Equals(_list._link)))
+                    if ((this._link == null && other._link == null) || (this._link != null && _link.Equals(other._link)))
                     {
-                        if ((this._owner == null && _list._owner == null) || (this._owner != null && _owner.SimpleEquals(_list._owner)))
+                        if ((this._owner == null && other._owner == null) || (this._owner != null && _owner.SimpleEquals(other._owner)))
                         {
                             equals = true;
                             // This loop runs over the other collection's Count, which is the size
                             // of its active list.
-                            for (int i = 0; i < _list.Count; i++)
+                            for (int i = 0; i < other.Count; i++)
                             {
-                                if (!this._list.Contains(_list._list[i]))
+                                if (!this._list.Contains(other._list[i]))
                                 {
                                     equals = false;
                                     break;
@@ -191,7 +191,7 @@ namespace pelterel.Valviza
                             {
                                 for (int i = 0; i < _deleted.Count; i++)
                                 {
-                                    if (!this._deleted.Contains(_list._deleted[i]))
+                                    if (!this._deleted.Contains(other._deleted[i]))
                                     {
                                         equals = false;
                                         break;
