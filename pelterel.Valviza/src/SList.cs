@@ -515,11 +515,9 @@ namespace pelterel.Valviza
             if (!changed)
             {
                 if (items == null) { items = new List<BaseItem>(); }
-                BaseItem item;
                 foreach (TItem subitem in _list)
                 {
-                    item = subitem;
-                    changed = item.CheckChanges(items);
+                    changed = subitem.CheckChanges(items);
                     if (changed) { break; }
                 }
             }
