@@ -117,7 +117,6 @@ namespace pelterel.Valviza
         {
             TItem item = null;
             bool eof = false;
-            int i;
             int a;
             int b;
             object[] values;
