@@ -195,7 +195,7 @@ namespace pelterel.Valviza
             {
                 // Keeps the same number of objects covered: going from length 30 at page 1 (60
                 // objects) to length 20 gives page (30/20)*2-1 = 2.
-                _pageIndex = (int)(((double)_pageLength / (double)value) * (_pageIndex + 1)) - 1;
+                _pageIndex = (int)(((double)_pageLength / value) * (_pageIndex + 1)) - 1;
                 _pageLength = value;
                 // Fills the cache far enough for the recalculated page.
                 ReadDataPage(_pageIndex);
