@@ -211,13 +211,13 @@ namespace pelterel.Valviza
                 foreach (BaseItem item in primary)
                 {
                     List<BaseItem> list = new List<BaseItem>();
-                    foreach (BaseItem item2 in foreign)
+                    foreach (BaseItem foreignItem in foreign)
                     {
                         bool isEqual = true;
                         foreach (LinkKeyAttribute keyInfo in link.Keys)
                         {
                             object primaryValue = keyInfo.PrimaryInfo.GetValue(item);
-                            object foreignValue = keyInfo.ForeignInfo.GetValue(item2);
+                            object foreignValue = keyInfo.ForeignInfo.GetValue(foreignItem);
                             // A null primary key never matches, even against a null foreign key,
                             // so records with unset keys stay unlinked.
                             if (primaryValue == null || !primaryValue.Equals(foreignValue))
@@ -228,7 +228,7 @@ namespace pelterel.Valviza
                         }
                         if (isEqual)
                         {
-                            list.Add(item2);
+                            list.Add(foreignItem);
                             // For links other than r12M only the first matching foreign record is
                             // taken and the scan stops.
                             if (link.Type != LinkTypes.r12M)
