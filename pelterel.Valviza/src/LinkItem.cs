@@ -372,9 +372,9 @@ namespace pelterel.Valviza
       else
         if (currentvalue is IInternalSList)
         {
-          foreach (BaseItem kvp in currentvalue as IInternalSList)   // Для каждого элемента в списке
+          foreach (BaseItem member in currentvalue as IInternalSList)   // Для каждого элемента в списке
           {
-            repeat = CheckLinkCircle(kvp, checkvalue);
+            repeat = CheckLinkCircle(member, checkvalue);
             if (repeat)                                         // Если совпадение найдено для текущего элемента списка
               break;                                            // То, перестаем искать в списке дальше
           }
@@ -484,17 +484,17 @@ namespace pelterel.Valviza
         // Each member is checked for being non-null, having a source and having the source's type,
         // then gets the owner's keys before the key check; a throw midway leaves earlier members
         // already changed and the list's Owner and Link already set.
-        foreach (BaseItem iitem in value as IInternalSList)
+        foreach (BaseItem member in value as IInternalSList)
         {
-          if (iitem == null)
+          if (member == null)
           {
             throw new CoreException("Пустые значения недопустимы.");
           }
-          if ((iitem as IInternalBaseItem).Owner == null)
+          if ((member as IInternalBaseItem).Owner == null)
           {
             throw new CoreException("Для одного из значений не определен источник сущности данных.");
           }
-          if (type != (iitem as IInternalBaseItem).Owner.Type)
+          if (type != (member as IInternalBaseItem).Owner.Type)
           {
             throw new CoreException(XString.Values("Все значения должны быть типа '{0}'.",
             type.FullName));
@@ -505,10 +505,10 @@ namespace pelterel.Valviza
           {
             foreach (var key in _link.Keys)
             {
-              key.ForeignInfo.SetValue(iitem, key.PrimaryInfo.GetValue(_item));
+              key.ForeignInfo.SetValue(member, key.PrimaryInfo.GetValue(_item));
             }
           }
-          var foreignKey = LinkKeyValue.NewForForeign(iitem, _link);
+          var foreignKey = LinkKeyValue.NewForForeign(member, _link);
           if (!primaryKey.Equals(foreignKey))
           {
             throw new CoreException("Присваиваемое значение ссылочного свойства не подходит по значениям ключей для связи.");
@@ -582,9 +582,9 @@ namespace pelterel.Valviza
               if (string.Compare(key.Primary, e.PropertyName, true) == 0)
               {
                 object val = key.PrimaryInfo.GetValue(_item);
-                foreach (BaseItem kvp in _value as IInternalSList)
+                foreach (BaseItem member in _value as IInternalSList)
                 {
-                  key.ForeignInfo.SetValue(kvp, val);
+                  key.ForeignInfo.SetValue(member, val);
                 }
               }
             }
