@@ -150,7 +150,7 @@ namespace pelterel.Valviza
             // Получаем описания загружаемых полей вторичных объектов
             List<LinkAttribute> links = new List<LinkAttribute>();
             // Списки вторичных объектов
-            List<List<BaseItem>> jitems = new List<List<BaseItem>>();
+            List<List<BaseItem>> linkedLists = new List<List<BaseItem>>();
             List<DbCommand> loadcommands = this.GetLoadCommands(itemsource.Model, itemsource.Info, source, values, condition, null, true, ref links, withManualFields);
             if (loadcommands.Count > 0)
             {
@@ -174,10 +174,10 @@ namespace pelterel.Valviza
                             DbCommand command = loadcommands[links.IndexOf(link) + 1];
                             command.Connection = connection;
                             DbDataReader detail = itemsource.Model.ExecuteReader(command, false);
-                            List<BaseItem> jItems = new List<BaseItem>();
-                            itemsource.ReadList(jItems, detail, link.ForeignInfo, itemsource.Model.GetDSource(link.ForeignInfo.Type), null);
+                            List<BaseItem> linkedlist = new List<BaseItem>();
+                            itemsource.ReadList(linkedlist, detail, link.ForeignInfo, itemsource.Model.GetDSource(link.ForeignInfo.Type), null);
 
-                            jitems.Add(jItems);
+                            linkedLists.Add(linkedlist);
                         }
                     }
                 }
@@ -191,8 +191,8 @@ namespace pelterel.Valviza
             {
                 for (int i = 0; i < links.Count; i++)
                 {
-                    itemsource.JoinList(result, jitems[i], links[i], true);
-                    Sync.RegisterLoadItems(jitems[i]);
+                    itemsource.JoinList(result, linkedLists[i], links[i], true);
+                    Sync.RegisterLoadItems(linkedLists[i]);
                 }
             }
             Sync.RegisterLoadItems(new List<TItem>(result));
