@@ -702,12 +702,12 @@ namespace pelterel.Valviza
                             // Linked rM21 objects are written before the owner so that their
                             // generated keys exist; their output identities are passed on so the
                             // owner's foreign key fields bind to the same parameters.
-                            foreach (LinkItem jitem in item.Links.Values)
+                            foreach (LinkItem link in item.Links.Values)
                             {
-                                if (jitem.Type == LinkTypes.rM21 && jitem.Value != null)
+                                if (link.Type == LinkTypes.rM21 && link.Value != null)
                                 {
                                     // Команды для обработки связанных объектов type=rM21
-                                    result.AddRange(this.GetSaveCommands((BaseItem)jitem.Value, ref outfields, ref items, out identity, null, null, null));
+                                    result.AddRange(this.GetSaveCommands((BaseItem)link.Value, ref outfields, ref items, out identity, null, null, null));
                                     // Добавляем выходной параметр предобработанного объекта
                                     if (identity != null)
                                     {
@@ -715,7 +715,7 @@ namespace pelterel.Valviza
                                         {
                                             rM21Identities = new List<OutputIdentity>();
                                         }
-                                        rM21Identities.Add(new OutputIdentity(identity, jitem));
+                                        rM21Identities.Add(new OutputIdentity(identity, link));
                                     }
                                 }
                             }
@@ -731,25 +731,25 @@ namespace pelterel.Valviza
                         // Записываем подчиненные объекты type=r121
                         if (item.Links != null)
                         {
-                            foreach (LinkItem jitem in item.Links.Values)
+                            foreach (LinkItem link in item.Links.Values)
                             {
-                                if (jitem.Type == LinkTypes.r121 && jitem.Value != null)
+                                if (link.Type == LinkTypes.r121 && link.Value != null)
                                 {
                                     // Children receive the owner's identity wrapped with the link,
                                     // which lets CheckLinkKeyParameter bind their foreign key to
                                     // the owner's output parameter.
-                                    result.AddRange(this.GetSaveCommands((BaseItem)jitem.Value, ref outfields, ref items, out identity, null, (outIdentity != null ? new OutputIdentity(outIdentity, jitem) : null), null));
+                                    result.AddRange(this.GetSaveCommands((BaseItem)link.Value, ref outfields, ref items, out identity, null, (outIdentity != null ? new OutputIdentity(outIdentity, link) : null), null));
                                 }
                             }
                         }
                         // Записываем подчиненные объекты type=r12M
                         if (item.Links != null)
                         {
-                            foreach (LinkItem jitem in item.Links.Values)
+                            foreach (LinkItem link in item.Links.Values)
                             {
-                                if (jitem.Type == LinkTypes.r12M && jitem.Value != null)
+                                if (link.Type == LinkTypes.r12M && link.Value != null)
                                 {
-                                    result.AddRange(this.GetSaveCommands((IInternalSList)jitem.Value, ref outfields, ref items, out identity, null, null, (outIdentity != null ? new OutputIdentity(outIdentity, jitem) : null)));
+                                    result.AddRange(this.GetSaveCommands((IInternalSList)link.Value, ref outfields, ref items, out identity, null, null, (outIdentity != null ? new OutputIdentity(outIdentity, link) : null)));
                                 }
                             }
                         }
@@ -761,22 +761,22 @@ namespace pelterel.Valviza
                         // Готовим подчиненные объекты type=r12M
                         if (item.Links != null)
                         {
-                            foreach (LinkItem jitem in item.Links.Values)
+                            foreach (LinkItem link in item.Links.Values)
                             {
-                                if (jitem.Type == LinkTypes.r12M && jitem.Value != null)
+                                if (link.Type == LinkTypes.r12M && link.Value != null)
                                 {
-                                    result.AddRange(this.GetSaveCommands((IInternalSList)jitem.Value, ref outfields, ref items, out identity, null, null, null));
+                                    result.AddRange(this.GetSaveCommands((IInternalSList)link.Value, ref outfields, ref items, out identity, null, null, null));
                                 }
                             }
                         }
                         // Готовим подчиненные объекты type=r121
                         if (item.Links != null)
                         {
-                            foreach (LinkItem jitem in item.Links.Values)
+                            foreach (LinkItem link in item.Links.Values)
                             {
-                                if (jitem.Type == LinkTypes.r121 && jitem.Value != null)
+                                if (link.Type == LinkTypes.r121 && link.Value != null)
                                 {
-                                    result.AddRange(this.GetSaveCommands((BaseItem)jitem.Value, ref outfields, ref items, out identity, null, null, null));
+                                    result.AddRange(this.GetSaveCommands((BaseItem)link.Value, ref outfields, ref items, out identity, null, null, null));
                                 }
                             }
                         }
@@ -789,11 +789,11 @@ namespace pelterel.Valviza
                         // Готовим предобработанные связанные объекты type=rM21
                         if (item.Links != null)
                         {
-                            foreach (LinkItem jitem in item.Links.Values)
+                            foreach (LinkItem link in item.Links.Values)
                             {
-                                if (jitem.Type == LinkTypes.rM21 && jitem.Value != null)
+                                if (link.Type == LinkTypes.rM21 && link.Value != null)
                                 {
-                                    result.AddRange(this.GetSaveCommands((BaseItem)jitem.Value, ref outfields, ref items, out identity, null, null, null));
+                                    result.AddRange(this.GetSaveCommands((BaseItem)link.Value, ref outfields, ref items, out identity, null, null, null));
                                 }
                             }
                         }
