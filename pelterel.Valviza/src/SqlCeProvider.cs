@@ -347,11 +347,11 @@ namespace pelterel.Valviza
                     // object.
                     if (withlinks && info.LinkImmediatelyFields.Count > 0 && info.ExistGuidKey && condition != null && condition.Top > 0 && condition.Order == String.Empty)
                     {
-                        string d = "";
+                        string orderprefix = "";
                         foreach (FieldAttribute key in info.KeyFields)
                         {
-                            condition.Order += XString.Values("{0}{1}", d, key.LoadAlias);
-                            d = ", ";
+                            condition.Order += XString.Values("{0}{1}", orderprefix, key.LoadAlias);
+                            orderprefix = ", ";
                         }
                     }
                     loadfromtablecommand = this.GetLoadFromTableCommand(info, source, values, condition, join, withManualFields);
@@ -469,15 +469,15 @@ namespace pelterel.Valviza
             sb.AppendLine("\tjoin");
             sb.AppendLine("\t(");
             sb.AppendLine(XString.Values("\t\tselect{0}", join.MainCondition != null && join.MainCondition.Top != 0 ? XString.Values(" top({0})", join.MainCondition.Top) : ""));
-            string t = "\t\t\t";
+            string selectprefix = "\t\t\t";
             for (int i = 0; i < join.SelectFields.Count; i++)
             {
                 string field = join.SelectFields[i];
                 // Key columns are aliased with the field alias plus their position, e.g. __lk0 and
                 // __lk1, and the on clause below pairs OnFields[i] with the same index, so
                 // SelectFields and OnFields must line up one to one.
-                sb.AppendLine(XString.Values("{0}{1} as {2}{3}", t, field, join.FieldAlias, i));
-                t = "\t\t\t, ";
+                sb.AppendLine(XString.Values("{0}{1} as {2}{3}", selectprefix, field, join.FieldAlias, i));
+                selectprefix = "\t\t\t, ";
             }
             switch (join.SourceType)
             {
@@ -515,12 +515,12 @@ namespace pelterel.Valviza
                 sb.AppendLine(XString.Values("\t\torder by {0}", join.MainCondition.Order));
             }
             sb.AppendLine(XString.Values("\t) {0} on", join.SubqueryAlias));
-            string o = "\t\t";
+            string onprefix = "\t\t";
             for (int i = 0; i < join.OnFields.Count; i++)
             {
                 string onfield = join.OnFields[i];
-                sb.AppendLine(XString.Values("{0}{1}.{2}{3} = {4}", o, join.SubqueryAlias, join.FieldAlias, i, onfield));
-                o = "\t\tand ";
+                sb.AppendLine(XString.Values("{0}{1}.{2}{3} = {4}", onprefix, join.SubqueryAlias, join.FieldAlias, i, onfield));
+                onprefix = "\t\tand ";
             }
             result = sb.ToString();
             return result;
