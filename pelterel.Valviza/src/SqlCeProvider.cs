@@ -399,7 +399,7 @@ namespace pelterel.Valviza
             // Выборки
             bool withdistinct = condition != null ? condition.WithDistinct : false;
             // A Top of zero or no condition means no top clause is emitted.
-            uint top = (uint)(condition != null ? condition.Top : 0);
+            uint top = condition != null ? condition.Top : 0;
             string where = condition != null ? condition.Where : String.Empty;
             string order = condition != null ? condition.Order : String.Empty;
             List<NValue> wherevalues = condition != null ? condition.Parameters : null;
