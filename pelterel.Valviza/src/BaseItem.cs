@@ -685,7 +685,7 @@ namespace pelterel.Valviza
                     List<OutputField> output;
                     List<BaseItem> items;
                     List<SaveConflict> conflicts;
-                    this._owner.Provider.SaveItem(this, out output, out items, out conflicts); ;
+                    this._owner.Provider.SaveItem(this, out output, out items, out conflicts);
                     // Conflicts are raised before any output values or states are applied, so the
                     // items keep their pending state.
                     if (conflicts.Count > 0)
