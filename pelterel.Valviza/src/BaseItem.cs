@@ -597,7 +597,7 @@ namespace pelterel.Valviza
         /// </summary>
         private void BeginEdit()
         {
-            this.BeginEdit((EditingTypes)(this._owner.Info != null ? this._owner.Info.EditingType : EditingTypes.None));
+            this.BeginEdit(this._owner.Info != null ? this._owner.Info.EditingType : EditingTypes.None);
         }
         private void BeginEdit(EditingTypes type)
         {
