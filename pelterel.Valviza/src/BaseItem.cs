@@ -12,7 +12,7 @@ namespace pelterel.Valviza
     /// Clone/Restore, and keeps lazily created link holders keyed by property name.
     /// </summary>
     [DebuggerDisplay("State={State}, IsDeleted={IsDeleted}")]
-    public abstract class BaseItem : IInternalBaseItem, ILinkable, ICloneable, IBaseItem, System.ComponentModel.INotifyPropertyChanged, IEditableObject
+    public abstract class BaseItem : IInternalBaseItem, ILinkable, ICloneable, IBaseItem, INotifyPropertyChanged, IEditableObject
     {
         private IInternalItemSource _owner = null;
         private ItemStates _state = ItemStates.New;
@@ -1057,11 +1057,11 @@ namespace pelterel.Valviza
             }
             _links = new Dictionary<string, LinkItem>();
         }
-        private event System.ComponentModel.PropertyChangedEventHandler _propertyChanged;
+        private event PropertyChangedEventHandler _propertyChanged;
         /// <summary>
         /// A change in a link is re-raised under the link property's name.
         /// </summary>
-        private void link_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void link_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             this.RaisePropertyChanged(sender is LinkItem ? ((LinkItem)sender).Link.Name : string.Empty);
         }
@@ -1205,7 +1205,7 @@ namespace pelterel.Valviza
             Reload(source, parameters, keys, withManualFields);
         }
 
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged
+        public event PropertyChangedEventHandler PropertyChanged
         {
             add
             {
