@@ -285,13 +285,13 @@ namespace pelterel.Valviza
                 i = ItemInfo.GetInfo(this.GetType());
             }
 
-            object _value;
-            object _cvalue;
+            object value;
+            object otherValue;
             foreach (FieldAttribute f in i.Fields)
             {
-                _value = f.GetValue(this);
-                _cvalue = f.GetValue(item);
-                if (_value == null && _cvalue != null || _value != null && !_value.Equals(_cvalue))
+                value = f.GetValue(this);
+                otherValue = f.GetValue(item);
+                if (value == null && otherValue != null || value != null && !value.Equals(otherValue))
                 {
                     Result = false;
                     break;
