@@ -20,7 +20,7 @@ namespace pelterel.Valviza
 		}
 
 		internal ConditionNotAllowedException(string message)
-			: base(message, (Exception) null)
+			: base(message, null)
 		{
 		}
 
