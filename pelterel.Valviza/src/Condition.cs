@@ -86,13 +86,13 @@ namespace pelterel.Valviza
         private uint _top = 0;
         private string _where = string.Empty;
         private string _order = string.Empty;
-        private System.Collections.Generic.List<NValue> _parameters = null;
+        private List<NValue> _parameters = null;
 
 
         /// <summary>
         /// WithDistinct is not copied, so a clone always starts with it false.
         /// </summary>
-        object System.ICloneable.Clone() {
+        object ICloneable.Clone() {
             NValue[] param;
             if (_parameters != null && _parameters.Count > 0) {
                 param = new NValue[_parameters.Count];

@@ -52,7 +52,7 @@ namespace pelterel.Valviza
 				{
 					NKeyValue kv = new NKeyValue();
                     kv.Key = p.ParameterName;
-                    if (p.Value is System.DBNull)
+                    if (p.Value is DBNull)
                     {
                         // DBNull is stored as null so it survives XML serialisation; on replay the
                         // provider sends a null value as DBNull.
