@@ -99,7 +99,7 @@ namespace pelterel.Valviza
                     break;
 
                 default:
-                    throw new CoreException(pelterel.XString.Values("Для состояния объекта данных '{0}' не поддерживается значение поля 'Операция'.", item.State));
+                    throw new CoreException(XString.Values("Для состояния объекта данных '{0}' не поддерживается значение поля 'Операция'.", item.State));
             }
 
             return result;

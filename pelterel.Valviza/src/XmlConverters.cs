@@ -13,7 +13,7 @@ namespace pelterel.Valviza
             TObject result;
             result = default(TObject);
             
-            MemoryStream mem = new MemoryStream(pelterel.XString.ToUTF8Array(xml));
+            MemoryStream mem = new MemoryStream(XString.ToUTF8Array(xml));
             
             XmlSerializer xmlSerializer = new XmlSerializer(typeof(TObject));
             result = (TObject)xmlSerializer.Deserialize(mem);
@@ -33,7 +33,7 @@ namespace pelterel.Valviza
             XmlSerializer xmlSerializer = new XmlSerializer(typeof(TObject));
             xmlSerializer.Serialize(mem, item);
 
-            result = pelterel.XByte.ToUTF8String(mem.ToArray());
+            result = XByte.ToUTF8String(mem.ToArray());
 
             return result;
         }
