@@ -134,7 +134,7 @@ namespace pelterel.Valviza
         {
             // Test never throws: any failure from creating, opening or closing the connection is
             // caught and handed back through exception, and the result stays false.
-            bool succes = false;
+            bool success = false;
 
             try
             {
@@ -149,14 +149,14 @@ namespace pelterel.Valviza
                 }
                 // Set only after Open and Close both return, so a failure in Close also counts as
                 // a failed test.
-                succes = true;
+                success = true;
             }
             catch (Exception x)
             {
                 exception = x;
             }
 
-            return succes;
+            return success;
         }
 
         /// <summary>
