@@ -991,8 +991,8 @@ namespace pelterel.Valviza
 			} while (i < _fieldsForLoad.Count);
 
 			emptyvalues = new object[emptyvaluesList.Count];
-			for (int i1 = 0; i1 < emptyvaluesList.Count; i1++)
-				emptyvalues[i1] = emptyvaluesList[i1];
+			for (int j = 0; j < emptyvaluesList.Count; j++)
+				emptyvalues[j] = emptyvaluesList[j];
 			
 			return retValue;
 		}
