@@ -428,7 +428,7 @@ namespace pelterel.Valviza
         IInternalSList IInternalItemSource.SSelect(string source, List<NValue> values, Condition condition)
         {
             // Wraps the typed result into the untyped list form expected by internal callers.
-            IInternalSList res = new SList<TItem>((IList)Select(source, values, condition));
+            IInternalSList res = new SList<TItem>(Select(source, values, condition));
             return res;
         }
 
