@@ -1042,7 +1042,7 @@ namespace pelterel.Valviza {
                 throw new CoreException("Выходные поля данных не поддерживаются дла приемника типа '{0}' ({1}).".Values(TargetTypes.Table, info.Type.FullName));
             }
             DbCommand command;
-            StringBuilder text; string separator; string condition; string declare;
+            StringBuilder text; string separator; string condition; string valueSeparator;
             DbParameter parameter;
             object value;
             string checkstring;
@@ -1069,7 +1069,7 @@ namespace pelterel.Valviza {
                     text.AppendLine(")");
                     text.AppendLine("values");
                     text.AppendLine("(");
-                    declare = "\t";
+                    valueSeparator = "\t";
                     foreach (FieldAttribute field in info.FieldsForSaveNew) {
                         if (!field.IsIdentity) {
                             DbParameter linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
@@ -1077,14 +1077,14 @@ namespace pelterel.Valviza {
                                 value = field.GetValue(item);
                                 checkstring = CheckSimpleParameterValue(field, value);
                                 if (!string.IsNullOrEmpty(checkstring)) {
-                                    text.AppendLine("{0}{1}".Values(declare, checkstring));
-                                    declare = "\t, ";
+                                    text.AppendLine("{0}{1}".Values(valueSeparator, checkstring));
+                                    valueSeparator = "\t, ";
                                 }
                                 else {
                                     parameter = CreateParameter(field.Type, field.Size, field.BinaryType, value);
                                     command.Parameters.Add(parameter);
-                                    text.AppendLine("{0}{1}".Values(declare, parameter.ParameterName));
-                                    declare = "\t, ";
+                                    text.AppendLine("{0}{1}".Values(valueSeparator, parameter.ParameterName));
+                                    valueSeparator = "\t, ";
                                 }
                             }
                             else {
@@ -1100,8 +1100,8 @@ namespace pelterel.Valviza {
                                 if (output != null) {
                                     output.LinkedParameters.Add(parameter);
                                 }
-                                text.AppendLine("{0}{1}".Values(declare, parameter.ParameterName));
-                                declare = "\t, ";
+                                text.AppendLine("{0}{1}".Values(valueSeparator, parameter.ParameterName));
+                                valueSeparator = "\t, ";
                             }
                         }
                     }
@@ -1134,7 +1134,7 @@ namespace pelterel.Valviza {
                     text = new StringBuilder();
                     text.AppendLine("update {0}".Values(target.DbObject));
                     text.AppendLine("set");
-                    declare = "\t";
+                    valueSeparator = "\t";
                     foreach (FieldAttribute field in fields) {
                         // Of the manual-load fields only those set since the last save are written.
                         if (!field.IsKey && !field.IsIdentity && (!field.IsManualLoad || Array.IndexOf(item.ManualFieldsState.Split(';'), field.Name) != -1)) {
@@ -1143,21 +1143,21 @@ namespace pelterel.Valviza {
                                 value = field.GetValue(item);
                                 checkstring = CheckSimpleParameterValue(field, value);
                                 if (!string.IsNullOrEmpty(checkstring)) {
-                                    text.AppendLine("{0}{1} = {2}".Values(declare, field.SaveAlias, checkstring));
-                                    declare = "\t, ";
+                                    text.AppendLine("{0}{1} = {2}".Values(valueSeparator, field.SaveAlias, checkstring));
+                                    valueSeparator = "\t, ";
                                 }
                                 else {
                                     parameter = CreateParameter(field.Type, field.Size, field.BinaryType, value);
                                     command.Parameters.Add(parameter);
-                                    text.AppendLine("{0}{1} = {2}".Values(declare, field.SaveAlias, parameter.ParameterName));
-                                    declare = "\t, ";
+                                    text.AppendLine("{0}{1} = {2}".Values(valueSeparator, field.SaveAlias, parameter.ParameterName));
+                                    valueSeparator = "\t, ";
                                 }
                             } else {
                                 // Same copy of the linked value as for inserts, so the batching
                                 // step can give it the value produced in an earlier batch.
                                 AddLinkedParameterCopy(command, linkedParameter, field.BinaryType, outfields);
-                                text.AppendLine("{0}{1} = {2}".Values(declare, field.SaveAlias, linkedParameter.ParameterName));
-                                declare = "\t, ";
+                                text.AppendLine("{0}{1} = {2}".Values(valueSeparator, field.SaveAlias, linkedParameter.ParameterName));
+                                valueSeparator = "\t, ";
                             }
                         }
                     }
