@@ -12,7 +12,7 @@ namespace pelterel.Valviza
     /// Clone/Restore, and keeps lazily created link holders keyed by property name.
     /// </summary>
     [DebuggerDisplay("State={State}, IsDeleted={IsDeleted}")]
-    public abstract class BaseItem : IInternalBaseItem, ILinkable, ICloneable, IBaseItem, System.ComponentModel.INotifyPropertyChanged, IEditableObject
+    public abstract class BaseItem : IInternalBaseItem, ILinkable, ICloneable, IBaseItem, INotifyPropertyChanged, IEditableObject
     {
         private IInternalItemSource _owner = null;
         private ItemStates _state = ItemStates.New;
@@ -285,13 +285,13 @@ namespace pelterel.Valviza
                 i = ItemInfo.GetInfo(this.GetType());
             }
 
-            object _value;
-            object _cvalue;
+            object value;
+            object otherValue;
             foreach (FieldAttribute f in i.Fields)
             {
-                _value = f.GetValue(this);
-                _cvalue = f.GetValue(item);
-                if (_value == null && _cvalue != null || _value != null && !_value.Equals(_cvalue))
+                value = f.GetValue(this);
+                otherValue = f.GetValue(item);
+                if (value == null && otherValue != null || value != null && !value.Equals(otherValue))
                 {
                     Result = false;
                     break;
@@ -597,7 +597,7 @@ namespace pelterel.Valviza
         /// </summary>
         private void BeginEdit()
         {
-            this.BeginEdit((EditingTypes)(this._owner.Info != null ? this._owner.Info.EditingType : EditingTypes.None));
+            this.BeginEdit(this._owner.Info != null ? this._owner.Info.EditingType : EditingTypes.None);
         }
         private void BeginEdit(EditingTypes type)
         {
@@ -685,7 +685,7 @@ namespace pelterel.Valviza
                     List<OutputField> output;
                     List<BaseItem> items;
                     List<SaveConflict> conflicts;
-                    this._owner.Provider.SaveItem(this, out output, out items, out conflicts); ;
+                    this._owner.Provider.SaveItem(this, out output, out items, out conflicts);
                     // Conflicts are raised before any output values or states are applied, so the
                     // items keep their pending state.
                     if (conflicts.Count > 0)
@@ -1057,11 +1057,11 @@ namespace pelterel.Valviza
             }
             _links = new Dictionary<string, LinkItem>();
         }
-        private event System.ComponentModel.PropertyChangedEventHandler _propertyChanged;
+        private event PropertyChangedEventHandler _propertyChanged;
         /// <summary>
         /// A change in a link is re-raised under the link property's name.
         /// </summary>
-        private void link_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void link_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             this.RaisePropertyChanged(sender is LinkItem ? ((LinkItem)sender).Link.Name : string.Empty);
         }
@@ -1205,7 +1205,7 @@ namespace pelterel.Valviza
             Reload(source, parameters, keys, withManualFields);
         }
 
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged
+        public event PropertyChangedEventHandler PropertyChanged
         {
             add
             {

@@ -150,7 +150,7 @@ namespace pelterel.Valviza
             // Получаем описания загружаемых полей вторичных объектов
             List<LinkAttribute> links = new List<LinkAttribute>();
             // Списки вторичных объектов
-            List<List<BaseItem>> jitems = new List<List<BaseItem>>();
+            List<List<BaseItem>> linkedLists = new List<List<BaseItem>>();
             List<DbCommand> loadcommands = this.GetLoadCommands(itemsource.Model, itemsource.Info, source, values, condition, null, true, ref links, withManualFields);
             if (loadcommands.Count > 0)
             {
@@ -174,10 +174,10 @@ namespace pelterel.Valviza
                             DbCommand command = loadcommands[links.IndexOf(link) + 1];
                             command.Connection = connection;
                             DbDataReader detail = itemsource.Model.ExecuteReader(command, false);
-                            List<BaseItem> jItems = new List<BaseItem>();
-                            itemsource.ReadList(jItems, detail, link.ForeignInfo, itemsource.Model.GetDSource(link.ForeignInfo.Type), null);
+                            List<BaseItem> linkedlist = new List<BaseItem>();
+                            itemsource.ReadList(linkedlist, detail, link.ForeignInfo, itemsource.Model.GetDSource(link.ForeignInfo.Type), null);
 
-                            jitems.Add(jItems);
+                            linkedLists.Add(linkedlist);
                         }
                     }
                 }
@@ -191,8 +191,8 @@ namespace pelterel.Valviza
             {
                 for (int i = 0; i < links.Count; i++)
                 {
-                    itemsource.JoinList(result, jitems[i], links[i], true);
-                    Sync.RegisterLoadItems(jitems[i]);
+                    itemsource.JoinList(result, linkedLists[i], links[i], true);
+                    Sync.RegisterLoadItems(linkedLists[i]);
                 }
             }
             Sync.RegisterLoadItems(new List<TItem>(result));
@@ -347,11 +347,11 @@ namespace pelterel.Valviza
                     // object.
                     if (withlinks && info.LinkImmediatelyFields.Count > 0 && info.ExistGuidKey && condition != null && condition.Top > 0 && condition.Order == String.Empty)
                     {
-                        string d = "";
+                        string orderprefix = "";
                         foreach (FieldAttribute key in info.KeyFields)
                         {
-                            condition.Order += XString.Values("{0}{1}", d, key.LoadAlias);
-                            d = ", ";
+                            condition.Order += XString.Values("{0}{1}", orderprefix, key.LoadAlias);
+                            orderprefix = ", ";
                         }
                     }
                     loadfromtablecommand = this.GetLoadFromTableCommand(info, source, values, condition, join, withManualFields);
@@ -399,7 +399,7 @@ namespace pelterel.Valviza
             // Выборки
             bool withdistinct = condition != null ? condition.WithDistinct : false;
             // A Top of zero or no condition means no top clause is emitted.
-            uint top = (uint)(condition != null ? condition.Top : 0);
+            uint top = condition != null ? condition.Top : 0;
             string where = condition != null ? condition.Where : String.Empty;
             string order = condition != null ? condition.Order : String.Empty;
             List<NValue> wherevalues = condition != null ? condition.Parameters : null;
@@ -469,15 +469,15 @@ namespace pelterel.Valviza
             sb.AppendLine("\tjoin");
             sb.AppendLine("\t(");
             sb.AppendLine(XString.Values("\t\tselect{0}", join.MainCondition != null && join.MainCondition.Top != 0 ? XString.Values(" top({0})", join.MainCondition.Top) : ""));
-            string t = "\t\t\t";
+            string selectprefix = "\t\t\t";
             for (int i = 0; i < join.SelectFields.Count; i++)
             {
                 string field = join.SelectFields[i];
                 // Key columns are aliased with the field alias plus their position, e.g. __lk0 and
                 // __lk1, and the on clause below pairs OnFields[i] with the same index, so
                 // SelectFields and OnFields must line up one to one.
-                sb.AppendLine(XString.Values("{0}{1} as {2}{3}", t, field, join.FieldAlias, i));
-                t = "\t\t\t, ";
+                sb.AppendLine(XString.Values("{0}{1} as {2}{3}", selectprefix, field, join.FieldAlias, i));
+                selectprefix = "\t\t\t, ";
             }
             switch (join.SourceType)
             {
@@ -515,12 +515,12 @@ namespace pelterel.Valviza
                 sb.AppendLine(XString.Values("\t\torder by {0}", join.MainCondition.Order));
             }
             sb.AppendLine(XString.Values("\t) {0} on", join.SubqueryAlias));
-            string o = "\t\t";
+            string onprefix = "\t\t";
             for (int i = 0; i < join.OnFields.Count; i++)
             {
                 string onfield = join.OnFields[i];
-                sb.AppendLine(XString.Values("{0}{1}.{2}{3} = {4}", o, join.SubqueryAlias, join.FieldAlias, i, onfield));
-                o = "\t\tand ";
+                sb.AppendLine(XString.Values("{0}{1}.{2}{3} = {4}", onprefix, join.SubqueryAlias, join.FieldAlias, i, onfield));
+                onprefix = "\t\tand ";
             }
             result = sb.ToString();
             return result;
@@ -702,12 +702,12 @@ namespace pelterel.Valviza
                             // Linked rM21 objects are written before the owner so that their
                             // generated keys exist; their output identities are passed on so the
                             // owner's foreign key fields bind to the same parameters.
-                            foreach (LinkItem jitem in item.Links.Values)
+                            foreach (LinkItem link in item.Links.Values)
                             {
-                                if (jitem.Type == LinkTypes.rM21 && jitem.Value != null)
+                                if (link.Type == LinkTypes.rM21 && link.Value != null)
                                 {
                                     // Команды для обработки связанных объектов type=rM21
-                                    result.AddRange(this.GetSaveCommands((BaseItem)jitem.Value, ref outfields, ref items, out identity, null, null, null));
+                                    result.AddRange(this.GetSaveCommands((BaseItem)link.Value, ref outfields, ref items, out identity, null, null, null));
                                     // Добавляем выходной параметр предобработанного объекта
                                     if (identity != null)
                                     {
@@ -715,7 +715,7 @@ namespace pelterel.Valviza
                                         {
                                             rM21Identities = new List<OutputIdentity>();
                                         }
-                                        rM21Identities.Add(new OutputIdentity(identity, jitem));
+                                        rM21Identities.Add(new OutputIdentity(identity, link));
                                     }
                                 }
                             }
@@ -731,25 +731,25 @@ namespace pelterel.Valviza
                         // Записываем подчиненные объекты type=r121
                         if (item.Links != null)
                         {
-                            foreach (LinkItem jitem in item.Links.Values)
+                            foreach (LinkItem link in item.Links.Values)
                             {
-                                if (jitem.Type == LinkTypes.r121 && jitem.Value != null)
+                                if (link.Type == LinkTypes.r121 && link.Value != null)
                                 {
                                     // Children receive the owner's identity wrapped with the link,
                                     // which lets CheckLinkKeyParameter bind their foreign key to
                                     // the owner's output parameter.
-                                    result.AddRange(this.GetSaveCommands((BaseItem)jitem.Value, ref outfields, ref items, out identity, null, (outIdentity != null ? new OutputIdentity(outIdentity, jitem) : null), null));
+                                    result.AddRange(this.GetSaveCommands((BaseItem)link.Value, ref outfields, ref items, out identity, null, (outIdentity != null ? new OutputIdentity(outIdentity, link) : null), null));
                                 }
                             }
                         }
                         // Записываем подчиненные объекты type=r12M
                         if (item.Links != null)
                         {
-                            foreach (LinkItem jitem in item.Links.Values)
+                            foreach (LinkItem link in item.Links.Values)
                             {
-                                if (jitem.Type == LinkTypes.r12M && jitem.Value != null)
+                                if (link.Type == LinkTypes.r12M && link.Value != null)
                                 {
-                                    result.AddRange(this.GetSaveCommands((IInternalSList)jitem.Value, ref outfields, ref items, out identity, null, null, (outIdentity != null ? new OutputIdentity(outIdentity, jitem) : null)));
+                                    result.AddRange(this.GetSaveCommands((IInternalSList)link.Value, ref outfields, ref items, out identity, null, null, (outIdentity != null ? new OutputIdentity(outIdentity, link) : null)));
                                 }
                             }
                         }
@@ -761,22 +761,22 @@ namespace pelterel.Valviza
                         // Готовим подчиненные объекты type=r12M
                         if (item.Links != null)
                         {
-                            foreach (LinkItem jitem in item.Links.Values)
+                            foreach (LinkItem link in item.Links.Values)
                             {
-                                if (jitem.Type == LinkTypes.r12M && jitem.Value != null)
+                                if (link.Type == LinkTypes.r12M && link.Value != null)
                                 {
-                                    result.AddRange(this.GetSaveCommands((IInternalSList)jitem.Value, ref outfields, ref items, out identity, null, null, null));
+                                    result.AddRange(this.GetSaveCommands((IInternalSList)link.Value, ref outfields, ref items, out identity, null, null, null));
                                 }
                             }
                         }
                         // Готовим подчиненные объекты type=r121
                         if (item.Links != null)
                         {
-                            foreach (LinkItem jitem in item.Links.Values)
+                            foreach (LinkItem link in item.Links.Values)
                             {
-                                if (jitem.Type == LinkTypes.r121 && jitem.Value != null)
+                                if (link.Type == LinkTypes.r121 && link.Value != null)
                                 {
-                                    result.AddRange(this.GetSaveCommands((BaseItem)jitem.Value, ref outfields, ref items, out identity, null, null, null));
+                                    result.AddRange(this.GetSaveCommands((BaseItem)link.Value, ref outfields, ref items, out identity, null, null, null));
                                 }
                             }
                         }
@@ -789,11 +789,11 @@ namespace pelterel.Valviza
                         // Готовим предобработанные связанные объекты type=rM21
                         if (item.Links != null)
                         {
-                            foreach (LinkItem jitem in item.Links.Values)
+                            foreach (LinkItem link in item.Links.Values)
                             {
-                                if (jitem.Type == LinkTypes.rM21 && jitem.Value != null)
+                                if (link.Type == LinkTypes.rM21 && link.Value != null)
                                 {
-                                    result.AddRange(this.GetSaveCommands((BaseItem)jitem.Value, ref outfields, ref items, out identity, null, null, null));
+                                    result.AddRange(this.GetSaveCommands((BaseItem)link.Value, ref outfields, ref items, out identity, null, null, null));
                                 }
                             }
                         }

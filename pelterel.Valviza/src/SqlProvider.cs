@@ -33,7 +33,7 @@ namespace pelterel.Valviza {
         /// parameters are copied back into the matching values by name; a null output becomes 0.
         /// </summary>
         internal override int ExecuteProcedure(BaseModel model, Type itemType, ProcedureAttribute procedure, List<NValue> values) {
-            int summ = 0;
+            int returnCode = 0;
             var command = GetExecuteProcedureCommand(procedure, values);
             var connection = GetConnection();
             command.Connection = connection;
@@ -47,7 +47,7 @@ namespace pelterel.Valviza {
 
             foreach (DbParameter parameter in command.Parameters) {
                 if (parameter.Direction == ParameterDirection.Output) {
-                    summ = parameter.Value == System.DBNull.Value ? 0 : (int)parameter.Value;
+                    returnCode = parameter.Value == DBNull.Value ? 0 : (int)parameter.Value;
                     continue;
                 }
 
@@ -61,7 +61,7 @@ namespace pelterel.Valviza {
                 }
             }
 
-            return summ;
+            return returnCode;
         }
 
         private DbCommand GetExecuteProcedureCommand(ProcedureAttribute procedure, List<NValue> values) {
@@ -664,13 +664,13 @@ namespace pelterel.Valviza {
                 int LIMIT = 2050;
                 DbConnection connection = null;
                 while (commandlist.Count > 0) {
-                    int parametrscount = 0;
+                    int parameterCount = 0;
                     List<DbCommand> batchcommandlist = new List<DbCommand>();
                     // A batch takes commands while its parameter count stays below 2050; SQL
                     // Server accepts at most 2100 parameters per request, and the bracketing
                     // begin/commit commands add none. A single command with 2050 or more
                     // parameters is never taken, so the outer loop would not end for it.
-                    while (commandlist.Count > 0 && parametrscount + commandlist[0].Parameters.Count < LIMIT) {
+                    while (commandlist.Count > 0 && parameterCount + commandlist[0].Parameters.Count < LIMIT) {
                         DbCommand command = commandlist[0];
                         for (int i = 0; i < command.Parameters.Count; i++) {
                             DbParameter parameter = command.Parameters[i];
@@ -722,7 +722,7 @@ namespace pelterel.Valviza {
                             }
                         }
                         batchcommandlist.Add(commandlist[0]);
-                        parametrscount += commandlist[0].Parameters.Count;
+                        parameterCount += commandlist[0].Parameters.Count;
                         // Commands are consumed from the front, so the batches keep the dependency
                         // order built by GetSaveCommands.
                         commandlist.Remove(commandlist[0]);
@@ -925,13 +925,13 @@ namespace pelterel.Valviza {
                     }
                 }
                 if (result == null && (rM21Identities != null)) {
-                    foreach (OutputIdentity r21identity in rM21Identities) {
-                        foreach (LinkKeyAttribute keyattribute in r21identity.Link.Keys) {
+                    foreach (OutputIdentity rM21Identity in rM21Identities) {
+                        foreach (LinkKeyAttribute keyattribute in rM21Identity.Link.Keys) {
                             // For many-to-one links the roles are swapped: this item holds the
                             // primary side of the key and the parent's output field is the foreign
                             // side.
-                            if ((keyattribute.PrimaryInfo == field && keyattribute.ForeignInfo == r21identity.Field)) {
-                                result = r21identity.Parameter;
+                            if ((keyattribute.PrimaryInfo == field && keyattribute.ForeignInfo == rM21Identity.Field)) {
+                                result = rM21Identity.Parameter;
                                 break;
                             }
                         }
@@ -1042,7 +1042,7 @@ namespace pelterel.Valviza {
                 throw new CoreException("Выходные поля данных не поддерживаются дла приемника типа '{0}' ({1}).".Values(TargetTypes.Table, info.Type.FullName));
             }
             DbCommand command;
-            StringBuilder text; string separator; string condition; string declare;
+            StringBuilder text; string separator; string condition; string valueSeparator;
             DbParameter parameter;
             object value;
             string checkstring;
@@ -1069,26 +1069,26 @@ namespace pelterel.Valviza {
                     text.AppendLine(")");
                     text.AppendLine("values");
                     text.AppendLine("(");
-                    declare = "\t";
+                    valueSeparator = "\t";
                     foreach (FieldAttribute field in info.FieldsForSaveNew) {
                         if (!field.IsIdentity) {
-                            DbParameter r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                            if (r12Mparameter == null) {
+                            DbParameter linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                            if (linkedParameter == null) {
                                 value = field.GetValue(item);
                                 checkstring = CheckSimpleParameterValue(field, value);
                                 if (!string.IsNullOrEmpty(checkstring)) {
-                                    text.AppendLine("{0}{1}".Values(declare, checkstring));
-                                    declare = "\t, ";
+                                    text.AppendLine("{0}{1}".Values(valueSeparator, checkstring));
+                                    valueSeparator = "\t, ";
                                 }
                                 else {
                                     parameter = CreateParameter(field.Type, field.Size, field.BinaryType, value);
                                     command.Parameters.Add(parameter);
-                                    text.AppendLine("{0}{1}".Values(declare, parameter.ParameterName));
-                                    declare = "\t, ";
+                                    text.AppendLine("{0}{1}".Values(valueSeparator, parameter.ParameterName));
+                                    valueSeparator = "\t, ";
                                 }
                             }
                             else {
-                                var oldparameter = r12Mparameter;
+                                var oldparameter = linkedParameter;
                                 // The linked value is copied into a new parameter under the same
                                 // name, so each command has its own parameter object. It is
                                 // registered as linked, so the batching step can tie it back to
@@ -1100,8 +1100,8 @@ namespace pelterel.Valviza {
                                 if (output != null) {
                                     output.LinkedParameters.Add(parameter);
                                 }
-                                text.AppendLine("{0}{1}".Values(declare, parameter.ParameterName));
-                                declare = "\t, ";
+                                text.AppendLine("{0}{1}".Values(valueSeparator, parameter.ParameterName));
+                                valueSeparator = "\t, ";
                             }
                         }
                     }
@@ -1134,38 +1134,38 @@ namespace pelterel.Valviza {
                     text = new StringBuilder();
                     text.AppendLine("update {0}".Values(target.DbObject));
                     text.AppendLine("set");
-                    declare = "\t";
+                    valueSeparator = "\t";
                     foreach (FieldAttribute field in fields) {
                         // Of the manual-load fields only those set since the last save are written.
                         if (!field.IsKey && !field.IsIdentity && (!field.IsManualLoad || Array.IndexOf(item.ManualFieldsState.Split(';'), field.Name) != -1)) {
-                            var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                            if (r12Mparameter == null) {
+                            var linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                            if (linkedParameter == null) {
                                 value = field.GetValue(item);
                                 checkstring = CheckSimpleParameterValue(field, value);
                                 if (!string.IsNullOrEmpty(checkstring)) {
-                                    text.AppendLine("{0}{1} = {2}".Values(declare, field.SaveAlias, checkstring));
-                                    declare = "\t, ";
+                                    text.AppendLine("{0}{1} = {2}".Values(valueSeparator, field.SaveAlias, checkstring));
+                                    valueSeparator = "\t, ";
                                 }
                                 else {
                                     parameter = CreateParameter(field.Type, field.Size, field.BinaryType, value);
                                     command.Parameters.Add(parameter);
-                                    text.AppendLine("{0}{1} = {2}".Values(declare, field.SaveAlias, parameter.ParameterName));
-                                    declare = "\t, ";
+                                    text.AppendLine("{0}{1} = {2}".Values(valueSeparator, field.SaveAlias, parameter.ParameterName));
+                                    valueSeparator = "\t, ";
                                 }
                             } else {
                                 // Same copy of the linked value as for inserts, so the batching
                                 // step can give it the value produced in an earlier batch.
-                                AddLinkedParameterCopy(command, r12Mparameter, field.BinaryType, outfields);
-                                text.AppendLine("{0}{1} = {2}".Values(declare, field.SaveAlias, r12Mparameter.ParameterName));
-                                declare = "\t, ";
+                                AddLinkedParameterCopy(command, linkedParameter, field.BinaryType, outfields);
+                                text.AppendLine("{0}{1} = {2}".Values(valueSeparator, field.SaveAlias, linkedParameter.ParameterName));
+                                valueSeparator = "\t, ";
                             }
                         }
                     }
                     text.AppendLine("where");
                     condition = "\t";
                     foreach (FieldAttribute field in info.KeyFields) {
-                        var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                        if (r12Mparameter == null) {
+                        var linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                        if (linkedParameter == null) {
                             value = field.GetValue(item);
                             checkstring = string.Empty;
                             // An identity key always goes through a parameter, even when a literal
@@ -1185,7 +1185,7 @@ namespace pelterel.Valviza {
                                 condition = "\tand ";
                             }
                         } else {
-                            text.AppendLine("{0}{1} = {2}".Values(condition, field.SaveAlias, r12Mparameter.ParameterName));
+                            text.AppendLine("{0}{1} = {2}".Values(condition, field.SaveAlias, linkedParameter.ParameterName));
                             condition = "\tand ";
                         }
                     }
@@ -1207,8 +1207,8 @@ namespace pelterel.Valviza {
                     text.AppendLine("where");
                     condition = "\t";
                     foreach (FieldAttribute field in info.KeyFields) {
-                        var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                        if (r12Mparameter == null) {
+                        var linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                        if (linkedParameter == null) {
                             value = field.GetValue(item);
                             checkstring = string.Empty;
                             if (!field.IsIdentity) {
@@ -1224,7 +1224,7 @@ namespace pelterel.Valviza {
                                 condition = "\tand ";
                             }
                         } else {
-                            text.AppendLine("{0}{1} = {2}".Values(condition, field.SaveAlias, r12Mparameter.ParameterName));
+                            text.AppendLine("{0}{1} = {2}".Values(condition, field.SaveAlias, linkedParameter.ParameterName));
                             condition = "\tand ";
                         }
                     }
@@ -1272,8 +1272,8 @@ namespace pelterel.Valviza {
                     command.Parameters.Add(parameter);
                     text.AppendLine("exec {0} {1} = {2}".Values(target.DbObject, GetFormattedParameterName(mode.Parameter), parameter.ParameterName));
                     foreach (FieldAttribute field in info.FieldsForSave) {
-                        var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                        if (r12Mparameter == null) {
+                        var linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                        if (linkedParameter == null) {
                             value = field.GetValue(item);
                             checkstring = string.Empty;
                             if (!field.IsOutput) {
@@ -1304,8 +1304,8 @@ namespace pelterel.Valviza {
                             }
                         } else {
                             // Same copy of the linked value as for table inserts.
-                            AddLinkedParameterCopy(command, r12Mparameter, field.BinaryType, outfields);
-                            text.AppendLine("\t, {0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName));
+                            AddLinkedParameterCopy(command, linkedParameter, field.BinaryType, outfields);
+                            text.AppendLine("\t, {0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), linkedParameter.ParameterName));
                         }
                     }
                     AddCheckAndRollbackToCommand(text);
@@ -1326,7 +1326,7 @@ namespace pelterel.Valviza {
             outIdentity = null;
 
             var info = ((IInternalBaseItem)item).Owner.Info;
-            DbCommand command; StringBuilder text; string separator; string text2;
+            DbCommand command; StringBuilder text; string separator;
             DbParameter parameter;
             object value;
             string checkstring;
@@ -1338,23 +1338,23 @@ namespace pelterel.Valviza {
                     command.CommandType = CommandType.Text;
                     text = new StringBuilder();
                     text.AppendLine("exec {0}".Values(target.DbObjectNew));
-                    text2 = "\t";
+                    separator = "\t";
                     foreach (FieldAttribute field in info.FieldsForSaveNew) {
-                        var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                        if (r12Mparameter == null) {
+                        var linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                        if (linkedParameter == null) {
                             value = field.GetValue(item);
                             checkstring = string.Empty;
                             if (!field.IsOutput && !field.IsIdentity) {
                                 checkstring = CheckSimpleParameterValue(field, value);
                             }
                             if (checkstring != string.Empty) {
-                                text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), checkstring, text2));
+                                text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), checkstring, separator));
                             } else {
                                 parameter = CreateParameter(field.Type, field.Size, field.BinaryType, value);
                                 command.Parameters.Add(parameter);
                                 if (field.IsOutput || field.IsIdentity) {
                                     parameter.Direction = ParameterDirection.InputOutput;
-                                    text.AppendLine("{2}{0} = {1} output".Values(GetFormattedParameterName(field.SaveAlias), parameter.ParameterName, text2));
+                                    text.AppendLine("{2}{0} = {1} output".Values(GetFormattedParameterName(field.SaveAlias), parameter.ParameterName, separator));
                                     identity = new OutputField(field, item, parameter);
                                     outfields.Add(identity);
                                     if (field.IsIdentity) {
@@ -1362,15 +1362,15 @@ namespace pelterel.Valviza {
                                     }
                                 }
                                 else {
-                                    text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), parameter.ParameterName, text2));
+                                    text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), parameter.ParameterName, separator));
                                 }
                             }
                         } else {
                             // Same copy of the linked value as for table inserts.
-                            AddLinkedParameterCopy(command, r12Mparameter, field.BinaryType, outfields);
-                            text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName, text2));
+                            AddLinkedParameterCopy(command, linkedParameter, field.BinaryType, outfields);
+                            text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), linkedParameter.ParameterName, separator));
                         }
-                        text2 = "\t, ";
+                        separator = "\t, ";
                     }
                     AddCheckAndRollbackToCommand(text);
                     command.CommandText = text.ToString();
@@ -1380,12 +1380,12 @@ namespace pelterel.Valviza {
                     command = new SqlCommand();
                     SetTimeoutSaveCommand(command);
                     command.CommandType = CommandType.Text;
-                    text = new System.Text.StringBuilder();
+                    text = new StringBuilder();
                     text.AppendLine("exec {0}".Values(target.DbObjectModified));
                     separator = "\t";
                     foreach (FieldAttribute field in info.FieldsForSaveModified) {
-                        var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                        if (r12Mparameter == null) {
+                        var linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                        if (linkedParameter == null) {
                             value = field.GetValue(item);
                             checkstring = string.Empty;
                             if (!field.IsOutput) {
@@ -1408,8 +1408,8 @@ namespace pelterel.Valviza {
                             }
                         } else {
                             // Same copy of the linked value as for table inserts.
-                            AddLinkedParameterCopy(command, r12Mparameter, field.BinaryType, outfields);
-                            text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName, separator));
+                            AddLinkedParameterCopy(command, linkedParameter, field.BinaryType, outfields);
+                            text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), linkedParameter.ParameterName, separator));
                         }
                         separator = "\t, ";
                     }
@@ -1423,12 +1423,12 @@ namespace pelterel.Valviza {
                     command = new SqlCommand();
                     SetTimeoutSaveCommand(command);
                     command.CommandType = CommandType.Text;
-                    text = new System.Text.StringBuilder();
+                    text = new StringBuilder();
                     text.AppendLine("exec {0}".Values(target.DbObjectDeleted));
                     separator = "\t";
                     foreach (FieldAttribute field in info.FieldsForSaveDeleted) {
-                        var r12Mparameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
-                        if (r12Mparameter == null) {
+                        var linkedParameter = CheckLinkKeyParameter(info, field, rM21Identities, r121Identity, r12MIdentity);
+                        if (linkedParameter == null) {
                             value = field.GetValue(item);
                             checkstring = string.Empty;
                             if (!field.IsOutput) {
@@ -1450,7 +1450,7 @@ namespace pelterel.Valviza {
                                 }
                             }
                         } else {
-                            text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), r12Mparameter.ParameterName, separator));
+                            text.AppendLine("{2}{0} = {1}".Values(GetFormattedParameterName(field.SaveAlias), linkedParameter.ParameterName, separator));
                         }
                         separator = "\t, ";
                     }
