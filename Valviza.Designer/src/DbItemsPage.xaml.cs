@@ -13,8 +13,8 @@ namespace pelterel.Valviza.Design {
 		public DbItemsPage() {
 			try {
 				this.InitializeComponent();
-			} catch (Exception diagE) {
-				Helper.ShowError("DbItemsPage.ctor", diagE);
+			} catch (Exception ex) {
+				Helper.ShowError("DbItemsPage.ctor", ex);
 			}
 		}
 
@@ -22,8 +22,8 @@ namespace pelterel.Valviza.Design {
 			try {
 				if ((this as IModelMasterPage).SkipPage != null)
 					(this as IModelMasterPage).SkipPage(this, null);
-			} catch (Exception diagE) {
-				Helper.ShowError("DbItemsPage.RaiseSkipPage", diagE);
+			} catch (Exception ex) {
+				Helper.ShowError("DbItemsPage.RaiseSkipPage", ex);
 			}
 		}
 
@@ -33,102 +33,102 @@ namespace pelterel.Valviza.Design {
 		/// </summary>
 		void Reload() {
 			try {
-				BaseProviderSchema diagProvider = BaseProviderSchema.GetDbSchemaScripts(_data.Model.Design.DbProvider);
-				string diagConnectionString = diagProvider.GetConnectionString(_data.Model.Design.Server, _data.Model.Design.Database, _data.Model.Design.IntegratedSecurity, _data.Model.Design.User, _data.Model.Design.Password);
-				List<string> diagTargetList = new List<string>();
+				BaseProviderSchema provider = BaseProviderSchema.GetDbSchemaScripts(_data.Model.Design.DbProvider);
+				string connectionString = provider.GetConnectionString(_data.Model.Design.Server, _data.Model.Design.Database, _data.Model.Design.IntegratedSecurity, _data.Model.Design.User, _data.Model.Design.Password);
+				List<string> targetList = new List<string>();
 				// Only tables and procedures go into the target list. Dictionary.Add throws on a
 				// duplicate name, which sends the whole load into the outer catch.
-				Dictionary<string, TargetTypes> diagTargetTypes = new Dictionary<string, TargetTypes>();
-				System.Collections.ObjectModel.ObservableCollection<ItemFolderTreeNode> diagItemsSource = new System.Collections.ObjectModel.ObservableCollection<ItemFolderTreeNode>();
-				ItemFolderTreeNode diagNodeTables = new ItemFolderTreeNode();
-				diagNodeTables.Text = "Таблицы";
-				diagNodeTables.Tag = "tables";
-				foreach (Item diagItem in diagProvider.GetTableItems(diagConnectionString)) {
-					diagTargetList.Add(diagItem.Name);
-					diagTargetTypes.Add(diagItem.Name, TargetTypes.Table);
-					ItemTreeNode diagNode = new ItemTreeNode();
-					diagNode.Text = diagItem.Name;
-					diagNode.Item = diagItem;
+				Dictionary<string, TargetTypes> targetTypes = new Dictionary<string, TargetTypes>();
+				System.Collections.ObjectModel.ObservableCollection<ItemFolderTreeNode> itemsSource = new System.Collections.ObjectModel.ObservableCollection<ItemFolderTreeNode>();
+				ItemFolderTreeNode nodeTables = new ItemFolderTreeNode();
+				nodeTables.Text = "Таблицы";
+				nodeTables.Tag = "tables";
+				foreach (Item item in provider.GetTableItems(connectionString)) {
+					targetList.Add(item.Name);
+					targetTypes.Add(item.Name, TargetTypes.Table);
+					ItemTreeNode node = new ItemTreeNode();
+					node.Text = item.Name;
+					node.Item = item;
 					// An object the model already uses, matched by source or target with case
 					// ignored, gets an indeterminate check (null), so it appears as already
 					// present rather than selected.
-					if (diagItem.Sources.Count > 0 && _data.Model.Items.Exists((it) => it.Sources.Exists((iit) => string.Compare(iit.DbObject, diagItem.Sources[0].DbObject, true) == 0)))
-						diagNode.IsChecked = null;
-					else if (diagItem.Target != null && _data.Model.Items.Exists((it) => it.Target != null && string.Compare(it.Target.DbObject, diagItem.Target.DbObject, true) == 0))
-						diagNode.IsChecked = null;
-					diagNodeTables.Add(diagNode);
+					if (item.Sources.Count > 0 && _data.Model.Items.Exists((it) => it.Sources.Exists((iit) => string.Compare(iit.DbObject, item.Sources[0].DbObject, true) == 0)))
+						node.IsChecked = null;
+					else if (item.Target != null && _data.Model.Items.Exists((it) => it.Target != null && string.Compare(it.Target.DbObject, item.Target.DbObject, true) == 0))
+						node.IsChecked = null;
+					nodeTables.Add(node);
 				}
-				if (diagNodeTables.Children.Count > 0)
-					diagItemsSource.Add(diagNodeTables);
-				ItemFolderTreeNode diagNodeViews = new ItemFolderTreeNode();
-				diagNodeViews.Text = "Представления";
-				diagNodeViews.Tag = "views";
-				foreach (Item diagItem in diagProvider.GetViewItems(diagConnectionString)) {
-					ItemTreeNode diagNode = new ItemTreeNode();
-					diagNode.Text = diagItem.Name;
-					diagNode.Item = diagItem;
-					if (diagItem.Sources.Count > 0 && _data.Model.Items.Exists((it) => it.Sources.Exists((iit) => string.Compare(iit.DbObject, diagItem.Sources[0].DbObject, true) == 0)))
-						diagNode.IsChecked = null;
-					else if (diagItem.Target != null && _data.Model.Items.Exists((it) => it.Target != null && string.Compare(it.Target.DbObject, diagItem.Target.DbObject, true) == 0))
-						diagNode.IsChecked = null;
-					diagNodeViews.Add(diagNode);
+				if (nodeTables.Children.Count > 0)
+					itemsSource.Add(nodeTables);
+				ItemFolderTreeNode nodeViews = new ItemFolderTreeNode();
+				nodeViews.Text = "Представления";
+				nodeViews.Tag = "views";
+				foreach (Item item in provider.GetViewItems(connectionString)) {
+					ItemTreeNode node = new ItemTreeNode();
+					node.Text = item.Name;
+					node.Item = item;
+					if (item.Sources.Count > 0 && _data.Model.Items.Exists((it) => it.Sources.Exists((iit) => string.Compare(iit.DbObject, item.Sources[0].DbObject, true) == 0)))
+						node.IsChecked = null;
+					else if (item.Target != null && _data.Model.Items.Exists((it) => it.Target != null && string.Compare(it.Target.DbObject, item.Target.DbObject, true) == 0))
+						node.IsChecked = null;
+					nodeViews.Add(node);
 				}
-				if (diagNodeViews.Children.Count > 0)
-					diagItemsSource.Add(diagNodeViews);
-				ItemFolderTreeNode diagNodeFunctions = new ItemFolderTreeNode();
-				diagNodeFunctions.Text = "Функции";
-				diagNodeFunctions.Tag = "functions";
-				foreach (Item diagItem in diagProvider.GetFunctionItems(diagConnectionString)) {
-					ItemTreeNode diagNode = new ItemTreeNode();
-					diagNode.Text = diagItem.Name;
-					diagNode.Item = diagItem;
-					if (diagItem.Sources.Count > 0 && _data.Model.Items.Exists((it) => it.Sources.Exists((iit) => string.Compare(iit.DbObject, diagItem.Sources[0].DbObject, true) == 0)))
-						diagNode.IsChecked = null;
-					else if (diagItem.Target != null && _data.Model.Items.Exists((it) => it.Target != null && string.Compare(it.Target.DbObject, diagItem.Target.DbObject, true) == 0))
-						diagNode.IsChecked = null;
-					diagNodeFunctions.Add(diagNode);
+				if (nodeViews.Children.Count > 0)
+					itemsSource.Add(nodeViews);
+				ItemFolderTreeNode nodeFunctions = new ItemFolderTreeNode();
+				nodeFunctions.Text = "Функции";
+				nodeFunctions.Tag = "functions";
+				foreach (Item item in provider.GetFunctionItems(connectionString)) {
+					ItemTreeNode node = new ItemTreeNode();
+					node.Text = item.Name;
+					node.Item = item;
+					if (item.Sources.Count > 0 && _data.Model.Items.Exists((it) => it.Sources.Exists((iit) => string.Compare(iit.DbObject, item.Sources[0].DbObject, true) == 0)))
+						node.IsChecked = null;
+					else if (item.Target != null && _data.Model.Items.Exists((it) => it.Target != null && string.Compare(it.Target.DbObject, item.Target.DbObject, true) == 0))
+						node.IsChecked = null;
+					nodeFunctions.Add(node);
 				}
-				if (diagNodeFunctions.Children.Count > 0)
-					diagItemsSource.Add(diagNodeFunctions);
-				ItemFolderTreeNode diagNodeProcedures = new ItemFolderTreeNode();
-				diagNodeProcedures.Text = "Процедуры";
-				diagNodeProcedures.Tag = "procedures";
-				foreach (Item diagItem in diagProvider.GetProcedureItems(diagConnectionString)) {
-					diagTargetList.Add(diagItem.Name);
-					diagTargetTypes.Add(diagItem.Name, TargetTypes.Procedure);
-					ItemTreeNode diagNode = new ItemTreeNode();
-					diagNode.Text = diagItem.Name;
-					diagNode.Item = diagItem;
-					if (diagItem.Sources.Count > 0 && _data.Model.Items.Exists((it) => it.Sources.Exists((iit) => string.Compare(iit.DbObject, diagItem.Sources[0].DbObject, true) == 0)))
-						diagNode.IsChecked = null;
-					else if (diagItem.Target != null && _data.Model.Items.Exists((it) => it.Target != null && string.Compare(it.Target.DbObject, diagItem.Target.DbObject, true) == 0))
-						diagNode.IsChecked = null;
-					diagNodeProcedures.Add(diagNode);
+				if (nodeFunctions.Children.Count > 0)
+					itemsSource.Add(nodeFunctions);
+				ItemFolderTreeNode nodeProcedures = new ItemFolderTreeNode();
+				nodeProcedures.Text = "Процедуры";
+				nodeProcedures.Tag = "procedures";
+				foreach (Item item in provider.GetProcedureItems(connectionString)) {
+					targetList.Add(item.Name);
+					targetTypes.Add(item.Name, TargetTypes.Procedure);
+					ItemTreeNode node = new ItemTreeNode();
+					node.Text = item.Name;
+					node.Item = item;
+					if (item.Sources.Count > 0 && _data.Model.Items.Exists((it) => it.Sources.Exists((iit) => string.Compare(iit.DbObject, item.Sources[0].DbObject, true) == 0)))
+						node.IsChecked = null;
+					else if (item.Target != null && _data.Model.Items.Exists((it) => it.Target != null && string.Compare(it.Target.DbObject, item.Target.DbObject, true) == 0))
+						node.IsChecked = null;
+					nodeProcedures.Add(node);
 				}
-				if (diagNodeProcedures.Children.Count > 0)
-					diagItemsSource.Add(diagNodeProcedures);
+				if (nodeProcedures.Children.Count > 0)
+					itemsSource.Add(nodeProcedures);
 				// The selections saved earlier are applied again after the tree is bound, so going
 				// Back and then Next keeps what the user checked.
-				_treeView.ItemsSource = diagItemsSource;
-				foreach (ItemFolderTreeNode diagRoot in _treeView.ItemsSource) {
-					bool diagExpand = false;
-					foreach (ItemTreeNode diagNode in diagRoot.Children) {
-						diagNode.TargetList = diagTargetList;
-						diagNode.TargetTypes = diagTargetTypes;
+				_treeView.ItemsSource = itemsSource;
+				foreach (ItemFolderTreeNode root in _treeView.ItemsSource) {
+					bool expand = false;
+					foreach (ItemTreeNode node in root.Children) {
+						node.TargetList = targetList;
+						node.TargetTypes = targetTypes;
 						// Matched on the first source with case ignored; this assumes every added
 						// item and every node item has at least one source.
-						Item diagItem = _data.AddedItems.Find((it) => string.Compare(it.Sources[0].DbObject, diagNode.Item.Sources[0].DbObject, true) == 0);
-						if (diagItem != null) {
-							diagNode.IsChecked = true;
-							diagNode.Item = diagItem;
-							diagExpand = true;
+						Item item = _data.AddedItems.Find((it) => string.Compare(it.Sources[0].DbObject, node.Item.Sources[0].DbObject, true) == 0);
+						if (item != null) {
+							node.IsChecked = true;
+							node.Item = item;
+							expand = true;
 						}
 					}
 					// A folder starts expanded only when one of its objects was already selected.
-					diagRoot.IsExpanded = diagExpand;
+					root.IsExpanded = expand;
 				}
-			} catch (Exception diagE) {
-				MessageBox.Show(XString.Values("DbItemsPage.При формировании дерева объектов БД произошла ошибка: {0}", diagE.ToString()));
+			} catch (Exception ex) {
+				MessageBox.Show(XString.Values("DbItemsPage.При формировании дерева объектов БД произошла ошибка: {0}", ex.ToString()));
 			}
 			// Called outside the try block, so the wizard checks itself again even when the tree
 			// failed to load.
@@ -139,8 +139,8 @@ namespace pelterel.Valviza.Design {
 			try {
 				if (_data.Validate != null)
 					_data.Validate();
-			} catch (Exception diagE) {
-				Helper.ShowError("DbItemsPage.RaiseValidate", diagE);
+			} catch (Exception ex) {
+				Helper.ShowError("DbItemsPage.RaiseValidate", ex);
 			}
 		}
 
@@ -152,16 +152,16 @@ namespace pelterel.Valviza.Design {
 			try {
 				_data.AddedItems.Clear();
 				if (_treeView.ItemsSource != null) {
-					foreach (ItemFolderTreeNode diagRoot in _treeView.ItemsSource) {
-						foreach (ItemTreeNode diagNode in diagRoot.Children) {
-							if (diagNode.IsChecked == true) {
-								_data.AddedItems.Add(diagNode.Item);
+					foreach (ItemFolderTreeNode root in _treeView.ItemsSource) {
+						foreach (ItemTreeNode node in root.Children) {
+							if (node.IsChecked == true) {
+								_data.AddedItems.Add(node.Item);
 							}
 						}
 					}
 				}
-			} catch (Exception diagE) {
-				Helper.ShowError("DbItemsPage.SaveSelectedItems", diagE);
+			} catch (Exception ex) {
+				Helper.ShowError("DbItemsPage.SaveSelectedItems", ex);
 			}
 		}
 
@@ -194,20 +194,20 @@ namespace pelterel.Valviza.Design {
 		/// Always allows moving on; a failure while saving is only reported.
 		/// </summary>
 		bool IModelMasterPage.BeforeNext() {
-			bool diagResult = true;
+			bool result = true;
 			try {
 				SaveSelectedItems();
-			} catch (Exception diagE) {
-				Helper.ShowError("DbItemsPage.BeforeNext", diagE);
+			} catch (Exception ex) {
+				Helper.ShowError("DbItemsPage.BeforeNext", ex);
 			}
-			return diagResult;
+			return result;
 		}
 
 		void IModelMasterPage.BeforeBack() {
 			try {
 				SaveSelectedItems();
-			} catch (Exception diagE) {
-				Helper.ShowError("DbItemsPage.BeforeBack", diagE);
+			} catch (Exception ex) {
+				Helper.ShowError("DbItemsPage.BeforeBack", ex);
 			}
 		}
 
@@ -226,16 +226,16 @@ namespace pelterel.Valviza.Design {
 				if (_treeView.ItemsSource != null && _treeView.ItemsSource.Count == 0) {
 					RaiseSkipPage();
 				}
-			} catch (Exception diagE) {
-				Helper.ShowError("DbItemsPage.Loaded", diagE);
+			} catch (Exception ex) {
+				Helper.ShowError("DbItemsPage.Loaded", ex);
 			}
 		}
 
 		void treeView_CheckedChanges(object sender, DbItemsTreeView.CheckedChangesEventArgs e) {
 			try {
 				RaiseValidate();
-			} catch (Exception diagE) {
-				Helper.ShowError("DbItemsPage.CheckedChangedTreeView", diagE);
+			} catch (Exception ex) {
+				Helper.ShowError("DbItemsPage.CheckedChangedTreeView", ex);
 			}
 		}
 	}
