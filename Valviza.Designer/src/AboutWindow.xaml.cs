@@ -31,8 +31,8 @@ namespace pelterel.Valviza.Design {
             try {
                 this.InitializeComponent();
             }
-            catch (Exception diagE) {
-                Helper.ShowError("AboutWindow.ctor", diagE);
+            catch (Exception ex) {
+                Helper.ShowError("AboutWindow.ctor", ex);
             }
         }
 
@@ -42,17 +42,17 @@ namespace pelterel.Valviza.Design {
         /// </summary>
         public static void Show(Panel owner, EventHandler callback) {
             try {
-                AboutWindow diagWindow = new AboutWindow();
+                AboutWindow window = new AboutWindow();
                 if (callback != null) {
-                    diagWindow.Closed += callback;
+                    window.Closed += callback;
                 }
                 // A very high Z index keeps the overlay drawn above the other children of the
                 // owner panel.
-                diagWindow.SetValue(Panel.ZIndexProperty, 1000000);
-                owner.Children.Add(diagWindow);
+                window.SetValue(Panel.ZIndexProperty, 1000000);
+                owner.Children.Add(window);
             }
-            catch (Exception diagE) {
-                Helper.ShowError("AboutWindow.Show", diagE);
+            catch (Exception ex) {
+                Helper.ShowError("AboutWindow.Show", ex);
             }
         }
 
@@ -68,8 +68,8 @@ namespace pelterel.Valviza.Design {
                     this.Closed(this, EventArgs.Empty);
                 }
             }
-            catch (Exception diagE) {
-                Helper.ShowError("AboutWindow.RaiseClosed", diagE);
+            catch (Exception ex) {
+                Helper.ShowError("AboutWindow.RaiseClosed", ex);
             }
         }
 
@@ -77,43 +77,43 @@ namespace pelterel.Valviza.Design {
         /// Nothing can be wrong in this window, so the OK button is always enabled.
         /// </summary>
         bool Validate() {
-            bool diagResult = true;
+            bool result = true;
             try {
-                _okButton.IsEnabled = diagResult;
+                _okButton.IsEnabled = result;
             }
-            catch (Exception diagE) {
-                Helper.ShowError("AboutWindow.Validate", diagE);
+            catch (Exception ex) {
+                Helper.ShowError("AboutWindow.Validate", ex);
             }
-            return diagResult;
+            return result;
         }
 
         void ViewInfo() {
             try {
-                StringBuilder diagTexts = new StringBuilder();
+                StringBuilder texts = new StringBuilder();
                 // An inner catch keeps whatever text was built before the failure and appends the
                 // error message, so the box still shows something.
                 try {
-                    diagTexts.AppendLine("Valviza.NET by Example Software");
-                    Model diagModel = new Model();
-                    diagTexts.AppendLine(XString.Values("General version: {0}.{1}.{2}.{3}", diagModel.MajorVersion, diagModel.MinorVersion, diagModel.BuildVersion, diagModel.RevisionVersion));
-                    diagTexts.AppendLine("Released at " + ReleaseInfo.DateOfRelease);
-                    diagTexts.AppendLine("Official site: " + ReleaseInfo.OfficialSite);
-                    diagTexts.AppendLine("Official VKontakte: " + ReleaseInfo.OfficialVK);
-                    diagTexts.AppendLine("Feedback email: " + ReleaseInfo.FeedbackMail);
-                    diagTexts.AppendLine("Thanks: ");
-                    diagTexts.AppendLine("\tIvan Petrov - thanks for the support and assistance to the project.");
-                    diagTexts.AppendLine("\tMaria Ivanova (designer@mail.example) - thanks for the logo design.");
-                    diagTexts.AppendLine("\tSergey Smirnov - thanks for the help with Oracle.");
-                    diagTexts.AppendLine("Thank you all for the improvement project.");
+                    texts.AppendLine("Valviza.NET by Example Software");
+                    Model model = new Model();
+                    texts.AppendLine(XString.Values("General version: {0}.{1}.{2}.{3}", model.MajorVersion, model.MinorVersion, model.BuildVersion, model.RevisionVersion));
+                    texts.AppendLine("Released at " + ReleaseInfo.DateOfRelease);
+                    texts.AppendLine("Official site: " + ReleaseInfo.OfficialSite);
+                    texts.AppendLine("Official VKontakte: " + ReleaseInfo.OfficialVK);
+                    texts.AppendLine("Feedback email: " + ReleaseInfo.FeedbackMail);
+                    texts.AppendLine("Thanks: ");
+                    texts.AppendLine("\tIvan Petrov - thanks for the support and assistance to the project.");
+                    texts.AppendLine("\tMaria Ivanova (designer@mail.example) - thanks for the logo design.");
+                    texts.AppendLine("\tSergey Smirnov - thanks for the help with Oracle.");
+                    texts.AppendLine("Thank you all for the improvement project.");
                 }
-                catch (Exception diagE) {
-                    diagTexts.AppendLine("Has error: " + diagE.Message);
+                catch (Exception ex) {
+                    texts.AppendLine("Has error: " + ex.Message);
                 }
-                _textBox.Text = diagTexts.ToString();
+                _textBox.Text = texts.ToString();
                 Validate();
             }
-            catch (Exception diagE) {
-                Helper.ShowError("AboutWindow.ViewInfo", diagE);
+            catch (Exception ex) {
+                Helper.ShowError("AboutWindow.ViewInfo", ex);
             }
         }
 
@@ -121,8 +121,8 @@ namespace pelterel.Valviza.Design {
             try {
                 RaiseClosed(null);
             }
-            catch (Exception diagE) {
-                Helper.ShowError("AboutWindow.Closed", diagE);
+            catch (Exception ex) {
+                Helper.ShowError("AboutWindow.Closed", ex);
             }
         }
 
@@ -140,8 +140,8 @@ namespace pelterel.Valviza.Design {
                     _isloaded = true;
                 }
             }
-            catch (Exception diagE) {
-                Helper.ShowError("AboutWindow.Loaded", diagE);
+            catch (Exception ex) {
+                Helper.ShowError("AboutWindow.Loaded", ex);
             }
         }
 
@@ -149,8 +149,8 @@ namespace pelterel.Valviza.Design {
             try {
                 RaiseClosed(true);
             }
-            catch (Exception diagE) {
-                Helper.ShowError("AboutWindow.ClickOkButton", diagE);
+            catch (Exception ex) {
+                Helper.ShowError("AboutWindow.ClickOkButton", ex);
             }
         }
     }
