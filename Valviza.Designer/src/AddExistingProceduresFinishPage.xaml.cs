@@ -12,8 +12,8 @@ namespace pelterel.Valviza.Design {
 		public AddExistingProceduresFinishPage() {
 			try {
 				this.InitializeComponent();
-			} catch (Exception diagE) {
-				Helper.ShowError("AddExistingProceduresFinishPage.ctor", diagE);
+			} catch (Exception ex) {
+				Helper.ShowError("AddExistingProceduresFinishPage.ctor", ex);
 			}
 		}
 
@@ -24,8 +24,8 @@ namespace pelterel.Valviza.Design {
 			try {
 				_descriptionTextBlock.Text = _data.ToString();
 				RaiseValidate();
-			} catch (Exception diagE) {
-				Helper.ShowError("AddExistingProceduresFinishPage.Reload", diagE);
+			} catch (Exception ex) {
+				Helper.ShowError("AddExistingProceduresFinishPage.Reload", ex);
 			}
 		}
 
@@ -33,8 +33,8 @@ namespace pelterel.Valviza.Design {
 			try {
 				if (_data.Validate != null)
 					_data.Validate();
-			} catch (Exception diagE) {
-				Helper.ShowError("AddExistingProceduresFinishPage.RaiseValidate", diagE);
+			} catch (Exception ex) {
+				Helper.ShowError("AddExistingProceduresFinishPage.RaiseValidate", ex);
 			}
 		}
 
@@ -68,22 +68,22 @@ namespace pelterel.Valviza.Design {
 		/// stops the rest of the loop but still returns true.
 		/// </summary>
 		bool IModelMasterPage.BeforeNext() {
-			bool diagResult = true;
+			bool result = true;
 			try {
 				// One connection string is built from the design settings and shared by every
 				// procedure lookup.
-				string diagConnectionString = BaseProviderSchema.GetDbSchemaScripts(_data.Model.Design.DbProvider).GetConnectionString(
+				string connectionString = BaseProviderSchema.GetDbSchemaScripts(_data.Model.Design.DbProvider).GetConnectionString(
 					_data.Model.Design.Server, _data.Model.Design.Database, _data.Model.Design.IntegratedSecurity, _data.Model.Design.User, _data.Model.Design.Password);
-				foreach (Procedure diagProcedure in _data.AddedProcedures) {
-					foreach (ProcedureParameter diagParameter in BaseProviderSchema.GetDbSchemaScripts(_data.Model.Design.DbProvider).GetLogicProcedureParameters(
-						diagConnectionString, diagProcedure.DbObject)) {
-						diagProcedure.AddParameter(diagParameter);
+				foreach (Procedure procedure in _data.AddedProcedures) {
+					foreach (ProcedureParameter parameter in BaseProviderSchema.GetDbSchemaScripts(_data.Model.Design.DbProvider).GetLogicProcedureParameters(
+						connectionString, procedure.DbObject)) {
+						procedure.AddParameter(parameter);
 					}
 				}
-			} catch (Exception diagE) {
-				Helper.ShowError("AddExistingProceduresFinishPage.BeforeNext", diagE);
+			} catch (Exception ex) {
+				Helper.ShowError("AddExistingProceduresFinishPage.BeforeNext", ex);
 			}
-			return diagResult;
+			return result;
 		}
 
 		/// <summary>
@@ -101,8 +101,8 @@ namespace pelterel.Valviza.Design {
 					Reload();
 					_isloaded = true;
 				}
-			} catch (Exception diagE) {
-				Helper.ShowError("AddExistingProceduresFinishPage.Loaded", diagE);
+			} catch (Exception ex) {
+				Helper.ShowError("AddExistingProceduresFinishPage.Loaded", ex);
 			}
 		}
 	}
