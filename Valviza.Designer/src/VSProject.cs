@@ -63,19 +63,19 @@ namespace pelterel.Valviza.Design {
         /// the properties fails.
         /// </summary>
         string GetNamespace() {
-            string diagResult = string.Empty;
+            string result = string.Empty;
             try {
                 if (Project != null) {
-                    foreach (EnvDTE.Property diagProperty in Project.Properties) {
-                        if (diagProperty.Name == "RootNamespace") {
-                            diagResult = (string)diagProperty.Value;
+                    foreach (EnvDTE.Property property in Project.Properties) {
+                        if (property.Name == "RootNamespace") {
+                            result = (string)property.Value;
                             break;
                         }
                     }
                 }
             }
             catch { }
-            return diagResult;
+            return result;
         }
 
         /// <summary>
@@ -90,14 +90,14 @@ namespace pelterel.Valviza.Design {
         /// Two different wrappers count as equal when they wrap the same EnvDTE project.
         /// </summary>
         public override bool Equals(object obj) {
-            bool diagResult = base.Equals(obj);
-            if (!diagResult) {
-                VSProject diagVSProject = obj as VSProject;
-                if (diagVSProject != null && Project != null) {
-                    diagResult = Project.Equals(diagVSProject.Project);
+            bool result = base.Equals(obj);
+            if (!result) {
+                VSProject project = obj as VSProject;
+                if (project != null && Project != null) {
+                    result = Project.Equals(project.Project);
                 }
             }
-            return diagResult;
+            return result;
         }
 
         public override string ToString() {
