@@ -16,26 +16,23 @@ namespace pelterel.Valviza.Design
         /// </summary>
         public override string GetConnectionString(string server, string database, bool integrated, string user, string password)
         {
-            string connectionString = null;
-            System.Data.SqlClient.SqlConnectionStringBuilder conn = new SqlConnectionStringBuilder();
-            conn.DataSource = server;
-            conn.InitialCatalog = database;
-            conn.IntegratedSecurity = integrated;
+            SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
+            builder.DataSource = server;
+            builder.InitialCatalog = database;
+            builder.IntegratedSecurity = integrated;
 
             // User name and password are set only for SQL Server login. With integrated security
             // the Windows identity is used.
             if (!integrated)
             {
-                conn.UserID = user;
-                conn.Password = password;
+                builder.UserID = user;
+                builder.Password = password;
 
             }
 
             // The builder quotes values that contain separators, so a password with ';' still
             // gives a valid string.
-            connectionString = conn.ToString();
-
-            return connectionString;
+            return builder.ToString();
         }
 
 
@@ -46,14 +43,14 @@ namespace pelterel.Valviza.Design
         {
             List<Item> result = new List<Item>();
 
-            SqlConnection sc_connecion = new SqlConnection(connectionString);
-            SqlCommand sc_command = new SqlCommand();
-            sc_command.Connection = sc_connecion;
-            sc_command.CommandText = Resources.MS_SQL_Server_2008_TableItems;
+            SqlConnection connection = new SqlConnection(connectionString);
+            SqlCommand command = new SqlCommand();
+            command.Connection = connection;
+            command.CommandText = Resources.MS_SQL_Server_2008_TableItems;
 
-            sc_connecion.Open();
+            connection.Open();
 
-            SqlDataReader reader = sc_command.ExecuteReader();
+            SqlDataReader reader = command.ExecuteReader();
 
             while (reader.Read())
             {
@@ -69,7 +66,7 @@ namespace pelterel.Valviza.Design
                 result.Add(item);
             }
 
-            sc_connecion.Close();
+            connection.Close();
 
             return result;
         }
@@ -81,20 +78,20 @@ namespace pelterel.Valviza.Design
         {
             List<Field> result = new List<Field>();
 
-            SqlConnection sc_connecion = new SqlConnection(connectionString);
-            SqlCommand sc_command = new SqlCommand();
-            sc_command.Connection = sc_connecion;
-            sc_command.CommandText = Resources.MS_SQL_Server_2008_TableItemFields;
+            SqlConnection connection = new SqlConnection(connectionString);
+            SqlCommand command = new SqlCommand();
+            command.Connection = connection;
+            command.CommandText = Resources.MS_SQL_Server_2008_TableItemFields;
 
             SqlParameter parameter = new SqlParameter();
             // This name must match the parameter used in the resource query.
             parameter.ParameterName = "@name";
             parameter.Value = name;
-            sc_command.Parameters.Add(parameter);
+            command.Parameters.Add(parameter);
 
-            sc_connecion.Open();
+            connection.Open();
 
-            SqlDataReader reader = sc_command.ExecuteReader();
+            SqlDataReader reader = command.ExecuteReader();
 
             while (reader.Read())
             {
@@ -110,7 +107,7 @@ namespace pelterel.Valviza.Design
                 result.Add(field);
             }
 
-            sc_connecion.Close();
+            connection.Close();
 
             return result;
         }
@@ -122,14 +119,14 @@ namespace pelterel.Valviza.Design
         {
             List<Item> result = new List<Item>();
 
-            SqlConnection sc_connecion = new SqlConnection(connectionString);
-            SqlCommand sc_command = new SqlCommand();
-            sc_command.Connection = sc_connecion;
-            sc_command.CommandText = Resources.MS_SQL_Server_2008_ViewItems;
+            SqlConnection connection = new SqlConnection(connectionString);
+            SqlCommand command = new SqlCommand();
+            command.Connection = connection;
+            command.CommandText = Resources.MS_SQL_Server_2008_ViewItems;
 
-            sc_connecion.Open();
+            connection.Open();
 
-            SqlDataReader reader = sc_command.ExecuteReader();
+            SqlDataReader reader = command.ExecuteReader();
 
             while (reader.Read())
             {
@@ -144,7 +141,7 @@ namespace pelterel.Valviza.Design
                 result.Add(item);
             }
 
-            sc_connecion.Close();
+            connection.Close();
 
             return result;
         }
@@ -156,20 +153,20 @@ namespace pelterel.Valviza.Design
         {
             List<Field> result = new List<Field>();
 
-            SqlConnection sc_connecion = new SqlConnection(connectionString);
-            SqlCommand sc_command = new SqlCommand();
-            sc_command.Connection = sc_connecion;
-            sc_command.CommandText = Resources.MS_SQL_Server_2008_ViewItemFields;
+            SqlConnection connection = new SqlConnection(connectionString);
+            SqlCommand command = new SqlCommand();
+            command.Connection = connection;
+            command.CommandText = Resources.MS_SQL_Server_2008_ViewItemFields;
 
             SqlParameter parameter = new SqlParameter();
             // Must match the parameter name in the view field query.
             parameter.ParameterName = "@name";
             parameter.Value = name;
-            sc_command.Parameters.Add(parameter);
+            command.Parameters.Add(parameter);
 
-            sc_connecion.Open();
+            connection.Open();
 
-            SqlDataReader reader = sc_command.ExecuteReader();
+            SqlDataReader reader = command.ExecuteReader();
 
             while (reader.Read())
             {
@@ -184,7 +181,7 @@ namespace pelterel.Valviza.Design
                 result.Add(field);
             }
 
-            sc_connecion.Close();
+            connection.Close();
 
             return result;
         }
@@ -196,14 +193,14 @@ namespace pelterel.Valviza.Design
         {
             List<Item> result = new List<Item>();
 
-            SqlConnection sc_connecion = new SqlConnection(connectionString);
-            SqlCommand sc_command = new SqlCommand();
-            sc_command.Connection = sc_connecion;
-            sc_command.CommandText = Resources.MS_SQL_Server_2008_FunctionItems;
+            SqlConnection connection = new SqlConnection(connectionString);
+            SqlCommand command = new SqlCommand();
+            command.Connection = connection;
+            command.CommandText = Resources.MS_SQL_Server_2008_FunctionItems;
 
-            sc_connecion.Open();
+            connection.Open();
 
-            SqlDataReader reader = sc_command.ExecuteReader();
+            SqlDataReader reader = command.ExecuteReader();
 
             while (reader.Read())
             {
@@ -217,7 +214,7 @@ namespace pelterel.Valviza.Design
                 result.Add(item);
             }
 
-            sc_connecion.Close();
+            connection.Close();
 
             return result;
         }
@@ -229,20 +226,20 @@ namespace pelterel.Valviza.Design
         {
             List<Field> result = new List<Field>();
 
-            SqlConnection sc_connecion = new SqlConnection(connectionString);
-            SqlCommand sc_command = new SqlCommand();
-            sc_command.Connection = sc_connecion;
-            sc_command.CommandText = Resources.MS_SQL_Server_2008_FunctionItemFields;
+            SqlConnection connection = new SqlConnection(connectionString);
+            SqlCommand command = new SqlCommand();
+            command.Connection = connection;
+            command.CommandText = Resources.MS_SQL_Server_2008_FunctionItemFields;
 
             SqlParameter parameter = new SqlParameter();
             // Must match the parameter name in the function field query.
             parameter.ParameterName = "@name";
             parameter.Value = name;
-            sc_command.Parameters.Add(parameter);
+            command.Parameters.Add(parameter);
 
-            sc_connecion.Open();
+            connection.Open();
 
-            SqlDataReader reader = sc_command.ExecuteReader();
+            SqlDataReader reader = command.ExecuteReader();
 
             while (reader.Read())
             {
@@ -257,7 +254,7 @@ namespace pelterel.Valviza.Design
                 result.Add(field);
             }
 
-            sc_connecion.Close();
+            connection.Close();
 
             return result;
         }
@@ -269,20 +266,20 @@ namespace pelterel.Valviza.Design
         {
             List<SourceParameter> result = new List<SourceParameter>();
 
-            SqlConnection sc_connecion = new SqlConnection(connectionString);
-            SqlCommand sc_command = new SqlCommand();
-            sc_command.Connection = sc_connecion;
-            sc_command.CommandText = Resources.MS_SQL_Server_2008_FunctionItemParameters;
+            SqlConnection connection = new SqlConnection(connectionString);
+            SqlCommand command = new SqlCommand();
+            command.Connection = connection;
+            command.CommandText = Resources.MS_SQL_Server_2008_FunctionItemParameters;
 
             SqlParameter parameter = new SqlParameter();
             // Must match the parameter name in the function parameter query.
             parameter.ParameterName = "@name";
             parameter.Value = name;
-            sc_command.Parameters.Add(parameter);
+            command.Parameters.Add(parameter);
 
-            sc_connecion.Open();
+            connection.Open();
 
-            SqlDataReader reader = sc_command.ExecuteReader();
+            SqlDataReader reader = command.ExecuteReader();
 
             while (reader.Read())
             {
@@ -299,7 +296,7 @@ namespace pelterel.Valviza.Design
                 result.Add(field);
             }
 
-            sc_connecion.Close();
+            connection.Close();
 
 
             return result;
@@ -312,14 +309,14 @@ namespace pelterel.Valviza.Design
         {
             List<Item> result = new List<Item>();
 
-            SqlConnection sc_connecion = new SqlConnection(connectionString);
-            SqlCommand sc_command = new SqlCommand();
-            sc_command.Connection = sc_connecion;
-            sc_command.CommandText = Resources.MS_SQL_Server_2008_ProcedureItems;
+            SqlConnection connection = new SqlConnection(connectionString);
+            SqlCommand command = new SqlCommand();
+            command.Connection = connection;
+            command.CommandText = Resources.MS_SQL_Server_2008_ProcedureItems;
 
-            sc_connecion.Open();
+            connection.Open();
 
-            SqlDataReader reader = sc_command.ExecuteReader();
+            SqlDataReader reader = command.ExecuteReader();
 
             while (reader.Read())
             {
@@ -333,7 +330,7 @@ namespace pelterel.Valviza.Design
                 result.Add(item);
             }
 
-            sc_connecion.Close();
+            connection.Close();
 
             return result;
         }
@@ -346,27 +343,27 @@ namespace pelterel.Valviza.Design
         {
             List<Field> result = new List<Field>();
 
-            SqlConnection sc_connecion = new SqlConnection(connectionString);
+            SqlConnection connection = new SqlConnection(connectionString);
             // With CommandType.StoredProcedure the command text is the procedure name itself, not
             // a query from the resources.
-            SqlCommand sc_command = new SqlCommand(name, sc_connecion);
-            sc_command.CommandType = CommandType.StoredProcedure;
+            SqlCommand command = new SqlCommand(name, connection);
+            command.CommandType = CommandType.StoredProcedure;
             foreach (SourceParameter parameter in parameters)
             {
                 // The name is passed on exactly as given. The stored parameter lists have their
                 // '@' removed, and SqlClient accepts parameter names without it.
-                SqlParameter sc_param = new SqlParameter(parameter.Name, XFieldTypes.GetDbType(parameter.Type));
+                SqlParameter sqlParameter = new SqlParameter(parameter.Name, XFieldTypes.GetDbType(parameter.Type));
                 // Every parameter is sent as DBNull because no real values are needed to describe
                 // the result columns. Its type still comes from the declared parameter type.
-                sc_param.Value = DBNull.Value;
-                sc_command.Parameters.Add(sc_param);
+                sqlParameter.Value = DBNull.Value;
+                command.Parameters.Add(sqlParameter);
             }
 
-            sc_connecion.Open();
+            connection.Open();
 
             // SchemaOnly asks the server only for the result column metadata, so the reader holds
             // no rows and FieldCount gives the columns of the first result set.
-            using (SqlDataReader reader = sc_command.ExecuteReader(CommandBehavior.SchemaOnly))
+            using (SqlDataReader reader = command.ExecuteReader(CommandBehavior.SchemaOnly))
             {
 
                 for (int i = 0; i < reader.FieldCount; i++)
@@ -388,7 +385,7 @@ namespace pelterel.Valviza.Design
                 }
             }
 
-            sc_connecion.Close();
+            connection.Close();
 
             return result;
         }
@@ -400,20 +397,20 @@ namespace pelterel.Valviza.Design
         {
             List<SourceParameter> result = new List<SourceParameter>();
 
-            SqlConnection sc_connecion = new SqlConnection(connectionString);
-            SqlCommand sc_command = new SqlCommand();
-            sc_command.Connection = sc_connecion;
-            sc_command.CommandText = Resources.MS_SQL_Server_2008_ProcedureItemParameters;
+            SqlConnection connection = new SqlConnection(connectionString);
+            SqlCommand command = new SqlCommand();
+            command.Connection = connection;
+            command.CommandText = Resources.MS_SQL_Server_2008_ProcedureItemParameters;
 
             SqlParameter parameter = new SqlParameter();
             // Must match the parameter name in the procedure parameter query.
             parameter.ParameterName = "@name";
             parameter.Value = name;
-            sc_command.Parameters.Add(parameter);
+            command.Parameters.Add(parameter);
 
-            sc_connecion.Open();
+            connection.Open();
 
-            SqlDataReader reader = sc_command.ExecuteReader();
+            SqlDataReader reader = command.ExecuteReader();
 
             while (reader.Read())
             {
@@ -428,7 +425,7 @@ namespace pelterel.Valviza.Design
                 result.Add(field);
             }
 
-            sc_connecion.Close();
+            connection.Close();
 
 
             return result;
@@ -442,14 +439,14 @@ namespace pelterel.Valviza.Design
         {
             List<Procedure> result = new List<Procedure>();
 
-            SqlConnection sc_connecion = new SqlConnection(connectionString);
-            SqlCommand sc_command = new SqlCommand();
-            sc_command.Connection = sc_connecion;
-            sc_command.CommandText = Resources.MS_SQL_Server_2008_Procedures;
+            SqlConnection connection = new SqlConnection(connectionString);
+            SqlCommand command = new SqlCommand();
+            command.Connection = connection;
+            command.CommandText = Resources.MS_SQL_Server_2008_Procedures;
 
-            sc_connecion.Open();
+            connection.Open();
 
-            SqlDataReader reader = sc_command.ExecuteReader();
+            SqlDataReader reader = command.ExecuteReader();
 
             while (reader.Read())
             {
@@ -462,7 +459,7 @@ namespace pelterel.Valviza.Design
                 result.Add(item);
             }
 
-            sc_connecion.Close();
+            connection.Close();
 
             return result;
         }
@@ -474,20 +471,20 @@ namespace pelterel.Valviza.Design
         {
             List<ProcedureParameter> result = new List<ProcedureParameter>();
 
-            SqlConnection sc_connecion = new SqlConnection(connectionString);
-            SqlCommand sc_command = new SqlCommand();
-            sc_command.Connection = sc_connecion;
-            sc_command.CommandText = Resources.MS_SQL_Server_2008_ProcedureParameters;
+            SqlConnection connection = new SqlConnection(connectionString);
+            SqlCommand command = new SqlCommand();
+            command.Connection = connection;
+            command.CommandText = Resources.MS_SQL_Server_2008_ProcedureParameters;
 
             SqlParameter parameter = new SqlParameter();
             // Must match the parameter name in the procedure parameter query.
             parameter.ParameterName = "@name";
             parameter.Value = name;
-            sc_command.Parameters.Add(parameter);
+            command.Parameters.Add(parameter);
 
-            sc_connecion.Open();
+            connection.Open();
 
-            SqlDataReader reader = sc_command.ExecuteReader();
+            SqlDataReader reader = command.ExecuteReader();
 
             while (reader.Read())
             {
@@ -502,7 +499,7 @@ namespace pelterel.Valviza.Design
                 result.Add(field);
             }
 
-            sc_connecion.Close();
+            connection.Close();
 
 
             return result;
