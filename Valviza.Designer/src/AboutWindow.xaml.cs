@@ -18,12 +18,12 @@ namespace pelterel.Valviza.Design {
         /// <summary>
         /// Null until the window closes; true after OK, null when closed through the modal frame.
         /// </summary>
-        internal Nullable<bool> DialogReuslt {
+        internal Nullable<bool> DialogResult {
             get {
-                return _dialogReuslt;
+                return _dialogResult;
             }
         }
-        Nullable<bool> _dialogReuslt = null;
+        Nullable<bool> _dialogResult = null;
 
         internal event EventHandler Closed;
 
@@ -58,11 +58,11 @@ namespace pelterel.Valviza.Design {
 
          /// <summary>
          /// The result is stored before the Closed event is raised, so a handler that reads
-         /// DialogReuslt sees the final value.
+         /// DialogResult sees the final value.
          /// </summary>
          void RaiseClosed(Nullable<bool> dialogresult) {
             try {
-                _dialogReuslt = dialogresult;
+                _dialogResult = dialogresult;
                 ((Panel)Parent).Children.Remove(this);
                 if (this.Closed != null) {
                     this.Closed(this, EventArgs.Empty);

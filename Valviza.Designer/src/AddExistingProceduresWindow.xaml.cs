@@ -16,7 +16,7 @@ namespace pelterel.Valviza.Design {
         private Button _backButton;
         private Button _nextButton; 
         #region Properties
-        internal Nullable<bool> DialogReuslt { get { return _dialogReuslt; } }
+        internal Nullable<bool> DialogResult { get { return _dialogResult; } }
         internal ModelMasterData Data { get { return _data; } }
         private IModelMasterPage CurrentPage {
             get {
@@ -30,7 +30,7 @@ namespace pelterel.Valviza.Design {
         }
         #endregion
         #region Declarations
-        Nullable<bool> _dialogReuslt = null;
+        Nullable<bool> _dialogResult = null;
         ModelMasterData _data = new ModelMasterData();
         #endregion
         #region Event
@@ -44,7 +44,7 @@ namespace pelterel.Valviza.Design {
         #region Methods
         /// <summary>
         /// Adds the overlay to the owner panel. The callback runs when the overlay closes; read
-        /// DialogReuslt there to see whether it was completed.
+        /// DialogResult there to see whether it was completed.
         /// </summary>
         internal static void Show(VSModel model, System.Windows.Controls.Panel owner, EventHandler callback) {
             try {
@@ -61,7 +61,7 @@ namespace pelterel.Valviza.Design {
         }
         private void RaiseClosed(Nullable<bool> dialogresult) {
             try {
-                _dialogReuslt = dialogresult;
+                _dialogResult = dialogresult;
                 (this.Parent as System.Windows.Controls.Panel).Children.Remove(this);
                 if (Closed != null) Closed(this, EventArgs.Empty);
             } catch (Exception ex) { Helper.ShowError("AddExistingProceduresWindow.Closed", ex); }

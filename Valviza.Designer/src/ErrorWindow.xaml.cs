@@ -12,15 +12,15 @@ namespace pelterel.Valviza.Design
         private TextBox _textBox;
         private Button _feedbackButton;
         private Button _closeButton;
-        internal System.Nullable<Boolean> DialogReuslt
+        internal System.Nullable<Boolean> DialogResult
         {
             get
             {
-                return _dialogReuslt;
+                return _dialogResult;
             }
         }
         internal event EventHandler Closed;
-        private Nullable<Boolean> _dialogReuslt = null;
+        private Nullable<Boolean> _dialogResult = null;
 
         private string _subject = string.Empty;
 
@@ -71,13 +71,13 @@ namespace pelterel.Valviza.Design
 
         /// <summary>
         /// Stores the result before removing the view and raising Closed, so handlers can read
-        /// DialogReuslt. The parent must be a Panel, as set up by Show.
+        /// DialogResult. The parent must be a Panel, as set up by Show.
         /// </summary>
         private void RaiseClosed(Nullable<Boolean> dialogresult)
         {
             try
             {
-                _dialogReuslt = dialogresult;
+                _dialogResult = dialogresult;
                 ((Panel)this.Parent).Children.Remove(this);
                 if (Closed != null) Closed(this, System.EventArgs.Empty);
             }

@@ -21,7 +21,7 @@ namespace pelterel.Valviza.Design {
         private RadioButton _internalMailRadioButton;
         private Button _sendButton;
         #region Properties
-        internal Nullable<Boolean> DialogReuslt { get { return _dialogReuslt; } }
+        internal Nullable<Boolean> DialogResult { get { return _dialogResult; } }
         public Exception Error { get { return _error; } }
         public string UserName { get { return _userName; } }
         public string Email { get { return _email; } }
@@ -31,7 +31,7 @@ namespace pelterel.Valviza.Design {
         public SendTypes SendType { get { return _sendType; } }
         #endregion
         #region Declarations
-        Nullable<Boolean> _dialogReuslt = null;
+        Nullable<Boolean> _dialogResult = null;
         string _userName = String.Empty;
         string _email = String.Empty;
         string _feedType = String.Empty;
@@ -78,7 +78,7 @@ namespace pelterel.Valviza.Design {
         }
         private void RaiseClosed(Nullable<Boolean> dialogresult) {
             try {
-                _dialogReuslt = dialogresult;
+                _dialogResult = dialogresult;
                 (this.Parent as System.Windows.Controls.Panel).Children.Remove(this);
                 if (Closed != null) Closed(this, EventArgs.Empty);
             } catch (Exception ex) { Helper.ShowError("FeedbackWindow.RaiseClosed", ex); }

@@ -323,7 +323,7 @@ namespace pelterel.Valviza.Design
 
         // Any value, true or false, counts as a reply to send; only a window closed with no result
         // sends nothing.
-        if (wnd.DialogReuslt.HasValue)
+        if (wnd.DialogResult.HasValue)
         {
           // Without a user address, the message is sent as if from the support address itself.
           string from = string.IsNullOrWhiteSpace(wnd.Email) ? "support@feedback.example" : wnd.Email;

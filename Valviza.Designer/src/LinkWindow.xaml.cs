@@ -174,8 +174,8 @@ namespace pelterel.Valviza.Design
         /// This stays null until the window closes. It is then true for OK and null for a close
         /// through the frame.
         /// </summary>
-        private bool? _dialogReuslt = null;
-        internal bool? DialogReuslt { get { return _dialogReuslt; } }
+        private bool? _dialogResult = null;
+        internal bool? DialogResult { get { return _dialogResult; } }
 
         internal event EventHandler Closed;
 
@@ -188,7 +188,7 @@ namespace pelterel.Valviza.Design
         {
             try
             {
-                _dialogReuslt = dialogresult;
+                _dialogResult = dialogresult;
                 if (dialogresult.HasValue && (bool)dialogresult)
                 {
                     // The trailing blank key row is removed here so that it is not stored with the

@@ -2342,7 +2342,7 @@ namespace pelterel.Valviza.Design
 			try
 			{
 				var window = (NewModelWindow)sender;
-				if (window.DialogReuslt != null)
+				if (window.DialogResult != null)
 				{
 					SetConnectionPassword(window.Data.Model.Design.DbProvider, window.Data.Model.Design.Server, window.Data.Model.Design.Database, window.Data.Model.Design.IntegratedSecurity, window.Data.Model.Design.User, window.Data.Model.Design.Password);
 
@@ -2493,7 +2493,7 @@ namespace pelterel.Valviza.Design
 				LinkWindow window = (LinkWindow)sender;
 
 				//	Если создана связь, в любом случае необходимо перерисовать все поля и линки, которые могли образоваться при создании обратной сслыочной сущности
-				if (window.DialogReuslt != null)
+				if (window.DialogResult != null)
 				{
 					ReloadLinkConnectors(_linkStartControl, true);
 
@@ -2575,7 +2575,7 @@ namespace pelterel.Valviza.Design
 			try
 			{
 				var window = (AddExistingItemsWindow)sender;
-				if (window.DialogReuslt != null)
+				if (window.DialogResult != null)
 				{
 					SetConnectionPassword(window.Data.Model.Design.DbProvider, window.Data.Model.Design.Server, window.Data.Model.Design.Database, window.Data.Model.Design.IntegratedSecurity, window.Data.Model.Design.User, window.Data.Model.Design.Password);
 
@@ -2614,7 +2614,7 @@ namespace pelterel.Valviza.Design
 			try
 			{
 				var window = (AddExistingProceduresWindow)sender;
-				if (window.DialogReuslt != null)
+				if (window.DialogResult != null)
 				{
 					SetConnectionPassword(window.Data.Model.Design.DbProvider, window.Data.Model.Design.Server, window.Data.Model.Design.Database, window.Data.Model.Design.IntegratedSecurity, window.Data.Model.Design.User, window.Data.Model.Design.Password);
 					_model.Model.AddProcedures(window.Data.AddedProcedures);

@@ -12,9 +12,9 @@ namespace pelterel.Valviza.Design
 
 		private bool _isloaded;
 		private System.Windows.Controls.Grid _pageGrid;
-		private Nullable<bool> _dialogReuslt = null;
+		private Nullable<bool> _dialogResult = null;
 		private ModelMasterData _data = new ModelMasterData();
-		internal Nullable<bool> DialogReuslt { get { return _dialogReuslt; } }
+		internal Nullable<bool> DialogResult { get { return _dialogResult; } }
 		internal ModelMasterData Data { get { return _data; } }
 		private System.Windows.Controls.Button _backButton;
 		private System.Windows.Controls.Button _nextButton;
@@ -65,7 +65,7 @@ namespace pelterel.Valviza.Design
 		{
 			try
 			{
-				_dialogReuslt = dialogresult;
+				_dialogResult = dialogresult;
 				((Panel)Parent).Children.Remove(this);
 				if (Closed != null) Closed(this, EventArgs.Empty);
 			}
