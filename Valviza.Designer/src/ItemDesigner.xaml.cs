@@ -193,18 +193,18 @@ namespace pelterel.Valviza.Design
 			get
 			{
 				// SelectedElement
-				bool flag = SelectedElement is Target;
+				bool selected = SelectedElement is Target;
 				// Хак для нового приемника
-				if (!flag)
+				if (!selected)
 				{
 					// The Target node's Tag is a string even when _item.Target is null, so
 					// SelectedElement alone cannot show that the Target node is selected; the tag
 					// is checked directly.
 					TreeViewItem treeViewItem = contentTreeView.SelectedItem as TreeViewItem;
-					flag = treeViewItem != null &&
+					selected = treeViewItem != null &&
 					       (treeViewItem.Tag is string && (string) treeViewItem.Tag == TargetTag);
 				}
-				return flag;
+				return selected;
 			}
 		}
 

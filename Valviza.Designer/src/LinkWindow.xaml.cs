@@ -389,8 +389,8 @@ namespace pelterel.Valviza.Design
                 // set. A new empty row is appended only when the panel is empty or every existing
                 // row is filled, so there is at most one trailing blank row for the user to fill
                 // next.
-                bool flag = _primaryFieldsStackPanel.Children.Count == 0;
-                if (!flag)
+                bool allFilled = _primaryFieldsStackPanel.Children.Count == 0;
+                if (!allFilled)
                 {
                     // The rows are read through the primary panel's combo boxes. Each combo box's
                     // Tag holds the LinkKey it edits, so the panel order is the key order shown.
@@ -400,16 +400,16 @@ namespace pelterel.Valviza.Design
                         LinkKey key = (LinkKey)cb.Tag;
                         if (key.Primary != string.Empty && key.Foreign != string.Empty)
                         {
-                            flag = true;
+                            allFilled = true;
                         }
                         else
                         {
-                            flag = false;
+                            allFilled = false;
                             break;
                         }
                     }
                 }
-                if (flag)
+                if (allFilled)
                 {
                     // The blank key is added to _link as well as to the UI. It has to be removed
                     // again by CheckEmptyLinkKeys before the link is committed.
