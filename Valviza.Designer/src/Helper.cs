@@ -242,7 +242,7 @@ namespace pelterel.Valviza.Design
     public static void RefreshDesignerPaneCaption(Model model)
     {
       string caption;
-      // A trailing asterisk marks unsaved changes, for example "Orders.smx*".
+      // A trailing asterisk marks unsaved changes, for example "Orders.sxm*".
       if (model != null)
         caption = XString.Values("{0}{1}", model.Design.Filename_Model, ((IXmlItem)model).HasChanges ? "*" : "");
       else

@@ -43,7 +43,7 @@ namespace pelterel.Valviza.Design
     public void Load()
     {
       // CheckDesign runs right after loading, so a Model is assigned even if that check throws.
-      this.Model = Model.Load(FilenameSMX);          // Загружаем метаданные
+      this.Model = Model.Load(FilenameSXM);          // Загружаем метаданные
       this.Model.CheckDesign();                  // Загружаем данные
     }
 
@@ -149,9 +149,9 @@ namespace pelterel.Valviza.Design
     /// <summary>
     /// Получить имя файла дескриптора данных
     /// </summary>
-    public string FilenameSMX
+    public string FilenameSXM
     {
-      // Joins with a backslash, for example "C:\\Proj" and "A.smx" give "C:\\Proj\\A.smx".
+      // Joins with a backslash, for example "C:\\Proj" and "A.sxm" give "C:\\Proj\\A.sxm".
       get { return XString.Values("{0}\\{1}", Path, Filename); }
     }
 
