@@ -102,7 +102,7 @@ namespace pelterel.Valviza.Design
         // The schema and connection string are built once from the model's design settings and
         // shared by every added item.
         BaseProviderSchema schema = BaseProviderSchema.GetDbSchemaScripts(_data.Model.Design.DbProvider);
-        string conectionstr = schema.GetConnectionString(_data.Model.Design.Server, _data.Model.Design.Database, _data.Model.Design.IntegratedSecurity, _data.Model.Design.User, _data.Model.Design.Password);
+        string connectionString = schema.GetConnectionString(_data.Model.Design.Server, _data.Model.Design.Database, _data.Model.Design.IntegratedSecurity, _data.Model.Design.User, _data.Model.Design.Password);
         foreach (Item item in _data.AddedItems)
         {
           // Runs before Design.Left and Top are assigned, and runs again at the end of the loop
@@ -117,23 +117,23 @@ namespace pelterel.Valviza.Design
           switch (item.Sources[0].Type)
           {
             case SourceTypes.Table:
-              foreach (Field field in schema.GetTableItemFields(conectionstr, item.Sources[0].DbObject))
+              foreach (Field field in schema.GetTableItemFields(connectionString, item.Sources[0].DbObject))
               {
                 item.AddField(field);
               }
               break;
             case SourceTypes.View:
-              foreach (Field field in schema.GetViewItemFields(conectionstr, item.Sources[0].DbObject))
+              foreach (Field field in schema.GetViewItemFields(connectionString, item.Sources[0].DbObject))
               {
                 item.AddField(field);
               }
               break;
             case SourceTypes.Function:
-              foreach (Field field in schema.GetFunctionItemFields(conectionstr, item.Sources[0].DbObject))
+              foreach (Field field in schema.GetFunctionItemFields(connectionString, item.Sources[0].DbObject))
               {
                 item.AddField(field);
               }
-              foreach (SourceParameter parameter in schema.GetFunctionItemParameters(conectionstr, item.Sources[0].DbObject))
+              foreach (SourceParameter parameter in schema.GetFunctionItemParameters(connectionString, item.Sources[0].DbObject))
               {
                 item.Sources[0].AddParameter(parameter);
               }
@@ -142,11 +142,11 @@ namespace pelterel.Valviza.Design
               // Parameters are added before the fields because the field query below receives the
               // source's parameter list. In the other order it would get the list as it was before
               // these parameters were added.
-              foreach (SourceParameter parameter in schema.GetProcedureItemParameters(conectionstr, item.Sources[0].DbObject))
+              foreach (SourceParameter parameter in schema.GetProcedureItemParameters(connectionString, item.Sources[0].DbObject))
               {
                 item.Sources[0].AddParameter(parameter);
               }
-              foreach (Field field in schema.GetProcedureItemFields(conectionstr, item.Sources[0].DbObject, item.Sources[0].Parameters.ToList()))
+              foreach (Field field in schema.GetProcedureItemFields(connectionString, item.Sources[0].DbObject, item.Sources[0].Parameters.ToList()))
               {
                 item.AddField(field);
               }

@@ -662,7 +662,7 @@ namespace pelterel.Valviza.Design
 		private VerticalAlignment _autoScrollVerticalMode = VerticalAlignment.Center;
 		private double _autoScrollLeftWidth = 0;
 		private double _autoScrollLeftHeight = 0;
-		private Rectangle _selectRectagle = null;
+		private Rectangle _selectRectangle = null;
 
 		private List<LinkPoint> _linkPoints = new List<LinkPoint>();
 		private List<LinkLine> _linkLines = new List<LinkLine>();
@@ -954,31 +954,31 @@ namespace pelterel.Valviza.Design
 					var primaryPoint = linked[0];
 					// The other end of a link is the point for the same Link whose foreign item is
 					// this point's item.
-					var forein = _linkPoints.Find(it => it.Link == primaryPoint.Link && it.ForeignItem == primaryPoint.Item);
-					if (primaryPoint != null && forein != null)
+					var foreign = _linkPoints.Find(it => it.Link == primaryPoint.Link && it.ForeignItem == primaryPoint.Item);
+					if (primaryPoint != null && foreign != null)
 					{
 						//	Recheck line
-						var linkLine = _linkLines.Find(p ?? (p = it => (it.PrimaryPoint == primaryPoint && it.ForeignPoint == forein) || (it.PrimaryPoint == forein && it.ForeignPoint == primaryPoint)));
+						var linkLine = _linkLines.Find(p ?? (p = it => (it.PrimaryPoint == primaryPoint && it.ForeignPoint == foreign) || (it.PrimaryPoint == foreign && it.ForeignPoint == primaryPoint)));
 
 						//	Create new line
 						if (linkLine == null)
 						{
-							linkLine = new LinkLine(primaryPoint, forein, contentGrid);
+							linkLine = new LinkLine(primaryPoint, foreign, contentGrid);
 							linkLine.MouseDown += linkConnector_MouseDown;
 							_linkLines.Add(linkLine);
 						}
 
 						//	Reload line
 						primaryPoint.PreviewDraw();
-						forein.PreviewDraw();
+						foreign.PreviewDraw();
 						linkLine.Draw();
 						primaryPoint.Draw();
-						forein.Draw();
+						foreign.Draw();
 
 						// Both ends are removed so the partner is not processed a second time. A
 						// point with no partner is dropped so the loop always ends.
 						linked.Remove(primaryPoint);
-						linked.Remove(forein);
+						linked.Remove(foreign);
 					}
 					else
 					{
@@ -1156,12 +1156,12 @@ namespace pelterel.Valviza.Design
 		{
 			//	Create list of items which are in selection's square
 			var result = new List<ItemDesigner>();
-			if (_selectRectagle != null)
+			if (_selectRectangle != null)
 			{
-				var sleft = _selectRectagle.Margin.Left;
-				var sright = _selectRectagle.Margin.Left + _selectRectagle.ActualWidth;
-				var stop = _selectRectagle.Margin.Top;
-				var sbottom = _selectRectagle.Margin.Top + _selectRectagle.ActualHeight;
+				var sleft = _selectRectangle.Margin.Left;
+				var sright = _selectRectangle.Margin.Left + _selectRectangle.ActualWidth;
+				var stop = _selectRectangle.Margin.Top;
+				var sbottom = _selectRectangle.Margin.Top + _selectRectangle.ActualHeight;
 				foreach (ItemDesigner item in _itemControls)
 				{
 					if ((item.Margin.Left >= sleft) && ((item.Margin.Left + item.ActualWidth) <= sright) && (item.Margin.Top >= stop) && ((item.Margin.Top + item.ActualHeight) <= sbottom))
@@ -1364,10 +1364,10 @@ namespace pelterel.Valviza.Design
 				_autoScrollHTimer_Select.Stop();
 			if (_autoScrollVTimer_Select.Enabled)
 				_autoScrollVTimer_Select.Stop();
-			if (_selectRectagle != null)
+			if (_selectRectangle != null)
 			{
-				contentGrid.Children.Remove(_selectRectagle);
-				_selectRectagle = null;
+				contentGrid.Children.Remove(_selectRectangle);
+				_selectRectangle = null;
 			}
 		}
 
@@ -2181,25 +2181,25 @@ namespace pelterel.Valviza.Design
 					it.MouseLeftButtonUp += backgroundCanvas_MouseLeftButtonUp;
 				}
 
-				_selectRectagle = new Rectangle();
+				_selectRectangle = new Rectangle();
 				// Post-increment puts the rectangle above all existing panels, and TopZIndex moves
 				// up so later panels go above it.
-				_selectRectagle.SetValue(Panel.ZIndexProperty, ItemDesigner.TopZIndex++);
-				_selectRectagle.Tag = e.GetPosition(contentGrid);
-				_selectRectagle.HorizontalAlignment = HorizontalAlignment.Left;
-				_selectRectagle.VerticalAlignment = VerticalAlignment.Top;
-				_selectRectagle.Stroke = new SolidColorBrush(Colors.Red);
-				_selectRectagle.StrokeThickness = 1;
-				_selectRectagle.StrokeDashArray = new DoubleCollection() { 2 };
-				_selectRectagle.Fill = new SolidColorBrush(Colors.Moccasin);
-				_selectRectagle.Margin = new Thickness(((Point)_selectRectagle.Tag).X, ((Point)_selectRectagle.Tag).Y, 0, 0);
-				_selectRectagle.Width = 0;
-				_selectRectagle.Height = 0;
-				_selectRectagle.Opacity = 0.5;
-				_selectRectagle.MouseMove += backgroundCanvas_MouseMove;
-				_selectRectagle.MouseLeftButtonUp += backgroundCanvas_MouseLeftButtonUp;
-				_selectRectagle.MouseLeftButtonDown += backgroundCanvas_MouseLeftButtonDown;
-				contentGrid.Children.Add(_selectRectagle);
+				_selectRectangle.SetValue(Panel.ZIndexProperty, ItemDesigner.TopZIndex++);
+				_selectRectangle.Tag = e.GetPosition(contentGrid);
+				_selectRectangle.HorizontalAlignment = HorizontalAlignment.Left;
+				_selectRectangle.VerticalAlignment = VerticalAlignment.Top;
+				_selectRectangle.Stroke = new SolidColorBrush(Colors.Red);
+				_selectRectangle.StrokeThickness = 1;
+				_selectRectangle.StrokeDashArray = new DoubleCollection() { 2 };
+				_selectRectangle.Fill = new SolidColorBrush(Colors.Moccasin);
+				_selectRectangle.Margin = new Thickness(((Point)_selectRectangle.Tag).X, ((Point)_selectRectangle.Tag).Y, 0, 0);
+				_selectRectangle.Width = 0;
+				_selectRectangle.Height = 0;
+				_selectRectangle.Opacity = 0.5;
+				_selectRectangle.MouseMove += backgroundCanvas_MouseMove;
+				_selectRectangle.MouseLeftButtonUp += backgroundCanvas_MouseLeftButtonUp;
+				_selectRectangle.MouseLeftButtonDown += backgroundCanvas_MouseLeftButtonDown;
+				contentGrid.Children.Add(_selectRectangle);
 			}
 			catch (Exception ex)
 			{
@@ -2211,24 +2211,24 @@ namespace pelterel.Valviza.Design
 		{
 			try
 			{
-				if (e.LeftButton == MouseButtonState.Pressed && _selectRectagle != null)
+				if (e.LeftButton == MouseButtonState.Pressed && _selectRectangle != null)
 				{
 					var p = e.GetPosition(contentGrid);
 					// The names are swapped here: dh holds the x change and dw the y change.
 					// Drawing leftward or upward moves the origin and keeps the size positive.
-					var dh = p.X - ((Point)_selectRectagle.Tag).X;
-					var dw = p.Y - ((Point)_selectRectagle.Tag).Y;
-					var nw = ((Point)_selectRectagle.Tag).X + (dh < 0 ? dh : 0);
-					var nh = ((Point)_selectRectagle.Tag).Y + (dw < 0 ? dw : 0);
+					var dh = p.X - ((Point)_selectRectangle.Tag).X;
+					var dw = p.Y - ((Point)_selectRectangle.Tag).Y;
+					var nw = ((Point)_selectRectangle.Tag).X + (dh < 0 ? dh : 0);
+					var nh = ((Point)_selectRectangle.Tag).Y + (dw < 0 ? dw : 0);
 					if (dw < 0)
 						dw *= -1;
 					if (dh < 0)
 						dh *= -1;
 
-					//	Resize select rectagle
-					_selectRectagle.Margin = new Thickness(nw, nh, 0, 0);
-					_selectRectagle.Width = dh;
-					_selectRectagle.Height = dw;
+					//	Resize select rectangle
+					_selectRectangle.Margin = new Thickness(nw, nh, 0, 0);
+					_selectRectangle.Width = dh;
+					_selectRectangle.Height = dw;
 
 					//	Search items in square
 					GetSelectedItems();
@@ -2305,10 +2305,10 @@ namespace pelterel.Valviza.Design
 					it.MouseLeftButtonUp -= backgroundCanvas_MouseLeftButtonUp;
 				}
 
-				if (_selectRectagle != null)
+				if (_selectRectangle != null)
 				{
-					contentGrid.Children.Remove(_selectRectagle);
-					_selectRectagle = null;
+					contentGrid.Children.Remove(_selectRectangle);
+					_selectRectangle = null;
 				}
 			}
 			catch (Exception ex)

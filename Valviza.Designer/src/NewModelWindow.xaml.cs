@@ -89,17 +89,17 @@ namespace pelterel.Valviza.Design
 		}
 
 		/// <summary>
-		/// skiped is true when a page asks to be skipped. The new page then gets that page's
+		/// skipped is true when a page asks to be skipped. The new page then gets that page's
 		/// BackPage as its own back link, so Back passes over the skipped page. BeforeNext is still
 		/// called on the skipped page.
 		/// </summary>
-		private void GotoNextPage(Boolean skiped)
+		private void GotoNextPage(Boolean skipped)
 		{
 			try
 			{
 				if (CurrentPage.BeforeNext())
 				{
-					var page = skiped ? CurrentPage.BackPage : CurrentPage;
+					var page = skipped ? CurrentPage.BackPage : CurrentPage;
 					if (CurrentPage is NewModelMainPage)
 					{
 						// An empty model goes from the main page straight to the finish page, with
