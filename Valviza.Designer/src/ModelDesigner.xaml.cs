@@ -829,13 +829,13 @@ namespace pelterel.Valviza.Design
 					}
 					catch (Exception ex)
 					{
-						Helper.ShowError("Запись модели данных", ex); ;
+						Helper.ShowError("Запись модели данных", ex);
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				Helper.ShowError("Сохранение модели данных", ex); ;
+				Helper.ShowError("Сохранение модели данных", ex);
 			}
 		}
 
@@ -950,7 +950,6 @@ namespace pelterel.Valviza.Design
 				var linked = _linkPoints.FindAll(it => it.HasChanged);
 				while (linked.Count > 0)
 				{
-					Predicate<LinkLine> p = null;
 					var primaryPoint = linked[0];
 					// The other end of a link is the point for the same Link whose foreign item is
 					// this point's item.
@@ -958,7 +957,7 @@ namespace pelterel.Valviza.Design
 					if (primaryPoint != null && foreign != null)
 					{
 						//	Recheck line
-						var linkLine = _linkLines.Find(p ?? (p = it => (it.PrimaryPoint == primaryPoint && it.ForeignPoint == foreign) || (it.PrimaryPoint == foreign && it.ForeignPoint == primaryPoint)));
+						var linkLine = _linkLines.Find(it => (it.PrimaryPoint == primaryPoint && it.ForeignPoint == foreign) || (it.PrimaryPoint == foreign && it.ForeignPoint == primaryPoint));
 
 						//	Create new line
 						if (linkLine == null)
@@ -1975,8 +1974,6 @@ namespace pelterel.Valviza.Design
 		{
 			try
 			{
-				var ctl = (ItemDesigner)sender;
-
 				var connector = _linkLines.Find(it => it.PrimaryPoint.Link == e.Link);
 				if (connector != null)
 					DeleteLinkLine(connector);
@@ -2415,8 +2412,8 @@ namespace pelterel.Valviza.Design
 				if (_linkStartControl != null)
 				{
 					var currentposition = e.GetPosition(contentGrid);
-					var _linkCurrentControl = _itemControls.Find(it => ((currentposition.X >= it.Margin.Left) && (currentposition.X <= it.Margin.Left + it.ActualWidth) && (currentposition.Y >= it.Margin.Top) && (currentposition.Y <= it.Margin.Top + it.ActualHeight)));
-					if (!_isBeginLinking && !_linkStartControl.Equals(_linkCurrentControl))
+					var currentControl = _itemControls.Find(it => ((currentposition.X >= it.Margin.Left) && (currentposition.X <= it.Margin.Left + it.ActualWidth) && (currentposition.Y >= it.Margin.Top) && (currentposition.Y <= it.Margin.Top + it.ActualHeight)));
+					if (!_isBeginLinking && !_linkStartControl.Equals(currentControl))
 					{
 						_isBeginLinking = true;
 						_linkStartControl.ShowStartLink();
@@ -2425,21 +2422,21 @@ namespace pelterel.Valviza.Design
 					if (_isBeginLinking)
 					{
 						//	Mouse over item
-						if (_linkCurrentControl == null)
+						if (currentControl == null)
 						{
 							if (_linkFinishControl != null)
 								_linkFinishControl.HideStopLink();
 						}
 						else
 						{
-							if (_linkFinishControl != null && !_linkFinishControl.Equals(_linkCurrentControl))
+							if (_linkFinishControl != null && !_linkFinishControl.Equals(currentControl))
 								_linkFinishControl.HideStopLink();
 
-							_linkCurrentControl.ShowStopLink();
+							currentControl.ShowStopLink();
 						}
 
 						// Refresh connector
-						_linkFinishControl = _linkCurrentControl;
+						_linkFinishControl = currentControl;
 						if (_linkFinishControl != null)
 						{
 							ShowLinkConnector();
