@@ -2211,21 +2211,20 @@ namespace pelterel.Valviza.Design
 				if (e.LeftButton == MouseButtonState.Pressed && _selectRectangle != null)
 				{
 					var p = e.GetPosition(contentGrid);
-					// The names are swapped here: dh holds the x change and dw the y change.
 					// Drawing leftward or upward moves the origin and keeps the size positive.
-					var dh = p.X - ((Point)_selectRectangle.Tag).X;
-					var dw = p.Y - ((Point)_selectRectangle.Tag).Y;
-					var nw = ((Point)_selectRectangle.Tag).X + (dh < 0 ? dh : 0);
-					var nh = ((Point)_selectRectangle.Tag).Y + (dw < 0 ? dw : 0);
-					if (dw < 0)
-						dw *= -1;
+					var dw = p.X - ((Point)_selectRectangle.Tag).X;
+					var dh = p.Y - ((Point)_selectRectangle.Tag).Y;
+					var left = ((Point)_selectRectangle.Tag).X + (dw < 0 ? dw : 0);
+					var top = ((Point)_selectRectangle.Tag).Y + (dh < 0 ? dh : 0);
 					if (dh < 0)
 						dh *= -1;
+					if (dw < 0)
+						dw *= -1;
 
 					//	Resize select rectangle
-					_selectRectangle.Margin = new Thickness(nw, nh, 0, 0);
-					_selectRectangle.Width = dh;
-					_selectRectangle.Height = dw;
+					_selectRectangle.Margin = new Thickness(left, top, 0, 0);
+					_selectRectangle.Width = dw;
+					_selectRectangle.Height = dh;
 
 					//	Search items in square
 					GetSelectedItems();
