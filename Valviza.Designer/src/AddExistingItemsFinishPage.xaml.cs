@@ -86,8 +86,7 @@ namespace pelterel.Valviza.Design
       // The page has no input of its own, so it always reports valid.
       get
       {
-        bool valid = true;
-        return valid;
+        return true;
       }
     }
     /// <summary>

@@ -95,8 +95,7 @@ namespace pelterel.Valviza.Design
     {
       // DBNull gives nullvalue; any other value is cast directly, so a value of a different boxed
       // type throws InvalidCastException.
-      TType result = (value == System.DBNull.Value) ? nullvalue : (TType)value;
-      return result;
+      return (value == System.DBNull.Value) ? nullvalue : (TType)value;
     }
 
     /// <summary>

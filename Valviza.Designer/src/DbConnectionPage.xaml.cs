@@ -141,9 +141,7 @@ namespace pelterel.Valviza.Design
 
 		bool IModelMasterPage.BeforeNext()
 		{
-			var result = true;
-			
-			return result;
+			return true;
 		}
 
 		void IModelMasterPage.BeforeBack()

@@ -839,8 +839,7 @@ namespace pelterel.Valviza.Design
 
 		private string GetSourceTreeItemTitle(Source element)
 		{
-			string s = XString.Values("{0} {{1}}", element.V_Name, element.Type);
-			return s;
+			return XString.Values("{0} {{1}}", element.V_Name, element.Type);
 		}
 
 		private object GetTargetTreeItemTitle(Target element)

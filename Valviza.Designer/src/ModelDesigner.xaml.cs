@@ -71,8 +71,7 @@ namespace pelterel.Valviza.Design
 			{
 				get
 				{
-					var result = Link.Primary == Item.Item.Name;
-					return result;
+					return Link.Primary == Item.Item.Name;
 				}
 			}
 			
@@ -80,8 +79,7 @@ namespace pelterel.Valviza.Design
 			{
 				get
 				{
-					var result = IsPrimaryPoint ? 6 : 3;
-					return result;
+					return IsPrimaryPoint ? 6 : 3;
 				}
 			}
 
@@ -112,8 +110,7 @@ namespace pelterel.Valviza.Design
 			/// </summary>
 			private Point CalcLineCoefficients(double x0, double y0, double x1, double y1)
 			{
-				var result = new Point((y1 - y0) / (x1 - x0), (x1 * y0 - x0 * y1) / (x1 - x0));
-				return result;
+				return new Point((y1 - y0) / (x1 - x0), (x1 * y0 - x0 * y1) / (x1 - x0));
 			}
 
 			/// <summary>
@@ -123,14 +120,12 @@ namespace pelterel.Valviza.Design
 			/// </summary>
 			private Point CalcLineProjection(double x, double y, Point kb)
 			{
-				Point result = new Point((y - kb.Y) / kb.X, kb.X * x + kb.Y);
-				return result;
+				return new Point((y - kb.Y) / kb.X, kb.X * x + kb.Y);
 			}
 
 			private Point CalcCenterPoint(double x0, double y0, double x1, double y1)
 			{
-				Point result = new Point(x0 + (x1 - x0) / 2, y0 + (y1 - y0) / 2);
-				return result;
+				return new Point(x0 + (x1 - x0) / 2, y0 + (y1 - y0) / 2);
 			}
 
 			/// <summary>

@@ -39,7 +39,6 @@ namespace pelterel.Valviza.Design
         {
             base.OnToolWindowCreated();
 
-            var package = (PackageToolWindow)this.Package;
             // Selection tracking can be fetched only once the tool window exists, not in the
             // constructor.
             Helper.TrackSelection = (Microsoft.VisualStudio.Shell.Interop.ITrackSelection)GetService(typeof(Microsoft.VisualStudio.Shell.Interop.STrackSelection));
