@@ -79,9 +79,9 @@ namespace pelterel.Valviza.Design
 				_providerComboBox.Items.Clear();
 				foreach (var p in pelterel.XEnum.GetDescriptions<DbProviders>())
 				{
-					// Key 0 is left out of the list, so the model's provider is preselected only
-					// when it is non-zero.
-					if (p.Key == 0) continue;
+					// None is left out of the list, so the model's provider is preselected only
+					// when it is not None.
+					if (p.Key == DbProviders.None) continue;
 					_providerComboBox.Items.Add(p.Value);
 					if (p.Key.Equals(_data.Model.Design.DbProvider)) _providerComboBox.SelectedItem = p.Value;
 				}
@@ -198,7 +198,7 @@ namespace pelterel.Valviza.Design
 			{
 				// The selected item is the description text, so it is mapped back to the enum
 				// value; two providers with the same description could not be told apart.
-				_data.Model.Design.DbProvider = (DbProviders)pelterel.XEnum.GetValueByDescription<DbProviders>((String)((System.Windows.Controls.ComboBox)sender).SelectedItem);
+				_data.Model.Design.DbProvider = pelterel.XEnum.GetValueByDescription<DbProviders>((String)((System.Windows.Controls.ComboBox)sender).SelectedItem);
 				switch (_data.Model.Design.DbProvider)
 				{
 					case DbProviders.MS_SQL_Server_2008:
