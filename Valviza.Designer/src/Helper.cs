@@ -74,8 +74,8 @@ namespace pelterel.Valviza.Design
         List<VSProject> projects = new List<VSProject>();
         // Reads through CurrentSolution, so IDE must already be set by package initialization or
         // this throws.
-        foreach (EnvDTE.Project _prj in CurrentSolution.Projects)
-          projects.Add(new VSProject(_prj));
+        foreach (EnvDTE.Project project in CurrentSolution.Projects)
+          projects.Add(new VSProject(project));
 
         return projects;
       }
@@ -122,7 +122,7 @@ namespace pelterel.Valviza.Design
     {
       // Depth-first search over the logical tree; returns the first match in child order, or null
       // when nothing matches or root has no children.
-      UIElement particle = null;
+      UIElement result = null;
 
       foreach (object logChild in System.Windows.LogicalTreeHelper.GetChildren(root))
       {
@@ -134,20 +134,20 @@ namespace pelterel.Valviza.Design
 
         if (element.Uid == uid)
         {
-          particle = element;
+          result = element;
           break;
         }
         else
         {
           // Recursing before moving to the next sibling means a deep match under an earlier child
           // wins over a shallow match under a later one.
-          particle = GetByUid(element, uid);
-          if (particle != null)
+          result = GetByUid(element, uid);
+          if (result != null)
             break;
         }
       }
 
-      return particle;
+      return result;
     }
 
     /// <summary>
@@ -294,9 +294,9 @@ namespace pelterel.Valviza.Design
         // report is always attempted.
         ErrorWindow.Show(error, subject, ModelDesigner.PresentPanel, null);
       }
-      catch (Exception exp)
+      catch (Exception ex)
       {
-        ShowCriticalError("Диалог отправки ошибки", exp);
+        ShowCriticalError("Диалог отправки ошибки", ex);
       };
     }
 
@@ -344,7 +344,7 @@ namespace pelterel.Valviza.Design
             case FeedbackWindow.SendTypes.InternalMail:
               {
                 // Такими данными я сам не хотел бы обладать
-                string smtpClient = "smtp.gmail.com";
+                string smtpHost = "smtp.gmail.com";
                 int port = 25;
                 string user = "<SMTP_USER>";
                 string password = "<SMTP_PASSWORD>";
@@ -354,7 +354,7 @@ namespace pelterel.Valviza.Design
                 foreach (char ch in password)
                   pass.AppendChar(ch);
 
-                SmtpClient smtp = new SmtpClient(smtpClient, port);
+                SmtpClient smtp = new SmtpClient(smtpHost, port);
                 smtp.Credentials = new NetworkCredential(user, pass);
                 MailMessage msg = new MailMessage(from, to, sbj, body);
 
@@ -382,11 +382,11 @@ namespace pelterel.Valviza.Design
           };
         };
       }
-      catch (Exception exp)
+      catch (Exception ex)
       {
         // Send failures go through ShowError, which falls back to a message box if the error
         // window fails too.
-        ShowError("Отправка сообщения разработчиками", exp);
+        ShowError("Отправка сообщения разработчиками", ex);
       };
     }
 

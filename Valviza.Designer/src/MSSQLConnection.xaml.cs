@@ -496,10 +496,10 @@ namespace pelterel.Valviza.Design
                 // Open throws when the server cannot be reached or sign-in is refused. The bare
                 // catch below turns any exception from building, opening or closing into the red
                 // failure message; the connection is disposed either way.
-                using (var provider = new SqlConnection(connectionStringBuilder.ToString()))
+                using (var connection = new SqlConnection(connectionStringBuilder.ToString()))
                 {
-                    provider.Open();
-                    provider.Close();
+                    connection.Open();
+                    connection.Close();
                 }
                 SetTestStatusSuccess();
             }

@@ -92,9 +92,9 @@ namespace pelterel.Valviza.Design
 
         result = sb.ToString();
       }
-      catch (System.Exception exp)
+      catch (System.Exception ex)
       {
-        Helper.ShowError("ModelMasterData.ToString", exp);
+        Helper.ShowError("ModelMasterData.ToString", ex);
       };
 
       return result;
