@@ -2345,14 +2345,13 @@ namespace pelterel.Valviza.Design
 					File.WriteAllText(window.Data.Model.Design.FullFilename_Code, smodel);
 					File.WriteAllText(window.Data.Model.Design.FullFilename_ExtCode, sext);
 
-					ProjectItem ppi = null;
-					ppi = window.Data.Project.ProjectItems.AddFromFile(window.Data.Model.Design.FullFilename_Model);
-					ppi.ProjectItems.AddFromFile(window.Data.Model.Design.FullFilename_Code);
-					ppi.ProjectItems.AddFromFile(window.Data.Model.Design.FullFilename_ExtCode);
+					ProjectItem modelItem = window.Data.Project.ProjectItems.AddFromFile(window.Data.Model.Design.FullFilename_Model);
+					modelItem.ProjectItems.AddFromFile(window.Data.Model.Design.FullFilename_Code);
+					modelItem.ProjectItems.AddFromFile(window.Data.Model.Design.FullFilename_ExtCode);
 					// Saves the project under its current file name.
 					window.Data.Project.Project.Save("");
 
-					var vsmodel = new VSModel(ppi);
+					var vsmodel = new VSModel(modelItem);
 					modelsComboBox.Items.Add(vsmodel);
 
 					modelsComboBox.SelectedItem = vsmodel;
