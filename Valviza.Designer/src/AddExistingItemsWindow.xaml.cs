@@ -48,7 +48,7 @@ namespace pelterel.Valviza.Design
 			{
 				pelterel.CoreException.CheckEmpty("model", model);
 				var f = new AddExistingItemsWindow();
-				f.Data.Project = new pelterel.Valviza.Design.VSProject(model.Project);
+				f.Data.Project = new VSProject(model.Project);
 				f.Data.Model = model.Model;
 				f.Closed += callback;
 				f.SetValue(System.Windows.Controls.Panel.ZIndexProperty, 1000000);

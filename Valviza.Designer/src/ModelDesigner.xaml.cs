@@ -2074,8 +2074,8 @@ namespace pelterel.Valviza.Design
 				//	Очень старая модель?
 				if (_model != null && _model.Model != null && _model.Model.CheckModelVersion() == 1)
 				{
-					var result = System.Windows.MessageBox.Show("Версия вашего дизайнера модели данных устарела. Необходимо скачать обновленный пакет на сайте Сообщества Valviza.Net.\r\nПерейти на сайт Сообщества?", "Устаревшая версия дизайнера модели", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Exclamation);
-					if (result == System.Windows.MessageBoxResult.Yes)
+					var result = MessageBox.Show("Версия вашего дизайнера модели данных устарела. Необходимо скачать обновленный пакет на сайте Сообщества Valviza.Net.\r\nПерейти на сайт Сообщества?", "Устаревшая версия дизайнера модели", MessageBoxButton.YesNo, MessageBoxImage.Exclamation);
+					if (result == MessageBoxResult.Yes)
 						OpenSite();
 				}
 			}
@@ -2111,10 +2111,10 @@ namespace pelterel.Valviza.Design
 			//	Очень старая модель?
 			if (_model != null && _model.Model.CheckModelVersion() == 1)
 			{
-				var result = System.Windows.MessageBox.Show("Версия вашего дизайнера модели данных устарела. Необходимо скачать обновленный пакет на сайте Сообщества Valviza.Net. Сохранение модели, созданной в более новой версии может привести к ошибкам в существующем коде приложений.\r\nПерейти на сайт Сообщества?", "Устаревшая версия дизайнера модели", System.Windows.MessageBoxButton.YesNoCancel, System.Windows.MessageBoxImage.Exclamation);
-				if (result == System.Windows.MessageBoxResult.Yes)
+				var result = MessageBox.Show("Версия вашего дизайнера модели данных устарела. Необходимо скачать обновленный пакет на сайте Сообщества Valviza.Net. Сохранение модели, созданной в более новой версии может привести к ошибкам в существующем коде приложений.\r\nПерейти на сайт Сообщества?", "Устаревшая версия дизайнера модели", MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation);
+				if (result == MessageBoxResult.Yes)
 					OpenSite();
-				else if (result == System.Windows.MessageBoxResult.No)
+				else if (result == MessageBoxResult.No)
 					SaveModel();
 			}
 			else
