@@ -71,8 +71,7 @@ namespace pelterel.Valviza.Design
 			{
 				get
 				{
-					var result = Link.Primary == Item.Item.Name;
-					return result;
+					return Link.Primary == Item.Item.Name;
 				}
 			}
 			
@@ -80,8 +79,7 @@ namespace pelterel.Valviza.Design
 			{
 				get
 				{
-					var result = IsPrimaryPoint ? 6 : 3;
-					return result;
+					return IsPrimaryPoint ? 6 : 3;
 				}
 			}
 
@@ -112,8 +110,7 @@ namespace pelterel.Valviza.Design
 			/// </summary>
 			private Point CalcLineCoefficients(double x0, double y0, double x1, double y1)
 			{
-				var result = new Point((y1 - y0) / (x1 - x0), (x1 * y0 - x0 * y1) / (x1 - x0));
-				return result;
+				return new Point((y1 - y0) / (x1 - x0), (x1 * y0 - x0 * y1) / (x1 - x0));
 			}
 
 			/// <summary>
@@ -123,14 +120,12 @@ namespace pelterel.Valviza.Design
 			/// </summary>
 			private Point CalcLineProjection(double x, double y, Point kb)
 			{
-				Point result = new Point((y - kb.Y) / kb.X, kb.X * x + kb.Y);
-				return result;
+				return new Point((y - kb.Y) / kb.X, kb.X * x + kb.Y);
 			}
 
 			private Point CalcCenterPoint(double x0, double y0, double x1, double y1)
 			{
-				Point result = new Point(x0 + (x1 - x0) / 2, y0 + (y1 - y0) / 2);
-				return result;
+				return new Point(x0 + (x1 - x0) / 2, y0 + (y1 - y0) / 2);
 			}
 
 			/// <summary>
@@ -662,7 +657,7 @@ namespace pelterel.Valviza.Design
 		private VerticalAlignment _autoScrollVerticalMode = VerticalAlignment.Center;
 		private double _autoScrollLeftWidth = 0;
 		private double _autoScrollLeftHeight = 0;
-		private Rectangle _selectRectagle = null;
+		private Rectangle _selectRectangle = null;
 
 		private List<LinkPoint> _linkPoints = new List<LinkPoint>();
 		private List<LinkLine> _linkLines = new List<LinkLine>();
@@ -829,13 +824,13 @@ namespace pelterel.Valviza.Design
 					}
 					catch (Exception ex)
 					{
-						Helper.ShowError("Запись модели данных", ex); ;
+						Helper.ShowError("Запись модели данных", ex);
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				Helper.ShowError("Сохранение модели данных", ex); ;
+				Helper.ShowError("Сохранение модели данных", ex);
 			}
 		}
 
@@ -950,35 +945,34 @@ namespace pelterel.Valviza.Design
 				var linked = _linkPoints.FindAll(it => it.HasChanged);
 				while (linked.Count > 0)
 				{
-					Predicate<LinkLine> p = null;
 					var primaryPoint = linked[0];
 					// The other end of a link is the point for the same Link whose foreign item is
 					// this point's item.
-					var forein = _linkPoints.Find(it => it.Link == primaryPoint.Link && it.ForeignItem == primaryPoint.Item);
-					if (primaryPoint != null && forein != null)
+					var foreign = _linkPoints.Find(it => it.Link == primaryPoint.Link && it.ForeignItem == primaryPoint.Item);
+					if (primaryPoint != null && foreign != null)
 					{
 						//	Recheck line
-						var linkLine = _linkLines.Find(p ?? (p = it => (it.PrimaryPoint == primaryPoint && it.ForeignPoint == forein) || (it.PrimaryPoint == forein && it.ForeignPoint == primaryPoint)));
+						var linkLine = _linkLines.Find(it => (it.PrimaryPoint == primaryPoint && it.ForeignPoint == foreign) || (it.PrimaryPoint == foreign && it.ForeignPoint == primaryPoint));
 
 						//	Create new line
 						if (linkLine == null)
 						{
-							linkLine = new LinkLine(primaryPoint, forein, contentGrid);
+							linkLine = new LinkLine(primaryPoint, foreign, contentGrid);
 							linkLine.MouseDown += linkConnector_MouseDown;
 							_linkLines.Add(linkLine);
 						}
 
 						//	Reload line
 						primaryPoint.PreviewDraw();
-						forein.PreviewDraw();
+						foreign.PreviewDraw();
 						linkLine.Draw();
 						primaryPoint.Draw();
-						forein.Draw();
+						foreign.Draw();
 
 						// Both ends are removed so the partner is not processed a second time. A
 						// point with no partner is dropped so the loop always ends.
 						linked.Remove(primaryPoint);
-						linked.Remove(forein);
+						linked.Remove(foreign);
 					}
 					else
 					{
@@ -1156,12 +1150,12 @@ namespace pelterel.Valviza.Design
 		{
 			//	Create list of items which are in selection's square
 			var result = new List<ItemDesigner>();
-			if (_selectRectagle != null)
+			if (_selectRectangle != null)
 			{
-				var sleft = _selectRectagle.Margin.Left;
-				var sright = _selectRectagle.Margin.Left + _selectRectagle.ActualWidth;
-				var stop = _selectRectagle.Margin.Top;
-				var sbottom = _selectRectagle.Margin.Top + _selectRectagle.ActualHeight;
+				var sleft = _selectRectangle.Margin.Left;
+				var sright = _selectRectangle.Margin.Left + _selectRectangle.ActualWidth;
+				var stop = _selectRectangle.Margin.Top;
+				var sbottom = _selectRectangle.Margin.Top + _selectRectangle.ActualHeight;
 				foreach (ItemDesigner item in _itemControls)
 				{
 					if ((item.Margin.Left >= sleft) && ((item.Margin.Left + item.ActualWidth) <= sright) && (item.Margin.Top >= stop) && ((item.Margin.Top + item.ActualHeight) <= sbottom))
@@ -1364,10 +1358,10 @@ namespace pelterel.Valviza.Design
 				_autoScrollHTimer_Select.Stop();
 			if (_autoScrollVTimer_Select.Enabled)
 				_autoScrollVTimer_Select.Stop();
-			if (_selectRectagle != null)
+			if (_selectRectangle != null)
 			{
-				contentGrid.Children.Remove(_selectRectagle);
-				_selectRectagle = null;
+				contentGrid.Children.Remove(_selectRectangle);
+				_selectRectangle = null;
 			}
 		}
 
@@ -1975,8 +1969,6 @@ namespace pelterel.Valviza.Design
 		{
 			try
 			{
-				var ctl = (ItemDesigner)sender;
-
 				var connector = _linkLines.Find(it => it.PrimaryPoint.Link == e.Link);
 				if (connector != null)
 					DeleteLinkLine(connector);
@@ -2082,8 +2074,8 @@ namespace pelterel.Valviza.Design
 				//	Очень старая модель?
 				if (_model != null && _model.Model != null && _model.Model.CheckModelVersion() == 1)
 				{
-					var result = System.Windows.MessageBox.Show("Версия вашего дизайнера модели данных устарела. Необходимо скачать обновленный пакет на сайте Сообщества Valviza.Net.\r\nПерейти на сайт Сообщества?", "Устаревшая версия дизайнера модели", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Exclamation);
-					if (result == System.Windows.MessageBoxResult.Yes)
+					var result = MessageBox.Show("Версия вашего дизайнера модели данных устарела. Необходимо скачать обновленный пакет на сайте Сообщества Valviza.Net.\r\nПерейти на сайт Сообщества?", "Устаревшая версия дизайнера модели", MessageBoxButton.YesNo, MessageBoxImage.Exclamation);
+					if (result == MessageBoxResult.Yes)
 						OpenSite();
 				}
 			}
@@ -2119,10 +2111,10 @@ namespace pelterel.Valviza.Design
 			//	Очень старая модель?
 			if (_model != null && _model.Model.CheckModelVersion() == 1)
 			{
-				var result = System.Windows.MessageBox.Show("Версия вашего дизайнера модели данных устарела. Необходимо скачать обновленный пакет на сайте Сообщества Valviza.Net. Сохранение модели, созданной в более новой версии может привести к ошибкам в существующем коде приложений.\r\nПерейти на сайт Сообщества?", "Устаревшая версия дизайнера модели", System.Windows.MessageBoxButton.YesNoCancel, System.Windows.MessageBoxImage.Exclamation);
-				if (result == System.Windows.MessageBoxResult.Yes)
+				var result = MessageBox.Show("Версия вашего дизайнера модели данных устарела. Необходимо скачать обновленный пакет на сайте Сообщества Valviza.Net. Сохранение модели, созданной в более новой версии может привести к ошибкам в существующем коде приложений.\r\nПерейти на сайт Сообщества?", "Устаревшая версия дизайнера модели", MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation);
+				if (result == MessageBoxResult.Yes)
 					OpenSite();
-				else if (result == System.Windows.MessageBoxResult.No)
+				else if (result == MessageBoxResult.No)
 					SaveModel();
 			}
 			else
@@ -2181,25 +2173,25 @@ namespace pelterel.Valviza.Design
 					it.MouseLeftButtonUp += backgroundCanvas_MouseLeftButtonUp;
 				}
 
-				_selectRectagle = new Rectangle();
+				_selectRectangle = new Rectangle();
 				// Post-increment puts the rectangle above all existing panels, and TopZIndex moves
 				// up so later panels go above it.
-				_selectRectagle.SetValue(Panel.ZIndexProperty, ItemDesigner.TopZIndex++);
-				_selectRectagle.Tag = e.GetPosition(contentGrid);
-				_selectRectagle.HorizontalAlignment = HorizontalAlignment.Left;
-				_selectRectagle.VerticalAlignment = VerticalAlignment.Top;
-				_selectRectagle.Stroke = new SolidColorBrush(Colors.Red);
-				_selectRectagle.StrokeThickness = 1;
-				_selectRectagle.StrokeDashArray = new DoubleCollection() { 2 };
-				_selectRectagle.Fill = new SolidColorBrush(Colors.Moccasin);
-				_selectRectagle.Margin = new Thickness(((Point)_selectRectagle.Tag).X, ((Point)_selectRectagle.Tag).Y, 0, 0);
-				_selectRectagle.Width = 0;
-				_selectRectagle.Height = 0;
-				_selectRectagle.Opacity = 0.5;
-				_selectRectagle.MouseMove += backgroundCanvas_MouseMove;
-				_selectRectagle.MouseLeftButtonUp += backgroundCanvas_MouseLeftButtonUp;
-				_selectRectagle.MouseLeftButtonDown += backgroundCanvas_MouseLeftButtonDown;
-				contentGrid.Children.Add(_selectRectagle);
+				_selectRectangle.SetValue(Panel.ZIndexProperty, ItemDesigner.TopZIndex++);
+				_selectRectangle.Tag = e.GetPosition(contentGrid);
+				_selectRectangle.HorizontalAlignment = HorizontalAlignment.Left;
+				_selectRectangle.VerticalAlignment = VerticalAlignment.Top;
+				_selectRectangle.Stroke = new SolidColorBrush(Colors.Red);
+				_selectRectangle.StrokeThickness = 1;
+				_selectRectangle.StrokeDashArray = new DoubleCollection() { 2 };
+				_selectRectangle.Fill = new SolidColorBrush(Colors.Moccasin);
+				_selectRectangle.Margin = new Thickness(((Point)_selectRectangle.Tag).X, ((Point)_selectRectangle.Tag).Y, 0, 0);
+				_selectRectangle.Width = 0;
+				_selectRectangle.Height = 0;
+				_selectRectangle.Opacity = 0.5;
+				_selectRectangle.MouseMove += backgroundCanvas_MouseMove;
+				_selectRectangle.MouseLeftButtonUp += backgroundCanvas_MouseLeftButtonUp;
+				_selectRectangle.MouseLeftButtonDown += backgroundCanvas_MouseLeftButtonDown;
+				contentGrid.Children.Add(_selectRectangle);
 			}
 			catch (Exception ex)
 			{
@@ -2211,24 +2203,23 @@ namespace pelterel.Valviza.Design
 		{
 			try
 			{
-				if (e.LeftButton == MouseButtonState.Pressed && _selectRectagle != null)
+				if (e.LeftButton == MouseButtonState.Pressed && _selectRectangle != null)
 				{
 					var p = e.GetPosition(contentGrid);
-					// The names are swapped here: dh holds the x change and dw the y change.
 					// Drawing leftward or upward moves the origin and keeps the size positive.
-					var dh = p.X - ((Point)_selectRectagle.Tag).X;
-					var dw = p.Y - ((Point)_selectRectagle.Tag).Y;
-					var nw = ((Point)_selectRectagle.Tag).X + (dh < 0 ? dh : 0);
-					var nh = ((Point)_selectRectagle.Tag).Y + (dw < 0 ? dw : 0);
-					if (dw < 0)
-						dw *= -1;
+					var dw = p.X - ((Point)_selectRectangle.Tag).X;
+					var dh = p.Y - ((Point)_selectRectangle.Tag).Y;
+					var left = ((Point)_selectRectangle.Tag).X + (dw < 0 ? dw : 0);
+					var top = ((Point)_selectRectangle.Tag).Y + (dh < 0 ? dh : 0);
 					if (dh < 0)
 						dh *= -1;
+					if (dw < 0)
+						dw *= -1;
 
-					//	Resize select rectagle
-					_selectRectagle.Margin = new Thickness(nw, nh, 0, 0);
-					_selectRectagle.Width = dh;
-					_selectRectagle.Height = dw;
+					//	Resize select rectangle
+					_selectRectangle.Margin = new Thickness(left, top, 0, 0);
+					_selectRectangle.Width = dw;
+					_selectRectangle.Height = dh;
 
 					//	Search items in square
 					GetSelectedItems();
@@ -2305,10 +2296,10 @@ namespace pelterel.Valviza.Design
 					it.MouseLeftButtonUp -= backgroundCanvas_MouseLeftButtonUp;
 				}
 
-				if (_selectRectagle != null)
+				if (_selectRectangle != null)
 				{
-					contentGrid.Children.Remove(_selectRectagle);
-					_selectRectagle = null;
+					contentGrid.Children.Remove(_selectRectangle);
+					_selectRectangle = null;
 				}
 			}
 			catch (Exception ex)
@@ -2342,7 +2333,7 @@ namespace pelterel.Valviza.Design
 			try
 			{
 				var window = (NewModelWindow)sender;
-				if (window.DialogReuslt != null)
+				if (window.DialogResult != null)
 				{
 					SetConnectionPassword(window.Data.Model.Design.DbProvider, window.Data.Model.Design.Server, window.Data.Model.Design.Database, window.Data.Model.Design.IntegratedSecurity, window.Data.Model.Design.User, window.Data.Model.Design.Password);
 
@@ -2354,14 +2345,13 @@ namespace pelterel.Valviza.Design
 					File.WriteAllText(window.Data.Model.Design.FullFilename_Code, smodel);
 					File.WriteAllText(window.Data.Model.Design.FullFilename_ExtCode, sext);
 
-					ProjectItem ppi = null;
-					ppi = window.Data.Project.ProjectItems.AddFromFile(window.Data.Model.Design.FullFilename_Model);
-					ppi.ProjectItems.AddFromFile(window.Data.Model.Design.FullFilename_Code);
-					ppi.ProjectItems.AddFromFile(window.Data.Model.Design.FullFilename_ExtCode);
+					ProjectItem modelItem = window.Data.Project.ProjectItems.AddFromFile(window.Data.Model.Design.FullFilename_Model);
+					modelItem.ProjectItems.AddFromFile(window.Data.Model.Design.FullFilename_Code);
+					modelItem.ProjectItems.AddFromFile(window.Data.Model.Design.FullFilename_ExtCode);
 					// Saves the project under its current file name.
 					window.Data.Project.Project.Save("");
 
-					var vsmodel = new VSModel(ppi);
+					var vsmodel = new VSModel(modelItem);
 					modelsComboBox.Items.Add(vsmodel);
 
 					modelsComboBox.SelectedItem = vsmodel;
@@ -2415,8 +2405,8 @@ namespace pelterel.Valviza.Design
 				if (_linkStartControl != null)
 				{
 					var currentposition = e.GetPosition(contentGrid);
-					var _linkCurrentControl = _itemControls.Find(it => ((currentposition.X >= it.Margin.Left) && (currentposition.X <= it.Margin.Left + it.ActualWidth) && (currentposition.Y >= it.Margin.Top) && (currentposition.Y <= it.Margin.Top + it.ActualHeight)));
-					if (!_isBeginLinking && !_linkStartControl.Equals(_linkCurrentControl))
+					var currentControl = _itemControls.Find(it => ((currentposition.X >= it.Margin.Left) && (currentposition.X <= it.Margin.Left + it.ActualWidth) && (currentposition.Y >= it.Margin.Top) && (currentposition.Y <= it.Margin.Top + it.ActualHeight)));
+					if (!_isBeginLinking && !_linkStartControl.Equals(currentControl))
 					{
 						_isBeginLinking = true;
 						_linkStartControl.ShowStartLink();
@@ -2425,21 +2415,21 @@ namespace pelterel.Valviza.Design
 					if (_isBeginLinking)
 					{
 						//	Mouse over item
-						if (_linkCurrentControl == null)
+						if (currentControl == null)
 						{
 							if (_linkFinishControl != null)
 								_linkFinishControl.HideStopLink();
 						}
 						else
 						{
-							if (_linkFinishControl != null && !_linkFinishControl.Equals(_linkCurrentControl))
+							if (_linkFinishControl != null && !_linkFinishControl.Equals(currentControl))
 								_linkFinishControl.HideStopLink();
 
-							_linkCurrentControl.ShowStopLink();
+							currentControl.ShowStopLink();
 						}
 
 						// Refresh connector
-						_linkFinishControl = _linkCurrentControl;
+						_linkFinishControl = currentControl;
 						if (_linkFinishControl != null)
 						{
 							ShowLinkConnector();
@@ -2493,7 +2483,7 @@ namespace pelterel.Valviza.Design
 				LinkWindow window = (LinkWindow)sender;
 
 				//	Если создана связь, в любом случае необходимо перерисовать все поля и линки, которые могли образоваться при создании обратной сслыочной сущности
-				if (window.DialogReuslt != null)
+				if (window.DialogResult != null)
 				{
 					ReloadLinkConnectors(_linkStartControl, true);
 
@@ -2575,7 +2565,7 @@ namespace pelterel.Valviza.Design
 			try
 			{
 				var window = (AddExistingItemsWindow)sender;
-				if (window.DialogReuslt != null)
+				if (window.DialogResult != null)
 				{
 					SetConnectionPassword(window.Data.Model.Design.DbProvider, window.Data.Model.Design.Server, window.Data.Model.Design.Database, window.Data.Model.Design.IntegratedSecurity, window.Data.Model.Design.User, window.Data.Model.Design.Password);
 
@@ -2614,7 +2604,7 @@ namespace pelterel.Valviza.Design
 			try
 			{
 				var window = (AddExistingProceduresWindow)sender;
-				if (window.DialogReuslt != null)
+				if (window.DialogResult != null)
 				{
 					SetConnectionPassword(window.Data.Model.Design.DbProvider, window.Data.Model.Design.Server, window.Data.Model.Design.Database, window.Data.Model.Design.IntegratedSecurity, window.Data.Model.Design.User, window.Data.Model.Design.Password);
 					_model.Model.AddProcedures(window.Data.AddedProcedures);

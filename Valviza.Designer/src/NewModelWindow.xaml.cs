@@ -12,9 +12,9 @@ namespace pelterel.Valviza.Design
 
 		private bool _isloaded;
 		private System.Windows.Controls.Grid _pageGrid;
-		private Nullable<bool> _dialogReuslt = null;
+		private Nullable<bool> _dialogResult = null;
 		private ModelMasterData _data = new ModelMasterData();
-		internal Nullable<bool> DialogReuslt { get { return _dialogReuslt; } }
+		internal Nullable<bool> DialogResult { get { return _dialogResult; } }
 		internal ModelMasterData Data { get { return _data; } }
 		private System.Windows.Controls.Button _backButton;
 		private System.Windows.Controls.Button _nextButton;
@@ -65,7 +65,7 @@ namespace pelterel.Valviza.Design
 		{
 			try
 			{
-				_dialogReuslt = dialogresult;
+				_dialogResult = dialogresult;
 				((Panel)Parent).Children.Remove(this);
 				if (Closed != null) Closed(this, EventArgs.Empty);
 			}
@@ -89,17 +89,17 @@ namespace pelterel.Valviza.Design
 		}
 
 		/// <summary>
-		/// skiped is true when a page asks to be skipped. The new page then gets that page's
+		/// skipped is true when a page asks to be skipped. The new page then gets that page's
 		/// BackPage as its own back link, so Back passes over the skipped page. BeforeNext is still
 		/// called on the skipped page.
 		/// </summary>
-		private void GotoNextPage(Boolean skiped)
+		private void GotoNextPage(Boolean skipped)
 		{
 			try
 			{
 				if (CurrentPage.BeforeNext())
 				{
-					var page = skiped ? CurrentPage.BackPage : CurrentPage;
+					var page = skipped ? CurrentPage.BackPage : CurrentPage;
 					if (CurrentPage is NewModelMainPage)
 					{
 						// An empty model goes from the main page straight to the finish page, with
