@@ -11,7 +11,7 @@ using Xunit;
 namespace Valviza.Tests
 {
     /// <summary>
-    /// The design model (001): model files, the designer's property descriptors and code generation.
+    /// The design model (pelterel.Valviza.Design): model files, the designer's property descriptors and code generation.
     /// </summary>
     public class DesignModelTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace Valviza.Tests
 {
     /// <summary>
-    /// Designer (002) classes that need neither WPF nor Visual Studio, loaded from the built
+    /// Designer (Valviza.Designer) classes that need neither WPF nor Visual Studio, loaded from the built
     /// Valviza.Designer.dll (copied beside the tests) because they are internal.
     /// </summary>
     public class DesignerTests

@@ -15,7 +15,7 @@ using Xunit;
 namespace Valviza.Tests
 {
     /// <summary>
-    /// The runtime library (003) through the generated Shop model over SqlCeProvider and the SQL CE stand-in.
+    /// The runtime library (pelterel.Valviza) through the generated Shop model over SqlCeProvider and the SQL CE stand-in.
     /// </summary>
     public class SqlCeProviderTests
     {

@@ -13,7 +13,7 @@ using Xunit;
 namespace Valviza.Tests
 {
     /// <summary>
-    /// The runtime library (003) through the generated Shop model over SqlProvider, Mono's SqlClient and
+    /// The runtime library (pelterel.Valviza) through the generated Shop model over SqlProvider, Mono's SqlClient and
     /// the SQL Server stand-in, on a new database with the tables and routines of Shop.sqlserver.sql and the
     /// library's TransactionLog.SqlServer.sql.
     /// </summary>
